@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace LanleVo.MapKit.SDK
+{
+    /// <summary>
+    /// A fake finish line.
+    /// </summary>
+    public class KitFakeFinish : MonoBehaviour
+    {
+    }
+}

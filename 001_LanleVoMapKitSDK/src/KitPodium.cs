@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace LanleVo.MapKit.SDK
+{
+    /// <summary>
+    /// The end-of-race podium.
+    /// </summary>
+    public class KitPodium : MonoBehaviour
+    {
+    }
+}

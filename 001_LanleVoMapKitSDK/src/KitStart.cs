@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace LanleVo.MapKit.SDK
+{
+    /// <summary>
+    /// The start region.
+    /// </summary>
+    public class KitStart : MonoBehaviour
+    {
+    }
+}
