@@ -303,14 +303,14 @@ namespace LanleVo.CustomContent
             // id.
             clone.id = new SerializableGuid(entry.Guid);
 
-            if (!entry.IsDraftable || entry.Rarity.Value == ObstacleQuantity.None)
+            if (!entry.IsDraftable || entry.Rarity.Value == CardRarity.Off)
             {
                 // Cards that must not be drawn stay in the catalog but with no quantity.
                 clone.maxQuantity = 0;
             }
             else
             {
-                // The enum values are offset by one: None is the first ObstacleQuantity value, and
+                // The enum values are offset by one: Off is the first CardRarity value, and
                 // the lowest drawable value maps to rarity 0.
                 clone.rarity = (ObstacleDescription.ObstacleRarity)((int)entry.Rarity.Value - 1);
             }

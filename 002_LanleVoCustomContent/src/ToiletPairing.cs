@@ -115,7 +115,7 @@ internal static class ToiletPairing
                 // Spawned unplaced, 10 ahead and 3 up, for the owner to carry and place.
                 exitPrefab.Spawn(owner,
                     toilet.transform.position + Vector3.up * 3f + forward * 10f,
-                    rotation, false, -1);
+                    rotation, Vector3.one, false, -1);
                 Plugin.Log.LogInfo($"Toilet: handed {owner.DisplayNameRaw} a Sewer Exit to place");
                 return;
             }

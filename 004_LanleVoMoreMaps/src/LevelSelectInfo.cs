@@ -6,6 +6,7 @@ using System.Linq;
 using Game.Levels;
 using UnityEngine;
 using UnityEngine.Rendering;
+using World;
 using Object = UnityEngine.Object;
 
 namespace LanleVo.MoreMaps

@@ -9,27 +9,6 @@ namespace LanleVo.MoreMaps
     // direction.
     internal static class RoadKit
     {
-        internal sealed class PieceShape
-        {
-            public Vector3 A, AOut, B, BOut;   // entry, entry-out, end, end-out
-        }
-
-        internal sealed class ForkShape
-        {
-            public Vector3 Stem, Left, Right;
-        }
-
-        internal sealed class Segment
-        {
-            // One authored loop: the parts it is built from (code, local position, yaw), the
-            // two ends it joins at, its driving path and the road/hill/walls it owns.
-            public string  Donor;
-            public (string code, Vector3 at, float yaw)[] Parts = null!;
-            public Vector3 A, AOut, B, BOut;
-            public Vector3[] Path;
-            public string  Road, Hill, Walls;
-        }
-
         private static readonly Dictionary<string, ForkShape> Forks = new Dictionary<string, ForkShape> {
             ["R078"] = new ForkShape { Stem = new Vector3(0, 5, 0), Left = new Vector3(-40, 25, 0), Right = new Vector3(-40, -15, 0) },
         };

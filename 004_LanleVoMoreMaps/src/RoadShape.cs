@@ -17,7 +17,7 @@ namespace LanleVo.MoreMaps
     internal sealed class Segment
     {
         public string Donor;
-        public (string from, Vector3 at, float yaw)[] Parts;
+        public (string code, Vector3 at, float yaw)[] Parts;
         public Vector3 A, AOut, B, BOut;
         /// <summary>
         /// Defaults used when the donor gives no surfaces.

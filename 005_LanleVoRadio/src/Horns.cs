@@ -1,6 +1,5 @@
 using HarmonyLib;
 using System.Security.Cryptography;
-using TLDLocalization;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

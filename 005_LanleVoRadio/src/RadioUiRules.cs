@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Player;
-using LanleVo.Radio.Protocol;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;

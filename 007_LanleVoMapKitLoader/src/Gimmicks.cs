@@ -87,7 +87,7 @@ internal static class Gimmicks
         {
             var mf = road.GetComponent<MeshFilter>();
             if (mf == null || mf.sharedMesh == null) continue;
-            if (road.kind == KitRoadKind.Road || road.kind == KitRoadKind.Glacial)
+            if (road.kind == KitRoadKind.Road || road.kind == KitRoadKind.Border)
                 roads.Add(MapBuilder.TransformBounds(mf.sharedMesh.bounds, road.transform.localToWorldMatrix));
         }
 

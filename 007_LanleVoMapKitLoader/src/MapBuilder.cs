@@ -115,7 +115,7 @@ namespace LanleVo.MapKit.Loader
             GameObject holder = new GameObject("MapKit_Holder");
             // The holder is moved into the host scene before the map is instantiated under it, so
             // the map is never created in whatever scene is active at the time.
-            SceneManager.MoveGameObjectToScene(holder, scene);
+            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(holder, scene);
             holder.SetActive(false);
             GameObject mapGo = UnityEngine.Object.Instantiate(map.Prefab, holder.transform);
             mapGo.name = map.Prefab.name;
@@ -180,7 +180,7 @@ namespace LanleVo.MapKit.Loader
             // Taken out of the inactive holder only once everything is wired; the map wakes here,
             // while the holder is destroyed later that frame.
             mapGo.transform.SetParent(null, true);
-            SceneManager.MoveGameObjectToScene(mapGo, scene);
+            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(mapGo, scene);
             UnityEngine.Object.Destroy(holder);
             LoaderPlugin.Log.LogInfo($"Built {map} on '{scene.name}': {def.tiles.Count} tiles, {hidden} host object(s) hidden.");
         }
@@ -374,16 +374,16 @@ namespace LanleVo.MapKit.Loader
                 MeshRenderer renderer = road.GetComponent<MeshRenderer>();
                 MeshFilter filter = road.GetComponent<MeshFilter>();
                 // Only a tile names its surface; every other piece drives like the host road.
-                World.Surface surface = road.kind == KitRoadKind.Tile
+                World.Surface surface = road.kind == KitRoadKind.Road
                     ? surfaces.Find(road.surface) : defaultSurface;
-                World.Surface look = road.kind == KitRoadKind.Tile
+                World.Surface look = road.kind == KitRoadKind.Road
                     ? (surfaces.Look(road.look) ?? surface) : null;
                 // A piece other than a tile carries its own paint, concrete when the
                 // paint is unknown; without paint a bridge takes the host's asphalt.
-                Material material = road.kind != KitRoadKind.Tile
+                Material material = road.kind != KitRoadKind.Road
                     ? road.paint != null && road.paint.Length > 0
                         ? (Paints.Get(road.paint, road.tint) ?? host.Concrete)
-                        : (road.kind == KitRoadKind.Bridge ? host.Asphalt : host.Concrete)
+                        : (road.kind == KitRoadKind.Dark ? host.Asphalt : host.Concrete)
                     : surfaces.MaterialFor(look);
                 // Every material slot gets the same material, with at least one slot. Assigning
                 // materials gives the renderer its own instances.
@@ -398,7 +398,7 @@ namespace LanleVo.MapKit.Loader
                 }
                 // Decoration and bridges only get painted; they are never tiles and do not add to
                 // the track bounds.
-                if (road.kind == KitRoadKind.Decor || road.kind == KitRoadKind.Bridge)
+                if (road.kind == KitRoadKind.Concrete || road.kind == KitRoadKind.Dark)
                 {
                     continue;
                 }

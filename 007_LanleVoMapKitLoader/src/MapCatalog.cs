@@ -122,11 +122,11 @@ namespace LanleVo.MapKit.Loader
                 map.Seasonal = content.seasonalBiomes;
                 foreach (var road in map.Prefab.GetComponentsInChildren<LanleVo.MapKit.SDK.KitRoad>(true))
                 {
-                    if (road.kind == KitRoadKind.Tile || road.kind == KitRoadKind.Border) map.TileCount++;
+                    if (road.kind == KitRoadKind.Road || road.kind == KitRoadKind.Border) map.TileCount++;
                     // Wall and Roof named borders count as tiles but not as border tiles.
                     if (road.kind == KitRoadKind.Border && !road.name.StartsWith("Wall") &&
                         !road.name.StartsWith("Roof")) map.BorderTiles++;
-                    if (road.kind == KitRoadKind.Tile)
+                    if (road.kind == KitRoadKind.Road)
                     {
                         var surface = road.surface ?? "";
                         // A surface's first sighting appends it to SurfaceOrder; a miss leaves

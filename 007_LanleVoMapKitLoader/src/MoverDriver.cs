@@ -77,7 +77,7 @@ namespace LanleVo.MapKit.Loader
             }
             // t travels 0→1 over the motion; PingPong and Loop spend `hold` of
             // the period standing still.
-            float t = _m.mode == KitMoverMode.Once ? Once(at)
+            float t = _m.mode == KitMoverMode.OnceAfter ? Once(at)
                 : _m.mode == KitMoverMode.Loop ? Loop(at)
                 : PingPong(at);
             local = _basePos + _m.moveBy * t;

@@ -118,7 +118,7 @@ namespace LanleVo.MapKit.Loader
                                 StockPieces.SwapSurfaceLocal(tile, live, false);
                         }
                         break;
-                    case KitRoundChangeKind.SeaRise:
+                    case KitRoundChangeKind.RaiseSea:
                         if (shown)
                             seaRise += Mathf.Min(change.maxRise,
                                 change.risePerRace * (race - change.fromRace + 1));

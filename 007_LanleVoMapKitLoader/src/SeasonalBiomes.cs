@@ -140,7 +140,7 @@ namespace LanleVo.MapKit.Loader
                 return player.controller.CurrentSurface;
             }
             KitRoad road = hit.collider.GetComponent<KitRoad>();
-            if (road != null && road.kind != KitRoadKind.Tile && road.transform.parent != null)
+            if (road != null && road.kind != KitRoadKind.Road && road.transform.parent != null)
                 road = road.transform.parent.GetComponent<KitRoad>() ?? road;
             if (road != null && !string.IsNullOrEmpty(road.season))
             {

@@ -90,12 +90,12 @@ internal static class StockPieces
             LoaderPlugin.Log.LogInfo($"Stock pieces: loading {donor.Key} for {string.Join(", ", donor.Value.Select(m => m.piece).Distinct())}.");
             // Each donor scene replaces the active scene in turn; the host scene has to be loaded
             // again afterwards.
-            var op = SceneManager.LoadSceneAsync(donor.Key);
+            var op = UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(donor.Key);
             while (!op.isDone)
                 yield return null;
 
             // Roots are read from the active scene, which is the donor just loaded.
-            var roots = SceneManager.GetActiveScene().GetRootGameObjects();
+            var roots = UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects();
             foreach (var m in donor.Value)
             {
                 var key = Key(donor.Key, m);
@@ -193,7 +193,7 @@ internal static class StockPieces
             if (!string.IsNullOrEmpty(m.season))
             {
                 var road = copy.AddComponent<KitRoad>();
-                road.kind = KitRoadKind.Main;
+                road.kind = KitRoadKind.Road;
                 road.surface = m.surface;
                 road.season = m.season;
             }

@@ -19,11 +19,4 @@ namespace LanleVo.CardKit
         /// </summary>
         Off,
     }
-
-    /// <summary>The kind of card.</summary>
-    public enum CardKind
-    {
-        Modifier,
-        Prop,
-    }
 }

@@ -20,17 +20,6 @@ public enum CardKind
 	Trap,
 }
 
-/// <summary>How often a card may spawn; mirrors the ObstacleDescription rarity.</summary>
-public enum CardRarity
-{
-	Common = 0,
-	Rare = 1,
-	Epic = 2,
-
-	/// <summary>The card never spawns.</summary>
-	Off = 3,
-}
-
 /// <summary>
 /// One card. Build it with an object initializer and pass it to <see cref="CardKitApi.Register"/>.
 ///
@@ -258,7 +247,7 @@ public static class CardKitApi
 		}
 		else
 		{
-			d.rarity = card.Rarity;
+			d.rarity = (Obstacles.ObstacleDescription.ObstacleRarity)card.Rarity;
 			d.maxQuantity = card.MaxQuantity;
 		}
 
