@@ -1,0 +1,118 @@
+// The host's part (not a stand-in): lays out a game folder, runs the preloader patchers and the
+// chainloader as BepInEx does, loads the game's main menu, then runs frames and typed commands.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BepInEx;
+using BepInEx.Preloader.Core.Patching;
+using BepInEx.Unity.Mono.Bootstrap;
+using Mono.Cecil;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace LanleVo.Example
+{
+    public sealed class Host
+    {
+#if DEBUG
+        const string Configuration = "Debug";
+#else
+        const string Configuration = "Release";
+#endif
+
+        public Host(string gameRoot = null)
+        {
+            GameRoot = Path.GetFullPath(gameRoot ?? Path.Combine(AppContext.BaseDirectory, "game"));
+            Commands = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["frames"] = a => FrameDriver.Run(a.Length > 0 ? int.Parse(a[0]) : 1),
+                ["scene"] = a => { SceneManager.LoadScene(string.Join(" ", a)); FrameDriver.Run(1); },
+                // Filled in by the Input System stand-in: press the key for one frame.
+                ["key"] = a => Console.WriteLine("key: the Input System stand-in is not wired yet"),
+                // Filled in by the game stand-in: load a stock or custom level by name or index.
+                ["level"] = a => Console.WriteLine("level: the game stand-in's level step is not wired yet"),
+                ["quit"] = a => Quit = true,
+            };
+        }
+
+        public string GameRoot { get; }
+        public Dictionary<string, Action<string[]>> Commands { get; }
+        public bool Quit { get; set; }
+        public int StartFrames { get; set; } = 10;
+
+        public static string RepoRoot
+        {
+            get
+            {
+                var dir = new DirectoryInfo(AppContext.BaseDirectory);
+                while (dir != null && !File.Exists(Path.Combine(dir.FullName, "LanleVo.sln"))) dir = dir.Parent;
+                return dir?.FullName ?? throw new DirectoryNotFoundException("No LanleVo.sln above " + AppContext.BaseDirectory);
+            }
+        }
+
+        public void Start()
+        {
+            LayOut();
+            AssemblyPatcher.PatchAll(Paths.PatcherPluginPath, Paths.ManagedPath);
+            UnityChainloader.Instance = new UnityChainloader();
+            UnityChainloader.Instance.Execute();
+            Game.GameFlow.Boot();
+            SceneManager.LoadScene("MainMenu");
+            FrameDriver.Run(StartFrames);
+        }
+
+        // BepInEx/{plugins,patchers,config,CustomMaps} and Managed; each built part's DLL with the data
+        // folders of its bin under plugins/NNN_Name/, or under patchers/ for a preloader patcher.
+        public void LayOut()
+        {
+            Paths.SetGameRootPath(GameRoot);
+            foreach (var dir in new[] { Paths.PluginPath, Paths.PatcherPluginPath, Paths.ConfigPath, Path.Combine(Paths.BepInExRootPath, "CustomMaps"), Paths.ManagedPath })
+                Directory.CreateDirectory(dir);
+            File.Delete(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "UnityEngine.AudioModule.dll"), Path.Combine(Paths.ManagedPath, "UnityEngine.AudioModule.dll"), true);
+            foreach (var part in Directory.GetDirectories(RepoRoot).Where(d => Regex.IsMatch(Path.GetFileName(d), @"^\d{3}_")).OrderBy(d => d, StringComparer.Ordinal))
+            {
+                string folder = Path.GetFileName(part), bin = Path.Combine(part, "bin", Configuration), dll = Path.Combine(bin, folder[4..] + ".dll");
+                if (!File.Exists(dll)) continue;
+                string target = IsPatcher(dll) ? Paths.PatcherPluginPath : Path.Combine(Paths.PluginPath, folder);
+                Directory.CreateDirectory(target);
+                File.Copy(dll, Path.Combine(target, Path.GetFileName(dll)), true);
+                foreach (var data in Directory.GetDirectories(bin)) CopyTree(data, Path.Combine(target, Path.GetFileName(data)));
+            }
+        }
+
+        public void Run(TextReader input)
+        {
+            string line;
+            while (!Quit && (line = input.ReadLine()) != null) Execute(line);
+        }
+
+        public void Execute(string line)
+        {
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return;
+            if (!Commands.TryGetValue(words[0], out var command))
+            {
+                Console.WriteLine($"Unknown command '{words[0]}'. Commands: {string.Join(", ", Commands.Keys)}");
+                return;
+            }
+            try { command(words[1..]); }
+            catch (Exception e) { Console.WriteLine($"{words[0]}: {e.Message}"); }
+        }
+
+        static bool IsPatcher(string dll)
+        {
+            using var assembly = AssemblyDefinition.ReadAssembly(dll);
+            return assembly.MainModule.Types.Any(t => t.BaseType?.FullName == typeof(BasePatcher).FullName);
+        }
+
+        static void CopyTree(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            foreach (var dir in Directory.GetDirectories(from)) CopyTree(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+    }
+}
