@@ -1,0 +1,125 @@
+// Stand-in for UnityEngine's Component, Behaviour, MonoBehaviour and ScriptableObject.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public partial class Component : Object
+    {
+        [NonSerialized] internal GameObject m_GameObject;
+        // Lifecycle state: Awake called, OnEnable called (and no OnDisable since), waiting in a batch.
+        [NonSerialized] internal bool m_Awoken, m_EnableCalled, m_Pending;
+
+        // AddComponent constructs inside Lifecycle.Attach, which sets s_Constructing, so a
+        // constructor can already reach gameObject and transform.
+        public Component() { m_GameObject = Lifecycle.s_Constructing; }
+
+        public GameObject gameObject => m_GameObject;
+        public Transform transform => m_GameObject?.m_Transform;
+        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
+        internal override string GetName() => m_GameObject is null ? base.GetName() : m_GameObject.GetName();
+        internal override void SetName(string value)
+        {
+            if (m_GameObject is null) base.SetName(value);
+            else m_GameObject.SetName(value);
+        }
+
+        // Engine-side lifecycle hooks (other areas override; MonoBehaviour messages are separate).
+        internal virtual void AwakeInternal() { }
+        internal virtual void OnEnableInternal() { }
+        internal virtual void OnDisableInternal() { }
+
+        public T GetComponent<T>() => m_GameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
+        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
+        public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type t) => m_GameObject.GetComponentInChildren(t, false);
+        public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentInChildren(t, includeInactive);
+        public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t, false);
+        public Component GetComponentInParent(Type t, bool includeInactive) => m_GameObject.GetComponentInParent(t, includeInactive);
+        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
+        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
+    }
+
+    public partial class Behaviour : Component
+    {
+        [NonSerialized] internal bool m_Enabled = true;
+
+        public bool enabled
+        {
+            get => m_Enabled;
+            set
+            {
+                if (m_Enabled == value) return;
+                m_Enabled = value;
+                if (!m_Alive || m_Pending || !m_GameObject.activeInHierarchy) return;
+                if (value)
+                {
+                    if (!m_Awoken) Lifecycle.Awake(this);
+                    if (m_Alive && m_Enabled && !m_EnableCalled && m_GameObject.activeInHierarchy) Lifecycle.Enable(this);
+                }
+                else Lifecycle.Disable(this);
+            }
+        }
+
+        public bool isActiveAndEnabled => m_Alive && m_EnableCalled;
+    }
+
+    public partial class MonoBehaviour : Behaviour
+    {
+        [NonSerialized] internal bool m_Started;
+        [NonSerialized] internal readonly List<Coroutine> m_Coroutines = new();
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) throw new NullReferenceException("routine is null");
+            if (!m_Alive || !m_GameObject.activeInHierarchy)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!");
+                return null;
+            }
+            return Coroutines.Start(this, routine);
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null) Coroutines.Stop(routine);
+        }
+
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (var c in m_Coroutines.ToArray()) if (c.m_Routine == routine) Coroutines.Stop(c);
+        }
+
+        public void StopAllCoroutines()
+        {
+            foreach (var c in m_Coroutines.ToArray()) Coroutines.Stop(c);
+        }
+    }
+
+    public partial class ScriptableObject : Object
+    {
+        public ScriptableObject() { }
+
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            if (type == null || type.IsAbstract || !typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                Debug.LogError($"Instance of {type} couldn't be created because it is not a ScriptableObject or is abstract.");
+                return null;
+            }
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Lifecycle.ScriptableAwake(so);
+            return so;
+        }
+    }
+}

@@ -1,0 +1,263 @@
+// Stand-in for UnityEngine's coroutine machinery: Coroutine, the yield instructions and AsyncOperation.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class YieldInstruction
+    {
+    }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal MonoBehaviour m_Owner;
+        internal IEnumerator m_Routine;
+        internal readonly Stack<IEnumerator> m_Stack = new();
+        internal object m_Wait;
+        internal int m_WaitFrame;
+        internal double m_WaitUntil;
+        internal bool m_Done;
+        internal List<Coroutine> m_Waiters;
+
+        Coroutine() { }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            m_Owner = owner;
+            m_Routine = routine;
+            m_Stack.Push(routine);
+        }
+    }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal float m_Seconds;
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
+    }
+
+    public sealed class WaitForFixedUpdate : YieldInstruction
+    {
+    }
+
+    public sealed class WaitForEndOfFrame : YieldInstruction
+    {
+    }
+
+    // Like Unity's, a CustomYieldInstruction is an IEnumerator that the scheduler runs as a nested
+    // routine: it waits while keepWaiting is true, checked once a frame.
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public virtual void Reset() { }
+    }
+
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        double m_WaitUntil = -1;
+        public float waitTime { get; set; }
+        public WaitForSecondsRealtime(float time) { waitTime = time; }
+
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (m_WaitUntil < 0) m_WaitUntil = Time.s_Realtime + waitTime;
+                if (Time.s_Realtime < m_WaitUntil) return true;
+                m_WaitUntil = -1;
+                return false;
+            }
+        }
+    }
+
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> m_Predicate;
+        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
+        public override bool keepWaiting => !m_Predicate();
+    }
+
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> m_Predicate;
+        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
+        public override bool keepWaiting => m_Predicate();
+    }
+
+    public class AsyncOperation : YieldInstruction
+    {
+        bool m_IsDone, m_AllowSceneActivation = true;
+        float m_Progress;
+        Action<AsyncOperation> m_Completed;
+
+        public bool isDone => m_IsDone;
+        public float progress => m_IsDone ? 1f : m_Progress;
+        public int priority { get; set; }
+        public bool allowSceneActivation { get => m_AllowSceneActivation; set => m_AllowSceneActivation = value; }
+
+        // Unity calls a handler added after completion on the next frame; here it is called at once.
+        public event Action<AsyncOperation> completed
+        {
+            add
+            {
+                if (m_IsDone) value?.Invoke(this);
+                else m_Completed += value;
+            }
+            remove => m_Completed -= value;
+        }
+
+        internal void SetProgress(float value) { m_Progress = value; }
+
+        // Marks the operation done and calls the completed handlers.
+        internal void Finish()
+        {
+            if (m_IsDone) return;
+            m_IsDone = true;
+            var handlers = m_Completed;
+            m_Completed = null;
+            try
+            {
+                handlers?.Invoke(this);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        static readonly List<(AsyncOperation op, Action work)> s_Scheduled = new();
+
+        // For other areas: runs work at the start of the next frame, then finishes op.
+        internal static void Schedule(AsyncOperation op, Action work) => s_Scheduled.Add((op, work));
+
+        internal static void RunScheduled()
+        {
+            var list = s_Scheduled.ToArray();
+            s_Scheduled.Clear();
+            foreach (var (op, work) in list)
+            {
+                try
+                {
+                    work?.Invoke();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+                op.Finish();
+            }
+        }
+    }
+
+    internal static class Coroutines
+    {
+        internal enum Phase { Frame, Fixed, EndOfFrame }
+
+        static readonly List<Coroutine> s_Running = new();
+
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
+        {
+            var c = new Coroutine(owner, routine);
+            owner.m_Coroutines.Add(c);
+            s_Running.Add(c);
+            Advance(c);
+            return c;
+        }
+
+        internal static void Stop(Coroutine c)
+        {
+            if (c.m_Done) return;
+            c.m_Done = true;
+            c.m_Owner.m_Coroutines.Remove(c);
+        }
+
+        internal static void StopAll(MonoBehaviour owner)
+        {
+            foreach (var c in owner.m_Coroutines.ToArray()) Stop(c);
+        }
+
+        static void Finish(Coroutine c)
+        {
+            Stop(c);
+            var waiters = c.m_Waiters;
+            c.m_Waiters = null;
+            if (waiters == null) return;
+            foreach (var w in waiters)
+                if (!w.m_Done && ReferenceEquals(w.m_Wait, c)) Advance(w);
+        }
+
+        // Runs the routine until it yields something to wait for, or ends.
+        static void Advance(Coroutine c)
+        {
+            c.m_Wait = null;
+            while (!c.m_Done)
+            {
+                if (c.m_Stack.Count == 0)
+                {
+                    Finish(c);
+                    return;
+                }
+                IEnumerator top = c.m_Stack.Peek();
+                bool moved;
+                try
+                {
+                    moved = top.MoveNext();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e, c.m_Owner);
+                    Finish(c);
+                    return;
+                }
+                if (c.m_Done) return;
+                if (!moved)
+                {
+                    c.m_Stack.Pop();
+                    continue;
+                }
+                object current = top.Current;
+                if (current is IEnumerator nested)
+                {
+                    c.m_Stack.Push(nested);
+                    continue;
+                }
+                if (current is Coroutine other)
+                {
+                    if (other.m_Done) continue;
+                    (other.m_Waiters ??= new List<Coroutine>()).Add(c);
+                    c.m_Wait = other;
+                    return;
+                }
+                c.m_Wait = current;
+                c.m_WaitFrame = Time.frameCount;
+                if (current is WaitForSeconds ws) c.m_WaitUntil = Time.timeAsDouble + ws.m_Seconds;
+                return;
+            }
+        }
+
+        // Resumes the routines whose wait ends in this phase of the frame.
+        internal static void Resume(Phase phase)
+        {
+            s_Running.RemoveAll(c => c.m_Done);
+            foreach (var c in s_Running.ToArray())
+            {
+                if (c.m_Done || !c.m_Owner.m_Alive) continue;
+                object w = c.m_Wait;
+                bool ready = phase switch
+                {
+                    Phase.Fixed => w is WaitForFixedUpdate,
+                    Phase.EndOfFrame => w is WaitForEndOfFrame,
+                    _ => w switch
+                    {
+                        WaitForFixedUpdate or WaitForEndOfFrame or Coroutine => false,
+                        WaitForSeconds => Time.frameCount > c.m_WaitFrame && Time.timeAsDouble >= c.m_WaitUntil,
+                        AsyncOperation op => op.isDone,
+                        _ => Time.frameCount > c.m_WaitFrame
+                    }
+                };
+                if (ready) Advance(c);
+            }
+        }
+    }
+}
