@@ -27,19 +27,21 @@ namespace LanleVo.Example
             GameRoot = Path.GetFullPath(gameRoot ?? Path.Combine(AppContext.BaseDirectory, "game"));
             Commands = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase)
             {
-                ["frames"] = a => FrameDriver.Run(a.Length > 0 ? int.Parse(a[0]) : 1),
+                ["frames"] = a => FrameDriver.RunUntil(() => Quit, a.Length > 0 ? int.Parse(a[0]) : 1),
                 ["scene"] = a => { SceneManager.LoadScene(string.Join(" ", a)); FrameDriver.Run(1); },
                 // Filled in by the Input System stand-in: press the key for one frame.
                 ["key"] = a => Console.WriteLine("key: the Input System stand-in is not wired yet"),
                 // Filled in by the game stand-in: load a stock or custom level by name or index.
                 ["level"] = a => Console.WriteLine("level: the game stand-in's level step is not wired yet"),
-                ["quit"] = a => Quit = true,
+                ["quit"] = a => quit = true,
             };
         }
 
         public string GameRoot { get; }
         public Dictionary<string, Action<string[]>> Commands { get; }
-        public bool Quit { get; set; }
+        bool quit;
+
+        public bool Quit => quit || Application.quitRequested;
         public int StartFrames { get; set; } = 10;
 
         public static string RepoRoot
