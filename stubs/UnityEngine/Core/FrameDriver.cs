@@ -82,6 +82,7 @@ namespace UnityEngine
                     }
                 }
 
+                Lifecycle.StartPass();
                 Lifecycle.Loop("Update");
                 Coroutines.Resume(Coroutines.Phase.Frame);
                 Lifecycle.Loop("LateUpdate");

@@ -258,21 +258,16 @@ namespace UnityEngine
             foreach (var child in go.m_Transform.m_Children.ToArray()) Deactivate(child.m_GameObject);
         }
 
-        // Each frame's message pass over the live behaviours that got OnEnable; Start first if needed.
+        // A frame's message pass over the started behaviours that got OnEnable. Behaviours made
+        // during the pass (or not yet started) wait for the next Start pass, as in Unity.
         internal static void Loop(string message)
         {
             foreach (var b in s_Behaviours.ToArray())
-            {
-                if (!b.m_Alive || !b.m_EnableCalled || !Messages.Has(b.GetType(), message)) continue;
-                if (!b.m_Started)
-                {
-                    Start(b);
-                    if (!b.m_Alive || !b.m_EnableCalled) continue;
-                }
-                Messages.Call(b, message);
-            }
+                if (b.m_Alive && b.m_EnableCalled && b.m_Started && Messages.Has(b.GetType(), message))
+                    Messages.Call(b, message);
         }
 
+        // Start for the enabled behaviours that have not had it (before FixedUpdate and Update).
         internal static void StartPass()
         {
             s_Behaviours.RemoveAll(b => !b.m_Alive);

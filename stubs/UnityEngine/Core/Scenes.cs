@@ -133,7 +133,8 @@ namespace UnityEngine.SceneManagement
         // Called by FrameDriver at the start of a frame.
         internal static void ProcessPending()
         {
-            while (s_Pending.Count > 0)
+            // Loads asked for while these run (e.g. from sceneLoaded) wait for the next frame.
+            for (int n = s_Pending.Count; n > 0; n--)
             {
                 var (name, mode, op) = s_Pending[0];
                 if (op != null && !op.allowSceneActivation) return;

@@ -48,7 +48,7 @@ namespace UnityEngine
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) result = true;
             else if (t.IsArray) result = t.GetArrayRank() == 1 && IsElement(t.GetElementType());
             else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) result = IsElement(t.GetGenericArguments()[0]);
-            else if (t.IsInterface || t.IsAbstract || t.IsPointer || (t.Namespace ?? "").StartsWith("System")) result = false;
+            else if (t.IsInterface || t.IsAbstract || t.IsPointer || t.Namespace == "System" || (t.Namespace ?? "").StartsWith("System.")) result = false;
             else if (t.IsValueType && t.Assembly == s_Engine) result = true;
             else result = t.IsDefined(typeof(SerializableAttribute), false);
             return s_Serializable[t] = result;

@@ -15,13 +15,14 @@ namespace UnityEngine
         {
             get
             {
-                // Rows of the rotation matrix; Unity's order is R = Ry * Rx * Rz.
-                float m02 = 2f * (x * z + w * y), m22 = 1f - 2f * (x * x + y * y);
-                float m10 = 2f * (x * y + w * z), m11 = 1f - 2f * (x * x + z * z), m12 = 2f * (y * z - w * x);
-                float m00 = 1f - 2f * (y * y + z * z), m20 = 2f * (x * z - w * y);
-                float sx = Mathf.Clamp(-m12, -1f, 1f);
-                double ax = Math.Asin(sx), ay, az;
-                if (Math.Abs(sx) < 0.9999999f) { ay = Math.Atan2(m02, m22); az = Math.Atan2(m10, m11); }
+                // Rotation matrix entries (double for precision); Unity's order is R = Ry * Rx * Rz.
+                double qx = x, qy = y, qz = z, qw = w;
+                double m02 = 2 * (qx * qz + qw * qy), m22 = 1 - 2 * (qx * qx + qy * qy), m12 = 2 * (qy * qz - qw * qx);
+                double m10 = 2 * (qx * qy + qw * qz), m11 = 1 - 2 * (qx * qx + qz * qz);
+                double m00 = 1 - 2 * (qy * qy + qz * qz), m20 = 2 * (qx * qz - qw * qy);
+                double cx = Math.Sqrt(m02 * m02 + m22 * m22);
+                double ax = Math.Atan2(-m12, cx), ay, az;
+                if (cx > 1e-6) { ay = Math.Atan2(m02, m22); az = Math.Atan2(m10, m11); }
                 else { ay = Math.Atan2(-m20, m00); az = 0.0; }
                 return new Vector3(Wrap(ax), Wrap(ay), Wrap(az));
             }
@@ -30,9 +31,9 @@ namespace UnityEngine
 
         static float Wrap(double rad)
         {
-            float d = (float)(rad * (180.0 / Math.PI)) % 360f;
-            if (d < 0f) d += 360f;
-            return d >= 360f ? 0f : d;
+            double d = rad * (180.0 / Math.PI) % 360.0;
+            if (d < 0) d += 360.0;
+            return d >= 359.99999 ? 0f : (float)d + 0f;
         }
 
         public static Quaternion Euler(float x, float y, float z) =>
