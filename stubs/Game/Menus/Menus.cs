@@ -1,0 +1,275 @@
+// Stand-in for the game's menus: main menu, lobby, level select, the card draft and the in-game overlay (transitions, final results).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Game;
+using Game.Levels;
+using Menus.UI;
+using Obstacles;
+using Obstacles.ObstacleAffixes;
+using Player;
+using TMPro;
+using UI;
+using UnityEngine;
+using UnityEngine.UI;
+using World;
+
+namespace Menus
+{
+    public class MainMenu : MonoBehaviour
+    {
+        public TMP_Text versionLabel;
+    }
+
+    public class LobbyMenu : MonoBehaviour
+    {
+        public static LobbyMenu instance;
+        public List<PlayerInLobby> players = new List<PlayerInLobby>();
+        public float quitHold, quitHoldDuration = 1f;
+        public bool quit;
+
+        private void Awake() => instance = this;
+
+        public bool AllReady => players.Count > 0 && players.All(p => p.ready);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ToggleReady(PlayerInLobby player) => player.ready = !player.ready;
+
+        // Holding quit for quitHoldDuration leaves the lobby.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void QuitLobbyStartedUpdate()
+        {
+            quitHold += Time.deltaTime;
+            if (quitHold >= quitHoldDuration) QuitLobby();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void QuitLobby()
+        {
+            quitHold = 0f;
+            quit = true;
+        }
+    }
+
+    // A player's slot in the lobby: its garage selector, driven by that player's navigation.
+    public class PlayerInLobby : MonoBehaviour
+    {
+        public PlayerData playerData;
+        public UnlockablePlayerCustomizationSelector selector;
+        public bool ready;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnPlayerNavigate(Vector2 direction)
+        {
+            var grid = selector ? selector.GetGridFromTab(selector.tabs.CurrentTabIndex) : null;
+            if (!grid) return;
+            if (direction.x > 0.5f) grid.MoveRight();
+            else if (direction.x < -0.5f) grid.MoveLeft();
+            else if (direction.y > 0.5f) grid.MoveUp();
+            else if (direction.y < -0.5f) grid.MoveDown();
+            selector.UpdateGridHoveredView(grid);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnPlayerNavigateTabs(int direction)
+        {
+            if (!selector || selector.tabs.tabs.Length == 0) return;
+            int n = selector.tabs.tabs.Length;
+            selector.tabs.Select(((selector.tabs.CurrentTabIndex + direction) % n + n) % n);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnPlayerValidate()
+        {
+            if (selector) selector.Select(selector.GetGridFromTab(selector.tabs.CurrentTabIndex));
+        }
+    }
+
+    public class LevelSelect : MonoBehaviour
+    {
+        [Serializable]
+        public class LevelSelectSurfaceUiElementValues
+        {
+            public Sprite meshPreviewContainerSprite, cornerSprite;
+            public Color meshPreviewContainerSpriteColor = Color.white, cornerSpriteColor = Color.white, accentColor = Color.white;
+            public float meshPreviewContainerSpriteTiling = 1f, cornerSpriteTiling = 1f;
+        }
+
+        public Dictionary<Surface, LevelSelectSurfaceUiElementValues> levelSelectUiElementValues = new Dictionary<Surface, LevelSelectSurfaceUiElementValues>();
+        public Image surfaceSprite;
+        public Image[] difficultyIconContainers = new Image[0], difficultyIconContents = new Image[0];
+        public LevelSelectElement elementPrefab;
+        public Transform elementsHolder;
+        public List<LevelSelectElement> elements = new List<LevelSelectElement>();
+        public int unlockedCount = int.MaxValue;
+        private Level _level;
+
+        public Level SelectedLevel => _level;
+
+        // One card per level of the LevelManager, the first one selected.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void BuildUI()
+        {
+            foreach (var e in elements) if (e) Destroy(e.gameObject);
+            elements.Clear();
+            var levels = LevelManager.instance.levels;
+            for (int i = 0; i < levels.Length; i++)
+            {
+                var element = Instantiate(elementPrefab, elementsHolder, false);
+                element.Init(levels[i], this, i >= unlockedCount);
+                elements.Add(element);
+            }
+            if (levels.Length > 0) UpdateSelectedLevel(levels[0]);
+        }
+
+        // Shows the level's surface theme and its difficulty.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateSelectedLevel(Level level)
+        {
+            _level = level;
+            if (level && level.biomeSurface && levelSelectUiElementValues.TryGetValue(level.biomeSurface, out var theme))
+            {
+                surfaceSprite.sprite = theme.meshPreviewContainerSprite;
+                surfaceSprite.color = theme.meshPreviewContainerSpriteColor;
+            }
+            for (int d = 0; d < difficultyIconContents.Length; d++) difficultyIconContents[d].enabled = level && d < level.difficulty;
+        }
+    }
+
+    // The full-screen overlay: fades and the final results.
+    public class InGameMenu : MonoBehaviour
+    {
+        public static InGameMenu instance;
+        public CanvasGroup transition;
+        public TMP_Text transitionLabel, endGameLabel;
+        public GameObject endGameRoot;
+        public float endGameTimeLeft;
+
+        private void Awake() => instance = this;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartTransition(string text, Color color, bool fullScreen, float fadeInDuration, float holdDuration, float fadeOutDuration) =>
+            StartCoroutine(Transition(text, color, fadeInDuration, holdDuration, fadeOutDuration));
+
+        IEnumerator Transition(string text, Color color, float fadeIn, float hold, float fadeOut)
+        {
+            transitionLabel.text = text;
+            transitionLabel.color = color;
+            for (float t = 0f; t < fadeIn; t += Time.unscaledDeltaTime) { transition.alpha = t / fadeIn; yield return null; }
+            transition.alpha = 1f;
+            yield return new WaitForSecondsRealtime(hold);
+            for (float t = 0f; t < fadeOut; t += Time.unscaledDeltaTime) { transition.alpha = 1f - t / fadeOut; yield return null; }
+            transition.alpha = 0f;
+        }
+
+        // The ranking, shown for `duration` seconds.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ShowEndGame(float duration, List<PlayerData> ranking)
+        {
+            endGameRoot.SetActive(true);
+            endGameLabel.text = string.Join("\n", ranking.Select((p, i) => (i + 1) + ". " + p.DisplayNameRaw + " " + GameManager.instance.ScoreOf(p).Total));
+            endGameTimeLeft = duration;
+        }
+
+        private void Update()
+        {
+            if (endGameTimeLeft <= 0f) return;
+            endGameTimeLeft -= Time.deltaTime;
+            if (endGameTimeLeft <= 0f) endGameRoot.SetActive(false);
+        }
+    }
+}
+
+namespace Menus.UI
+{
+    public class ObstacleSelectionElement : MonoBehaviour
+    {
+        public TMP_Text nameLabel, descriptionLabel;
+        public RawImage thumbnail;
+        public int slot;
+        public ObstacleAffixDescription affix;
+        public PlayerData selectedBy;
+
+        public ObstacleDescription Description { get; private set; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Init(int slotIndex, ObstacleDescription obstacleDescription, ObstacleAffixDescription affixDescription)
+        {
+            slot = slotIndex;
+            Description = obstacleDescription;
+            affix = affixDescription;
+            selectedBy = null;
+            nameLabel.text = TextProcessor.Process(obstacleDescription.displayName);
+            descriptionLabel.text = TextProcessor.Process(obstacleDescription.description);
+            thumbnail.texture = obstacleDescription.thumbnail;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetSelected(bool selected, PlayerData playerData)
+        {
+            selectedBy = selected ? playerData : null;
+            thumbnail.color = selected ? playerData.primaryColor.Value : Color.white;
+        }
+    }
+
+    // The draft: one element per card; each player takes one, then the game moves on to placement.
+    public class ObstacleSelectionMenu : MonoBehaviour
+    {
+        public static ObstacleSelectionMenu instance;
+        public GameObject root;
+        public ObstacleSelectionElement elementPrefab;
+        public List<ObstacleSelectionElement> elements = new List<ObstacleSelectionElement>();
+
+        private void Awake() => instance = this;
+
+        public void Show((int, ObstacleDescription)[] cards, (int, ObstacleAffixDescription)[] affixes)
+        {
+            foreach (var e in elements) if (e) Destroy(e.gameObject);
+            elements.Clear();
+            root.SetActive(true);
+            for (int i = 0; i < cards.Length; i++)
+            {
+                if (!cards[i].Item2) continue;
+                var e = Instantiate(elementPrefab, root.transform, false);
+                e.Init(i, cards[i].Item2, affixes[i].Item2);
+                elements.Add(e);
+            }
+        }
+
+        public bool Pick(PlayerData player, int slot)
+        {
+            var e = elements.FirstOrDefault(x => x.slot == slot);
+            if (!e || e.selectedBy || PickOf(player)) return false;
+            e.SetSelected(true, player);
+            if (GameManager.Players.All(p => PickOf(p) || elements.All(x => x.selectedBy))) GameManager.instance.OnSelectionDone();
+            return true;
+        }
+
+        public ObstacleDescription PickOf(PlayerData player) => elements.FirstOrDefault(e => e.selectedBy == player)?.Description;
+
+        public void Hide() => root.SetActive(false);
+    }
+
+    public class LevelSelectElement : MonoBehaviour
+    {
+        public Image surfaceSprite;
+        public TMP_Text nameLabel;
+        public Level level;
+        public bool locked;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Init(Level level, LevelSelect levelSelect, bool isLocked)
+        {
+            this.level = level;
+            locked = isLocked;
+            nameLabel.text = level.name;
+            if (!isLocked && level.biomeSurface && levelSelect.levelSelectUiElementValues.TryGetValue(level.biomeSurface, out var theme))
+            {
+                surfaceSprite.sprite = theme.cornerSprite;
+                surfaceSprite.color = theme.cornerSpriteColor;
+            }
+        }
+    }
+}
