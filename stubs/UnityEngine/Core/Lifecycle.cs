@@ -16,13 +16,15 @@ namespace UnityEngine
             public int arity;
         }
 
-        static readonly Dictionary<(Type, string), Entry> s_Cache = new();
+        static readonly Dictionary<(Type, string, bool), Entry> s_Cache = new();
         const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        // The message method on the runtime type, private and inherited ones included; most derived wins.
-        static Entry Find(Type type, string name)
+        // The message method on the runtime type, private and inherited ones included; most derived
+        // wins. Without an argument only a parameterless method counts; with one, a one-parameter
+        // method is preferred (Unity also takes OnCollisionEnter() and the like without it).
+        static Entry Find(Type type, string name, bool withArg)
         {
-            if (s_Cache.TryGetValue((type, name), out var e)) return e;
+            if (s_Cache.TryGetValue((type, name, withArg), out var e)) return e;
             for (Type t = type; e == null && t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject)
                  && t != typeof(object); t = t.BaseType)
             {
@@ -30,22 +32,21 @@ namespace UnityEngine
                 {
                     if (m.Name != name || m.IsGenericMethodDefinition) continue;
                     int n = m.GetParameters().Length;
-                    if (n > 1) continue;
-                    e = new Entry { method = m, arity = n };
-                    break;
+                    if (n == 1 && withArg) { e = new Entry { method = m, arity = 1 }; break; }
+                    if (n == 0) e ??= new Entry { method = m, arity = 0 };
                 }
             }
-            return s_Cache[(type, name)] = e;
+            return s_Cache[(type, name, withArg)] = e;
         }
 
-        internal static bool Has(Type type, string name) => Find(type, name) != null;
+        internal static bool Has(Type type, string name) => Find(type, name, false) != null;
 
         // Calls the message if the target's type has it; an exception is logged, as Unity does.
         internal static object Call(Object target, string name, object arg = null)
         {
-            var e = Find(target.GetType(), name);
+            var e = Find(target.GetType(), name, arg != null);
             if (e == null) return null;
-            if (e.arity == 1 && arg != null && !e.method.GetParameters()[0].ParameterType.IsInstanceOfType(arg)) return null;
+            if (e.arity == 1 && !e.method.GetParameters()[0].ParameterType.IsInstanceOfType(arg)) return null;
             try
             {
                 return e.method.Invoke(target, e.arity == 1 ? new[] { arg } : null);
