@@ -138,7 +138,7 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go is null || !go.m_Alive) return;
+            if (go is null || !go.m_Alive || go.SceneData == SceneManager.s_Assets) return;
             if (go.m_Transform.m_Parent is not null)
             {
                 Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
