@@ -60,6 +60,23 @@ namespace UnityEngine
         }
     }
 
+    // Only made by GameObject.CreatePrimitive (Capsule, Cylinder) here: Unity's default shape, a Y capsule.
+    public class CapsuleCollider : Collider
+    {
+        float m_Radius = 0.5f, m_Height = 2f;
+        int m_Direction = 1;
+
+        internal override Bounds LocalBounds
+        {
+            get
+            {
+                Vector3 size = Vector3.one * (2f * m_Radius);
+                size[m_Direction] = Math.Max(m_Height, 2f * m_Radius);
+                return new Bounds(Vector3.zero, size);
+            }
+        }
+    }
+
     public class MeshCollider : Collider
     {
         bool m_Convex;

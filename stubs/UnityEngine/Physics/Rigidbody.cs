@@ -25,7 +25,7 @@ namespace UnityEngine
         // from Force/Acceleration, applied at the next fixed step. Mass is Unity's default, 1.
         [NonSerialized] internal Vector3 m_Velocity, m_AngularVelocity, m_Push;
         bool m_IsKinematic, m_UseGravity = true;
-        RigidbodyInterpolation m_Interpolation;
+        RigidbodyInterpolation m_Interpolate;
 
         public Rigidbody() { Physics.Init(); }
 
@@ -35,7 +35,7 @@ namespace UnityEngine
         public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
         // Held only: the stand-in applies no gravity.
         public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
-        public RigidbodyInterpolation interpolation { get => m_Interpolation; set => m_Interpolation = value; }
+        public RigidbodyInterpolation interpolation { get => m_Interpolate; set => m_Interpolate = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
