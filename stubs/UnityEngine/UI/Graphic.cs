@@ -1,0 +1,377 @@
+// Stand-in for uGUI's graphics: Graphic, MaskableGraphic, Image, RawImage, meshes (VertexHelper, UIVertex, BaseMeshEffect), masks and GraphicRaycaster.
+using System;
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public struct UIVertex
+    {
+        public Vector3 position, normal;
+        public Vector4 tangent;
+        public Color32 color;
+        public Vector4 uv0, uv1, uv2, uv3;
+
+        public static UIVertex simpleVert = new UIVertex
+        {
+            position = Vector3.zero, normal = new Vector3(0f, 0f, -1f), tangent = new Vector4(1f, 0f, 0f, -1f),
+            color = new Color32(255, 255, 255, 255)
+        };
+    }
+
+    public class VertexHelper : IDisposable
+    {
+        readonly List<UIVertex> m_Verts = new List<UIVertex>();
+        readonly List<int> m_Indices = new List<int>();
+
+        public int currentVertCount => m_Verts.Count;
+        public int currentIndexCount => m_Indices.Count;
+
+        public void Clear()
+        {
+            m_Verts.Clear();
+            m_Indices.Clear();
+        }
+
+        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = m_Verts[i];
+        public void SetUIVertex(UIVertex vertex, int i) => m_Verts[i] = vertex;
+        public void AddVert(UIVertex v) => m_Verts.Add(v);
+
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
+        {
+            var v = UIVertex.simpleVert;
+            v.position = position;
+            v.color = color;
+            v.uv0 = uv0;
+            m_Verts.Add(v);
+        }
+
+        public void AddTriangle(int idx0, int idx1, int idx2)
+        {
+            m_Indices.Add(idx0);
+            m_Indices.Add(idx1);
+            m_Indices.Add(idx2);
+        }
+
+        public void AddUIVertexQuad(UIVertex[] verts)
+        {
+            int start = m_Verts.Count;
+            for (int i = 0; i < 4; i++) m_Verts.Add(verts[i]);
+            AddTriangle(start, start + 1, start + 2);
+            AddTriangle(start + 2, start + 3, start);
+        }
+
+        // One vertex per index: the triangle list.
+        public void GetUIVertexStream(List<UIVertex> stream)
+        {
+            stream.Clear();
+            foreach (int i in m_Indices) stream.Add(m_Verts[i]);
+        }
+
+        public void Dispose() => Clear();
+    }
+
+    public interface IMeshModifier
+    {
+        void ModifyMesh(VertexHelper verts);
+    }
+
+    // Masks and clipping rects that limit where their children can be hit.
+    internal interface IRaycastClip
+    {
+        bool Clips(Vector3 worldPoint);
+    }
+
+    public abstract class Graphic : UIBehaviour
+    {
+        [SerializeField] Color m_Color = Color.white;
+        [SerializeField] bool m_RaycastTarget = true;
+        [NonSerialized] bool m_VertsDirty = true;
+        [NonSerialized] Color m_FadeColor = Color.white;
+        [NonSerialized] UIVertex[] m_Mesh = Array.Empty<UIVertex>();
+
+        protected Graphic() { UIUpdate.RequireRect(); }
+
+        public virtual Color color
+        {
+            get => m_Color;
+            set
+            {
+                if (m_Color == value) return;
+                m_Color = value;
+                SetVerticesDirty();
+            }
+        }
+
+        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public RectTransform rectTransform => transform as RectTransform;
+
+        // The nearest active and enabled canvas above (this object included).
+        public Canvas canvas
+        {
+            get
+            {
+                for (var t = transform; t; t = t.parent)
+                    foreach (var c in t.GetComponents<Canvas>())
+                        if (c.isActiveAndEnabled) return c;
+                return null;
+            }
+        }
+
+        internal override void OnEnableInternal() => SetAllDirty();
+        internal override void OnDisableInternal() => LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
+        protected override void OnRectTransformDimensionsChange() => SetVerticesDirty();
+
+        public virtual void SetAllDirty()
+        {
+            SetLayoutDirty();
+            SetVerticesDirty();
+            SetMaterialDirty();
+        }
+
+        public virtual void SetLayoutDirty()
+        {
+            if (IsActive()) LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
+        }
+
+        public virtual void SetVerticesDirty()
+        {
+            m_VertsDirty = true;
+            if (IsActive()) UIUpdate.Mesh(this);
+        }
+
+        public virtual void SetMaterialDirty() { }
+
+        public Rect GetPixelAdjustedRect() => rectTransform.rect;
+
+        // The canvas renderer's colour: Selectable transitions tint it without touching color.
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
+        {
+            m_FadeColor = useAlpha ? targetColor : new Color(targetColor.r, targetColor.g, targetColor.b, m_FadeColor.a);
+        }
+
+        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => m_FadeColor.a = alpha;
+
+        // A plain quad over the rect in the graphic's colour.
+        protected virtual void OnPopulateMesh(VertexHelper vh)
+        {
+            vh.Clear();
+            Rect r = GetPixelAdjustedRect();
+            AddGrid(vh, new[] { r.xMin, r.xMax }, new[] { r.yMin, r.yMax }, color, r, new Rect(0f, 0f, 1f, 1f), true);
+        }
+
+        // Quads over the cells of a grid of x and y edges; uvs map rect onto uvRect.
+        internal static void AddGrid(VertexHelper vh, float[] xs, float[] ys, Color32 c, Rect rect, Rect uvRect, bool center)
+        {
+            for (int j = 0; j + 1 < ys.Length; j++)
+                for (int i = 0; i + 1 < xs.Length; i++)
+                {
+                    if (!center && i > 0 && j > 0 && i + 2 < xs.Length && j + 2 < ys.Length) continue;
+                    int start = vh.currentVertCount;
+                    foreach (var (x, y) in new[] { (xs[i], ys[j]), (xs[i], ys[j + 1]), (xs[i + 1], ys[j + 1]), (xs[i + 1], ys[j]) })
+                    {
+                        float u = rect.width != 0f ? (x - rect.xMin) / rect.width : 0f, v = rect.height != 0f ? (y - rect.yMin) / rect.height : 0f;
+                        vh.AddVert(new Vector3(x, y, 0f), c, new Vector4(uvRect.xMin + u * uvRect.width, uvRect.yMin + v * uvRect.height, 0f, 0f));
+                    }
+                    vh.AddTriangle(start, start + 1, start + 2);
+                    vh.AddTriangle(start + 2, start + 3, start);
+                }
+        }
+
+        // Regenerates the mesh: OnPopulateMesh, then every enabled IMeshModifier on the GameObject.
+        internal void Rebuild()
+        {
+            if (!m_VertsDirty) return;
+            m_VertsDirty = false;
+            var vh = new VertexHelper();
+            OnPopulateMesh(vh);
+            foreach (var m in GetComponents<IMeshModifier>())
+                if (m is not Behaviour b || b.enabled) m.ModifyMesh(vh);
+            var stream = new List<UIVertex>();
+            for (int i = 0; i < vh.currentVertCount; i++)
+            {
+                UIVertex v = default;
+                vh.PopulateUIVertex(ref v, i);
+                stream.Add(v);
+            }
+            m_Mesh = stream.ToArray();
+        }
+
+        // --- Stand-in only (not Unity API): what the canvas renderer would draw. ---
+
+        // The vertices of the current mesh (rebuilt first if dirty), in the graphic's local space.
+        public IReadOnlyList<UIVertex> builtMesh
+        {
+            get
+            {
+                Rebuild();
+                return m_Mesh;
+            }
+        }
+
+        // The tint Selectable transitions and CrossFade* gave the canvas renderer.
+        public Color rendererColor => m_FadeColor;
+
+        // Whether a world point (on a screen-space canvas, screen pixels) falls on this graphic
+        // and no mask, clipping rect or non-blocking CanvasGroup above it rules it out.
+        internal bool Hit(Vector3 world)
+        {
+            if (!rectTransform.rect.Contains(rectTransform.InverseTransformPoint(world))) return false;
+            for (var t = transform; t; t = t.parent)
+                foreach (var c in t.GetComponents<Component>())
+                    if (c is IRaycastClip clip && (c is not Behaviour b || b.isActiveAndEnabled) && clip.Clips(world)) return false;
+            return CanvasGroup.Allows(transform, g => g.blocksRaycasts);
+        }
+    }
+
+    public abstract class MaskableGraphic : Graphic
+    {
+        [SerializeField] bool m_Maskable = true;
+        public bool maskable { get => m_Maskable; set => m_Maskable = value; }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
+
+        public Rect uvRect
+        {
+            get => m_UVRect;
+            set
+            {
+                m_UVRect = value;
+                SetVerticesDirty();
+            }
+        }
+
+        protected override void OnPopulateMesh(VertexHelper vh)
+        {
+            vh.Clear();
+            Rect r = GetPixelAdjustedRect();
+            AddGrid(vh, new[] { r.xMin, r.xMax }, new[] { r.yMin, r.yMax }, color, r, m_UVRect, true);
+        }
+    }
+
+    public class Image : MaskableGraphic, ILayoutElement
+    {
+        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
+        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
+
+        [SerializeField] Type m_Type;
+        [SerializeField] bool m_PreserveAspect, m_FillCenter = true;
+        [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
+        [SerializeField] float m_FillAmount = 1f, m_PixelsPerUnitMultiplier = 1f;
+
+        public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
+        public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
+        public bool fillCenter { get => m_FillCenter; set { m_FillCenter = value; SetVerticesDirty(); } }
+        public FillMethod fillMethod { get => m_FillMethod; set { m_FillMethod = value; SetVerticesDirty(); } }
+        public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
+        public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set { m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); SetVerticesDirty(); } }
+
+        public virtual void CalculateLayoutInputHorizontal() { }
+        public virtual void CalculateLayoutInputVertical() { }
+        public virtual float minWidth => 0f;
+        public virtual float preferredWidth => 0f;
+        public virtual float flexibleWidth => -1f;
+        public virtual float minHeight => 0f;
+        public virtual float preferredHeight => 0f;
+        public virtual float flexibleHeight => -1f;
+        public virtual int layoutPriority => 0;
+    }
+
+    public class RectMask2D : UIBehaviour, IRaycastClip
+    {
+        [SerializeField] Vector4 m_Padding;
+
+        public RectMask2D() { UIUpdate.RequireRect(); }
+
+        public Vector4 padding { get => m_Padding; set => m_Padding = value; }
+        public RectTransform rectTransform => transform as RectTransform;
+
+        // The rect in canvas (root) space that children are clipped to.
+        public Rect canvasRect
+        {
+            get
+            {
+                var corners = new Vector3[4];
+                rectTransform.GetWorldCorners(corners);
+                return Rect.MinMaxRect(corners[0].x + m_Padding.x, corners[0].y + m_Padding.y, corners[2].x - m_Padding.z, corners[2].y - m_Padding.w);
+            }
+        }
+
+        bool IRaycastClip.Clips(Vector3 worldPoint)
+        {
+            Vector3 local = rectTransform.InverseTransformPoint(worldPoint);
+            Rect r = rectTransform.rect;
+            return local.x < r.xMin + m_Padding.x || local.x > r.xMax - m_Padding.z || local.y < r.yMin + m_Padding.y || local.y > r.yMax - m_Padding.w;
+        }
+    }
+
+    public class Mask : UIBehaviour, IRaycastClip
+    {
+        [SerializeField] bool m_ShowMaskGraphic = true;
+
+        public Mask() { UIUpdate.RequireRect(); }
+
+        public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
+        public RectTransform rectTransform => transform as RectTransform;
+        public Graphic graphic => GetComponent<Graphic>();
+        public virtual bool MaskEnabled() => IsActive() && graphic != null;
+
+        bool IRaycastClip.Clips(Vector3 worldPoint) =>
+            MaskEnabled() && !rectTransform.rect.Contains(rectTransform.InverseTransformPoint(worldPoint));
+    }
+
+    public abstract class BaseMeshEffect : UIBehaviour, IMeshModifier
+    {
+        [NonSerialized] Graphic m_Graphic;
+
+        protected Graphic graphic => m_Graphic ? m_Graphic : m_Graphic = GetComponent<Graphic>();
+
+        internal override void OnEnableInternal() { if (graphic) graphic.SetVerticesDirty(); }
+        internal override void OnDisableInternal() { if (graphic) graphic.SetVerticesDirty(); }
+
+        public abstract void ModifyMesh(VertexHelper vh);
+    }
+
+    public class GraphicRaycaster : BaseRaycaster
+    {
+        [SerializeField] bool m_IgnoreReversedGraphics = true;
+
+        public GraphicRaycaster() { UIUpdate.Require(typeof(Canvas)); }
+
+        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
+
+        // Screen-space hit test: the screen point is placed on the root canvas (which spans the
+        // screen) and tested against every raycast target of this canvas, in drawing order.
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        {
+            var canvas = GetComponent<Canvas>();
+            if (!canvas || !canvas.isActiveAndEnabled) return;
+            Transform top = canvas.transform;
+            while (top.parent is RectTransform p) top = p;
+            var root = (RectTransform)top;
+            Vector3 world = root.TransformPoint((Vector3)(eventData.position + root.rect.min));
+            int depth = 0;
+            Visit(canvas.transform);
+
+            void Visit(Transform t)
+            {
+                if (!t.gameObject.activeInHierarchy) return;
+                foreach (var g in t.GetComponents<Graphic>())
+                {
+                    depth++;
+                    if (!g.raycastTarget || !g.IsActive() || g.canvas != canvas || !g.Hit(world)) continue;
+                    resultAppendList.Add(new RaycastResult
+                    {
+                        gameObject = g.gameObject, module = this, depth = depth, sortingOrder = canvas.EffectiveOrder,
+                        index = resultAppendList.Count, screenPosition = eventData.position, worldPosition = world,
+                        worldNormal = -g.transform.forward
+                    });
+                }
+                foreach (Transform child in t) Visit(child);
+            }
+        }
+    }
+}
