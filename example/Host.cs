@@ -29,8 +29,8 @@ namespace LanleVo.Example
             {
                 ["frames"] = a => FrameDriver.RunUntil(() => Quit, a.Length > 0 ? int.Parse(a[0]) : 1),
                 ["scene"] = a => { SceneManager.LoadScene(string.Join(" ", a)); FrameDriver.Run(1); },
-                // Filled in by the Input System stand-in: press the key for one frame.
-                ["key"] = a => Console.WriteLine("key: the Input System stand-in is not wired yet"),
+                // A key ("F8", "Q", "Escape") or pad button ("buttonSouth", "dpad/up", "<Gamepad>/start") pressed for one frame.
+                ["key"] = a => { Console.WriteLine("key: " + UnityEngine.InputSystem.InputDriver.Tap(a[0]).path); FrameDriver.Run(1); },
                 // Filled in by the game stand-in: load a stock or custom level by name or index.
                 ["level"] = a => Console.WriteLine("level: the game stand-in's level step is not wired yet"),
                 ["quit"] = a => quit = true,
