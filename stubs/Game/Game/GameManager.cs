@@ -13,6 +13,7 @@ using UI.ScoreBoard;
 using Unity.Netcode;
 using UnityEngine;
 using Utils;
+using Utils.Networking;
 
 namespace Game
 {

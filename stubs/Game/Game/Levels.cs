@@ -87,7 +87,7 @@ namespace Game.Levels
 
         // Gives a tile another surface: its SurfaceInfo and the surface material on its renderers.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static void SwapSurfaceLocal(LevelTileObject tile, Surface surface, bool updateEnvironment)
+        internal static void SwapSurfaceLocal(LevelTileObject tile, Surface surface, bool updateEnvironment)
         {
             if (!tile || !surface) return;
             var info = tile.SurfaceInfo;

@@ -1,8 +1,23 @@
-// Stand-in for the game's obstacle parts: trigger zones acting on cars (kill, bounce, speed), kill rays, score zones, speed cameras and the animated transformations.
+// Stand-in for the game's obstacle parts: trigger zones acting on cars (kill, bounce, speed), rays and kill rays, score zones, speed cameras and the animated transformations.
 using Game;
 using Player;
 using Unity.Netcode;
 using UnityEngine;
+
+// A beam along its forward axis, `length` long, reporting what it hits each physics step.
+public class Ray : MonoBehaviour
+{
+    public float length = 20f;
+    public Collider hit;
+
+    private void FixedUpdate()
+    {
+        hit = Physics.Raycast(transform.position, transform.forward, out var h, length) ? h.collider : null;
+        if (hit) OnHit(hit);
+    }
+
+    protected virtual void OnHit(Collider collider) { }
+}
 
 namespace Obstacles
 {
@@ -49,19 +64,17 @@ namespace Obstacles
         }
     }
 
-    // Kills the first car found along its forward ray.
-    public class KillRay : MonoBehaviour
+    // Kills the car its ray hits.
+    public class KillRay : global::Ray
     {
-        public float length = 20f;
         Obstacle obstacle;
 
         private void Awake() => obstacle = GetComponentInParent<Obstacle>();
 
-        private void FixedUpdate()
+        protected override void OnHit(Collider hit)
         {
             if ((obstacle && obstacle.state != Obstacle.ObstacleState.Placed) || !GameManager.IsRacing) return;
-            if (!Physics.Raycast(transform.position, transform.forward, out var hit, length)) return;
-            var net = hit.collider.GetComponentInParent<PlayerNetworking>();
+            var net = hit.GetComponentInParent<PlayerNetworking>();
             if (net && net.playerInfos && !net.playerInfos.isDead.Value) net.playerInfos.Die(obstacle, false);
         }
     }
