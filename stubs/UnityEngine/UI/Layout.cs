@@ -1,17 +1,10 @@
-// Stand-in for uGUI's auto layout (layout groups, LayoutElement, fitters, LayoutRebuilder/LayoutUtility), CanvasScaler, RectOffset and TextAnchor, with Unity's layout algorithms.
+// Stand-in for uGUI's auto layout (layout groups, LayoutElement, fitters, LayoutRebuilder/LayoutUtility), CanvasScaler and RectOffset, with Unity's layout algorithms.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum TextAnchor
-    {
-        UpperLeft = 0, UpperCenter = 1, UpperRight = 2,
-        MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5,
-        LowerLeft = 6, LowerCenter = 7, LowerRight = 8
-    }
-
     [Serializable]
     public class RectOffset
     {
