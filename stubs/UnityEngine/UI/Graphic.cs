@@ -86,7 +86,9 @@ namespace UnityEngine.UI
     {
         [SerializeField] Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
+        [SerializeField] protected Material m_Material;
         [NonSerialized] bool m_VertsDirty = true;
+        static Material s_DefaultUI;
         [NonSerialized] Color m_FadeColor = Color.white;
         [NonSerialized] UIVertex[] m_Mesh = Array.Empty<UIVertex>();
 
@@ -104,6 +106,22 @@ namespace UnityEngine.UI
         }
 
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+
+        // Unity's default UI material (shader "UI/Default") when none is set.
+        public virtual Material defaultMaterial =>
+            s_DefaultUI ? s_DefaultUI : s_DefaultUI = new Material(Shader.Find("UI/Default") ?? Shader.Register("UI/Default", "_MainTex", "_Color")) { name = "Default UI Material" };
+
+        public virtual Material material
+        {
+            get => m_Material ? m_Material : defaultMaterial;
+            set
+            {
+                if (m_Material == value) return;
+                m_Material = value;
+                SetMaterialDirty();
+            }
+        }
+
         public RectTransform rectTransform => transform as RectTransform;
 
         // The nearest active and enabled canvas above (this object included).
@@ -232,7 +250,20 @@ namespace UnityEngine.UI
 
     public class RawImage : MaskableGraphic
     {
+        [SerializeField] Texture m_Texture;
         [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
+
+        public Texture texture
+        {
+            get => m_Texture;
+            set
+            {
+                if (m_Texture == value) return;
+                m_Texture = value;
+                SetVerticesDirty();
+                SetMaterialDirty();
+            }
+        }
 
         public Rect uvRect
         {
@@ -257,10 +288,22 @@ namespace UnityEngine.UI
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
         public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
 
+        [SerializeField] Sprite m_Sprite;
         [SerializeField] Type m_Type;
         [SerializeField] bool m_PreserveAspect, m_FillCenter = true;
         [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] float m_FillAmount = 1f, m_PixelsPerUnitMultiplier = 1f;
+
+        public Sprite sprite
+        {
+            get => m_Sprite;
+            set
+            {
+                if (m_Sprite == value) return;
+                m_Sprite = value;
+                SetAllDirty();
+            }
+        }
 
         public Type type { get => m_Type; set { m_Type = value; SetVerticesDirty(); } }
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
@@ -269,15 +312,107 @@ namespace UnityEngine.UI
         public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set { m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); SetVerticesDirty(); } }
 
+        // Sprite pixels per canvas unit (the canvas's reference pixels per unit is 100 by default).
+        public float pixelsPerUnit => (m_Sprite ? m_Sprite.pixelsPerUnit : 100f) / (canvas ? canvas.referencePixelsPerUnit : 100f);
+        float MultipliedPixelsPerUnit => pixelsPerUnit * m_PixelsPerUnitMultiplier;
+
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
         public virtual float minWidth => 0f;
-        public virtual float preferredWidth => 0f;
+        public virtual float preferredWidth => PreferredSize(0);
         public virtual float flexibleWidth => -1f;
         public virtual float minHeight => 0f;
-        public virtual float preferredHeight => 0f;
+        public virtual float preferredHeight => PreferredSize(1);
         public virtual float flexibleHeight => -1f;
         public virtual int layoutPriority => 0;
+
+        // The sprite's size in canvas units; sliced and tiled images need only their borders.
+        float PreferredSize(int axis)
+        {
+            if (!m_Sprite) return 0f;
+            Vector4 b = m_Sprite.border;
+            float pixels = m_Type == Type.Sliced || m_Type == Type.Tiled ? (axis == 0 ? b.x + b.z : b.y + b.w) : m_Sprite.rect.size[axis];
+            return pixels / pixelsPerUnit;
+        }
+
+        public virtual void SetNativeSize()
+        {
+            if (!m_Sprite) return;
+            rectTransform.anchorMax = rectTransform.anchorMin;
+            rectTransform.sizeDelta = m_Sprite.rect.size / pixelsPerUnit;
+            SetAllDirty();
+        }
+
+        // Simple: one quad (aspect kept if asked); Sliced: the nine cells of the sprite's borders;
+        // Tiled: a quad per tile of the sprite's centre (size / pixels per unit x multiplier);
+        // Filled: horizontal/vertical fills shrink the quad (radial ones keep it whole). UVs are
+        // spread linearly over the sprite's rect.
+        protected override void OnPopulateMesh(VertexHelper vh)
+        {
+            if (!m_Sprite)
+            {
+                base.OnPopulateMesh(vh);
+                return;
+            }
+            vh.Clear();
+            Rect r = GetPixelAdjustedRect();
+            Texture2D tex = m_Sprite.texture;
+            Rect sr = m_Sprite.rect;
+            Rect uv = tex ? new Rect(sr.x / tex.width, sr.y / tex.height, sr.width / tex.width, sr.height / tex.height) : new Rect(0f, 0f, 1f, 1f);
+            Vector4 border = m_Sprite.border / MultipliedPixelsPerUnit;
+            bool hasBorder = border.sqrMagnitude > 0f;
+            switch (m_Type)
+            {
+                case Type.Sliced when hasBorder:
+                    float sx = Mathf.Min(1f, r.width / Mathf.Max(0.0001f, border.x + border.z)), sy = Mathf.Min(1f, r.height / Mathf.Max(0.0001f, border.y + border.w));
+                    AddGrid(vh, new[] { r.xMin, r.xMin + border.x * sx, r.xMax - border.z * sx, r.xMax },
+                        new[] { r.yMin, r.yMin + border.y * sy, r.yMax - border.w * sy, r.yMax }, color, r, uv, m_FillCenter);
+                    break;
+                case Type.Tiled:
+                    Vector2 tile = (sr.size - new Vector2(m_Sprite.border.x + m_Sprite.border.z, m_Sprite.border.y + m_Sprite.border.w)) / MultipliedPixelsPerUnit;
+                    AddGrid(vh, Edges(r.xMin, r.xMax, border.x, border.z, tile.x), Edges(r.yMin, r.yMax, border.y, border.w, tile.y), color, r, uv, true);
+                    break;
+                case Type.Filled:
+                    if (m_FillAmount <= 0f) break;
+                    if (m_FillMethod == FillMethod.Horizontal) r.width *= m_FillAmount;
+                    else if (m_FillMethod == FillMethod.Vertical) r.height *= m_FillAmount;
+                    AddGrid(vh, new[] { r.xMin, r.xMax }, new[] { r.yMin, r.yMax }, color, r, uv, true);
+                    break;
+                default:
+                    if (m_PreserveAspect && sr.height > 0f && r.height > 0f)
+                    {
+                        float spriteRatio = sr.width / sr.height, rectRatio = r.width / r.height;
+                        Vector2 pivot = rectTransform.pivot;
+                        if (spriteRatio > rectRatio)
+                        {
+                            float h = r.width / spriteRatio;
+                            r.y += (r.height - h) * pivot.y;
+                            r.height = h;
+                        }
+                        else
+                        {
+                            float w = r.height * spriteRatio;
+                            r.x += (r.width - w) * pivot.x;
+                            r.width = w;
+                        }
+                    }
+                    AddGrid(vh, new[] { r.xMin, r.xMax }, new[] { r.yMin, r.yMax }, color, r, uv, true);
+                    break;
+            }
+        }
+
+        // Cell edges along one axis: the borders, then whole tiles (the last one cut) between them.
+        static float[] Edges(float min, float max, float borderMin, float borderMax, float tile)
+        {
+            var edges = new List<float> { min };
+            float from = min + borderMin, to = max - borderMax;
+            if (borderMin > 0f) edges.Add(from);
+            if (tile > 0f)
+                for (float x = from + tile; x < to - 0.001f && edges.Count < 512; x += tile) edges.Add(x);
+            if (borderMax > 0f && to > from) edges.Add(to);
+            edges.Add(max);
+            return edges.ToArray();
+        }
     }
 
     public class RectMask2D : UIBehaviour, IRaycastClip

@@ -28,6 +28,7 @@ namespace TMPro
 
     public abstract class TMP_Asset : ScriptableObject
     {
+        public Material material;
     }
 
     public class TMP_FontAsset : TMP_Asset
@@ -46,6 +47,8 @@ namespace TMPro
                 if (s_DefaultFont) return s_DefaultFont;
                 s_DefaultFont = ScriptableObject.CreateInstance<TMP_FontAsset>();
                 s_DefaultFont.name = "LiberationSans SDF";
+                var shader = Shader.Find("TextMeshPro/Distance Field") ?? Shader.Register("TextMeshPro/Distance Field", "_MainTex", "_FaceColor", "_OutlineColor", "_OutlineWidth");
+                s_DefaultFont.material = new Material(shader) { name = "LiberationSans SDF Material" };
                 return s_DefaultFont;
             }
         }
@@ -58,6 +61,7 @@ namespace TMPro
 
         [SerializeField] protected string m_text = string.Empty;
         [SerializeField] protected TMP_FontAsset m_fontAsset;
+        [SerializeField] protected Material m_sharedMaterial;
         [SerializeField] protected float m_fontSize = 36f, m_fontSizeMin = 18f, m_fontSizeMax = 72f;
         [SerializeField] protected bool m_enableAutoSizing, m_isRichText = true, m_enableWordWrapping = true;
         [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
@@ -68,7 +72,19 @@ namespace TMPro
 
         public virtual string text { get => m_text; set { if (m_text == value) return; m_text = value ?? string.Empty; Changed(); } }
         public void SetText(string sourceText) => text = sourceText;
-        public TMP_FontAsset font { get => m_fontAsset; set { if (m_fontAsset == value) return; m_fontAsset = value; Changed(); } }
+        public TMP_FontAsset font
+        {
+            get => m_fontAsset;
+            set
+            {
+                if (m_fontAsset == value) return;
+                m_fontAsset = value;
+                if (value) m_sharedMaterial = value.material;
+                Changed();
+            }
+        }
+
+        public virtual Material fontSharedMaterial { get => m_sharedMaterial; set { m_sharedMaterial = value; SetMaterialDirty(); } }
         public float fontSize { get => m_fontSize; set { if (m_fontSize == value) return; m_fontSize = value; Changed(); } }
         public float fontSizeMin { get => m_fontSizeMin; set { if (m_fontSizeMin == value) return; m_fontSizeMin = value; Changed(); } }
         public float fontSizeMax { get => m_fontSizeMax; set { if (m_fontSizeMax == value) return; m_fontSizeMax = value; Changed(); } }
