@@ -101,7 +101,7 @@ namespace UnityEngine.UI
         // Queues the outermost layout group above rect (or rect itself when it controls its own layout).
         public static void MarkLayoutForRebuild(RectTransform rect)
         {
-            if (rect == null || !rect.gameObject.activeInHierarchy) return;
+            if (rect == null) return;
             RectTransform root = rect;
             while (root.parent is RectTransform p && HasEnabled<ILayoutGroup>(p)) root = p;
             if (root == rect && !HasEnabled<ILayoutController>(rect)) return;
