@@ -2,6 +2,8 @@
 // (vertex/index GraphicsBuffers, submesh descriptors, attribute layout) built from the same data.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Unity.Collections;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -336,11 +338,11 @@ namespace UnityEngine.Rendering
             if (m_State != null) m_State.forced = true;
         }
 
-        internal byte[] Bytes()
+        public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
             if (!done) throw new InvalidOperationException("Cannot access the data as it is not available");
             if (hasError) throw new InvalidOperationException("Cannot access the data as the readback failed");
-            return m_State.data;
+            return new NativeArray<T>(MemoryMarshal.Cast<byte, T>(m_State.data).ToArray(), Allocator.None);
         }
     }
 
