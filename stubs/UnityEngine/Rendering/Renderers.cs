@@ -96,12 +96,13 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
 
-        // Reading mesh gives this filter its own copy of the shared mesh, as Unity does.
+        // Reading mesh gives this filter its own copy of the shared mesh (or a new one), as Unity does.
         public Mesh mesh
         {
             get
             {
-                if (!m_Mesh || ReferenceEquals(m_Mesh, m_Instance)) return m_Mesh;
+                if (!m_Mesh) return m_Mesh = m_Instance = new Mesh();
+                if (ReferenceEquals(m_Mesh, m_Instance)) return m_Mesh;
                 var copy = Instantiate(m_Mesh);
                 copy.name = m_Mesh.name + " Instance";
                 return m_Mesh = m_Instance = copy;

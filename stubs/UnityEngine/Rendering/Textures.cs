@@ -11,7 +11,8 @@ namespace UnityEngine
     public enum TextureFormat
     {
         RGB24 = 3,
-        RGBA32 = 4
+        RGBA32 = 4,
+        ARGB32 = 5
     }
 
     public enum TextureWrapMode
@@ -112,7 +113,8 @@ namespace UnityEngine
             if (data == null || data.Length < p.Length * bpp)
                 throw new InvalidOperationException("LoadRawTextureData: not enough data provided (will result in overread).");
             for (int i = 0, o = 0; i < p.Length; i++, o += bpp)
-                p[i] = new Color32(data[o], data[o + 1], data[o + 2], bpp == 4 ? data[o + 3] : (byte)255);
+                p[i] = m_Format == TextureFormat.ARGB32 ? new Color32(data[o + 1], data[o + 2], data[o + 3], data[o])
+                    : new Color32(data[o], data[o + 1], data[o + 2], bpp == 4 ? data[o + 3] : (byte)255);
         }
 
         // The stand-in has no GPU copy to upload; makeNoLongerReadable drops CPU access as in Unity.
@@ -176,7 +178,7 @@ namespace UnityEngine
     {
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
-        // PNG, JPG, BMP, TGA…; the texture takes the image's size (JPG as RGB24, others RGBA32).
+        // PNG, JPG, BMP, TGA…; the texture takes the image's size and format (JPG RGB24, others ARGB32).
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex is null) throw new NullReferenceException();
@@ -200,7 +202,7 @@ namespace UnityEngine
                     pixels[y * w + x] = new Color32(image.Data[o], image.Data[o + 1], image.Data[o + 2], image.Data[o + 3]);
                 }
             bool jpeg = data.Length > 2 && data[0] == 0xFF && data[1] == 0xD8;
-            tex.Replace(w, h, jpeg ? TextureFormat.RGB24 : TextureFormat.RGBA32, pixels);
+            tex.Replace(w, h, jpeg ? TextureFormat.RGB24 : TextureFormat.ARGB32, pixels);
             tex.Apply(false, markNonReadable);
             return true;
         }
