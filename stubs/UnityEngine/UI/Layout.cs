@@ -1,17 +1,10 @@
-// Stand-in for uGUI's auto layout (layout groups, LayoutElement, fitters, LayoutRebuilder/LayoutUtility), CanvasScaler, RectOffset and TextAnchor, with Unity's layout algorithms.
+// Stand-in for uGUI's auto layout (layout groups, LayoutElement, fitters, LayoutRebuilder/LayoutUtility), CanvasScaler and RectOffset, with Unity's layout algorithms.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum TextAnchor
-    {
-        UpperLeft = 0, UpperCenter = 1, UpperRight = 2,
-        MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5,
-        LowerLeft = 6, LowerCenter = 7, LowerRight = 8
-    }
-
     [Serializable]
     public class RectOffset
     {
@@ -108,7 +101,7 @@ namespace UnityEngine.UI
         // Queues the outermost layout group above rect (or rect itself when it controls its own layout).
         public static void MarkLayoutForRebuild(RectTransform rect)
         {
-            if (rect == null || !rect.gameObject.activeInHierarchy) return;
+            if (rect == null) return;
             RectTransform root = rect;
             while (root.parent is RectTransform p && HasEnabled<ILayoutGroup>(p)) root = p;
             if (root == rect && !HasEnabled<ILayoutController>(rect)) return;
