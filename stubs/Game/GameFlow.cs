@@ -1,13 +1,174 @@
-// Stand-in only (no such type in the game): registers the game's scenes with the engine stand-in.
+// Stand-in only (no such type in the game): the game loop as one call per step, for the example's commands and the tests; each step runs frames until the game reaches the next phase.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CameraUtils;
+using Game.Levels;
+using Menus;
+using Menus.UI;
+using Obstacles;
+using Player;
+using UI.ScoreBoard;
+using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Game
 {
     public static class GameFlow
     {
-        public static void Boot()
+        public static float DriveSpeed = 25f;
+        public static int MaxFrames = 6000;
+
+        static GameManager Gm => GameManager.instance;
+        static GameManager.GameState State => Gm ? Gm.State : GameManager.GameState.NULL;
+
+        public static void Boot() => Scenes.Register();
+
+        // Runs frames until `done` (at most `frames`, MaxFrames by default); false if it never came.
+        public static bool RunUntil(Func<bool> done, int frames = 0) => FrameDriver.RunUntil(done, frames > 0 ? frames : MaxFrames);
+
+        public static void MainMenu()
         {
-            SceneBuilders.Register("MainMenu", () => new GameObject("MainMenu"));
+            UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+            RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu", 10);
+        }
+
+        // A hosted session with `localPlayers` on this machine (keyboard, then pads) and `remotePlayers` connected clients.
+        public static IReadOnlyList<PlayerData> Lobby(int localPlayers, int remotePlayers = 0)
+        {
+            var nm = NetworkManager.Singleton;
+            if (!nm || !nm.IsListening) NetworkDriver.StartHost();
+            foreach (var p in GameManager.Players) if (p) UnityEngine.Object.Destroy(p.gameObject);
+            GameManager.Players.Clear();
+            var cameras = CameraManager.instance;
+            cameras.playerCameras.Clear();
+            cameras.placementCameras.Clear();
+            var lobby = UnityEngine.Object.FindObjectOfType<LobbyMenu>();
+            for (int i = 0; i < localPlayers + remotePlayers; i++)
+            {
+                bool local = i < localPlayers;
+                ulong owner = local ? NetworkManager.ServerClientId : (ulong)(i - localPlayers + 1);
+                if (!local) NetworkDriver.ConnectClient(owner);
+                var p = Scenes.MakePlayer(i, local ? i : -1, owner);
+                p.NetworkObject.SpawnWithOwnership(owner);
+                GameManager.Players.Add(p);
+                if (!local) continue;
+                var device = i == 0 ? (InputDevice)Keyboard.current : i == 1 && Gamepad.current != null ? Gamepad.current : InputSystem.AddDevice<Gamepad>("Gamepad" + i);
+                Scenes.AddLocalControls(p, device, lobby);
+                var view = new GameObject("Camera").AddComponent<Camera>();
+                view.transform.SetParent(p.controller.car, false);
+                view.transform.localPosition = new Vector3(0f, 3f, -6f);
+                if (i == 0) view.gameObject.tag = "MainCamera";
+                var top = new GameObject("PlacementCamera").AddComponent<Camera>();
+                top.transform.SetParent(p.transform, false);
+                top.enabled = false;
+                cameras.playerCameras.Add(view);
+                cameras.placementCameras.Add(top);
+            }
+            GameManager.splitScreenCount = Math.Max(1, localPlayers);
+            FrameDriver.Run(1);
+            return GameManager.Players;
+        }
+
+        public static LevelSelect LevelSelect()
+        {
+            var select = UnityEngine.Object.FindObjectOfType<LevelSelect>();
+            select.BuildUI();
+            FrameDriver.Run(1);
+            return select;
+        }
+
+        // A level by index or by level or scene name, loaded through Game.SceneManager.LoadLevel up to LevelManager.InitLevel.
+        public static Level LoadLevel(string nameOrIndex)
+        {
+            var levels = LevelManager.instance.levels;
+            var level = int.TryParse(nameOrIndex, out int i) && i >= 0 && i < levels.Length ? levels[i]
+                : levels.FirstOrDefault(l => l && (string.Equals(l.name, nameOrIndex, StringComparison.OrdinalIgnoreCase) || string.Equals(l.sceneName, nameOrIndex, StringComparison.OrdinalIgnoreCase)));
+            if (!level) throw new ArgumentException($"No level '{nameOrIndex}'. Levels: {string.Join(", ", levels.Where(l => l).Select(l => l.name))}");
+            var select = UnityEngine.Object.FindObjectOfType<LevelSelect>();
+            if (select) select.UpdateSelectedLevel(level);
+            SceneManager.instance.LoadLevel(level);
+            RunUntil(() => State == GameManager.GameState.FreeRoam && LevelManager.instance.levelDefinition, 600);
+            return level;
+        }
+
+        // Starts a game if none runs, then each player takes the first free card of the draft.
+        public static List<ObstacleDescription> Draft()
+        {
+            if (State != GameManager.GameState.Selection) Gm.StartGame();
+            var menu = ObstacleSelectionMenu.instance;
+            foreach (var p in GameManager.Players)
+            {
+                var free = menu.elements.FirstOrDefault(e => !e.selectedBy);
+                if (free) menu.Pick(p, free.slot);
+            }
+            RunUntil(() => State == GameManager.GameState.ObstaclePlacement, 600);
+            return GameManager.Players.Select(p => p.currentObstacle ? p.currentObstacle.description : null).ToList();
+        }
+
+        // Every held card goes down on the road between start and finish, spread across it; then the countdown runs to the race.
+        public static List<Obstacle> Place()
+        {
+            var level = LevelManager.instance.levelDefinition;
+            Vector3 start = level.startLine.transform.position, end = level.finishLine.transform.position;
+            var held = GameManager.Players.Where(p => p.currentObstacle).ToList();
+            var placed = new List<Obstacle>();
+            for (int i = 0; i < held.Count; i++)
+            {
+                var o = held[i].currentObstacle;
+                var at = Vector3.Lerp(start, end, (i + 1f) / (held.Count + 1f));
+                o.transform.position = new Vector3(i % 2 == 0 ? -3f : 3f, 0f, at.z);
+                held[i].PlaceObstacle(o, false);
+                placed.Add(o);
+            }
+            RunUntil(() => State == GameManager.GameState.Racing, 900);
+            return placed;
+        }
+
+        // Drives every car from checkpoint to checkpoint to the finish by setting its sphere's velocity, until the race is over.
+        public static void Race(int maxFrames = 3600)
+        {
+            RunUntil(() => State == GameManager.GameState.Racing, 900);
+            FrameDriver.FrameStarted += Drive;
+            try { RunUntil(() => State != GameManager.GameState.Racing, maxFrames); }
+            finally { FrameDriver.FrameStarted -= Drive; }
+        }
+
+        static void Drive()
+        {
+            var level = LevelManager.instance ? LevelManager.instance.levelDefinition : null;
+            if (State != GameManager.GameState.Racing || !level) return;
+            foreach (var p in GameManager.Players)
+            {
+                if (!p.controller || p.isDead.Value || p.finishedRace.Value) continue;
+                int next = p.passedCheckPoints.FindIndex(t => t == 0);
+                var target = next >= 0 && next < level.checkpoints.Count ? level.checkpoints[next].transform.position : level.finishLine.transform.position;
+                var body = p.controller.sphereRigidbody;
+                var flat = Vector3.ProjectOnPlane(target - body.position, Vector3.up);
+                body.velocity = flat.normalized * DriveSpeed + Vector3.up * body.velocity.y;
+                p.controller.accelerationInput = 1f;
+            }
+        }
+
+        // The score board counts the round, then the game goes on to the next draft or to the final results.
+        public static void ScoreBoard() => RunUntil(() => (State == GameManager.GameState.Selection || State == GameManager.GameState.EndGame)
+            && !(ScoreBoardMenu.instance && ScoreBoardMenu.instance.isCounting), 3000);
+
+        public static void Round()
+        {
+            Draft();
+            Place();
+            Race();
+            ScoreBoard();
+        }
+
+        // Rounds until the final results, then the podium animation.
+        public static void Results(int maxRounds = 10)
+        {
+            for (int i = 0; i < maxRounds && State != GameManager.GameState.EndGame; i++) Round();
+            var platform = LevelManager.instance.levelDefinition.endGamePlatform;
+            RunUntil(() => State == GameManager.GameState.EndGame && !(platform && platform.animating), 600);
         }
     }
 }

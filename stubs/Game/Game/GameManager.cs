@@ -214,6 +214,7 @@ namespace Game
             var spawner = level && level.startLine ? level.startLine.GetComponentInChildren<RandomPositionPlayerSpawner>(true) : null;
             if (!spawner || !player.controller) return;
             var spot = spawner.GetSpawnPoint(player.playerIndex.Value);
+            player.controller.gameObject.SetActive(true);
             player.controller.Teleport(spot.position, spot.rotation, spot.forward, Vector3.zero, Vector3.zero);
             if (regulate) player.ClearCheckpoints();
         }

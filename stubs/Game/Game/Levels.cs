@@ -122,6 +122,8 @@ namespace Game.Levels
         [SerializeField] private Transform _rushModeEnvironmentBiome;
         private Surface _maxSurfaceTileCount;
 
+        internal void SetRushModeVisuals(Transform visuals) => _rushModeEnvironmentBiome = visuals;
+
         // Gathers the scene's tiles and checkpoints, maps each biome to its surface, shows the biome of the most common surface.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Init()

@@ -47,8 +47,8 @@ namespace Sounds.SplitScreenAudio
     // Plays a track's intro once on the main source, then its loop on the secondary one.
     public class SplitScreenAudioMusicPlayer : MonoBehaviour
     {
-        [SerializeField] private AudioSource mainAudioSource, secondaryAudioSource;
-        [SerializeField] private MusicTrack currentTrack;
+        [SerializeField] internal AudioSource mainAudioSource, secondaryAudioSource;
+        [SerializeField] internal MusicTrack currentTrack;
 
         private void Start() => Play(currentTrack);
 

@@ -1,0 +1,267 @@
+// Stand-in only (no such type in the game): the game's assets made in code once: layers, shaders, materials, meshes, surfaces, biomes, stock levels, cards, affixes, card texts, input actions and clips.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Game.Levels;
+using Obstacles;
+using Obstacles.ObstacleAffixes;
+using Obstacles.ObstacleGameModifiers;
+using Sounds;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
+using Utils;
+using World;
+
+namespace Game
+{
+    public static class Catalogue
+    {
+        public const int ObstacleLayer = 9, PlayerLayer = 8, RoadCombinedLayer = 16;
+        public static readonly Dictionary<string, Material> Materials = new Dictionary<string, Material>();
+        public static readonly Dictionary<string, Surface> Surfaces = new Dictionary<string, Surface>();
+        public static readonly Dictionary<string, LevelEnvironmentBiome> Biomes = new Dictionary<string, LevelEnvironmentBiome>();
+        public static readonly List<Level> Levels = new List<Level>();
+        public static readonly List<ObstacleDescription> Cards = new List<ObstacleDescription>();
+        public static readonly List<ObstacleAffixDescription> Affixes = new List<ObstacleAffixDescription>();
+        public static InputActionAsset Controls;
+        public static AudioClip MenuIntro, MenuLoop, Horn, Crash;
+        public static Mesh Box;
+
+        // Stock levels: name, scene, difficulty, road surface, border surface, the tile codes of its road (the first is the start cap).
+        public static readonly (string name, string scene, int difficulty, string road, string[] tiles)[] StockLevels =
+        {
+            ("Snake", "Snake", 1, "Asphalt", new[] { "R000B101", "R001B101", "R003B101", "R004B101", "R009B101", "R012B101", "R013B101", "R017B101", "R018B101" }),
+            ("Danibugne", "Danibugne", 2, "Sand", new[] { "R000B101", "R114B101", "R007B101", "R063B101", "R064B101", "R068B101", "R069B101", "R001B101" }),
+            ("Nice Ice", "NiceIce", 3, "Ice", new[] { "R000B101", "R063B101", "R152B101", "R016B020", "R153B101", "R064B101", "R001B101" }),
+            ("Umbrellas", "Umbrellas", 4, "Mud", new[] { "R000B101", "R162B101", "R163B101", "R165B101", "R164B101", "R166B101", "R001B101" }),
+        };
+
+        static bool built;
+
+        public static void Build()
+        {
+            if (built) return;
+            built = true;
+            LayerNames.Set(PlayerLayer, "Player");
+            LayerNames.Set(ObstacleLayer, "Obstacle");
+            LayerNames.Set(RoadCombinedLayer, "RoadCombined");
+            var toon = Shader.Register("Toon", "_Color", "_ColorSecondary", "_RampTint", "_MainTex");
+            foreach (var (name, color) in new[] { ("ToonWhite", Color.white), ("ToonWood", new Color(0.55f, 0.35f, 0.2f)), ("CheckPointOutline", Color.yellow),
+                ("PlayerPrimaryColor", Color.red), ("PlayerSecondaryColor", Color.blue), ("PlayerColorsPattern", Color.white), ("Fog", new Color(0.6f, 0.7f, 0.8f)) })
+                Materials[name] = Mat(name, toon, color);
+            Box = BoxMesh("Box", Vector3.one);
+            foreach (var (name, friction, color, biome) in new[] { ("Asphalt", 1f, Color.gray, "city"), ("Concrete", 0.9f, Color.white, "park"), ("Ice", 0.2f, Color.cyan, "snow"),
+                ("Sand", 0.7f, Color.yellow, "desert"), ("Mud", 0.5f, new Color(0.4f, 0.25f, 0.1f), "swamp"), ("Dirt", 0.8f, new Color(0.5f, 0.4f, 0.3f), "grass"), ("Magma", 0.9f, Color.red, "lava") })
+            {
+                var s = ScriptableObject.CreateInstance<Surface>();
+                s.name = name;
+                s.friction = friction;
+                s.effects.material = Materials["Road_" + name] = Mat("Road_" + name, toon, color);
+                s.effects.mainColor = color;
+                Surfaces[name] = s;
+                var b = ScriptableObject.CreateInstance<LevelEnvironmentBiome>();
+                b.name = biome;
+                b.matchingSurface = s;
+                Biomes[name] = b;
+                Materials["LevelMeshPreview_" + name] = Mat("LevelMeshPreview_" + name, toon, color);
+            }
+            foreach (var l in StockLevels)
+            {
+                var level = ScriptableObject.CreateInstance<Level>();
+                level.name = l.name;
+                level.sceneName = l.scene;
+                level.difficulty = l.difficulty;
+                level.biomeSurface = Surfaces[l.road];
+                level.thumbnailImage = level.previewImage = Texture(8, level.biomeSurface.effects.mainColor);
+                level.surfaceTileCount = new List<Level.SurfaceCount> { new Level.SurfaceCount(Surfaces[l.road], l.tiles.Length), new Level.SurfaceCount(Surfaces["Concrete"], l.tiles.Length * 2) };
+                Levels.Add(level);
+            }
+            BuildAffixes();
+            BuildCards();
+            BuildControls();
+            MenuIntro = Clip("music_menu_intro", 4f);
+            MenuLoop = Clip("music_menu_loop", 8f);
+            Horn = Clip("horn_default", 0.5f);
+            Crash = Clip("car_crash", 0.5f);
+        }
+
+        static void BuildAffixes()
+        {
+            foreach (var (name, scale) in new[] { ("NoAffix", 0f), ("Big", 1.5f), ("Small", 0.6f) })
+            {
+                var a = ScriptableObject.CreateInstance<ObstacleAffixDescription>();
+                a.name = name;
+                if (scale > 0f)
+                {
+                    a.callbacks = ScriptableObject.CreateInstance<ObstacleAffixCallbacks>();
+                    a.callbacks.name = name + "Callbacks";
+                    a.callbacks.scaleFactor = scale;
+                }
+                Affixes.Add(a);
+            }
+        }
+
+        // Every card: its prefab (an asset), kind, rarity and texts.
+        static void BuildCards()
+        {
+            var table = LocalizationSettings.StringDatabase.GetTable("Cards");
+            ObstacleDescription Card<T>(string name, ObstacleType type, ObstacleDescription.ObstacleRarity rarity, string title, string text, Action<T, GameObject> dress, bool solid = true) where T : Obstacle
+            {
+                var prefab = SceneBuilders.Asset(() =>
+                {
+                    var go = new GameObject(name) { layer = ObstacleLayer };
+                    go.AddComponent<NetworkObject>();
+                    var o = go.AddComponent<T>();
+                    var body = Part("Body", go.transform, Vector3.up * 0.5f, new Vector3(2f, 1f, 2f), Materials["ToonWhite"]);
+                    if (solid) body.AddComponent<BoxCollider>();
+                    dress?.Invoke(o, go);
+                    return o;
+                });
+                var d = ScriptableObject.CreateInstance<ObstacleDescription>();
+                d.name = name;
+                d.prefab = prefab;
+                d.type = type;
+                d.rarity = rarity;
+                d.id = new SerializableGuid(new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(name))));
+                d.displayName = new LocalizedString("Cards", name + ".name");
+                d.description = new LocalizedString("Cards", name + ".description");
+                table.AddEntry(name + ".name", title);
+                table.AddEntry(name + ".description", text);
+                d.thumbnail = Texture(8, Color.white);
+                d.allowedAffixes = type == ObstacleType.Trap ? Affixes.Skip(1).ToArray() : new ObstacleAffixDescription[0];
+                Cards.Add(d);
+                return d;
+            }
+            BoxCollider Trigger(GameObject go, Vector3 size)
+            {
+                var c = go.AddComponent<BoxCollider>();
+                c.isTrigger = true;
+                c.size = size;
+                return c;
+            }
+            const ObstacleType Trap = ObstacleType.Trap;
+            var common = ObstacleDescription.ObstacleRarity.Common;
+            var pea = Card<Obstacle>("Pea", Trap, common, "Pea", "A small green block in the way.", (o, go) => go.GetComponentInChildren<MeshRenderer>(true).sharedMaterial = Mat("Pea", Materials["ToonWood"].shader, Color.green));
+            Card<Obstacle>("Crate", Trap, common, "Crate", "A wooden crate.", (o, go) => go.GetComponentInChildren<MeshRenderer>(true).sharedMaterial = Materials["ToonWood"]);
+            Card<Obstacle>("Spikes", Trap, ObstacleDescription.ObstacleRarity.Uncommon, "Spikes", "Drive over them and you are out.",
+                (o, go) => Trigger(Part("KillZone", go.transform, Vector3.up, Vector3.one * 2f, null), Vector3.one).gameObject.AddComponent<KillZone>().parent = o, false);
+            Card<Obstacle>("Bumper", Trap, common, "Bumper", "Bounces cars away.",
+                (o, go) => Trigger(Part("BounceZone", go.transform, Vector3.up, Vector3.one * 2.5f, null), Vector3.one).gameObject.AddComponent<BounceZone>().bounceFactor = 1.5f);
+            Card<Obstacle>("Booster", Trap, common, "Booster", "Speeds cars up.", (o, go) =>
+            {
+                var zone = Part("AccelerationZone", go.transform, Vector3.up * 0.5f, new Vector3(3f, 1f, 4f), null).AddComponent<AccelerationZone>();
+                zone.trigger = Trigger(zone.gameObject, Vector3.one);
+                zone.setVelocityOnEnter = true;
+            }, false);
+            Card<Obstacle>("Glue", Trap, common, "Glue", "Slows cars down.",
+                (o, go) => Trigger(Part("SlowDownZone", go.transform, Vector3.up * 0.5f, new Vector3(3f, 1f, 4f), null), Vector3.one).gameObject.AddComponent<SlowDownZone>(), false);
+            Card<Obstacle>("Laser", Trap, ObstacleDescription.ObstacleRarity.Rare, "Laser", "A turning beam that kills.", (o, go) =>
+            {
+                var pivot = Part("Pivot", go.transform, Vector3.up, Vector3.one, null);
+                var spin = pivot.AddComponent<NetworkAnimatedRotation>();
+                spin.target = pivot.transform;
+                spin.max = new Vector3(0f, 360f, 0f);
+                pivot.AddComponent<KillRay>().length = 10f;
+            });
+            Card<Obstacle>("Coin", Trap, ObstacleDescription.ObstacleRarity.Uncommon, "Coin", "A point for whoever grabs it.",
+                (o, go) => Trigger(Part("Coin", go.transform, Vector3.up, Vector3.one, null), Vector3.one).gameObject.AddComponent<ScorePointZone>());
+            Card<Obstacle>("SpeedCamera", Trap, ObstacleDescription.ObstacleRarity.Uncommon, "Speed Camera", "Flashes cars that go too fast.",
+                (o, go) => Trigger(Part("SpeedCamera", go.transform, Vector3.up, new Vector3(4f, 2f, 1f), null), Vector3.one).gameObject.AddComponent<SpeedCamera>());
+            Card<ObstacleCheckpoint>("CheckpointGate", ObstacleType.RACING_CHECKPOINT, ObstacleDescription.ObstacleRarity.Rare, "Checkpoint", "A checkpoint every car must pass.", (o, go) =>
+            {
+                var gate = Part("Gate", go.transform, Vector3.up * 2f, new Vector3(8f, 4f, 0.5f), Materials["CheckPointOutline"]);
+                Trigger(gate, Vector3.one);
+                o.checkPoint = gate.AddComponent<CheckPoint>();
+            }, false);
+            Card<ObstacleDelete>("DeleteSmall", Trap, ObstacleDescription.ObstacleRarity.Uncommon, "Bomb", "Deletes the obstacles around it.", (o, go) =>
+            {
+                o.triggerSphere = go.AddComponent<SphereCollider>();
+                o.triggerSphere.isTrigger = true;
+                o.triggerSphere.radius = 6f;
+            }, false);
+            Card<ObstacleScatter>("Scatter", Trap, ObstacleDescription.ObstacleRarity.Rare, "Pea Shooter", "Scatters peas around it.", (o, go) => o.obstacleToScatter = pea, false);
+            Card<ObstacleSurfaceSwap>("SurfaceSwap", Trap, ObstacleDescription.ObstacleRarity.Rare, "Ice Patch", "Freezes the road around it.", (o, go) => o.surfaceToSwapTo = Surfaces["Ice"], false);
+            var dash = Card<ObstacleGameModifierDashCount>("GameModifier_DashCountIncrease", ObstacleType.GameModifier, ObstacleDescription.ObstacleRarity.Legendary,
+                "Extra Dash", "Every car gets one more dash.", null, false);
+            dash.isFullArt = true;
+            dash.overrideBackGroundMaterial = Mat("CardBackground_FullArt", Materials["ToonWhite"].shader, Color.white);
+            dash.overrideBackGroundMaterialTexture = Sprite.Create(dash.thumbnail, new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f);
+            dash.overrideBackGroundMaterialNormalMap = Texture(8, new Color(0.5f, 0.5f, 1f));
+            Card<ObstacleGameModifierSurfacesSwap>("GameModifier_SurfacesSwap", ObstacleType.GameModifier, ObstacleDescription.ObstacleRarity.Rare, "Winter",
+                "Every asphalt road turns to ice.", (o, go) => o.surfaceSwaps.Add(new ObstacleGameModifierSurfacesSwap.SurfaceSwapTuple { from = Surfaces["Asphalt"], to = Surfaces["Ice"] }), false);
+        }
+
+        // The players' controls: driving ("Player") and card placement ("ObstaclePlacement"), keyboard and pad.
+        static void BuildControls()
+        {
+            Controls = ScriptableObject.CreateInstance<InputActionAsset>();
+            Controls.name = "PlayerControls";
+            void Add(InputActionMap map, string name, string key, string pad)
+            {
+                var a = map.AddAction(name, InputActionType.Button);
+                a.AddBinding(key).WithGroup("Keyboard&Mouse");
+                a.AddBinding(pad).WithGroup("Gamepad");
+            }
+            var player = Controls.AddActionMap("Player");
+            Add(player, "Accelerate", "<Keyboard>/upArrow", "<Gamepad>/buttonSouth");
+            Add(player, "SteerLeft", "<Keyboard>/leftArrow", "<Gamepad>/dpad/left");
+            Add(player, "SteerRight", "<Keyboard>/rightArrow", "<Gamepad>/dpad/right");
+            Add(player, "Honk", "<Keyboard>/h", "<Gamepad>/buttonNorth");
+            Add(player, "Dash", "<Keyboard>/space", "<Gamepad>/buttonEast");
+            var placement = Controls.AddActionMap("ObstaclePlacement");
+            Add(placement, "Place", "<Keyboard>/enter", "<Gamepad>/buttonSouth");
+            Add(placement, "Rotate", "<Keyboard>/r", "<Gamepad>/rightShoulder");
+        }
+
+        public static Material Mat(string name, Shader shader, Color color)
+        {
+            var m = new Material(shader) { name = name };
+            m.SetColor("_Color", color);
+            return m;
+        }
+
+        public static Texture2D Texture(int size, Color color)
+        {
+            var t = new Texture2D(size, size, TextureFormat.RGBA32, false);
+            t.SetPixels(Enumerable.Repeat(color, size * size).ToArray());
+            t.Apply();
+            return t;
+        }
+
+        // A quiet clip of `seconds` (22 050 Hz mono).
+        static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(22050 * seconds), 1, 22050, false);
+
+        // A box of `size` centred on the origin.
+        public static Mesh BoxMesh(string name, Vector3 size)
+        {
+            var h = size * 0.5f;
+            var v = new List<Vector3>();
+            for (int i = 0; i < 8; i++) v.Add(new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z));
+            var t = new List<int> { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            var mesh = new Mesh { name = name };
+            mesh.SetVertices(v);
+            mesh.SetTriangles(t, 0);
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
+        // A child box part: mesh and material when given one, scaled to `size`.
+        public static GameObject Part(string name, Transform parent, Vector3 localPosition, Vector3 size, Material material)
+        {
+            var go = new GameObject(name) { layer = parent ? parent.gameObject.layer : 0 };
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = localPosition;
+            go.transform.localScale = size;
+            if (material)
+            {
+                go.AddComponent<MeshFilter>().sharedMesh = Box;
+                go.AddComponent<MeshRenderer>().sharedMaterial = material;
+            }
+            return go;
+        }
+    }
+}
