@@ -15,7 +15,8 @@ namespace UnityEngine
         // Empty when the collider is disabled or its GameObject inactive, as in Unity.
         public Bounds bounds => Live ? WorldBounds() : default;
 
-        internal bool Live => m_Alive && m_Enabled && m_GameObject.activeInHierarchy;
+        internal bool Live => m_Alive && m_Enabled && m_GameObject.activeInHierarchy && HasShape;
+        internal virtual bool HasShape => true;
         internal virtual Bounds LocalBounds => default;
         internal virtual Bounds WorldBounds() => Physics.Transform(LocalBounds, transform.localToWorldMatrix);
         // World sphere for sphere colliders (used by contacts and queries instead of the box).
@@ -80,7 +81,14 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         bool m_Convex;
+        Mesh m_Mesh;
+
+        // Added without a mesh, it takes the MeshFilter's, as in Unity.
+        public MeshCollider() { m_Mesh = m_GameObject?.GetComponent<MeshFilter>()?.sharedMesh; }
 
         public bool convex { get => m_Convex; set => m_Convex = value; }
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        internal override bool HasShape => m_Mesh;
+        internal override Bounds LocalBounds => m_Mesh ? m_Mesh.bounds : default;
     }
 }

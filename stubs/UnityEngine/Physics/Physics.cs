@@ -91,6 +91,7 @@ namespace UnityEngine
                 return true;
             }
             Bounds box = c.WorldBounds();
+            if (c is MeshCollider { convex: false } mesh) return box.IntersectRay(new Ray(o, d)) && IntersectMesh(mesh, o, d, out t, out normal);
             Vector3 lo = box.min, hi = box.max;
             float tMax = float.PositiveInfinity;
             int axis = -1;
@@ -113,6 +114,38 @@ namespace UnityEngine
             }
             if (axis < 0) return false;
             normal[axis] = d[axis] > 0f ? -1f : 1f;
+            return true;
+        }
+
+        // Nearest front face of the mesh's triangles (Unity's queries skip back faces), tested in the
+        // mesh's own space, where the ray parameter is still the world distance. A mirroring scale
+        // flips the world winding, not which side is the front.
+        static bool IntersectMesh(MeshCollider c, Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        {
+            t = float.PositiveInfinity;
+            normal = Vector3.zero;
+            Matrix4x4 m = c.transform.localToWorldMatrix, inv = m.inverse;
+            Vector3 lo = inv.MultiplyPoint3x4(o), ld = inv.MultiplyVector(d);
+            float mirror = Math.Sign(Vector3.Dot(Vector3.Cross(m.GetColumn(0), m.GetColumn(1)), m.GetColumn(2)));
+            Vector3[] v = c.sharedMesh.m_Vertices;
+            int[] hit = null;
+            int at = 0;
+            foreach (int[] tris in c.sharedMesh.m_SubMeshes)
+                for (int i = 0; i + 2 < tris.Length; i += 3)
+                {
+                    Vector3 a = v[tris[i]], e1 = v[tris[i + 1]] - a, e2 = v[tris[i + 2]] - a, p = Vector3.Cross(ld, e2);
+                    float det = Vector3.Dot(e1, p);
+                    if (det < 1e-12f) continue;
+                    Vector3 s = lo - a, q = Vector3.Cross(s, e1);
+                    float u = Vector3.Dot(s, p) / det, w = Vector3.Dot(ld, q) / det, tt = Vector3.Dot(e2, q) / det;
+                    if (u < 0f || w < 0f || u + w > 1f || tt < 0f || tt >= t) continue;
+                    t = tt;
+                    hit = tris;
+                    at = i;
+                }
+            if (hit == null) return false;
+            Vector3 w0 = m.MultiplyPoint3x4(v[hit[at]]);
+            normal = (Vector3.Cross(m.MultiplyPoint3x4(v[hit[at + 1]]) - w0, m.MultiplyPoint3x4(v[hit[at + 2]]) - w0) * mirror).normalized;
             return true;
         }
 
