@@ -31,8 +31,17 @@ namespace LanleVo.Example
                 ["scene"] = a => { SceneManager.LoadScene(string.Join(" ", a)); FrameDriver.Run(1); },
                 // A key ("F8", "Q", "Escape") or pad button ("buttonSouth", "dpad/up", "<Gamepad>/start") pressed for one frame.
                 ["key"] = a => { Console.WriteLine("key: " + UnityEngine.InputSystem.InputDriver.Tap(a[0]).path); FrameDriver.Run(1); },
-                // Filled in by the game stand-in: load a stock or custom level by name or index.
-                ["level"] = a => Console.WriteLine("level: the game stand-in's level step is not wired yet"),
+                // The game loop, one step per command (Game.GameFlow, the game stand-in).
+                ["level"] = a => Console.WriteLine("level: " + Game.GameFlow.LoadLevel(string.Join(" ", a)).name),
+                ["menu"] = a => Game.GameFlow.MainMenu(),
+                ["lobby"] = a => Console.WriteLine("lobby: " + string.Join(", ", Game.GameFlow.Lobby(int.Parse(a[0]), a.Length > 1 ? int.Parse(a[1]) : 0).Select(p => p.DisplayNameRaw))),
+                ["levels"] = a => Console.WriteLine("levels: " + string.Join(", ", Game.GameFlow.LevelSelect().elements.Select(e => e.level.name))),
+                ["draft"] = a => Console.WriteLine("draft: " + string.Join(", ", Game.GameFlow.Draft().Select(d => d ? d.name : "-"))),
+                ["place"] = a => Console.WriteLine("place: " + string.Join(", ", Game.GameFlow.Place().Select(o => o ? o.name : "-"))),
+                ["race"] = a => { Game.GameFlow.Race(); Console.WriteLine("race: " + Game.GameFlow.Standings()); },
+                ["scores"] = a => { Game.GameFlow.ScoreBoard(); Console.WriteLine("scores: " + Game.GameFlow.Standings()); },
+                ["round"] = a => { Game.GameFlow.Round(); Console.WriteLine("round: " + Game.GameFlow.Standings()); },
+                ["results"] = a => { Game.GameFlow.Results(); Console.WriteLine("results: " + Game.GameFlow.Standings()); },
                 ["quit"] = a => quit = true,
             };
         }

@@ -155,6 +155,10 @@ namespace Game
         public static void ScoreBoard() => RunUntil(() => (State == GameManager.GameState.Selection || State == GameManager.GameState.EndGame)
             && !(ScoreBoardMenu.instance && ScoreBoardMenu.instance.isCounting), 3000);
 
+        // "state: name points (finished|dead|racing), ...".
+        public static string Standings() => State + ": " + string.Join(", ", GameManager.Players.Select(p =>
+            $"{p.DisplayNameRaw} {Gm.ScoreOf(p).Total} ({(p.finishedRace.Value ? "finished" : p.isDead.Value ? "dead" : "racing")})"));
+
         public static void Round()
         {
             Draft();

@@ -28,7 +28,7 @@ namespace Game
         public static readonly List<ObstacleAffixDescription> Affixes = new List<ObstacleAffixDescription>();
         public static InputActionAsset Controls;
         public static AudioClip MenuIntro, MenuLoop, Horn, Crash;
-        public static Mesh Box;
+        public static Mesh Box, PreviewMesh;
 
         // Stock levels: name, scene, difficulty, road surface, border surface, the tile codes of its road (the first is the start cap).
         public static readonly (string name, string scene, int difficulty, string road, string[] tiles)[] StockLevels =
@@ -53,6 +53,11 @@ namespace Game
                 ("PlayerPrimaryColor", Color.red), ("PlayerSecondaryColor", Color.blue), ("PlayerColorsPattern", Color.white), ("Fog", new Color(0.6f, 0.7f, 0.8f)) })
                 Materials[name] = Mat(name, toon, color);
             Box = BoxMesh("Box", Vector3.one);
+            PreviewMesh = new Mesh { name = "LevelPreview" };
+            PreviewMesh.SetVertices(new List<Vector3> { new(-1, 0, 0), new(1, 0, 0), new(-1, 0, 9), new(1, 0, 9), new(-1.2f, 0, 0), new(-1, 0, 0), new(-1.2f, 0, 9), new(-1, 0, 9) });
+            PreviewMesh.subMeshCount = 2;
+            PreviewMesh.SetTriangles(new List<int> { 0, 2, 1, 1, 2, 3 }, 0);
+            PreviewMesh.SetTriangles(new List<int> { 4, 6, 5, 5, 6, 7 }, 1);
             foreach (var (name, friction, color, biome) in new[] { ("Asphalt", 1f, Color.gray, "city"), ("Concrete", 0.9f, Color.white, "park"), ("Ice", 0.2f, Color.cyan, "snow"),
                 ("Sand", 0.7f, Color.yellow, "desert"), ("Mud", 0.5f, new Color(0.4f, 0.25f, 0.1f), "swamp"), ("Dirt", 0.8f, new Color(0.5f, 0.4f, 0.3f), "grass"), ("Magma", 0.9f, Color.red, "lava") })
             {
@@ -76,6 +81,15 @@ namespace Game
                 level.difficulty = l.difficulty;
                 level.biomeSurface = Surfaces[l.road];
                 level.thumbnailImage = level.previewImage = Texture(8, level.biomeSurface.effects.mainColor);
+                var preview = SceneBuilders.Asset(() =>
+                {
+                    var go = new GameObject(l.name + "Preview");
+                    go.AddComponent<MeshFilter>().sharedMesh = PreviewMesh;
+                    var r = go.AddComponent<MeshRenderer>();
+                    r.sharedMaterials = new[] { Materials["LevelMeshPreview_" + l.road], Materials["LevelMeshPreview_Concrete"] };
+                    return r;
+                });
+                level.previewMeshes = new[] { new Level.LevelPreviewMesh(PreviewMesh, preview, new[] { Surfaces[l.road], Surfaces["Concrete"] }) };
                 level.surfaceTileCount = new List<Level.SurfaceCount> { new Level.SurfaceCount(Surfaces[l.road], l.tiles.Length), new Level.SurfaceCount(Surfaces["Concrete"], l.tiles.Length * 2) };
                 Levels.Add(level);
             }

@@ -41,6 +41,13 @@ namespace Player
         public PlayerData GetCurrentSpectator() =>
             GameManager.Players.FirstOrDefault(p => p && p != this && !p.isDead.Value && !p.finishedRace.Value);
 
+        // A local player puts the held card down with the placement map's Place action.
+        private void Update()
+        {
+            var place = currentObstacle && inputs && inputs.actions ? inputs.actions.FindAction("ObstaclePlacement/Place") : null;
+            if (place != null && place.WasPressedThisFrame()) PlaceObstacle(currentObstacle, false);
+        }
+
         // One zero (not passed) per checkpoint of the level.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ClearCheckpoints()

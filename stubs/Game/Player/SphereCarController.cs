@@ -41,6 +41,15 @@ namespace Player
             get => steerInput * 0.5f;
         }
 
+        // The horn follows the player's Honk action.
+        private void Start()
+        {
+            var honk = player && player.inputs && player.inputs.actions ? player.inputs.actions.FindAction("Player/Honk") : null;
+            if (honk == null) return;
+            honk.performed += SetHonk;
+            honk.canceled += SetHonk;
+        }
+
         private void FixedUpdate()
         {
             if (!sphereRigidbody) return;
