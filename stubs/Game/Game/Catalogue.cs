@@ -6,7 +6,6 @@ using Game.Levels;
 using Obstacles;
 using Obstacles.ObstacleAffixes;
 using Obstacles.ObstacleGameModifiers;
-using Sounds;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -5,7 +5,6 @@ using CameraUtils;
 using Effects;
 using Environments;
 using Game.Levels;
-using Game.UnlockableContent;
 using Menus;
 using Menus.UI;
 using Obstacles;

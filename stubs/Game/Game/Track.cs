@@ -1,13 +1,11 @@
-// Stand-in for the game's level loading (Game.SceneManager) and track parts: start and finish lines, checkpoints, the final podium and the spawn points.
+// Stand-in for the game's level loading (Game.SceneManager) and track parts: start and finish lines, checkpoints and the final podium.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using Game.Levels;
 using Player;
 using UnityEngine;
-using Utils.Networking;
 
 namespace Game
 {
@@ -109,21 +107,5 @@ namespace Game
             yield return new WaitForSeconds(2f);
             animating = false;
         }
-    }
-}
-
-namespace Utils.Networking
-{
-    // Spawn points behind the start line, one per player index (wrapping), and the time-trial spot.
-    public class RandomPositionPlayerSpawner : MonoBehaviour
-    {
-        [SerializeField] private List<Transform> spawnPositions = new List<Transform>();
-        public Transform timeTrialSpawn;
-
-        public int SpawnCount => spawnPositions.Count;
-
-        public Transform GetSpawnPoint(int index) => spawnPositions.Count == 0 ? transform : spawnPositions[((index % spawnPositions.Count) + spawnPositions.Count) % spawnPositions.Count];
-
-        internal void SetSpawns(IEnumerable<Transform> spawns) => spawnPositions = spawns.ToList();
     }
 }

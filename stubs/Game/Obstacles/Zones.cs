@@ -4,21 +4,6 @@ using Player;
 using Unity.Netcode;
 using UnityEngine;
 
-// A beam along its forward axis, `length` long, reporting what it hits each physics step.
-public class Ray : MonoBehaviour
-{
-    public float length = 20f;
-    public Collider hit;
-
-    private void FixedUpdate()
-    {
-        hit = Physics.Raycast(transform.position, transform.forward, out var h, length) ? h.collider : null;
-        if (hit) OnHit(hit);
-    }
-
-    protected virtual void OnHit(Collider collider) { }
-}
-
 namespace Obstacles
 {
     // A trigger acting on the cars of a live obstacle during a race.

@@ -1,43 +1,11 @@
-// Stand-in for the game's scores and score board: PlayerScore with per-round chunks, the score rows, floating labels and the counting routine.
+// Stand-in for the game's score UI parts: score rows and indicators, floating labels and their generator, the sliding layout.
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using Game;
 using Game.Scores;
-using Player;
 using TMPro;
 using UnityEngine;
-
-namespace Game.Scores
-{
-    public enum ScoreDisplay { DISABLED, NORMAL, HIGHLIGHTED }
-
-    public enum ScoreReason { Finish, Kill, Death }
-
-    public class PlayerScoreChunk
-    {
-        public int roundIndex, points;
-        public ScoreReason reason;
-        public ScoreDisplay scoreDisplay = ScoreDisplay.NORMAL;
-        public bool scoreForceDisplay;
-    }
-
-    public class PlayerScore
-    {
-        public PlayerData player;
-        public readonly List<PlayerScoreChunk> chunks = new List<PlayerScoreChunk>();
-
-        public int Total => chunks.Sum(c => c.points);
-
-        public void Add(int roundIndex, ScoreReason reason, int points) =>
-            chunks.Add(new PlayerScoreChunk { roundIndex = roundIndex, reason = reason, points = points });
-
-        public IEnumerable<PlayerScoreChunk> GetChunks(int roundIndex) => chunks.Where(c => c.roundIndex == roundIndex);
-
-        public int TotalBefore(int roundIndex) => chunks.Where(c => c.roundIndex < roundIndex).Sum(c => c.points);
-    }
-}
 
 namespace UI
 {
@@ -170,85 +138,6 @@ namespace UI
             elapsed += Time.deltaTime;
             foreach (var m in moves) if (m.Key) m.Key.anchoredPosition = Vector2.Lerp(m.Value.from, m.Value.to, Mathf.Clamp01(elapsed / length));
             if (elapsed >= length) moves.Clear();
-        }
-    }
-}
-
-namespace UI.ScoreBoard
-{
-    using UI;
-
-    public class ScoreBoardMenu : MonoBehaviour
-    {
-        static readonly Color FinishColor = new Color(1f, 0.8f, 0.1f), KillColor = new Color(0.9f, 0.2f, 0.2f), TotalColor = Color.white;
-        public static ScoreBoardMenu instance;
-        public GameObject root;
-        public PlayerScoreElement[] playersScoreElements = new PlayerScoreElement[0];
-        public PlayerScoreIndicator[] playersScoreIndicators = new PlayerScoreIndicator[0];
-        public FloatingLayout layout;
-        public bool isCounting;
-
-        private void Awake() => instance = this;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Show()
-        {
-            root.SetActive(true);
-            StartCoroutine(UpdateScoresRoutine());
-        }
-
-        // The round's points row by row: finishes, then kills, then the round total, then the new order.
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private IEnumerator UpdateScoresRoutine()
-        {
-            isCounting = true;
-            var gm = GameManager.instance;
-            int round = gm.networkVariables.roundIndex.Value, max = gm.networkVariables.currentGameRules.Value.pointsToWin;
-            var rows = new List<PlayerScoreElement>();
-            for (int i = 0; i < playersScoreElements.Length; i++)
-            {
-                bool used = i < GameManager.Players.Count;
-                playersScoreElements[i].gameObject.SetActive(used);
-                if (used) { playersScoreElements[i].Reset(gm.ScoreOf(GameManager.Players[i])); rows.Add(playersScoreElements[i]); }
-            }
-            yield return new WaitForSeconds(0.5f);
-            yield return new WaitForSeconds(0.25f);
-            foreach (var row in rows)
-            {
-                int points = row.score.GetChunks(round).Where(c => c.reason == ScoreReason.Finish).Sum(c => c.points);
-                if (points > 0) FloatingTextLabelGenerator.Generate("+" + points, row.labelsHolder, FinishColor, 3f);
-            }
-            yield return new WaitForSeconds(0.6f);
-            foreach (var row in rows)
-                row.Animate(row.shownScore, row.shownScore + row.score.GetChunks(round).Where(c => c.reason == ScoreReason.Finish).Sum(c => c.points), max, FinishColor, true, true, 0.8f);
-            yield return new WaitForSeconds(0.8f);
-            foreach (var row in rows)
-            {
-                int kills = row.score.GetChunks(round).Where(c => c.reason == ScoreReason.Kill).Sum(c => c.points);
-                if (kills > 0) FloatingTextLabelGenerator.Generate("+" + kills, row.labelsHolder, KillColor, 3f);
-            }
-            yield return new WaitForSeconds(0.6f);
-            foreach (var row in rows)
-                row.Animate(row.shownScore, row.shownScore + row.score.GetChunks(round).Where(c => c.reason == ScoreReason.Kill).Sum(c => c.points), max, KillColor, true, true, 0.8f);
-            yield return new WaitForSeconds(0.8f);
-            foreach (var row in rows)
-            {
-                int deaths = row.score.GetChunks(round).Count(c => c.reason == ScoreReason.Death);
-                if (deaths > 0) FloatingTextLabelGenerator.Generate("x" + deaths, row.labelsHolder, KillColor, 3f);
-            }
-            yield return new WaitForSeconds(0.6f);
-            yield return new WaitForSeconds(0.4f);
-            foreach (var row in rows)
-                FloatingTextLabelGenerator.Generate(row.score.Total.ToString(), row.labelsHolder, TotalColor, 0.3f);
-            yield return new WaitForSeconds(0.5f);
-            if (layout) layout.Reorder(rows.OrderByDescending(r => r.score.Total).Select(r => (RectTransform)r.transform).ToList(), 1f);
-            yield return new WaitForSeconds(1f);
-            yield return new WaitForSeconds(0.75f);
-            yield return new WaitForSeconds(2f);
-            root.SetActive(false);
-            yield return new WaitForSeconds(0.5f);
-            isCounting = false;
-            gm.OnScoreBoardDone();
         }
     }
 }
