@@ -21,6 +21,7 @@ namespace Game
         {
             LevelManager.instance.currentLevel = selectedLevel;
             if (GameManager.instance) GameManager.instance.SetState(GameManager.GameState.LOADING);
+            if (Menus.InGameMenu.instance) Menus.InGameMenu.instance.StartTransition(selectedLevel.name, Color.white, true, 0.5f, 1f, 0.5f);
             PlayerGhostUtils.LoadGameGhost(selectedLevel.name, result => LevelManager.instance.ghost = result.Item1 ? result.Item2 : null);
             LoadAsyncScene(selectedLevel.sceneName, () =>
             {
