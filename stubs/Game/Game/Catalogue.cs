@@ -29,14 +29,52 @@ namespace Game
         public static AudioClip MenuIntro, MenuLoop, Horn, Crash;
         public static Mesh Box, PreviewMesh;
 
-        // Stock levels: name, scene, difficulty, road surface, border surface, the tile codes of its road (the first is the start cap).
-        public static readonly (string name, string scene, int difficulty, string road, string[] tiles)[] StockLevels =
+        // Stock levels: name, scene, difficulty, road surface, the code of the straight tiles after the start cap R000B101,
+        // and the level's other tile codes (laid in a spare row beside the road, so other levels' routes can borrow them).
+        public static readonly (string name, string scene, int difficulty, string road, string line, string[] spares)[] StockLevels =
         {
-            ("Snake", "Snake", 1, "Asphalt", new[] { "R000B101", "R001B101", "R003B101", "R004B101", "R009B101", "R012B101", "R013B101", "R017B101", "R018B101" }),
-            ("Danibugne", "Danibugne", 2, "Sand", new[] { "R000B101", "R114B101", "R007B101", "R063B101", "R064B101", "R068B101", "R069B101", "R001B101" }),
-            ("Nice Ice", "NiceIce", 3, "Ice", new[] { "R000B101", "R063B101", "R152B101", "R016B020", "R153B101", "R064B101", "R001B101" }),
-            ("Umbrellas", "Umbrellas", 4, "Mud", new[] { "R000B101", "R162B101", "R163B101", "R165B101", "R164B101", "R166B101", "R001B101" }),
+            ("Snake", "Snake", 1, "Asphalt", "R001B101", new[] { "R003B101", "R004B101", "R009B101", "R012B101", "R013B101", "R017B101", "R018B101", "R021B101", "R024B101", "R052B101", "R053B101", "R163B101" }),
+            ("Danibugne", "Danibugne", 2, "Sand", "R001B101", new[] { "R114B101", "R007B101", "R063B101", "R064B101", "R068B101", "R069B101" }),
+            ("Nice Ice", "NiceIce", 3, "Ice", "R001B101", new[] { "R063B101", "R152B101", "R016B020", "R153B101", "R064B101" }),
+            ("Umbrellas", "Umbrellas", 4, "Mud", "R163B101", new[] { "R162B101", "R165B101", "R164B101", "R166B101" }),
         };
+
+        // Tile shapes by the first four characters of a code (tile-local metres, before the tile's (270, yaw, 0) turn):
+        // a straight runs from x = -length (entry, `rise` higher) to x = 0, 10 wide along y; a turn covers 10 x cells square.
+        static readonly Dictionary<string, (float length, float rise)> Straights = new Dictionary<string, (float, float)>
+            { ["R003"] = (10, 2), ["R004"] = (10, 5), ["R009"] = (20, 4), ["R012"] = (20, 5), ["R013"] = (20, 5), ["R063"] = (20, 9), ["R064"] = (20, 9) };
+        static readonly Dictionary<string, int> Turns = new Dictionary<string, int>
+            { ["R017"] = 1, ["R018"] = 2, ["R019"] = 2, ["R020"] = 2, ["R052"] = 2, ["R053"] = 2, ["R021"] = 3, ["R022"] = 3, ["R067"] = 3, ["R068"] = 3, ["R024"] = 4, ["R026"] = 4, ["R069"] = 4 };
+        static readonly Dictionary<string, Mesh[]> TileMeshes = new Dictionary<string, Mesh[]>();
+
+        // A code's footprint (metres) and meshes (tile-local, the tile is scaled 100): road, left border, right border.
+        public static (float length, float width, Mesh[] meshes) Tile(string code)
+        {
+            var key = code.Substring(0, 4);
+            var (length, rise) = Straights.TryGetValue(key, out var s) ? s : Turns.TryGetValue(key, out var c) ? (10f * c, 0f) : (10f, 0f);
+            float width = Turns.TryGetValue(key, out var cells) ? 10f * cells : 10f;
+            if (!TileMeshes.TryGetValue(key, out var meshes))
+                TileMeshes[key] = meshes = new[] { Slab(key, -length, 0f, width, rise, 0f, 0.5f), Slab(key + "BorderL", -length, -1f, 0f, rise + 1f, 1f, 1.5f),
+                    Slab(key + "BorderR", -length, width, width + 1f, rise + 1f, 1f, 1.5f) };
+            return (length, width, meshes);
+        }
+
+        // A slab over x in [x0, 0], y in [y0, y1] (metres, stored / 100), its top at z = topA at x0 and topB at 0, `thickness` deep.
+        static Mesh Slab(string name, float x0, float y0, float y1, float topA, float topB, float thickness)
+        {
+            var v = new List<Vector3>();
+            for (int i = 0; i < 8; i++)
+            {
+                float top = (i & 1) == 0 ? topA : topB;
+                v.Add(new Vector3((i & 1) == 0 ? x0 : 0f, (i & 2) == 0 ? y0 : y1, (i & 4) == 0 ? top - thickness : top) / 100f);
+            }
+            var mesh = new Mesh { name = name };
+            mesh.SetVertices(v);
+            mesh.SetTriangles(new List<int> { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }, 0);
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            return mesh;
+        }
 
         static bool built;
 
@@ -89,7 +127,7 @@ namespace Game
                     return r;
                 });
                 level.previewMeshes = new[] { new Level.LevelPreviewMesh(PreviewMesh, preview, new[] { Surfaces[l.road], Surfaces["Concrete"] }) };
-                level.surfaceTileCount = new List<Level.SurfaceCount> { new Level.SurfaceCount(Surfaces[l.road], l.tiles.Length), new Level.SurfaceCount(Surfaces["Concrete"], l.tiles.Length * 2) };
+                level.surfaceTileCount = new List<Level.SurfaceCount> { new Level.SurfaceCount(Surfaces[l.road], 8 + l.spares.Length), new Level.SurfaceCount(Surfaces["Concrete"], 2 * (8 + l.spares.Length)) };
                 Levels.Add(level);
             }
             BuildAffixes();

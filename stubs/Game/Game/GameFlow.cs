@@ -18,6 +18,8 @@ namespace Game
     public static class GameFlow
     {
         public static float DriveSpeed = 25f;
+        // The waypoints Race drives through (RoadPath by default); a test may set its own, e.g. a custom route's centre line.
+        public static Func<LevelDefinition, List<Vector3>> PathOf = RoadPath;
         public static int MaxFrames = 6000;
 
         static GameManager Gm => GameManager.instance;
@@ -107,18 +109,18 @@ namespace Game
             return GameManager.Players.Select(p => p.currentObstacle ? p.currentObstacle.description : null).ToList();
         }
 
-        // Every held card goes down on the road between start and finish, spread across it; then the countdown runs to the race.
+        // Every held card goes down on the road, spread along it and 3 m to either side; then the countdown runs to the race.
         public static List<Obstacle> Place()
         {
-            var level = LevelManager.instance.levelDefinition;
-            Vector3 start = level.startLine.transform.position, end = level.finishLine.transform.position;
+            var path = PathOf(LevelManager.instance.levelDefinition);
             var held = GameManager.Players.Where(p => p.currentObstacle).ToList();
             var placed = new List<Obstacle>();
             for (int i = 0; i < held.Count; i++)
             {
                 var o = held[i].currentObstacle;
-                var at = Vector3.Lerp(start, end, (i + 1f) / (held.Count + 1f));
-                o.transform.position = new Vector3(i % 2 == 0 ? -3f : 3f, 0f, at.z);
+                int at = Mathf.Clamp((i + 1) * path.Count / (held.Count + 1), 1, path.Count - 1);
+                var side = Vector3.Cross(Vector3.up, (path[at] - path[at - 1]).normalized);
+                o.transform.position = path[at] + side * (i % 2 == 0 ? -3f : 3f);
                 held[i].PlaceObstacle(o, false);
                 placed.Add(o);
             }
@@ -126,14 +128,31 @@ namespace Game
             return placed;
         }
 
-        // Drives every car from checkpoint to checkpoint to the finish by setting its sphere's velocity, until the race is over.
+        // The road's centre line: the centres of the level's tiles in order (borders left out) up to the one nearest the finish, then the finish line.
+        public static List<Vector3> RoadPath(LevelDefinition level)
+        {
+            var finish = level.finishLine.transform.position;
+            var path = level.tiles.Where(t => t && t.gameObject.activeInHierarchy && !(t.transform.parent && t.transform.parent.GetComponentInParent<World.LevelTileObject>()))
+                .Select(t => t.GetComponent<Renderer>() is { } r && r ? r.bounds.center : t.transform.position).ToList();
+            int last = path.Count == 0 ? -1 : path.IndexOf(path.OrderBy(p => (p - finish).sqrMagnitude).First());
+            path = path.Take(last + 1).ToList();
+            path.Add(finish);
+            return path;
+        }
+
+        // Drives every car along the road to the finish (through any checkpoint still missing) by setting its sphere's velocity, until the race is over.
         public static void Race(int maxFrames = 3600)
         {
             RunUntil(() => State == GameManager.GameState.Racing, 900);
+            path = PathOf(LevelManager.instance.levelDefinition);
+            progress.Clear();
             FrameDriver.FrameStarted += Drive;
             try { RunUntil(() => State != GameManager.GameState.Racing, maxFrames); }
             finally { FrameDriver.FrameStarted -= Drive; }
         }
+
+        static List<Vector3> path = new List<Vector3>();
+        static readonly Dictionary<PlayerData, int> progress = new Dictionary<PlayerData, int>();
 
         static void Drive()
         {
@@ -142,9 +161,13 @@ namespace Game
             foreach (var p in GameManager.Players)
             {
                 if (!p.controller || p.isDead.Value || p.finishedRace.Value) continue;
-                int next = p.passedCheckPoints.FindIndex(t => t == 0);
-                var target = next >= 0 && next < level.checkpoints.Count ? level.checkpoints[next].transform.position : level.finishLine.transform.position;
                 var body = p.controller.sphereRigidbody;
+                progress.TryGetValue(p, out int i);
+                while (i < path.Count - 1 && Vector3.ProjectOnPlane(path[i] - body.position, Vector3.up).magnitude < 4f) i++;
+                progress[p] = i;
+                var target = path[i];
+                int missing = p.passedCheckPoints.FindIndex(t => t == 0);
+                if (i == path.Count - 1 && missing >= 0 && missing < level.checkpoints.Count) target = level.checkpoints[missing].transform.position;
                 var flat = Vector3.ProjectOnPlane(target - body.position, Vector3.up);
                 body.velocity = flat.normalized * DriveSpeed + Vector3.up * body.velocity.y;
                 p.controller.accelerationInput = 1f;

@@ -174,65 +174,67 @@ namespace Game
             Ui<LobbyMenu>("Lobby", canvas.transform);
         }
 
-        // A straight road along +z: one 10 m tile per code, checkpoints on the way, the finish after the last tile.
-        static void BuildLevel((string name, string scene, int difficulty, string road, string[] tiles) level)
+        // A road tile: surface, mesh, renderer, collider (layer RoadCombined) and LevelTileObject.
+        static LevelTileObject TileObject(string name, Transform parent, Mesh mesh, Surface surface)
+        {
+            var go = Go(name, parent);
+            go.layer = Catalogue.RoadCombinedLayer;
+            go.AddComponent<SurfaceInfo>().surface = surface;
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>().sharedMaterial = surface.effects.material;
+            go.AddComponent<MeshCollider>();
+            var tile = go.AddComponent<LevelTileObject>();
+            tile.nonBatchedMesh = mesh;
+            return tile;
+        }
+
+        // A straight road along +z from the start cap R000B101 (z -10..0) over seven tiles to the finish (z 65); the level's other codes lie in a spare row at x 30. No checkpoint of its own: placed CheckpointGate cards register theirs.
+        static void BuildLevel((string name, string scene, int difficulty, string road, string line, string[] spares) level)
         {
             var road = Catalogue.Surfaces[level.road];
             var concrete = Catalogue.Surfaces["Concrete"];
-            var tileMesh = Catalogue.BoxMesh("RoadTile", new Vector3(0.1f, 0.1f, 0.005f));
-            var borderMesh = Catalogue.BoxMesh("BorderTile", new Vector3(0.01f, 0.1f, 0.01f));
             var def = Go("LevelDefinition").AddComponent<LevelDefinition>();
-            LevelTileObject Tile(string name, Transform parent, Vector3 position, Mesh mesh, Surface surface)
+            // A tile root named by its code, its pivot at `pivot`, turned (270, 270, 0): its road runs along +z from z - length to z, x from pivot.x to pivot.x + width.
+            void Tile(string code, Vector3 pivot)
             {
-                var go = Go(name, parent, position);
-                go.layer = Catalogue.RoadCombinedLayer;
-                go.AddComponent<SurfaceInfo>().surface = surface;
-                go.AddComponent<MeshFilter>().sharedMesh = mesh;
-                go.AddComponent<MeshRenderer>().sharedMaterial = surface.effects.material;
-                go.AddComponent<MeshCollider>();
-                var tile = go.AddComponent<LevelTileObject>();
-                tile.nonBatchedMesh = mesh;
-                return tile;
-            }
-            for (int i = 0; i < level.tiles.Length; i++)
-            {
-                var code = level.tiles[i];
-                var tile = Tile(code, null, new Vector3(0f, 0f, i * 10f), tileMesh, road);
-                tile.transform.localRotation = Quaternion.Euler(270f, 0f, 0f);
-                tile.transform.localScale = Vector3.one * 100f;
+                var (_, _, meshes) = Catalogue.Tile(code);
+                var root = TileObject(code, null, meshes[0], road);
+                root.transform.SetPositionAndRotation(pivot, Quaternion.Euler(270f, 270f, 0f));
+                root.transform.localScale = Vector3.one * 100f;
                 if (code.Substring(5).Contains("1"))
-                    foreach (var side in new[] { -1f, 1f })
-                        Tile(side < 0 ? "Border_L" : "Border_R", tile.transform, new Vector3(side * 0.055f, 0f, 0.005f), borderMesh, concrete);
+                {
+                    TileObject("Border_L", root.transform, meshes[1], concrete);
+                    TileObject("Border_R", root.transform, meshes[2], concrete);
+                }
             }
-            float end = level.tiles.Length * 10f - 5f;
-            var hull = Go("CollisionMesh", null, new Vector3(0f, -0.25f, end / 2f - 2.5f));
+            Tile("R000B101", new Vector3(-5f, 0f, 0f));
+            for (int i = 1; i < 8; i++) Tile(level.line, new Vector3(-5f, 0f, i * 10f));
+            float spare = 0f;
+            foreach (var code in level.spares)
+            {
+                var (length, _, _) = Catalogue.Tile(code);
+                Tile(code, new Vector3(30f, 0f, spare + length));
+                spare += length + 5f;
+            }
+            const float end = 65f;
+            var hull = Go("CollisionMesh", null, new Vector3(0f, -0.25f, 30f));
             hull.layer = Catalogue.RoadCombinedLayer;
-            hull.transform.localScale = new Vector3(10f, 0.5f, end + 5f);
+            hull.transform.localScale = new Vector3(10f, 0.5f, 80f);
             hull.AddComponent<MeshFilter>().sharedMesh = Catalogue.Box;
             hull.AddComponent<MeshCollider>();
 
-            def.startLine = Go("StartLine", null, Vector3.zero).AddComponent<StartLine>();
-            def.startLine.finishLineRootOffset = Go("FinishLineRootOffset", def.startLine.transform, new Vector3(0f, 0f, end)).transform;
+            // The start line stands on the start cap's pivot (the road's left edge, facing +z); spawns sit on the cap.
+            def.startLine = Go("StartLine", null, new Vector3(-5f, 0f, 0f)).AddComponent<StartLine>();
+            def.startLine.finishLineRootOffset = Go("FinishLineRootOffset", def.startLine.transform, new Vector3(5f, 0f, end)).transform;
             var spawner = Go("PlayerSpawner", def.startLine.transform).AddComponent<RandomPositionPlayerSpawner>();
-            spawner.SetSpawns(Enumerable.Range(0, 8).Select(i => Go("Spawn" + i, spawner.transform, new Vector3((i % 4 - 1.5f) * 2f, 0.5f, -1f - i / 4 * 3f)).transform));
-            spawner.timeTrialSpawn = Go("Spawn_TimeTrial", spawner.transform, new Vector3(0f, 0.5f, -1f)).transform;
+            spawner.SetSpawns(Enumerable.Range(0, 8).Select(i => Go("Spawn" + i, spawner.transform, new Vector3(5f + (i % 4 - 1.5f) * 2f, 0.5f, -2f - i / 4 * 3f)).transform));
+            spawner.timeTrialSpawn = Go("Spawn_TimeTrial", spawner.transform, new Vector3(5f, 0.5f, -3f)).transform;
             def.finishLine = Go("FinishLine", null, new Vector3(0f, 1f, end)).AddComponent<FinishLine>();
-            def.finishLine.startLineRootOffset = Go("StartLineRootOffset", def.finishLine.transform, new Vector3(0f, 0f, -end)).transform;
+            def.finishLine.startLineRootOffset = Go("StartLineRootOffset", def.finishLine.transform, new Vector3(-5f, -1f, -end)).transform;
             def.finishLine.snapShotPos = Go("SnapShotPos", def.finishLine.transform, new Vector3(0f, 5f, 10f)).transform;
             var finishTrigger = def.finishLine.gameObject.AddComponent<BoxCollider>();
             finishTrigger.isTrigger = true;
             finishTrigger.size = new Vector3(10f, 4f, 1f);
-            for (int i = 1; i <= 2; i++)
-            {
-                var cp = Go("CheckPoint" + i, null, new Vector3(0f, 1f, end * i / 3f)).AddComponent<CheckPoint>();
-                cp.index = i - 1;
-                cp.splitScreenGates = Go("SplitScreenGates", cp.transform);
-                var trigger = cp.gameObject.AddComponent<BoxCollider>();
-                trigger.isTrigger = true;
-                trigger.size = new Vector3(10f, 4f, 1f);
-                def.checkpoints.Add(cp);
-            }
-
             var obstacles = Go("ObstacleDefinition");
             obstacles.AddComponent<ObstacleManager>().allowedObstacleDescriptions = Catalogue.Cards.ToArray();
             var rules = obstacles.AddComponent<ObstacleLevelDefinition>();
@@ -276,7 +278,7 @@ namespace Game
             rush.SetActive(false);
             def.SetRushModeVisuals(rush.transform);
 
-            var podium = Go("EndGamePlatform", null, new Vector3(30f, 0f, end / 2f));
+            var podium = Go("EndGamePlatform", null, new Vector3(-30f, 0f, end / 2f));
             def.endGamePlatform = podium.AddComponent<EndGamePlatform>();
             def.endGamePlatform.podiumPositions = Enumerable.Range(0, 3).Select(i => Go("Podium" + (i + 1), podium.transform, new Vector3((i == 0 ? 0 : i == 1 ? -3 : 3), 3 - i, 0f)).transform).ToArray();
         }

@@ -124,12 +124,11 @@ namespace Game.Levels
 
         internal void SetRushModeVisuals(Transform visuals) => _rushModeEnvironmentBiome = visuals;
 
-        // Gathers the scene's tiles and checkpoints, maps each biome to its surface, shows the biome of the most common surface.
+        // Gathers the scene's tiles, maps each biome to its surface, shows the biome of the most common surface.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Init()
         {
             tiles = FindObjectsOfType<LevelTileObject>().Where(t => t.gameObject.scene == gameObject.scene).ToList();
-            if (checkpoints.Count == 0) checkpoints = FindObjectsOfType<CheckPoint>().Where(c => !c.GetComponentInParent<Obstacle>()).OrderBy(c => c.index).ToList();
             _environmentBiomes.Clear();
             for (int i = 0; i < environmentBiomes.Count; i++)
                 if (environmentBiomes[i] && environmentBiomes[i].matchingSurface)
