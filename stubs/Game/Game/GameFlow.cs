@@ -95,9 +95,10 @@ namespace Game
             return level;
         }
 
-        // Starts a game if none runs, then each player takes the first free card of the draft.
+        // Finishes a score board still counting, starts a game if none runs, then each player takes the first free card of the draft.
         public static List<ObstacleDescription> Draft()
         {
+            if (State == GameManager.GameState.POST_GAME || State == GameManager.GameState.CountdownToNextRound) ScoreBoard();
             if (State != GameManager.GameState.Selection) Gm.StartGame();
             var menu = ObstacleSelectionMenu.instance;
             foreach (var p in GameManager.Players)
