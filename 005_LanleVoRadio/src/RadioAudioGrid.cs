@@ -228,9 +228,9 @@ public sealed class RadioAudioGrid : GridUI
         TMP_Text text = Label(go.transform, item.label, 18);
         Place(text.rectTransform, Vector2.zero, new Vector2(1f, .3f), new Vector2(6f, 3f), new Vector2(-6f, 0f));
         text.alignment = TextAlignmentOptions.Center;
-        var button = go.GetComponent<Button>();
-        button.navigation = new Navigation { mode = Navigation.Mode.None };
-        button.onClick.AddListener(() => Activate(index));
+        var fallbackButton = go.GetComponent<Button>();
+        fallbackButton.navigation = new Navigation { mode = Navigation.Mode.None };
+        fallbackButton.onClick.AddListener(() => Activate(index));
     }
 
     private static Sprite RoundedBackground()
