@@ -60,7 +60,12 @@ namespace LanleVo.MoreMaps
         private static uint Adler32(byte[] data)
         {
             uint a = 1, b = 0;
-            foreach (var d in data) { a = (a + d) % 65521; b = (b + a) % 65521; }
+            // The sums are reduced every 5552 bytes, the most that cannot overflow 32 bits in between.
+            for (int i = 0; i < data.Length;)
+            {
+                for (int end = Math.Min(i + 5552, data.Length); i < end; i++) { a += data[i]; b += a; }
+                a %= 65521; b %= 65521;
+            }
             return (b << 16) | a;
         }
 

@@ -37,8 +37,8 @@ namespace UnityEngine
         public static event Action quitting;
 
         public static bool isPlaying => true;
-        // Stand-in only: set by Quit, for the host to read (the process is not ended).
-        public static bool quitRequested { get; private set; }
+        // Stand-in only: set by Quit, for the host to read (the process is not ended); a test host clears it to go on.
+        public static bool quitRequested { get; set; }
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
