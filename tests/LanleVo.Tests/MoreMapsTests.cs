@@ -195,15 +195,15 @@ namespace LanleVo.Tests
                 var v = Traverse.Create(launch.GetComponents<MonoBehaviour>().Single(b => b.GetType().Name == "CannonLaunch")).Field("velocity").GetValue<Vector3>();
                 Assert.Equal(60f, v.magnitude, 0.01f);
                 Assert.Equal(25f, Mathf.Asin(v.y / v.magnitude) * Mathf.Rad2Deg, 0.01f);
+                int mark = host.Log.Length;
                 foreach (var p in players) p.controller.sphereRigidbody.position = launch.position;
                 FrameDriver.Run(3);
                 Assert.True((v - players[0].controller.sphereRigidbody.velocity).magnitude < 1f);
-                Assert.Equal(0f, players[1].controller.sphereRigidbody.velocity.magnitude, 3);
-                var local = players[0].controller.sphereRigidbody;
-                local.velocity = Vector3.zero;
-                local.position = launch.position;
+                Assert.True(players[1].controller.gameObject.activeInHierarchy);
+                Assert.Equal(Vector3.zero, players[1].controller.sphereRigidbody.velocity);
+                players[0].controller.sphereRigidbody.position = launch.position;
                 FrameDriver.Run(3);
-                Assert.True(local.velocity.magnitude < 1f);
+                Assert.Single(LogSince(mark).Split('\n'), l => l.Contains("Cannon: fired"));
             }
         }
 
