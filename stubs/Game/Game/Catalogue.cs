@@ -27,6 +27,7 @@ namespace Game
         public static readonly List<ObstacleAffixDescription> Affixes = new List<ObstacleAffixDescription>();
         public static InputActionAsset Controls;
         public static AudioClip MenuIntro, MenuLoop, Horn, Crash;
+        public static Sounds.MusicTrack MenuTrack;
         public static Mesh Box, PreviewMesh;
 
         // Stock levels: name, scene, difficulty, road surface, the code of the straight tiles after the start cap R000B101,
@@ -135,6 +136,11 @@ namespace Game
             BuildControls();
             MenuIntro = Clip("music_menu_intro", 4f);
             MenuLoop = Clip("music_menu_loop", 8f);
+            // The menu's music track is an asset: one object for every visit of the menu.
+            MenuTrack = ScriptableObject.CreateInstance<Sounds.MusicTrack>();
+            MenuTrack.name = "MenuTrack";
+            MenuTrack.intro = MenuIntro;
+            MenuTrack.main = MenuLoop;
             Horn = Clip("horn_default", 0.5f);
             Crash = Clip("car_crash", 0.5f);
         }

@@ -146,15 +146,13 @@ namespace Game
             root.AddComponent<MainMenu>().versionLabel = Text("Version", canvas.transform, "v_1.0.3 WindowsPlayer");
             var camera = Go("MenuCamera", root.transform, new Vector3(0f, 2f, -10f)).AddComponent<Camera>();
             camera.gameObject.tag = "MainCamera";
+            Go("EventSystem", root.transform).AddComponent<UnityEngine.EventSystems.EventSystem>();
 
             var music = Go("Music", root.transform).AddComponent<SplitScreenAudioMusicPlayer>();
             music.mainAudioSource = Go("Main", music.transform).AddComponent<AudioSource>();
             music.secondaryAudioSource = Go("Secondary", music.transform).AddComponent<AudioSource>();
             music.mainAudioSource.playOnAwake = music.secondaryAudioSource.playOnAwake = false;
-            music.currentTrack = ScriptableObject.CreateInstance<MusicTrack>();
-            music.currentTrack.name = "MenuTrack";
-            music.currentTrack.intro = Catalogue.MenuIntro;
-            music.currentTrack.main = Catalogue.MenuLoop;
+            music.currentTrack = Catalogue.MenuTrack;
 
             var select = Ui<LevelSelect>("LevelSelect", canvas.transform);
             select.surfaceSprite = Ui<Image>("SurfaceSprite", select.transform);
