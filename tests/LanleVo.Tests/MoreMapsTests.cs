@@ -11,7 +11,6 @@ using UnityEngine;
 using World;
 using Xunit;
 using MoreMapsPlugin = LanleVo.MoreMaps.Plugin;
-using Object = UnityEngine.Object;
 
 namespace LanleVo.Tests
 {
