@@ -92,6 +92,8 @@ namespace LanleVo.Example
                 File.Copy(dll, Path.Combine(target, Path.GetFileName(dll)), true);
                 foreach (var data in Directory.GetDirectories(bin)) CopyTree(data, Path.Combine(target, Path.GetFileName(data)));
             }
+            // The example's kit maps (001's example: map folders that 007 loads) go to BepInEx/CustomMaps.
+            CopyTree(Path.Combine(RepoRoot, "example", "maps"), Path.Combine(Paths.BepInExRootPath, "CustomMaps"));
         }
 
         public void Run(TextReader input)

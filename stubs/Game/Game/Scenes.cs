@@ -246,7 +246,7 @@ namespace Game
                 return zone;
             }).ToArray();
 
-            var fog = Go("FogPlane", null, new Vector3(0f, -6.5f, end / 2f));
+            var fog = Go("FogPlane", def.transform, new Vector3(0f, -6.5f, end / 2f));
             fog.transform.localScale = new Vector3(400f, 0.01f, 400f);
             fog.AddComponent<MeshFilter>().sharedMesh = Catalogue.Box;
             def.fogPlane = fog.AddComponent<MeshRenderer>();
@@ -255,7 +255,7 @@ namespace Game
             Go("Gravity").AddComponent<GravityShapeInfinitePlane>();
             def.levelLighting = Go("LevelLighting").AddComponent<LevelLighting>();
             def.levelLighting.sun = def.levelLighting.gameObject.AddComponent<Light>();
-            var trails = Go("TrailsCamera", null, new Vector3(0f, 50f, end / 2f));
+            var trails = Go("TrailsCamera", def.transform, new Vector3(0f, 50f, end / 2f));
             trails.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             var trailCamera = trails.AddComponent<Camera>();
             trailCamera.orthographic = true;
@@ -270,6 +270,7 @@ namespace Game
                 var visuals = Go(biome.name + "EnvironmentBiomeVisuals", null, Vector3.zero);
                 visuals.AddComponent<EnvironmentBiomeVisuals>().biome = biome;
                 Catalogue.Part("tree", Go(biome.name + "props", visuals.transform, new Vector3(-12f, 0f, 20f)).transform, Vector3.up * 2f, new Vector3(1f, 4f, 1f), Catalogue.Materials["ToonWood"]);
+                Catalogue.Part("Mountain", visuals.transform, new Vector3(-80f, 10f, end / 2f), new Vector3(60f, 40f, 60f), Catalogue.Materials["ToonWhite"]);
                 def.environmentBiomes.Add(biome);
                 def.environmentBiomeVisuals.Add(visuals);
             }
