@@ -339,5 +339,89 @@ namespace LanleVo.Tests
             Drive(player, new Vector3(-16, 10.5f, 45));
             Assert.True(player.isDead.Value);
         }
+        // Movers in each mode, race changes from their race on, and a boost pad in the game's own (capped) way, over two races.
+        [Fact]
+        public void MoversRaceChangesAndCappedPadsFollowTheRaces()
+        {
+            var root = Root();
+            Write(root, "mk-race", Map(new { deathDepth = 10 }, new[] { "Sand", "Sand", "Sand", "Sand" },
+                Go("Pad", 30, 10.5f, 20, C("KitBoostPad", new { boostSpeed = 12, capAtBoostSpeed = true }), Trigger(4, 1, 4)),
+                Go("Shown", 30, 10, 40, C("KitRoundChange", new { kind = "Show", fromRace = 2 })),
+                Go("Hidden", 30, 10, 50, C("KitRoundChange", new { kind = "Hide", fromRace = 2 })),
+                Go("Melt", 30, 0, 0, C("KitRoundChange", new { kind = "Surface", surface = "Magma", fromRace = 2 }), Road("Lava", 60, new { surface = "Sand" })),
+                Go("Tide", 0, 0, 0, C("KitRoundChange", new { kind = "RaiseSea", fromRace = 1, risePerRace = 2, maxRise = 3 })),
+                Go("Ping", 40, 10, 0, C("KitMover", new { mode = "PingPong", period = 2, hold = 0, moveBy = new[] { 0, 0, 10 } })),
+                Go("Spin", 50, 10, 0, C("KitMover", new { mode = "Spin", rotateBy = new[] { 0, 90, 0 } })),
+                Go("Once", 60, 10, 0, C("KitMover", new { mode = "OnceAfter", startAfter = 1, duration = 1, moveBy = new[] { 0, 5, 0 } })),
+                Go("Loop", 70, 10, 0, C("KitMover", new { mode = "Loop", period = 2, hold = 0.5f, moveBy = new[] { 10, 0, 0 } }))));
+            Install(root);
+            var player = Play("mk-race");
+            const float sea = 9.5f - 10f; // deathDepth below the lowest road
+            string Lava() => At("Melt/Lava").GetComponent<SurfaceInfo>().surface.name;
+            GameFlow.Draft();
+            GameFlow.Place();
+            Assert.Equal((false, true, "Sand", 2f), (At("Shown").gameObject.activeSelf, At("Hidden").gameObject.activeSelf, Lava(), Def.fogPlane.transform.position.y - sea));
+            Assert.Equal(12f, Drive(player, new Vector3(30, 10.5f, 20), Vector3.zero).velocity.z, 2);
+            // Over 2.5 s: PingPong swings 0-10 m smoothly, Loop runs 0-10 m and jumps back, Spin turns 90 deg/s; OnceAfter rises 5 m from 1 s into the race.
+            Transform ping = At("Ping"), spin = At("Spin"), once = At("Once"), loop = At("Loop");
+            float pingMin = 10, pingMax = 0, pingStep = 0, loopMax = 0, loopDrop = 0;
+            for (int i = 0; i < 150; i++)
+            {
+                float z = ping.position.z, x = loop.position.x;
+                var turn = spin.rotation;
+                FrameDriver.Run(1);
+                (pingMin, pingMax, pingStep) = (Math.Min(pingMin, ping.position.z), Math.Max(pingMax, ping.position.z), Math.Max(pingStep, Math.Abs(ping.position.z - z)));
+                (loopMax, loopDrop) = (Math.Max(loopMax, loop.position.x - 70), Math.Max(loopDrop, x - loop.position.x));
+                Assert.Equal(1.5f, Quaternion.Angle(turn, spin.rotation), 1);
+            }
+            Assert.Equal(0f, pingMin, 2);
+            Assert.Equal(10f, pingMax, 2);
+            Assert.True(pingStep < 1f && loopMax > 9.9f && loopDrop > 9f, $"{pingStep} {loopMax} {loopDrop}");
+            var clock = Traverse.Create(Loader("RaceClock"));
+            float Since() => clock.Property("SinceStart").GetValue<float>();
+            Assert.True(GameFlow.RunUntil(() => Since() > 0.9f, 300));
+            Assert.Equal(10f, once.position.y, 2);
+            Assert.True(GameFlow.RunUntil(() => Since() > 2.1f, 300));
+            Assert.Equal(15f, once.position.y, 2);
+
+            GameFlow.Race();
+            GameFlow.ScoreBoard();
+            GameFlow.Draft();
+            GameFlow.Place();
+            Assert.Equal((true, false, "Magma", 3f), (At("Shown").gameObject.activeSelf, At("Hidden").gameObject.activeSelf, Lava(), Def.fogPlane.transform.position.y - sea));
+            Assert.Equal(10f, At("Once").position.y, 2);
+        }
+
+        // 001's example map is seasonal: the look follows the surface under the car.
+        [Fact]
+        public void SeasonsFollowTheSurfaceUnderTheCar()
+        {
+            var player = Play("Harbour Run");
+            Drive(player, new Vector3(0, 10.5f, 45), Vector3.zero, 60);
+            Assert.Equal("grass", Def.CurrentBiome.name);
+            Drive(player, new Vector3(0, 10.5f, 15), Vector3.zero, 60);
+            Assert.Equal("desert", Def.CurrentBiome.name);
+        }
+
+        [Fact]
+        public void ATilesSeasonWinsAndSeasonsEndWithFreeRoam()
+        {
+            var root = Root();
+            Write(root, "mk-seasons", Map(new { seasonalBiomes = true }, new object[] { "Dirt", new { surface = "Dirt", season = "Sand" }, "Ice", "Sand" }));
+            Install(root);
+            var player = Play("mk-seasons");
+            Assert.Equal("grass", Def.CurrentBiome.name);
+            Drive(player, new Vector3(0, 10.5f, 15), Vector3.zero, 60);
+            Assert.Equal("desert", Def.CurrentBiome.name);
+            Def.UpdateEnvironments();
+            Assert.Equal("desert", Def.CurrentBiome.name);
+            Drive(player, new Vector3(0, 10.5f, 25), Vector3.zero, 60);
+            Assert.Equal("desert", Def.CurrentBiome.name);
+            Drive(player, new Vector3(0, 10.5f, 5), Vector3.zero, 60);
+            Assert.Equal("grass", Def.CurrentBiome.name);
+            Drive(player, new Vector3(0, 10.5f, 15), Vector3.zero, 60);
+            GameFlow.Draft();
+            Assert.Equal("grass", Def.CurrentBiome.name);
+        }
     }
 }

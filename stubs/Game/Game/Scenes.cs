@@ -140,6 +140,8 @@ namespace Game
         {
             if (!GameManager.instance) BuildManagers();
             GameManager.instance?.SetState(GameManager.GameState.NULL);
+            // Back at the menu the game is over: no pending step (score board, next round) of the last game carries on.
+            GameManager.instance?.StopAllCoroutines();
             foreach (var p in GameManager.Players) if (p && p.controller) p.controller.gameObject.SetActive(false);
             var root = Go("MainMenu");
             var canvas = Ui<Canvas>("MainMenuCanvas", root.transform);
