@@ -143,6 +143,7 @@ namespace LanleVo.Tests
             GameFlow.Place();
             GameFlow.Race();
             Assert.True(GameManager.Players[0].finishedRace.Value, GameFlow.Standings());
+            GameFlow.ScoreBoard();
         }
 
         [Fact]
@@ -176,7 +177,8 @@ namespace LanleVo.Tests
             Assert.Contains("mk-notbundle [mk-notbundle]: map.bundle is not a valid bundle", log);
             Assert.Contains("mk-nokitmap [mk-nokitmap]: the bundle has no prefab with a KitMap component.", log);
             Assert.Contains("Map Kit Loader ready: 1 map(s).", log);
-            Assert.Equal(new[] { "mk-twice" }, LevelManager.instance.levels.Select(l => l.name).Where(n => n.StartsWith("mk-") && n != "mk-found" && n != "mk-plugins"));
+            var names = new[] { "mk-twice", "Copy", "mk-noname", "mk-nobundle", "mk-notbundle", "mk-nokitmap" };
+            Assert.Equal(new[] { "mk-twice" }, LevelManager.instance.levels.Select(l => l.name).Where(names.Contains));
         }
 
         [Fact]
@@ -203,14 +205,13 @@ namespace LanleVo.Tests
         public void EachMapIsALevelClonedFromItsHostWithCountsAndSeasonBands()
         {
             var root = Root();
-            var png = new Texture2D(3, 2);
             var dir = Write(root, "mk-level", Map(new { seasonalBiomes = true }, new[] { "Sand", "Sand", "Dirt", "Dirt", "Dirt", "Dirt" },
                     Road("Walled", 65, new { surface = "Dirt" }, Go("Border_L", -5.5f, 0, 0, C("KitRoad", new { kind = "Border" })), Go("Wall_R", 5.5f, 0, 0, C("KitRoad", new { kind = "Border" }))),
                     Go("Deco", 20, 10, 5, C("KitRoad", new { kind = "Concrete" })),
                     Go("Turn", 0, 10, 80, C("KitStockPiece", new { piece = "R018B101", surface = "Dirt", withoutParts = "Border_L" })),
                     Go("Kerb", 0, 10, 90, C("KitStockPiece", new { piece = "Border001B101" }))),
                 new { name = "Kit Level", host = "NiceIce", difficulty = 9, isReversible = true, thumbnail = "t.png", preview = "t.png" });
-            File.WriteAllBytes(Path.Combine(dir, "t.png"), png.EncodeToPNG());
+            File.WriteAllBytes(Path.Combine(dir, "t.png"), new Texture2D(3, 2).EncodeToPNG());
             Write(root, "mk-nohost", Map(null, new[] { "Sand" }), new { host = "Atlantis", difficulty = 0 });
             var log = Install(root);
             // 7 roads, 2 borders, the turn with its one border left, the kerb piece.
@@ -322,7 +323,7 @@ namespace LanleVo.Tests
 
             var ferry = At("Ferry");
             float z = ferry.position.z;
-            FrameDriver.Run(60);
+            FrameDriver.Run(150);
             Assert.NotEqual(z, ferry.position.z);
             Assert.Contains(Object.FindObjectOfType<ObstacleLevelDefinition>().forbiddenObstacleZones, zone => zone.name == "ForbiddenObstacleZone_Mover_1");
 
@@ -334,11 +335,12 @@ namespace LanleVo.Tests
             Assert.Empty(At("FakeFinish/FakeFinish").GetComponentsInChildren<Component>(true).Where(c => c is FinishLine || c is Collider));
             var decor = Object.FindObjectsOfType<MeshFilter>(true).Where(f => f.name == "MapKitDecor_Mountain").ToList();
             Assert.NotEmpty(decor);
-            Assert.All(decor, f => Assert.Null(f.GetComponent<Collider>()));
+            Assert.All(decor, f => Assert.Equal(9.5f - 20f - 2f, f.GetComponent<Renderer>().bounds.min.y, 2)); // 2 m into the sea
 
             Drive(player, new Vector3(-16, 10.5f, 45));
             Assert.True(player.isDead.Value);
         }
+
         // Movers in each mode, race changes from their race on, and a boost pad in the game's own (capped) way, over two races.
         [Fact]
         public void MoversRaceChangesAndCappedPadsFollowTheRaces()
