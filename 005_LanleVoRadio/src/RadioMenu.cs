@@ -27,9 +27,9 @@ public sealed class RadioMenu:MonoBehaviour{
   if(!RadioPlugin.Instance){Close();return;}
   if(!RadioOpen){Close();return;}
   if(!savedCursor){oldVisible=Cursor.visible;oldLock=Cursor.lockState;savedCursor=true;}Cursor.visible=true;Cursor.lockState=CursorLockMode.None;
-  // Rebuild when there is no window yet, or when there is no live owned driver (none yet, destroyed
-  // or lost ownership); Build then picks a valid owned driver again.
-  if(!root||!player||!player.IsOwner)Build();
+  // Rebuild when there is no window yet, when the shown driver was destroyed or lost ownership, or
+  // when a driver has joined since a build without one; Build then picks a valid owned driver again.
+  if(!root||(player is not null||RadioGame.Players.Any(p=>p&&p.IsOwner))&&!(player&&player.IsOwner))Build();
   var pad=Gamepad.current;
   // The close button is remembered in swallowCloseButton so BlockLobbyInput keeps swallowing it
   // until it is let go.

@@ -27,6 +27,7 @@ namespace Game
         public static readonly List<ObstacleAffixDescription> Affixes = new List<ObstacleAffixDescription>();
         public static InputActionAsset Controls;
         public static AudioClip MenuIntro, MenuLoop, Horn, Crash;
+        public static AudioClip RaceIntro, RaceLoop;
         public static Mesh Box, PreviewMesh;
 
         // Stock levels: name, scene, difficulty, road surface, the code of the straight tiles after the start cap R000B101,
@@ -137,6 +138,8 @@ namespace Game
             MenuLoop = Clip("music_menu_loop", 8f);
             Horn = Clip("horn_default", 0.5f);
             Crash = Clip("car_crash", 0.5f);
+            RaceIntro = Clip("music_race_intro", 2f);
+            RaceLoop = Clip("music_race_loop", 8f);
         }
 
         static void BuildAffixes()

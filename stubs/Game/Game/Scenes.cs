@@ -278,6 +278,16 @@ namespace Game
             rush.SetActive(false);
             def.SetRushModeVisuals(rush.transform);
 
+            // The race music: intro, then the loop.
+            var music = Go("Music").AddComponent<SplitScreenAudioMusicPlayer>();
+            music.mainAudioSource = Go("Main", music.transform).AddComponent<AudioSource>();
+            music.secondaryAudioSource = Go("Secondary", music.transform).AddComponent<AudioSource>();
+            music.mainAudioSource.playOnAwake = music.secondaryAudioSource.playOnAwake = false;
+            music.currentTrack = ScriptableObject.CreateInstance<MusicTrack>();
+            music.currentTrack.name = "RaceTrack";
+            music.currentTrack.intro = Catalogue.RaceIntro;
+            music.currentTrack.main = Catalogue.RaceLoop;
+
             var podium = Go("EndGamePlatform", null, new Vector3(-30f, 0f, end / 2f));
             def.endGamePlatform = podium.AddComponent<EndGamePlatform>();
             def.endGamePlatform.podiumPositions = Enumerable.Range(0, 3).Select(i => Go("Podium" + (i + 1), podium.transform, new Vector3((i == 0 ? 0 : i == 1 ? -3 : 3), 3 - i, 0f)).transform).ToArray();

@@ -10,6 +10,8 @@ using Menus.UI;
 using Player;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
 using World;
 
@@ -57,6 +59,27 @@ namespace Menus
         public UnlockablePlayerCustomizationSelector selector;
         public bool ready;
 
+        // The player's own device drives its slot: arrows / d-pad move in the grid, Q / E or the shoulders switch tabs,
+        // Enter / south selects, Space / start toggles ready, Escape / east held quits the lobby.
+        private void Update()
+        {
+            var lobby = LobbyMenu.instance;
+            var k = playerData ? playerData.device as Keyboard : null;
+            var g = playerData ? playerData.device as Gamepad : null;
+            if (!lobby || k == null && g == null) return;
+            ButtonControl Pick(Key key, ButtonControl pad) => k != null ? k[key] : pad;
+            var (right, left, up, down) = (Pick(Key.RightArrow, g?.dpad.right), Pick(Key.LeftArrow, g?.dpad.left), Pick(Key.UpArrow, g?.dpad.up), Pick(Key.DownArrow, g?.dpad.down));
+            if (right.wasPressedThisFrame || left.wasPressedThisFrame || up.wasPressedThisFrame || down.wasPressedThisFrame)
+                OnPlayerNavigate(new Vector2(right.ReadValue() - left.ReadValue(), up.ReadValue() - down.ReadValue()));
+            if (Pick(Key.Q, g?.leftShoulder).wasPressedThisFrame) OnPlayerNavigateTabs(-1);
+            if (Pick(Key.E, g?.rightShoulder).wasPressedThisFrame) OnPlayerNavigateTabs(1);
+            if (Pick(Key.Enter, g?.buttonSouth).wasPressedThisFrame) OnPlayerValidate();
+            if (Pick(Key.Space, g?.startButton).wasPressedThisFrame) lobby.ToggleReady(this);
+            var back = Pick(Key.Escape, g?.buttonEast);
+            if (back.isPressed) lobby.QuitLobbyStartedUpdate();
+            else if (back.wasReleasedThisFrame) lobby.quitHold = 0f;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnPlayerNavigate(Vector2 direction)
         {
@@ -66,15 +89,16 @@ namespace Menus
             else if (direction.x < -0.5f) grid.MoveLeft();
             else if (direction.y > 0.5f) grid.MoveUp();
             else if (direction.y < -0.5f) grid.MoveDown();
-            selector.UpdateGridHoveredView(grid);
         }
 
+        // A new tab shows its grid's hovered item.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnPlayerNavigateTabs(int direction)
         {
             if (!selector || selector.tabs.tabs.Length == 0) return;
             int n = selector.tabs.tabs.Length;
             selector.tabs.Select(((selector.tabs.CurrentTabIndex + direction) % n + n) % n);
+            selector.UpdateGridHoveredView(selector.GetGridFromTab(selector.tabs.CurrentTabIndex));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -40,9 +40,11 @@ namespace Player
             get => steerInput * 0.5f;
         }
 
-        // The horn follows the player's Honk action.
+        // The throttle follows the player's Accelerate action, the horn its Honk action.
         private void Start()
         {
+            var accelerate = player && player.inputs && player.inputs.actions ? player.inputs.actions.FindAction("Player/Accelerate") : null;
+            if (accelerate != null) { accelerate.performed += c => accelerationInput = 1f; accelerate.canceled += c => accelerationInput = 0f; }
             var honk = player && player.inputs && player.inputs.actions ? player.inputs.actions.FindAction("Player/Honk") : null;
             if (honk == null) return;
             honk.performed += SetHonk;
