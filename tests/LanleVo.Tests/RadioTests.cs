@@ -83,6 +83,7 @@ namespace LanleVo.Tests
             Assert.True(done());
         }
 
+        // A press for one frame; `frames` 2 lets an arrow go for a frame, so the window's held-key repeat does not wait.
         static void Tap(Key key, int frames = 1) { InputDriver.Tap(key); FrameDriver.Run(frames); }
 
         static PlayerData MenuLobby(int local, int remote = 0)
@@ -94,6 +95,7 @@ namespace LanleVo.Tests
         // A lobby, the chosen song, and on to the race of the first round.
         static PlayerData Race(string song, int remote = 0)
         {
+            if (GameManager.instance.State == GameManager.GameState.POST_GAME) GameFlow.ScoreBoard();
             var p = MenuLobby(1, remote);
             Call(Radio, "Choose", p, song == null ? "" : Hash(song));
             GameFlow.LoadLevel("Snake");
@@ -168,7 +170,8 @@ namespace LanleVo.Tests
         {
             Assert.Equal("Missing or incomplete WAV samples", Assert.Throws<InvalidDataException>(() => PcmWave.Decode(Wav(new short[] { 1, 2, 3 }, 2))).Message);
             var wave = PcmWave.Decode(Wav(new short[] { short.MinValue, 16384 }, 2));
-            Assert.Equal((2, 8000, new[] { -1f, 0.5f }), (wave.channels, wave.rate, wave.samples));
+            Assert.Equal((2, 8000), (wave.channels, wave.rate));
+            Assert.Equal(new[] { -1f, 0.5f }, wave.samples);
 
             var files = typeof(RadioPlugin).Assembly.GetType("LanleVo.Radio.RadioAudioFiles");
             string dir = Directory.CreateTempSubdirectory("radio-").FullName, wav = Path.Combine(dir, "a.wav"), ogg = Path.Combine(dir, "a.ogg");
@@ -202,7 +205,7 @@ namespace LanleVo.Tests
             Assert.Equal("♫  NOW PLAYING\nSong v1.2", popup.text);
 
             InputDriver.Release(Key.UpArrow);
-            FrameDriver.Run(2);
+            FrameDriver.Run(8);
             Assert.All(Sources(radio), s => Assert.False(s.isPlaying));
             Set("Local Radio", "Player0PlaybackMode", 1);
             FrameDriver.Run(8);
@@ -219,6 +222,7 @@ namespace LanleVo.Tests
             FrameDriver.Run(2);
             Assert.False(Audio("Accelerator radio 0"));
             Assert.All(music, s => Assert.False(s.mute));
+            GameFlow.ScoreBoard();
         }
 
         [Fact]
@@ -248,6 +252,7 @@ namespace LanleVo.Tests
             Call(Radio, "ChooseHorn", p, Hash("Toot.wav", "hornTracks"));
             Call(Radio, "SetOwnHornVolume", p, 80);
             GameFlow.LoadLevel("Snake");
+            FrameDriver.Run(1); // the cars start
             Until(() => Clip("Toot.wav", "hornTracks"));
             var gameHorn = p.controller.hornSource;
 
@@ -337,18 +342,18 @@ namespace LanleVo.Tests
             Assert.Equal(new[] { "stock", Hash("One.wav"), Hash("Two.wav"), "settings", "preview", "refresh" },
                 grid.GetComponentsInChildren<UnityEngine.UI.Button>().Select(b => b.name[7..]));
 
-            Tap(Key.RightArrow);
+            Tap(Key.RightArrow, 2);
             Tap(Key.Enter);
             Assert.Equal(Hash("One.wav"), Call(Radio, "Hash", p));
             Until(() => Named("Local audio preview") is { } g && g.GetComponent<AudioSource>().isPlaying);
             FrameDriver.RunSeconds(3.1f);
             Assert.Null(Named("Local audio preview"));
 
-            Tap(Key.LeftArrow);
-            Tap(Key.DownArrow);
+            Tap(Key.LeftArrow, 2);
+            Tap(Key.DownArrow, 2);
             Tap(Key.Enter);
-            Tap(Key.RightArrow);
-            Tap(Key.RightArrow);
+            Tap(Key.RightArrow, 2);
+            Tap(Key.RightArrow, 2);
             Tap(Key.Enter);
             Assert.Matches(@"\[Local Radio\][^\[]*Player0Volume = 40", File.ReadAllText(Plugin.Config.ConfigFilePath));
             InputDriver.Tap(Gamepad.current.rightShoulder);
@@ -393,11 +398,11 @@ namespace LanleVo.Tests
             Tap(Key.E);
             Assert.Equal(1, selector.tabs.CurrentTabIndex);
             Assert.True(selector.tabs.tabs[1].root.activeInHierarchy);
-            Tap(Key.RightArrow);
+            Tap(Key.RightArrow, 2);
             Tap(Key.Enter);
             Assert.Equal(Hash("Garage.wav"), Call(Radio, "Hash", p));
             Tap(Key.E);
-            Tap(Key.RightArrow);
+            Tap(Key.RightArrow, 2);
             selector.LockView(false);
             Tap(Key.Enter);
             Assert.Equal("", Call(Radio, "SelectedHornHash", p));

@@ -32,8 +32,9 @@ namespace Game
 
         public static void MainMenu()
         {
+            int frame = Time.frameCount; // the load happens at the next frame, even from the main menu
             UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
-            RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu", 10);
+            RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu" && Time.frameCount > frame, 10);
         }
 
         // A hosted session with `localPlayers` on this machine (keyboard, then pads) and `remotePlayers` connected clients.
