@@ -336,6 +336,9 @@ namespace LanleVo.Tests
             var slot = Object.FindObjectsOfType<PlayerInLobby>().Single(s => s.playerData == p);
             Call(Radio, "Choose", p, "");
             Call(Radio, "SetVolume", p, 35);
+            Set("Local Radio", "Player0PlaybackMode", 0);
+            Set("Local Radio", "Player0PlaylistMode", 0);
+            Set("Local Radio", "Player0Resume", 1);
             Tap(Key.F8);
             var grid = Object.FindObjectOfType<RadioAudioGrid>();
             Assert.Equal("Radio and Horn window", grid.transform.parent.parent.name);
@@ -354,8 +357,17 @@ namespace LanleVo.Tests
             Tap(Key.Enter);
             Tap(Key.RightArrow, 2);
             Tap(Key.RightArrow, 2);
-            Tap(Key.Enter);
-            Assert.Matches(@"\[Local Radio\][^\[]*Player0Volume = 40", File.ReadAllText(Plugin.Config.ConfigFilePath));
+            Tap(Key.Enter); // volume +5
+            Tap(Key.DownArrow, 2);
+            Tap(Key.RightArrow, 2);
+            Tap(Key.Enter); // playback mode
+            Tap(Key.RightArrow, 2);
+            Tap(Key.Enter); // playlist mode
+            Tap(Key.RightArrow, 2);
+            Tap(Key.RightArrow, 2);
+            Tap(Key.Enter); // resume / restart
+            var cfg = File.ReadAllText(Plugin.Config.ConfigFilePath);
+            Assert.All(new[] { "Player0Volume = 40", "Player0PlaybackMode = 1", "Player0PlaylistMode = 1", "Player0Resume = 0" }, l => Assert.Contains(l, cfg[cfg.IndexOf("[Local Radio]")..]));
             InputDriver.Tap(Gamepad.current.rightShoulder);
             FrameDriver.Run(1);
             Assert.Contains(Object.FindObjectOfType<RadioAudioGrid>().GetComponentsInChildren<TMP_Text>(), t => t.text == "Normal game horn");
@@ -371,6 +383,15 @@ namespace LanleVo.Tests
             FrameDriver.Run(2);
             Tap(Key.Space);
             Assert.True(slot.ready);
+        }
+
+        [Fact]
+        public void GridMovesClampAndKeepTheColumnOrFallBackToTheLastItem()
+        {
+            var rules = typeof(RadioPlugin).Assembly.GetType("LanleVo.Radio.RadioUiRules");
+            int Move(int index, int count, int dx, int dy) => (int)Call(rules, "Move", index, count, 3, dx, dy);
+            Assert.Equal(new[] { 6, 5, 3, 0, 6, 0 }, new[] { Move(4, 7, 0, 1), Move(2, 7, 0, 1), Move(2, 7, 1, 0), Move(0, 7, -1, 0), Move(6, 7, 1, 0), Move(5, 0, 1, 0) });
+            Assert.IsType<ArgumentOutOfRangeException>(Assert.Throws<TargetInvocationException>(() => Call(rules, "Move", 0, 7, 0, 1, 0)).InnerException);
         }
 
         [Fact]
