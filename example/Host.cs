@@ -75,7 +75,7 @@ namespace LanleVo.Example
         }
 
         // BepInEx/{plugins,patchers,config,CustomMaps} and Managed; each built part's DLL with the data
-        // folders of its bin under plugins/NNN_Name/, or under patchers/ for a preloader patcher.
+        // folders and pictures of its bin under plugins/NNN_Name/, or under patchers/ for a preloader patcher.
         public void LayOut()
         {
             Paths.SetGameRootPath(GameRoot);
@@ -90,6 +90,7 @@ namespace LanleVo.Example
                 string target = IsPatcher(dll) ? Paths.PatcherPluginPath : Path.Combine(Paths.PluginPath, folder);
                 Directory.CreateDirectory(target);
                 File.Copy(dll, Path.Combine(target, Path.GetFileName(dll)), true);
+                foreach (var art in Directory.GetFiles(bin, "*.png")) File.Copy(art, Path.Combine(target, Path.GetFileName(art)), true);
                 foreach (var data in Directory.GetDirectories(bin)) CopyTree(data, Path.Combine(target, Path.GetFileName(data)));
             }
         }

@@ -110,20 +110,24 @@ namespace Game
             return GameManager.Players.Select(p => p.currentObstacle ? p.currentObstacle.description : null).ToList();
         }
 
-        // Every held card goes down on the road, spread along it and 3 m to either side; then the countdown runs to the race.
+        // Every held card goes down on the road, spread along it and 3 m to either side (a card handed over while placing, one
+        // step further on); then the countdown runs to the race.
         public static List<Obstacle> Place()
         {
             var path = PathOf(LevelManager.instance.levelDefinition);
-            var held = GameManager.Players.Where(p => p.currentObstacle).ToList();
             var placed = new List<Obstacle>();
-            for (int i = 0; i < held.Count; i++)
+            for (int pass = 0; pass < 3; pass++)
             {
-                var o = held[i].currentObstacle;
-                int at = Mathf.Clamp((i + 1) * path.Count / (held.Count + 1), 1, path.Count - 1);
-                var side = Vector3.Cross(Vector3.up, (path[at] - path[at - 1]).normalized);
-                o.transform.position = path[at] + side * (i % 2 == 0 ? -3f : 3f);
-                held[i].PlaceObstacle(o, false);
-                placed.Add(o);
+                var held = GameManager.Players.Where(p => p.currentObstacle).ToList();
+                for (int i = 0; i < held.Count; i++)
+                {
+                    var o = held[i].currentObstacle;
+                    int at = Mathf.Clamp((i + 1) * path.Count / (held.Count + 1) + pass, 1, path.Count - 1);
+                    var side = Vector3.Cross(Vector3.up, (path[at] - path[at - 1]).normalized);
+                    o.transform.position = path[at] + side * (i % 2 == 0 ? -3f : 3f);
+                    o.ForcePlaceObstacle();
+                    placed.Add(o);
+                }
             }
             RunUntil(() => State == GameManager.GameState.Racing, 900);
             return placed;

@@ -55,10 +55,11 @@ namespace Obstacles
             if (inScene && level && !level.inSceneObstacles.Contains(this)) level.inSceneObstacles.Add(this);
         }
 
+        // The owner's bookkeeping, then the obstacle goes down (the server's part in the game) even when that was skipped.
         public void ForcePlaceObstacle()
         {
             if (playerInfos && playerInfos.currentObstacle == this) playerInfos.PlaceObstacle(this, false);
-            else OnPlace(false);
+            if (state != ObstacleState.Placed) OnPlace(false);
         }
 
         public void SetObstacleColors(Color primary, Color secondary)

@@ -47,9 +47,9 @@ namespace Obstacles
             o.playerInfos = playerData;
             o.playerInfosIndex.Value = playerData ? playerData.playerIndex.Value : -1;
             o.affixIndex.Value = affixIndex;
+            if (!inScene && playerData) playerData.BindToObstacle(o);
             o.NetworkObject.Spawn();
             if (inScene) o.OnPlace(true);
-            else if (playerData) playerData.BindToObstacle(o);
             return o;
         }
 

@@ -85,6 +85,8 @@ namespace Obstacles
             if (counterNegativeVelocity && into < 0f) v -= normal * into;
             body.velocity = v + normal * (Mathf.Abs(into) * bounceFactor);
         }
+
+        private void OnCollisionEnter(Collision collision) => OnTriggerEnter(collision.collider);
     }
 
     public class AccelerationZone : Zone

@@ -45,7 +45,7 @@ namespace Player
         private void Update()
         {
             var place = currentObstacle && inputs && inputs.actions ? inputs.actions.FindAction("ObstaclePlacement/Place") : null;
-            if (place != null && place.WasPressedThisFrame()) PlaceObstacle(currentObstacle, false);
+            if (place != null && place.WasPressedThisFrame()) currentObstacle.ForcePlaceObstacle();
         }
 
         // One zero (not passed) per checkpoint of the level.
