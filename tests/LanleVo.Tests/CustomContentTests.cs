@@ -76,9 +76,27 @@ namespace LanleVo.Tests
 
         static Transform Part(Component o, string name) => o.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
         static bool Has(Component o, string type) => o.GetComponentsInChildren<Component>(true).Any(c => c.GetType().Name == type);
-        static string Key(ObstacleDescription d) => d.id + "/" + d.name;
+        static string CardKey(ObstacleDescription d) => d.id + "/" + d.name;
         static string[] Roll(int n) => ObstacleManager.instance.GetRandomObstaclesDescriptions(false, n).Item1.Select(c => c.Item2 ? c.Item2.name : "-").ToArray();
         string LogSince(int mark) => host.Log[mark..];
+
+        static byte[] Trigger(ulong id, int channel) => Message(w =>
+        {
+            float zero = 0f;
+            w.WriteValueSafe(in id);
+            w.WriteValueSafe(in channel);
+            for (int i = 0; i < 3; i++) w.WriteValueSafe(in zero);
+        });
+
+        static string[] Strings(FastBufferReader r, int count)
+        {
+            var list = new string[count];
+            for (int i = 0; i < count; i++) r.ReadValueSafe(out list[i]);
+            return list;
+        }
+
+        static bool Shut(Obstacle trap) => Quaternion.Angle(Part(trap, "Hinge_Motion").localRotation, Quaternion.Euler(-175f, 0f, 0f)) < 1f;
+        static ulong[] SentTo(string name) => NetworkDriver.Outbox.Where(m => m.name == name).Select(m => m.to).ToArray();
 
         static byte[] Message(Action<FastBufferWriter> write)
         {
@@ -225,9 +243,10 @@ namespace LanleVo.Tests
                 ("BabyOil", new(0f, 0.5f, -4f), new(0f, 0f, 15f), 0f, () => car.CurrentSurface.name == "GoodCards_Oil" && Object.FindObjectsOfType<MeshRenderer>().Any(r => r.name == "GoodCards_OilDrop")),
                 ("Vacuum", new(0f, 0.5f, -6f), Vector3.zero, 0f, () => Near(body.velocity.z, -40f)),
                 ("Slingshot", new(0f, 0.5f, -3f), new(0f, 0f, 12f), 0f, () => body.velocity.z < -14f),
-                ("Mousetrap", new(0f, 0.5f, 2.3f), Vector3.zero, 0f, () => Quaternion.Angle(Part(o, "Hinge_Motion").localRotation, Quaternion.Euler(-175f, 0f, 0f)) < 1f),
                 ("ReverseRoad", new(0f, 0.5f, -5f), Vector3.zero, 0f, () => car.Steer == -1f && car.AirSteer == -0.5f),
+                ("ShockMine", new(0f, 0.5f, 0f), Vector3.zero, 0f, () => !o && body.velocity.y > 10f),
                 ("LegoBrick", new(0f, 0.5f, 0f), Vector3.zero, 0f, () => p.isDead.Value),
+                ("Mousetrap", new(0f, 0.5f, 2.3f), Vector3.zero, 0f, () => Shut(o)),
                 ("MagnifyingGlass", new(0f, 1f, 0f), Vector3.zero, 1f, () => Near(car.scaleModifier, 2.2f) && Near(car.car.localScale.x, 2.2f) && Near(car.floorRaycastDistance, 2.64f)),
             };
             car.steerInput = 1f;
@@ -246,6 +265,291 @@ namespace LanleVo.Tests
             FrameDriver.RunSeconds(1.5f, 0.1f);
             Assert.True(car.scaleModifier == 1f && Near(car.floorRaycastDistance, 1.2f));
             Assert.Contains("Vacuum: spat out Player 1", host.Log);
+            Assert.Matches(@"BurstEffect: Pea \(\d+\) used up", host.Log);
+        }
+
+        [Fact]
+        public void ZonesLeaveCarsAloneInHandAndBelowTheirThresholds()
+        {
+            var p = Level();
+            var body = p.controller.sphereRigidbody;
+            var held = Card("WhoopeeCushion").Spawn(p, Spot, Quaternion.identity, Vector3.one, false, 0);
+            Enter(p, Spot + new Vector3(0f, 0.5f, 0f), Vector3.zero, 0.1f);
+            Assert.Equal(Vector3.zero, body.velocity);
+            ObstacleManager.Delete(held);
+            foreach (var (card, v) in new[] { ("SpeedBump", 10f), ("WindTunnel", 35f), ("ShockMine", 0f) })
+            {
+                Enter(p, Spot + Vector3.back * 30f, Vector3.zero, 0f);
+                var o = Put(Card(card), p, Spot);
+                Enter(p, Spot + new Vector3(0f, 0.5f, -0.5f), new Vector3(0f, 0f, v), 0.1f);
+                Assert.Equal(new Vector3(0f, 0f, v), body.velocity);
+                ObstacleManager.Delete(o);
+            }
+        }
+
+        [Fact]
+        public void MarkersOfOtherCardsAndUnknownSlotsAreLeftAlone()
+        {
+            var p = Level();
+            int mark = host.Log.Length;
+            var crate = Put(Vanilla("Crate"), p, Spot, -1000);
+            var pea = Put(Vanilla("Pea"), p, Spot + Vector3.right * 10f, -100900);
+            Assert.False(Has(crate, "CustomObstacleTag") || Has(pea, "CustomObstacleTag"));
+            Assert.True(Part(crate, "Body").GetComponent<Collider>());
+            Assert.Contains("Crate has a negative affixIndex (-1000) but isn't BumperPillar's carrier (Pea)", LogSince(mark));
+            Assert.Contains("carries marker -100900 for unknown slot 999", LogSince(mark));
+        }
+
+        [Fact]
+        public void APlacedToiletHandsItsOwnerTheSewerExitAndFlushesCarsOutOfIt()
+        {
+            var p = Level();
+            int mark = host.Log.Length;
+            using (With("Debug", "ForceCard", "Toilet"))
+                GameFlow.Draft();
+            var toilet = p.currentObstacle;
+            toilet.transform.position = Spot + Vector3.back * 30f;
+            InputDriver.Tap(Key.Enter);
+            FrameDriver.Run(2);
+            var exit = p.currentObstacle;
+            Assert.Equal((Obstacle.ObstacleState.Placed, "CustomContent_SewerExit"), (toilet.state, exit.description.name));
+            Assert.Contains("Toilet: handed Player 1 a Sewer Exit to place", LogSince(mark));
+            Assert.Contains("Toilet: camera moved to Player 1's Sewer Exit", LogSince(mark));
+            exit.transform.position = Spot;
+            InputDriver.Tap(Key.Enter);
+            Assert.True(GameFlow.RunUntil(() => GameManager.IsRacing, 600));
+            Enter(p, toilet.transform.position + Vector3.up * 0.5f, Vector3.zero, 0.4f);
+            Assert.Contains("Toilet: flushed Player 1 to Pea", LogSince(mark));
+            Assert.True((p.controller.sphereRigidbody.position - new Vector3(0f, 2.5f, 53.5f)).magnitude < 3f);
+        }
+
+        [Fact]
+        public void AToiletPlacedOffTurnDropsItsExitAndWithoutOneFlushesToTheLastCheckpoint()
+        {
+            var p = Level();
+            int mark = host.Log.Length;
+            var toilet = Put(Card("Toilet"), p, Spot + Vector3.back * 30f);
+            var exit = ObstacleManager.AllObstacles.Single(o => o.description == Card("SewerExit"));
+            Assert.Contains("Toilet: dropped a placed Sewer Exit for Player 1", LogSince(mark));
+            Assert.Equal((Obstacle.ObstacleState.Placed, 38f), (exit.state, exit.transform.position.z));
+            ObstacleManager.Delete(exit);
+            var gate = (ObstacleCheckpoint)Put(Vanilla("CheckpointGate"), p, Spot);
+            FrameDriver.Run(1);
+            p.passedCheckPoints[0] = 1;
+            Enter(p, toilet.transform.position + Vector3.up * 0.5f, Vector3.zero, 0.4f);
+            Assert.True((p.controller.sphereRigidbody.position - gate.checkPoint.transform.position - Vector3.up * 2f).magnitude < 1f);
+        }
+
+        [Fact]
+        public void AToiletWhoseExitNeverComesEndsItsOwnersTurn()
+        {
+            var p = Level();
+            using (With("Debug", "ForceCard", "Toilet"))
+                GameFlow.Draft();
+            int mark = host.Log.Length;
+            p.PlaceObstacle(p.currentObstacle, false);
+            FrameDriver.RunSeconds(1f);
+            Assert.False(p.placedObstacle.Value);
+            FrameDriver.RunSeconds(5.5f);
+            Assert.True(p.placedObstacle.Value);
+            Assert.Contains("Toilet: no Sewer Exit arrived for Player 1; ending their turn", LogSince(mark));
+        }
+
+        [Fact]
+        public void TheHostSendsItsCatalogAndLeavesOutCardsAClientLacks()
+        {
+            Level();
+            int mark = host.Log.Length;
+            try
+            {
+                NetworkDriver.Outbox.Clear();
+                NetworkDriver.ConnectClient(5);
+                FrameDriver.Run(1);
+                var r = new FastBufferReader(NetworkDriver.Outbox.Single(m => m.name == "LanleVo.GoodCards.Catalog" && m.to == 5).bytes, Allocator.Temp);
+                r.ReadValueSafe(out string version);
+                r.ReadValueSafe(out int count);
+                var keys = Strings(r, count);
+                r.ReadValueSafe(out int surfaces);
+                Assert.Equal("0.2.0", version);
+                Assert.Equal(ObstacleManager.instance.allowedObstacleDescriptions.Select(CardKey), keys);
+                Assert.Equal(SurfaceManager.instance.surfaces.Select(s => s.name), Strings(r, surfaces));
+
+                var missing = keys.Where(k => k.Contains("/CustomContent_") && !k.EndsWith("_LongRoad")).ToList();
+                NetworkDriver.Deliver("LanleVo.GoodCards.CatalogReply", 5, Message(w =>
+                {
+                    w.WriteValueSafe("0.2.0");
+                    w.WriteValueSafe(missing.Count);
+                    foreach (var k in missing) w.WriteValueSafe(k);
+                }));
+                using (With("Draft", "CustomCardChance", 1f))
+                    Assert.All(Roll(4), n => Assert.Equal("CustomContent_LongRoad", n));
+                NetworkDriver.Deliver("LanleVo.GoodCards.CatalogReply", 5, Message(w => { w.WriteValueSafe("0.1.0"); w.WriteValueSafe(0); }));
+                Assert.Contains("CatalogSync: player 5 has Good Cards 0.1.0, you have 0.2.0", LogSince(mark));
+                using (With("Draft", "CustomCardChance", 1f))
+                    Assert.Contains(Roll(4), n => n != "CustomContent_LongRoad");
+
+                NetworkDriver.ConnectClient(6);
+                FrameDriver.RunSeconds(14f, 0.5f);
+                Assert.DoesNotContain("player 6 never answered", LogSince(mark));
+                FrameDriver.RunSeconds(1.5f, 0.5f);
+                Assert.Contains("CatalogSync: player 6 never answered", LogSince(mark));
+                using (With("Draft", "CustomCardChance", 1f))
+                    Assert.DoesNotContain(Roll(4), n => n.StartsWith("CustomContent_"));
+            }
+            finally
+            {
+                NetworkDriver.DisconnectClient(5);
+                NetworkDriver.DisconnectClient(6);
+                FrameDriver.Run(1);
+            }
+        }
+
+        [Fact]
+        public void AClientPutsItsListsInTheHostsOrderWithMissingCardPlaceholders()
+        {
+            Level();
+            var manager = ObstacleManager.instance;
+            var (cards, roads) = (manager.allowedObstacleDescriptions, SurfaceManager.instance.surfaces);
+            try
+            {
+                NetworkManager.Singleton.Shutdown();
+                NetworkDriver.StartClient(3);
+                FrameDriver.Run(1);
+                var hostCards = cards.Reverse().Select(CardKey).Prepend("00000000-0000-0000-0000-0000000000aa/HostOnlyCard").ToList();
+                NetworkDriver.Outbox.Clear();
+                NetworkDriver.Deliver("LanleVo.GoodCards.Catalog", 0, Message(w =>
+                {
+                    w.WriteValueSafe("0.2.0");
+                    w.WriteValueSafe(hostCards.Count);
+                    foreach (var k in hostCards) w.WriteValueSafe(k);
+                    w.WriteValueSafe(roads.Length);
+                    foreach (var s in roads.Reverse()) w.WriteValueSafe(s.name);
+                }));
+                var now = manager.allowedObstacleDescriptions;
+                Assert.Equal(("GoodCards_Missing_HostOnlyCard", 0, "Missing card"), (now[0].name, now[0].maxQuantity, now[0].displayName.GetLocalizedString()));
+                Assert.Equal(cards.Reverse(), now.Skip(1));
+                Assert.Equal(roads.Reverse(), SurfaceManager.instance.surfaces);
+                var (_, to, bytes) = NetworkDriver.Outbox.Single(m => m.name == "LanleVo.GoodCards.CatalogReply");
+                var r = new FastBufferReader(bytes, Allocator.Temp);
+                r.ReadValueSafe(out string version);
+                r.ReadValueSafe(out int count);
+                Assert.Equal((0ul, "0.2.0"), (to, version));
+                Assert.Equal(new[] { hostCards[0] }, Strings(r, count));
+            }
+            finally
+            {
+                NetworkManager.Singleton.Shutdown();
+                NetworkDriver.StartHost();
+                manager.allowedObstacleDescriptions = cards;
+                SurfaceManager.instance.surfaces = roads;
+            }
+        }
+
+        [Fact]
+        public void APlatesChannelFiresLocallyAndTheHostRelaysIt()
+        {
+            var p = Level();
+            try
+            {
+                NetworkDriver.ConnectClient(1);
+                NetworkDriver.ConnectClient(2);
+                var trap = Put(Card("Mousetrap"), p, Spot);
+                var other = Put(Card("Mousetrap"), p, Spot + Vector3.right * 20f);
+                NetworkDriver.Outbox.Clear();
+                Enter(p, Spot + new Vector3(0f, 0.5f, 2.3f), Vector3.zero, 0.3f);
+                Assert.True(Shut(trap) && !Shut(other));
+                Assert.Equal(new ulong[] { 1, 2 }, SentTo("LanleVo.CustomContent.Trigger"));
+                Assert.Equal(Trigger(trap.NetworkObjectId, 0), NetworkDriver.Outbox.First(m => m.name == "LanleVo.CustomContent.Trigger").bytes);
+
+                NetworkDriver.Outbox.Clear();
+                NetworkDriver.Deliver("LanleVo.CustomContent.Trigger", 1, Trigger(other.NetworkObjectId, 0));
+                FrameDriver.RunSeconds(0.3f);
+                Assert.True(Shut(other));
+                Assert.Equal(new ulong[] { 2 }, SentTo("LanleVo.CustomContent.Trigger"));
+                NetworkDriver.Outbox.Clear();
+                NetworkDriver.Deliver("LanleVo.CustomContent.Trigger", 1, Trigger(999999, 0));
+                Assert.Empty(SentTo("LanleVo.CustomContent.Trigger"));
+            }
+            finally
+            {
+                NetworkDriver.DisconnectClient(1);
+                NetworkDriver.DisconnectClient(2);
+            }
+        }
+
+        [Fact]
+        public void CrumbleRubblePosesAreSyncedFromTheHost()
+        {
+            var p = Level();
+            try
+            {
+                NetworkDriver.ConnectClient(1);
+                var tower = Put(Card("JengaTower"), p, Spot);
+                NetworkDriver.Outbox.Clear();
+                Enter(p, Spot + new Vector3(0f, 0.5f, -1.8f), new Vector3(0f, 0f, 12f), 3.6f);
+                var (_, to, bytes) = NetworkDriver.Outbox.Single(m => m.name == "LanleVo.CustomContent.Poses");
+                var r = new FastBufferReader(bytes, Allocator.Temp);
+                r.ReadValueSafe(out ulong id);
+                r.ReadValueSafe(out int channel);
+                r.ReadValueSafe(out int count);
+                Assert.Equal((tower.NetworkObjectId, 0, 5, 1ul), (id, channel, count, to));
+                for (int i = 1; i <= 5; i++)
+                {
+                    r.ReadValueSafe(out Vector3 position);
+                    r.ReadValueSafe(out Quaternion rotation);
+                    Assert.Equal(Part(tower, "Layer" + i).localPosition, position);
+                }
+                Assert.True(Part(tower, "Layer5").localPosition.z > 10f);
+
+                var second = Put(Card("JengaTower"), p, Spot + Vector3.right * 20f);
+                NetworkDriver.Deliver("LanleVo.CustomContent.Trigger", 1, Trigger(second.NetworkObjectId, 9));
+                FrameDriver.RunSeconds(0.5f);
+                NetworkDriver.Outbox.Clear();
+                NetworkDriver.Deliver("LanleVo.CustomContent.Poses", 0, Message(w =>
+                {
+                    ulong target = second.NetworkObjectId;
+                    w.WriteValueSafe(in target);
+                    w.WriteValueSafe(0);
+                    w.WriteValueSafe(5);
+                    for (int i = 1; i <= 5; i++)
+                    {
+                        w.WriteValueSafe(new Vector3(0f, i, 0f));
+                        w.WriteValueSafe(Quaternion.identity);
+                    }
+                }));
+                Assert.Equal(new Vector3(0f, 5f, 0f), Part(second, "Layer5").localPosition);
+                FrameDriver.RunSeconds(3.5f);
+                Assert.Equal(new Vector3(0f, 5f, 0f), Part(second, "Layer5").localPosition);
+                Assert.Empty(SentTo("LanleVo.CustomContent.Poses"));
+            }
+            finally
+            {
+                NetworkDriver.DisconnectClient(1);
+            }
+        }
+
+        [Fact]
+        public void DebugKeysSpawnTheArenaAndEveryCardAndVerboseLogDumpsTheCatalog()
+        {
+            var p = Level();
+            int mark = host.Log.Length;
+            InputDriver.Tap(Key.F6);
+            FrameDriver.Run(2);
+            Assert.DoesNotContain("DebugSpawner", LogSince(mark));
+            using (With("Debug", "EnableDebugKeys", true))
+            {
+                InputDriver.Tap(Key.F6);
+                FrameDriver.Run(2);
+                Assert.Contains("DebugSpawner: spawned the Test Arena at", LogSince(mark));
+                Assert.True(p.controller.sphereRigidbody.position.y > 250f);
+                InputDriver.Tap(Key.F7);
+                FrameDriver.Run(2);
+                Assert.Contains("DebugSpawner: spawned 40 custom obstacles", LogSince(mark));
+            }
+            using (With("Debug", "VerboseLog", true))
+                GameFlow.LoadLevel("Snake");
+            Assert.Matches(@"Catalog: \d+ cards, 0 hidden", LogSince(mark));
+            Assert.Matches(@"Catalog\[0\] Pea type=\w+ body=", LogSince(mark));
         }
     }
 }

@@ -122,7 +122,12 @@ namespace Game
             foreach (var p in Players)
             {
                 var pick = menu ? menu.PickOf(p) : null;
-                if (!pick) continue;
+                // Nothing to place: that turn is over at once.
+                if (!pick)
+                {
+                    p.placedObstacle.Value = true;
+                    continue;
+                }
                 var slot = System.Array.IndexOf(draft.Select(d => d.Item2).ToArray(), pick);
                 var spot = level.startLine ? level.startLine.transform.position + Vector3.up * 10f : Vector3.up * 10f;
                 p.inputs?.SwitchCurrentActionMap("ObstaclePlacement");
@@ -187,6 +192,7 @@ namespace Game
         // Called by the score board when its count is done: the next round, or the final results.
         public void OnScoreBoardDone()
         {
+            if (State != GameState.LeaderboardAndOpponentCredits) return;
             var rules = networkVariables.currentGameRules.Value;
             bool over = Round >= rules.roundCount || scores.Values.Any(s => s.Total >= rules.pointsToWin);
             if (over)
@@ -253,7 +259,7 @@ namespace Game
                     _hasHandledObstaclePlacementTimer = true;
                     foreach (var p in Players) if (p.currentObstacle) p.currentObstacle.ForcePlaceObstacle();
                 }
-                if (Players.All(p => p.placedObstacle.Value || !p.currentObstacle))
+                if (Players.All(p => p.placedObstacle.Value))
                 {
                     SetState(GameState.CountdownToNextRace);
                     Run(WaitAndGoToResetPlayers());
