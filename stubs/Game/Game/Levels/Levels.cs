@@ -76,8 +76,6 @@ namespace Game.Levels
         public void InitLevel(LevelDefinition definition)
         {
             levelDefinition = definition;
-            // A new level ends any round still running.
-            if (GameManager.instance) GameManager.instance.StopAllCoroutines();
             foreach (var p in GameManager.Players)
             {
                 p.ClearCheckpoints();
