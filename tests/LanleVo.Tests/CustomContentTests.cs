@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BepInEx.Configuration;
 using BepInEx.Unity.Mono;
 using Game;
 using HarmonyLib;
