@@ -42,6 +42,7 @@ namespace LanleVo.Example
                 ["scores"] = a => { Game.GameFlow.ScoreBoard(); Console.WriteLine("scores: " + Game.GameFlow.Standings()); },
                 ["round"] = a => { Game.GameFlow.Round(); Console.WriteLine("round: " + Game.GameFlow.Standings()); },
                 ["results"] = a => { Game.GameFlow.Results(); Console.WriteLine("results: " + Game.GameFlow.Standings()); },
+                ["controls"] = a => Console.WriteLine("controls: " + string.Join(", ", Game.GameFlow.Controls(a.Length > 0 ? int.Parse(a[0]) : 0).Select(r => r.actionLabel.text + " = " + r.bindingLabel.text))),
                 ["quit"] = a => quit = true,
             };
         }

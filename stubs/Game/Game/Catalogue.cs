@@ -265,6 +265,9 @@ namespace Game
             var placement = Controls.AddActionMap("ObstaclePlacement");
             Add(placement, "Place", "<Keyboard>/enter", "<Gamepad>/buttonSouth");
             Add(placement, "Rotate", "<Keyboard>/r", "<Gamepad>/rightShoulder");
+            var names = LocalizationSettings.StringDatabase.GetTable("Controls");
+            foreach (var (action, text) in new[] { ("Accelerate", "Accelerate"), ("SteerLeft", "Steer left"), ("SteerRight", "Steer right"), ("Honk", "Honk"), ("Dash", "Dash") })
+                names.AddEntry(action, text);
         }
 
         public static Material Mat(string name, Shader shader, Color color)

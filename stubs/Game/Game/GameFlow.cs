@@ -191,6 +191,14 @@ namespace Game
             ScoreBoard();
         }
 
+        // The controls menu opened for one player: its rebind rows.
+        public static List<RebindRow> Controls(int player)
+        {
+            var menu = UnityEngine.Object.FindObjectOfType<ControlsMenu>();
+            menu.BuildRows(GameManager.Players[player]);
+            return menu.rows;
+        }
+
         // Rounds until the final results, then the podium animation.
         public static void Results(int maxRounds = 10)
         {

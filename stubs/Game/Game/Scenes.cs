@@ -134,6 +134,13 @@ namespace Game
                 e.thumbnail = Ui<RawImage>("Thumbnail", e.transform);
                 return e;
             });
+            Ui<ControlsMenu>("Controls", ui.transform).rowPrefab = SceneBuilders.Asset(() =>
+            {
+                var row = Ui<RebindRow>("RebindRow", null);
+                row.actionLabel = Text("Action", row.transform);
+                row.bindingLabel = Text("Binding", row.transform);
+                return row;
+            });
         }
 
         static void BuildMainMenu()
@@ -323,13 +330,12 @@ namespace Game
         // A local player's input and garage slot in the lobby.
         public static void AddLocalControls(PlayerData data, UnityEngine.InputSystem.InputDevice device, LobbyMenu lobby)
         {
-            data.device = device;
             var input = data.gameObject.AddComponent<UnityEngine.InputSystem.PlayerInput>();
             var actions = Object.Instantiate(Catalogue.Controls);
             actions.devices = new[] { device };
             input.defaultActionMap = "Player";
             input.actions = actions;
-            data.inputs = input;
+            data.InitInputs(input, device);
             if (!lobby) return;
             var slot = Ui<PlayerInLobby>("PlayerInLobby" + data.LocalIndex, lobby.transform);
             slot.playerData = data;

@@ -102,6 +102,7 @@ namespace Obstacles
             return Array.IndexOf(hidden ? instance.hiddenObstacleDescriptions : instance.allowedObstacleDescriptions, description);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Delete(Obstacle obstacle)
         {
             if (!obstacle) return;

@@ -48,6 +48,14 @@ namespace Player
             if (place != null && place.WasPressedThisFrame()) PlaceObstacle(currentObstacle, false);
         }
 
+        // The player's own controls, as the lobby hands them over.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InitInputs(PlayerInput playerInput, InputDevice inputDevice)
+        {
+            inputs = playerInput;
+            device = inputDevice;
+        }
+
         // One zero (not passed) per checkpoint of the level.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ClearCheckpoints()

@@ -8,7 +8,7 @@ using World;
 
 namespace Obstacles.ObstacleGameModifiers
 {
-    // A card that changes the game's rules for the rest of the game once placed.
+    // A card that changes the game's rules for the rest of the game once placed; the card itself then leaves the board.
     public abstract class ObstacleGameModifier : Obstacle
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -16,6 +16,7 @@ namespace Obstacles.ObstacleGameModifiers
         {
             base.OnPlace(inScene);
             ApplyModifier();
+            ObstacleManager.Delete(this);
         }
 
         protected abstract void ApplyModifier();
