@@ -32,10 +32,12 @@ namespace LanleVo.FishyCards
             return p;
         }
 
+        private static bool Racing(Player.PlayerData p) => p != null && p.controller != null && !p.isDead.Value && !p.finishedRace.Value;
+
         private static Player.PlayerData Racer(int index)
         {
             foreach (Player.PlayerData p in GameManager.Players)
-                if (p != null && p.playerIndex.Value == index && p.controller != null && !p.isDead.Value && !p.finishedRace.Value) return p;
+                if (Racing(p) && p.playerIndex.Value == index) return p;
             return null;
         }
 
@@ -59,7 +61,7 @@ namespace LanleVo.FishyCards
             // Only the owner of a car reports it hit, so each hit is reported once.
             foreach (Player.PlayerData p in GameManager.Players)
             {
-                if (p == null || !p.IsOwner || p.playerIndex.Value == Thrower || Racer(p.playerIndex.Value) == null) continue;
+                if (!Racing(p) || !p.IsOwner || p.playerIndex.Value == Thrower) continue;
                 Vector3 at = p.controller.sphereRigidbody.position;
                 if ((at - transform.position).magnitude > HitDistance) continue;
                 _hit = true;
