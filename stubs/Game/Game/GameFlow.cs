@@ -44,6 +44,8 @@ namespace Game
             if (!nm || !nm.IsListening) NetworkDriver.StartHost();
             foreach (var p in GameManager.Players) if (p) UnityEngine.Object.Destroy(p.gameObject);
             GameManager.Players.Clear();
+            // Clients of an earlier lobby beyond this one's remote players leave.
+            foreach (var id in NetworkManager.Singleton.ConnectedClientsIds.Where(id => id > (ulong)remotePlayers).ToList()) NetworkDriver.DisconnectClient(id);
             var cameras = CameraManager.instance;
             cameras.playerCameras.Clear();
             cameras.placementCameras.Clear();
@@ -194,6 +196,14 @@ namespace Game
             Place();
             Race();
             ScoreBoard();
+        }
+
+        // The controls menu opened for one player: its rebind rows.
+        public static List<RebindRow> Controls(int player)
+        {
+            var menu = UnityEngine.Object.FindObjectOfType<ControlsMenu>();
+            menu.BuildRows(GameManager.Players[player]);
+            return menu.rows;
         }
 
         // Rounds until the final results, then the podium animation.
