@@ -104,6 +104,14 @@ namespace Game
                 row.scoreLabel = Text("Score", row.transform, "0");
                 row.playerScoreIndicator = Ui<PlayerScoreIndicator>("Indicator", row.transform);
                 row.playerScoreIndicator.scoreLabel = Text("Score", row.playerScoreIndicator.transform, "0");
+                // The floating labels cover the whole row, the checkpoint indicators a strip along its bottom.
+                ((RectTransform)row.transform).sizeDelta = new Vector2(600f, 80f);
+                row.labelsHolder.anchorMin = row.checkPointIndicatorsHolder.anchorMin = Vector2.zero;
+                row.labelsHolder.anchorMax = Vector2.one;
+                row.labelsHolder.sizeDelta = Vector2.zero;
+                row.checkPointIndicatorsHolder.anchorMax = Vector2.right;
+                row.checkPointIndicatorsHolder.offsetMin = Vector2.zero;
+                row.checkPointIndicatorsHolder.offsetMax = new Vector2(0f, 20f);
                 rows.Add(row);
             }
             board.playersScoreElements = rows.ToArray();
