@@ -173,6 +173,8 @@ namespace LanleVo.Tests
         {
             GameFlow.MainMenu();
             GameFlow.Lobby(2);
+            // What a test before left showing (a transition, final results, a score board) ends first.
+            GameFlow.RunUntil(() => InGameMenu.instance.transition.alpha == 0f && !InGameMenu.instance.endGameRoot.activeSelf && !ScoreBoardMenu.instance.isCounting, 1800);
             var rules = GameManager.instance.networkVariables.currentGameRules;
             var saved = rules.Value;
             rules.Value = saved with { roundCount = 1 };
