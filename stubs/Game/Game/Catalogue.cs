@@ -27,6 +27,7 @@ namespace Game
         public static readonly List<ObstacleAffixDescription> Affixes = new List<ObstacleAffixDescription>();
         public static InputActionAsset Controls;
         public static AudioClip MenuIntro, MenuLoop, Horn, Crash;
+        public static Sounds.MusicTrack RaceTrack;
         public static Sounds.MusicTrack MenuTrack;
         public static Mesh Box, PreviewMesh;
 
@@ -143,6 +144,10 @@ namespace Game
             MenuTrack.main = MenuLoop;
             Horn = Clip("horn_default", 0.5f);
             Crash = Clip("car_crash", 0.5f);
+            RaceTrack = ScriptableObject.CreateInstance<Sounds.MusicTrack>();
+            RaceTrack.name = "RaceTrack";
+            RaceTrack.intro = Clip("music_race_intro", 2f);
+            RaceTrack.main = Clip("music_race_loop", 8f);
         }
 
         static void BuildAffixes()
