@@ -80,7 +80,7 @@ namespace LanleVo.Tests
         public void IntermissionsTransitionsAndFinalResultsAreShortened()
         {
             var (native, fast) = Runs.Value;
-            Shortened(native, fast, "transition", 2f, 3);
+            Shortened(native, fast, "transition", 2f, 3, l => l.Max());
             Shortened(native, fast, "after selection", 2.5f, 1);
             Shortened(native, fast, "after placement and intro", 2.5f, 5);
             Shortened(native, fast, "before score board", 2.5f, 1);
