@@ -314,7 +314,8 @@ namespace LanleVo.Tests
             Assert.True(Fall(new Vector3(25, 16, 30)) < 2f * Fall(new Vector3(40, 16, 30)));
 
             var flags = At("Wind/Flags").gameObject;
-            Assert.True(GameFlow.RunUntil(() => flags.activeSelf, 300));
+            // From the start of a gust (2 s of every 4 s), so the 10 frames driven all fall in it.
+            Assert.True(GameFlow.RunUntil(() => !flags.activeSelf, 300) && GameFlow.RunUntil(() => flags.activeSelf, 300));
             Assert.True(Drive(player, new Vector3(-16, 11, 20), Vector3.zero, 10).velocity.z > 2f);
             Assert.True(GameFlow.RunUntil(() => !flags.activeSelf, 300));
             Assert.Equal(0f, Drive(player, new Vector3(-16, 11, 20), Vector3.zero, 10).velocity.z);

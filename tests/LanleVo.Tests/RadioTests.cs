@@ -294,6 +294,8 @@ namespace LanleVo.Tests
             Assert.Equal((0, Hash("Net.wav"), 0.35f, 0), (mine.player, mine.clip, mine.volume, mine.playbackMode));
 
             Call(Radio, "SetOtherRadioVolume", 50);
+            // A remote's packet plays the song only once it is decoded here (else the next packet tries again): one packet is sent.
+            Until(() => Clip("Net.wav"));
             var remote = new RadioPacket { player = 1, clip = Hash("Net.wav"), hornClip = Hash("Beep.wav", "hornTracks"), playbackMode = 1, volume = 5f };
             NetworkDriver.Outbox.Clear();
             NetworkDriver.Deliver(Channel, 1, Packet(remote));

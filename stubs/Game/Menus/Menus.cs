@@ -167,12 +167,17 @@ namespace Menus
         public TMP_Text transitionLabel, endGameLabel;
         public GameObject endGameRoot;
         public float endGameTimeLeft;
+        Coroutine running;
 
         private void Awake() => instance = this;
 
+        // One overlay: a new transition takes over from one still running (else the old one's end would clear the new one).
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void StartTransition(string text, Color color, bool fullScreen, float fadeInDuration, float holdDuration, float fadeOutDuration) =>
-            StartCoroutine(Transition(text, color, fadeInDuration, holdDuration, fadeOutDuration));
+        public void StartTransition(string text, Color color, bool fullScreen, float fadeInDuration, float holdDuration, float fadeOutDuration)
+        {
+            if (running != null) StopCoroutine(running);
+            running = StartCoroutine(Transition(text, color, fadeInDuration, holdDuration, fadeOutDuration));
+        }
 
         IEnumerator Transition(string text, Color color, float fadeIn, float hold, float fadeOut)
         {
