@@ -102,6 +102,9 @@ namespace LanleVo.Tests
 
                 var gate = ((ObstacleCheckpoint)player.currentObstacle).checkPoint;
                 GameFlow.Place();
+                // Across the road's centre line, which the race drives, whatever size the draft's random affix gave it.
+                var card = gate.transform.parent;
+                card.position = new Vector3(0f, card.position.y, card.position.z);
                 FrameDriver.Step();
                 Assert.DoesNotContain(gate, LevelManager.instance.levelDefinition.checkpoints);
                 int sentBack = Count("Fake Checkpoint: Player 1 sent back to spawn.");
