@@ -49,11 +49,19 @@ namespace LanleVo.Tests
         {
             GameFlow.MainMenu();
             var nm = NetworkManager.Singleton;
-            if (nm && nm.IsListening && !nm.IsServer) nm.Shutdown();
+            if (nm && nm.IsListening && !nm.IsServer) Shutdown();
             if (nm && nm.IsListening) foreach (var id in nm.ConnectedClientsIds.Where(i => i != nm.LocalClientId).ToList()) NetworkDriver.DisconnectClient(id);
             var p = GameFlow.Lobby(1)[0];
             GameFlow.LoadLevel("Snake");
             return p;
+        }
+
+        // A session ends with a frame of its own (as Netcode's Shutdown completes at the frame's end), so the plug-ins see
+        // it end before a new one starts (else one keeps handlers on the old session's messaging manager).
+        static void Shutdown()
+        {
+            NetworkManager.Singleton.Shutdown();
+            FrameDriver.Run(1);
         }
 
         static ObstacleDescription Card(string id) => ObstacleManager.instance.allowedObstacleDescriptions.First(d => d && d.name == "CustomContent_" + id);
@@ -390,7 +398,7 @@ namespace LanleVo.Tests
                 NetworkDriver.ConnectClient(6);
                 FrameDriver.RunSeconds(14f, 0.5f);
                 Assert.DoesNotContain("player 6 never answered", LogSince(mark));
-                FrameDriver.RunSeconds(1.5f, 0.5f);
+                FrameDriver.RunSeconds(2f, 0.5f); // 15.5 s since the catalog went out (at 15 s exactly float rounding decides)
                 Assert.Contains("CatalogSync: player 6 never answered", LogSince(mark));
                 using (With("Draft", "CustomCardChance", 1f))
                     Assert.DoesNotContain(Roll(4), n => n.StartsWith("CustomContent_"));
@@ -411,7 +419,7 @@ namespace LanleVo.Tests
             var (cards, roads) = (manager.allowedObstacleDescriptions, SurfaceManager.instance.surfaces);
             try
             {
-                NetworkManager.Singleton.Shutdown();
+                Shutdown();
                 NetworkDriver.StartClient(3);
                 FrameDriver.Run(1);
                 var hostCards = cards.Reverse().Select(CardKey).Prepend("00000000-0000-0000-0000-0000000000aa/HostOnlyCard").ToList();
@@ -437,7 +445,7 @@ namespace LanleVo.Tests
             }
             finally
             {
-                NetworkManager.Singleton.Shutdown();
+                Shutdown();
                 NetworkDriver.StartHost();
                 manager.allowedObstacleDescriptions = cards;
                 SurfaceManager.instance.surfaces = roads;
