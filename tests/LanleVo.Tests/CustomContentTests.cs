@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -299,6 +300,8 @@ namespace LanleVo.Tests
         {
             var p = Level();
             int mark = host.Log.Length;
+            // Each warning is said once a process: as at start-up, none said yet (another card on a Crate may have said this one).
+            Traverse.Create(typeof(Plugin).Assembly.GetType("LanleVo.CustomContent.CardRegistry")).Field("Warned").GetValue<HashSet<string>>().Clear();
             var crate = Put(Vanilla("Crate"), p, Spot, -1000);
             var pea = Put(Vanilla("Pea"), p, Spot + Vector3.right * 10f, -100900);
             Assert.False(Has(crate, "CustomObstacleTag") || Has(pea, "CustomObstacleTag"));
