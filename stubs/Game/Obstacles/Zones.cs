@@ -146,7 +146,7 @@ namespace Obstacles
         public Transform target;
         public Vector3 min, max = Vector3.one, restingRotation, restingScale = Vector3.one;
         public float speed = 0.5f;
-        public AnimationCurve easing = AnimationCurve.Linear(0f, 0f, 1f, 1f);
+        public AnimationCurve easing = new AnimationCurve(new Keyframe(0f, 0f, 1f, 1f), new Keyframe(1f, 1f, 1f, 1f)) { preWrapMode = WrapMode.Loop, postWrapMode = WrapMode.Loop };
         public int previewStepsNumber;
         public NetworkAnimatedParameter x = new NetworkAnimatedParameter(), y = new NetworkAnimatedParameter(), z = new NetworkAnimatedParameter();
 
@@ -154,7 +154,8 @@ namespace Obstacles
         {
             if (!target) return;
             double t = Utils.TimeUtils.CurrentTimeOnServerSec * speed * NetworkAnimatedParameter.GlobalSpeedFactor;
-            float phase = (float)(t - System.Math.Floor(t)), e = easing.Evaluate(phase < 0.5f ? phase * 2f : 2f - phase * 2f);
+            // The curve's wrap mode makes the motion loop or go back and forth.
+            float e = easing.Evaluate((float)t);
             x.value = Mathf.LerpUnclamped(min.x, max.x, e);
             y.value = Mathf.LerpUnclamped(min.y, max.y, e);
             z.value = Mathf.LerpUnclamped(min.z, max.z, e);
