@@ -61,33 +61,22 @@ namespace UnityEngine
         }
     }
 
-    // Only made by GameObject.CreatePrimitive (Capsule, Cylinder) here: Unity's default shape, a Y capsule.
+    // Only made by GameObject.CreatePrimitive (Capsule, Cylinder) here: Unity's default shape, a Y capsule
+    // of radius 0.5 and height 2.
     public class CapsuleCollider : Collider
     {
-        float m_Radius = 0.5f, m_Height = 2f;
-        int m_Direction = 1;
-
-        internal override Bounds LocalBounds
-        {
-            get
-            {
-                Vector3 size = Vector3.one * (2f * m_Radius);
-                size[m_Direction] = Math.Max(m_Height, 2f * m_Radius);
-                return new Bounds(Vector3.zero, size);
-            }
-        }
+        internal override Bounds LocalBounds => new Bounds(Vector3.zero, new Vector3(1f, 2f, 1f));
     }
 
     public class MeshCollider : Collider
     {
         bool m_Convex;
-        Mesh m_Mesh;
+        internal Mesh m_Mesh;
 
-        // Added without a mesh, it takes the MeshFilter's, as in Unity.
+        // Added, it takes the MeshFilter's mesh, as in Unity.
         public MeshCollider() { m_Mesh = m_GameObject?.GetComponent<MeshFilter>()?.sharedMesh; }
 
         public bool convex { get => m_Convex; set => m_Convex = value; }
-        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         internal override bool HasShape => m_Mesh;
         internal override Bounds LocalBounds => m_Mesh ? m_Mesh.bounds : default;
     }

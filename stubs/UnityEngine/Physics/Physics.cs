@@ -8,22 +8,18 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal = 0,
-        Ignore = 1,
-        Collide = 2
+        Ignore = 1
     }
 
     public struct RaycastHit
     {
-        internal Vector3 m_Point, m_Normal;
+        internal Vector3 m_Point;
         internal float m_Distance;
         internal Collider m_Collider;
 
         public Vector3 point => m_Point;
-        public Vector3 normal => m_Normal;
         public float distance => m_Distance;
         public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
-        public Transform transform => rigidbody ? rigidbody.transform : m_Collider ? m_Collider.transform : null;
     }
 
     public static class Physics
@@ -68,33 +64,29 @@ namespace UnityEngine
             {
                 // UseGlobal follows Physics.queriesHitTriggers, true by default.
                 if (!c.Live || (layerMask & (1 << c.gameObject.layer)) == 0 || (c.isTrigger && query == QueryTriggerInteraction.Ignore)) continue;
-                if (Intersect(c, origin, d, out float t, out Vector3 normal) && t <= maxDistance)
-                    hits.Add(new RaycastHit { m_Point = origin + d * t, m_Normal = normal, m_Distance = t, m_Collider = c });
+                if (Intersect(c, origin, d, out float t) && t <= maxDistance)
+                    hits.Add(new RaycastHit { m_Point = origin + d * t, m_Distance = t, m_Collider = c });
             }
             hits.Sort((a, b) => a.m_Distance.CompareTo(b.m_Distance));
             return hits;
         }
 
         // Entry distance along a unit ray; a ray starting inside a collider does not hit it, as in Unity.
-        static bool Intersect(Collider c, Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        static bool Intersect(Collider c, Vector3 o, Vector3 d, out float t)
         {
             t = 0f;
-            normal = Vector3.zero;
             if (c.WorldSphere(out Vector3 center, out float r))
             {
                 Vector3 oc = o - center;
                 float b = Vector3.Dot(oc, d), cc = oc.sqrMagnitude - r * r, disc = b * b - cc;
                 if (cc <= 0f || disc < 0f) return false;
                 t = -b - (float)Math.Sqrt(disc);
-                if (t < 0f) return false;
-                normal = (o + d * t - center) / r;
-                return true;
+                return t >= 0f;
             }
             Bounds box = c.WorldBounds();
-            if (c is MeshCollider { convex: false } mesh) return box.IntersectRay(new Ray(o, d)) && IntersectMesh(mesh, o, d, out t, out normal);
+            if (c is MeshCollider { convex: false } mesh) return box.IntersectRay(new Ray(o, d)) && IntersectMesh(mesh, o, d, out t);
             Vector3 lo = box.min, hi = box.max;
-            float tMax = float.PositiveInfinity;
-            int axis = -1;
+            float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(d[i]) < 1e-12f)
@@ -103,34 +95,22 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
-                if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > t || axis < 0 && t1 >= 0f)
-                {
-                    t = Math.Max(t, t1);
-                    axis = i;
-                }
-                tMax = Math.Min(tMax, t2);
-                if (t > tMax) return false;
+                tMin = Math.Max(tMin, Math.Min(t1, t2));
+                tMax = Math.Min(tMax, Math.Max(t1, t2));
             }
-            if (axis < 0) return false;
-            normal[axis] = d[axis] > 0f ? -1f : 1f;
-            return true;
+            t = tMin;
+            return tMin >= 0f && tMin <= tMax;
         }
 
         // Nearest front face of the mesh's triangles (Unity's queries skip back faces), tested in the
-        // mesh's own space, where the ray parameter is still the world distance. A mirroring scale
-        // flips the world winding, not which side is the front.
-        static bool IntersectMesh(MeshCollider c, Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        // mesh's own space, where the ray parameter is still the world distance.
+        static bool IntersectMesh(MeshCollider c, Vector3 o, Vector3 d, out float t)
         {
             t = float.PositiveInfinity;
-            normal = Vector3.zero;
-            Matrix4x4 m = c.transform.localToWorldMatrix, inv = m.inverse;
+            Matrix4x4 inv = c.transform.localToWorldMatrix.inverse;
             Vector3 lo = inv.MultiplyPoint3x4(o), ld = inv.MultiplyVector(d);
-            float mirror = Math.Sign(Vector3.Dot(Vector3.Cross(m.GetColumn(0), m.GetColumn(1)), m.GetColumn(2)));
-            Vector3[] v = c.sharedMesh.m_Vertices;
-            int[] hit = null;
-            int at = 0;
-            foreach (int[] tris in c.sharedMesh.m_SubMeshes)
+            Vector3[] v = c.m_Mesh.m_Vertices;
+            foreach (int[] tris in c.m_Mesh.m_SubMeshes)
                 for (int i = 0; i + 2 < tris.Length; i += 3)
                 {
                     Vector3 a = v[tris[i]], e1 = v[tris[i + 1]] - a, e2 = v[tris[i + 2]] - a, p = Vector3.Cross(ld, e2);
@@ -140,13 +120,8 @@ namespace UnityEngine
                     float u = Vector3.Dot(s, p) / det, w = Vector3.Dot(ld, q) / det, tt = Vector3.Dot(e2, q) / det;
                     if (u < 0f || w < 0f || u + w > 1f || tt < 0f || tt >= t) continue;
                     t = tt;
-                    hit = tris;
-                    at = i;
                 }
-            if (hit == null) return false;
-            Vector3 w0 = m.MultiplyPoint3x4(v[hit[at]]);
-            normal = (Vector3.Cross(m.MultiplyPoint3x4(v[hit[at + 1]]) - w0, m.MultiplyPoint3x4(v[hit[at + 2]]) - w0) * mirror).normalized;
-            return true;
+            return t < float.PositiveInfinity;
         }
 
         internal static Bounds Transform(Bounds b, Matrix4x4 m)

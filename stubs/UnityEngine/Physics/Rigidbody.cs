@@ -8,15 +8,12 @@ namespace UnityEngine
     {
         Force = 0,
         Acceleration = 5,
-        Impulse = 1,
         VelocityChange = 2
     }
 
     public enum RigidbodyInterpolation
     {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
+        Interpolate = 1
     }
 
     public class Rigidbody : Component
@@ -66,9 +63,6 @@ namespace UnityEngine
         internal Vector3 m_RelativeVelocity;
 
         public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
-        public Transform transform => rigidbody ? rigidbody.transform : m_Collider?.transform;
-        public GameObject gameObject => rigidbody ? rigidbody.gameObject : m_Collider?.gameObject;
         public Vector3 relativeVelocity => m_RelativeVelocity;
     }
 }

@@ -7,22 +7,14 @@ namespace UnityEngine
     public enum FontStyle
     {
         Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3
+        Bold = 1
     }
 
     public enum TextAnchor
     {
         UpperLeft = 0,
         UpperCenter = 1,
-        UpperRight = 2,
-        MiddleLeft = 3,
-        MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
+        MiddleCenter = 4
     }
 
     public class GUIStyleState
@@ -42,7 +34,7 @@ namespace UnityEngine
     public static class GUI
     {
         // Stand-in only: the controls of the last OnGUI pass, in call order.
-        public static readonly List<(string control, Rect position, string text, Color color)> drawn = new();
+        public static readonly List<(string control, string text)> drawn = new();
 
         static GUI()
         {
@@ -56,7 +48,7 @@ namespace UnityEngine
 
         public static Color backgroundColor { get; set; } = Color.white;
 
-        public static void Box(Rect position, string text) => drawn.Add(("Box", position, text, backgroundColor));
-        public static void Label(Rect position, string text, GUIStyle style) => drawn.Add(("Label", position, text, style.normal.textColor));
+        public static void Box(Rect position, string text) => drawn.Add(("Box", text));
+        public static void Label(Rect position, string text, GUIStyle style) => drawn.Add(("Label", text));
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine's Mesh: vertex/index data held on the CPU, with the GPU-side views
-// (vertex/index GraphicsBuffers, submesh descriptors, attribute layout) built from the same data.
+// (vertex/index GraphicsBuffers, submesh descriptors, position layout) built from the same data.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Unity.Collections;
 using UnityEngine.Rendering;
@@ -10,23 +11,20 @@ namespace UnityEngine
 {
     public enum MeshTopology
     {
-        Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
+        Triangles = 0
     }
 
     public sealed class Mesh : Object
     {
         internal Vector3[] m_Vertices = Array.Empty<Vector3>();
+        // Held only: nothing here reads normals or UVs back.
         internal Vector3[] m_Normals = Array.Empty<Vector3>();
         internal Vector2[] m_UV = Array.Empty<Vector2>();
         // Index lists per submesh (all triangle topology).
         [NonSerialized] internal List<int[]> m_SubMeshes = new() { Array.Empty<int>() };
         internal IndexFormat m_IndexFormat;
         internal Bounds m_Bounds;
-        // False for meshes loaded from a bundle without Read/Write (stand-in: the bundle's "readable").
+        // False for meshes loaded from a bundle (no Read/Write).
         internal bool m_Readable = true;
 
         public Mesh() { }
@@ -46,7 +44,7 @@ namespace UnityEngine
 
         public bool isReadable => m_Readable;
         public int vertexCount => m_Vertices.Length;
-        public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
+        public Bounds bounds => m_Bounds;
 
         public IndexFormat indexFormat
         {
@@ -65,85 +63,20 @@ namespace UnityEngine
             }
         }
 
-        public Vector3[] vertices
-        {
-            get => CanRead("vertices") ? (Vector3[])m_Vertices.Clone() : Array.Empty<Vector3>();
-            set => AssignVertices(value);
-        }
+        public Vector3[] vertices => CanRead("vertices") ? (Vector3[])m_Vertices.Clone() : Array.Empty<Vector3>();
 
-        public Vector3[] normals
-        {
-            get => CanRead("normals") ? (Vector3[])m_Normals.Clone() : Array.Empty<Vector3>();
-            set => AssignNormals(value);
-        }
+        public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToArray();
+        public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) => m_UV = uvs.ToArray();
 
-        public Vector2[] uv
-        {
-            get => CanRead("uv") ? (Vector2[])m_UV.Clone() : Array.Empty<Vector2>();
-            set => AssignUVs(0, value);
-        }
-
-        // All submeshes' indices in order; setting makes one submesh.
-        public int[] triangles
-        {
-            get
-            {
-                if (!CanRead("triangles")) return Array.Empty<int>();
-                var all = new List<int>();
-                foreach (var s in m_SubMeshes) all.AddRange(s);
-                return all.ToArray();
-            }
-            set
-            {
-                subMeshCount = 1;
-                SetTriangles(value, 0);
-            }
-        }
-
-        public void SetVertices(List<Vector3> inVertices) => AssignVertices(inVertices.ToArray());
-        void AssignVertices(Vector3[] v)
-        {
-            m_Vertices = (Vector3[])(v ?? Array.Empty<Vector3>()).Clone();
-            // Other attributes keep their data, resized to the new vertex count.
-            if (m_Normals.Length > 0) Array.Resize(ref m_Normals, m_Vertices.Length);
-            if (m_UV.Length > 0) Array.Resize(ref m_UV, m_Vertices.Length);
-        }
-
-        public void SetNormals(List<Vector3> inNormals) => AssignNormals(inNormals.ToArray());
-        void AssignNormals(Vector3[] n)
-        {
-            n ??= Array.Empty<Vector3>();
-            if (n.Length != 0 && n.Length != m_Vertices.Length)
-            {
-                Debug.LogError("Mesh.normals is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
-                return;
-            }
-            m_Normals = (Vector3[])n.Clone();
-        }
-
-        public void SetUVs(int channel, List<Vector2> uvs) => AssignUVs(channel, uvs.ToArray());
-        void AssignUVs(int channel, Vector2[] uvs)
-        {
-            uvs ??= Array.Empty<Vector2>();
-            if (channel != 0) throw new ArgumentOutOfRangeException(nameof(channel), "The stand-in keeps UV channel 0 only.");
-            if (uvs.Length != 0 && uvs.Length != m_Vertices.Length)
-            {
-                Debug.LogError("Mesh.uv is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
-                return;
-            }
-            m_UV = (Vector2[])uvs.Clone();
-        }
-
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
-        public void SetTriangles(int[] triangles, int submesh)
+        public void SetTriangles(List<int> triangles, int submesh)
         {
             if (submesh < 0 || submesh >= m_SubMeshes.Count)
             {
                 Debug.LogError("Failed setting triangles. Submesh index is out of bounds.");
                 return;
             }
-            triangles ??= Array.Empty<int>();
-            if (triangles.Length % 3 != 0)
+            if (triangles.Count % 3 != 0)
             {
                 Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
                 return;
@@ -152,7 +85,7 @@ namespace UnityEngine
                 if (i < 0 || i >= m_Vertices.Length)
                 {
                     Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: "
-                        + triangles.Length + ", VertexCount: " + m_Vertices.Length);
+                        + triangles.Count + ", VertexCount: " + m_Vertices.Length);
                     return;
                 }
             if (m_IndexFormat == IndexFormat.UInt16 && m_Vertices.Length > 65536)
@@ -160,7 +93,7 @@ namespace UnityEngine
                 Debug.LogError("Failed setting triangles. The number of vertices exceeds the 16-bit index format; set indexFormat to UInt32.");
                 return;
             }
-            m_SubMeshes[submesh] = (int[])triangles.Clone();
+            m_SubMeshes[submesh] = triangles.ToArray();
             RecalculateBounds();
         }
 
@@ -207,63 +140,26 @@ namespace UnityEngine
             m_Normals = n;
         }
 
-        // --- GPU-side views: one interleaved stream 0 of Position, Normal, TexCoord0 (Float32). ---
+        // --- GPU-side views: one vertex stream 0 of Float32 positions, 12 bytes each. ---
 
-        int AttributeOffset(VertexAttribute attr) => attr switch
-        {
-            VertexAttribute.Position => m_Vertices.Length > 0 ? 0 : -1,
-            VertexAttribute.Normal => m_Normals.Length > 0 ? 12 : -1,
-            VertexAttribute.TexCoord0 => m_UV.Length > 0 ? 12 + (m_Normals.Length > 0 ? 12 : 0) : -1,
-            _ => -1
-        };
-
-        public int GetVertexAttributeStream(VertexAttribute attr) => AttributeOffset(attr) < 0 ? -1 : 0;
-        public int GetVertexAttributeOffset(VertexAttribute attr) => AttributeOffset(attr);
+        public int GetVertexAttributeStream(VertexAttribute attr) => m_Vertices.Length > 0 ? 0 : -1;
+        public int GetVertexAttributeOffset(VertexAttribute attr) => m_Vertices.Length > 0 ? 0 : -1;
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => VertexAttributeFormat.Float32;
-        public int GetVertexBufferStride(int stream) =>
-            stream != 0 || m_Vertices.Length == 0 ? 0 : 12 + (m_Normals.Length > 0 ? 12 : 0) + (m_UV.Length > 0 ? 8 : 0);
+        public int GetVertexBufferStride(int stream) => stream != 0 || m_Vertices.Length == 0 ? 0 : 12;
 
         public GraphicsBuffer GetVertexBuffer(int index)
         {
-            if (index < 0 || index > 0) throw new ArgumentOutOfRangeException(nameof(index), $"Mesh '{name}' has 1 vertex buffer stream.");
-            if (m_Vertices.Length == 0) return null;
-            int stride = GetVertexBufferStride(0);
-            var data = new byte[stride * m_Vertices.Length];
-            for (int i = 0; i < m_Vertices.Length; i++)
-            {
-                int p = i * stride;
-                Put(data, ref p, m_Vertices[i].x, m_Vertices[i].y, m_Vertices[i].z);
-                if (m_Normals.Length > 0) Put(data, ref p, m_Normals[i].x, m_Normals[i].y, m_Normals[i].z);
-                if (m_UV.Length > 0) Put(data, ref p, m_UV[i].x, m_UV[i].y);
-            }
-            return new GraphicsBuffer(data);
-        }
-
-        static void Put(byte[] data, ref int p, params float[] values)
-        {
-            foreach (float f in values)
-            {
-                BitConverter.TryWriteBytes(new Span<byte>(data, p, 4), f);
-                p += 4;
-            }
+            if (index != 0) throw new ArgumentOutOfRangeException(nameof(index), $"Mesh '{name}' has 1 vertex buffer stream.");
+            return m_Vertices.Length == 0 ? null : new GraphicsBuffer(MemoryMarshal.AsBytes(m_Vertices.AsSpan()).ToArray());
         }
 
         // Every submesh's indices back to back, 16 or 32 bits each as indexFormat says.
         public GraphicsBuffer GetIndexBuffer()
         {
-            int size = m_IndexFormat == IndexFormat.UInt32 ? 4 : 2, count = 0;
-            foreach (var s in m_SubMeshes) count += s.Length;
-            if (count == 0) return null;
-            var data = new byte[count * size];
-            int p = 0;
-            foreach (var s in m_SubMeshes)
-                foreach (int i in s)
-                {
-                    if (size == 4) BitConverter.TryWriteBytes(new Span<byte>(data, p, 4), i);
-                    else BitConverter.TryWriteBytes(new Span<byte>(data, p, 2), (ushort)i);
-                    p += size;
-                }
-            return new GraphicsBuffer(data);
+            int[] all = m_SubMeshes.SelectMany(s => s).ToArray();
+            if (all.Length == 0) return null;
+            return new GraphicsBuffer(m_IndexFormat == IndexFormat.UInt32 ? MemoryMarshal.AsBytes(all.AsSpan()).ToArray()
+                : MemoryMarshal.AsBytes(Array.ConvertAll(all, i => (ushort)i).AsSpan()).ToArray());
         }
 
         public SubMeshDescriptor GetSubMesh(int index)
@@ -286,11 +182,7 @@ namespace UnityEngine.Rendering
 
     public enum VertexAttribute
     {
-        Position = 0,
-        Normal = 1,
-        Tangent = 2,
-        Color = 3,
-        TexCoord0 = 4
+        Position = 0
     }
 
     public enum VertexAttributeFormat
@@ -317,32 +209,20 @@ namespace UnityEngine.Rendering
         public void Dispose() => m_Data = null;
     }
 
-    // The copy is taken when the request is made; it is done one frame later or on WaitForCompletion.
+    // The copy is taken when the request is made, so it is done from the start.
     public struct AsyncGPUReadbackRequest
     {
-        sealed class State
-        {
-            public byte[] data;
-            public int frame;
-            public bool forced;
-        }
+        readonly byte[] m_Data;
 
-        State m_State;
+        internal AsyncGPUReadbackRequest(byte[] data) { m_Data = data; }
 
-        internal AsyncGPUReadbackRequest(byte[] data) { m_State = new State { data = data, frame = Time.frameCount }; }
-
-        public bool done => m_State != null && (m_State.forced || Time.frameCount > m_State.frame);
-        public bool hasError => m_State == null || m_State.data == null;
-        public void WaitForCompletion()
-        {
-            if (m_State != null) m_State.forced = true;
-        }
+        public bool hasError => m_Data == null;
+        public void WaitForCompletion() { }
 
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
-            if (!done) throw new InvalidOperationException("Cannot access the data as it is not available");
             if (hasError) throw new InvalidOperationException("Cannot access the data as the readback failed");
-            return new NativeArray<T>(MemoryMarshal.Cast<byte, T>(m_State.data).ToArray(), Allocator.None);
+            return new NativeArray<T>(MemoryMarshal.Cast<byte, T>(m_Data).ToArray(), Allocator.None);
         }
     }
 

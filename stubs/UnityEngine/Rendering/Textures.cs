@@ -18,16 +18,7 @@ namespace UnityEngine
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
-    }
-
-    public enum FilterMode
-    {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Clamp = 1
     }
 
     public enum SpriteMeshType
@@ -41,11 +32,10 @@ namespace UnityEngine
         internal int m_Width, m_Height;
         internal Color32[] m_Pixels = Array.Empty<Color32>();
 
-        public virtual int width => m_Width;
-        public virtual int height => m_Height;
+        public int width => m_Width;
+        public int height => m_Height;
+        // Held only: nothing here samples textures.
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public virtual bool isReadable => false;
 
         internal void Allocate(int w, int h)
         {
@@ -68,10 +58,8 @@ namespace UnityEngine
             Allocate(width, height);
         }
 
-        Texture2D() { }
-
         public TextureFormat format => m_Format;
-        public override bool isReadable => m_Readable;
+        public bool isReadable => m_Readable;
 
         Color32[] Readable()
         {
@@ -83,10 +71,6 @@ namespace UnityEngine
         // RGB24 keeps no alpha: it reads back as opaque.
         Color32 Store(Color32 c) => m_Format == TextureFormat.RGB24 ? new Color32(c.r, c.g, c.b, 255) : c;
 
-        int Wrap(int v, int size) => wrapMode == TextureWrapMode.Repeat ? ((v % size) + size) % size : Mathf.Clamp(v, 0, size - 1);
-
-        public Color GetPixel(int x, int y) => Readable()[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
-        public Color[] GetPixels() => Array.ConvertAll(Readable(), c => (Color)c);
         public Color32[] GetPixels32() => (Color32[])Readable().Clone();
 
         public void SetPixel(int x, int y, Color color)
@@ -157,19 +141,10 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth)
-        {
-            this.depth = depth;
-            Allocate(width, height);
-        }
-
-        RenderTexture() { }
+        // No depth buffer is kept: nothing is drawn.
+        public RenderTexture(int width, int height, int depth) { Allocate(width, height); }
 
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
-
-        // Contents are lost; the texture can be drawn into again.
-        public void Release() => m_Pixels = new Color32[m_Width * m_Height];
 
         internal void Clear(Color color) => Array.Fill(m_Pixels, (Color32)color);
     }
@@ -207,12 +182,7 @@ namespace UnityEngine
             return true;
         }
 
-        public static byte[] EncodeToPNG(this Texture2D tex) => Encode(tex, (w, data, comp, s) => w.WritePng(data, tex.width, tex.height, comp, s));
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) =>
-            Encode(tex, (w, data, comp, s) => w.WriteJpg(data, tex.width, tex.height, comp, s, quality));
-
-        static byte[] Encode(Texture2D tex, Action<ImageWriter, byte[], StbImageWriteSharp.ColorComponents, Stream> write)
+        public static byte[] EncodeToPNG(this Texture2D tex)
         {
             var p = tex.GetPixels32();
             int w = tex.width, h = tex.height, n = tex.format == TextureFormat.RGB24 ? 3 : 4;
@@ -228,7 +198,7 @@ namespace UnityEngine
                     if (n == 4) data[o + 3] = c.a;
                 }
             using var ms = new MemoryStream();
-            write(new ImageWriter(), data, n == 4 ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, ms);
+            new ImageWriter().WritePng(data, w, h, n == 4 ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, ms);
             return ms.ToArray();
         }
     }
@@ -239,8 +209,6 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        // In pixels from the rect's bottom-left corner, as Unity reports it.
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
 
@@ -263,8 +231,7 @@ namespace UnityEngine
             }
             return new Sprite
             {
-                texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit, border = border
+                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, border = border
             };
         }
     }
