@@ -5,17 +5,15 @@ namespace UnityEngine
 {
     public class Collider : Component
     {
-        bool m_Enabled = true, m_IsTrigger;
-
         public Collider() { Physics.Init(); }
 
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => m_GameObject is null ? null : m_GameObject.GetComponentInParent<Rigidbody>(true);
         // Empty when the collider is disabled or its GameObject inactive, as in Unity.
         public Bounds bounds => Live ? WorldBounds() : default;
 
-        internal bool Live => m_Alive && m_Enabled && m_GameObject.activeInHierarchy && HasShape;
+        internal bool Live => m_Alive && enabled && m_GameObject.activeInHierarchy && HasShape;
         internal virtual bool HasShape => true;
         internal virtual Bounds LocalBounds => default;
         internal virtual Bounds WorldBounds() => Physics.Transform(LocalBounds, transform.localToWorldMatrix);
@@ -30,27 +28,21 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        Vector3 m_Center, m_Size = Vector3.one;
-
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 size { get => m_Size; set => m_Size = value; }
-        internal override Bounds LocalBounds => new Bounds(m_Center, m_Size);
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override Bounds LocalBounds => new Bounds(center, size);
     }
 
     public class SphereCollider : Collider
     {
-        Vector3 m_Center;
-        float m_Radius = 0.5f;
-
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public float radius { get => m_Radius; set => m_Radius = value; }
-        internal override Bounds LocalBounds => new Bounds(m_Center, Vector3.one * (2f * m_Radius));
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
 
         internal override bool WorldSphere(out Vector3 c, out float r)
         {
             Vector3 s = transform.lossyScale;
-            c = transform.TransformPoint(m_Center);
-            r = m_Radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
+            c = transform.TransformPoint(center);
+            r = radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
             return true;
         }
 
@@ -70,13 +62,12 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        bool m_Convex;
         internal Mesh m_Mesh;
 
         // Added, it takes the MeshFilter's mesh, as in Unity.
         public MeshCollider() { m_Mesh = m_GameObject?.GetComponent<MeshFilter>()?.sharedMesh; }
 
-        public bool convex { get => m_Convex; set => m_Convex = value; }
+        public bool convex { get; set; }
         internal override bool HasShape => m_Mesh;
         internal override Bounds LocalBounds => m_Mesh ? m_Mesh.bounds : default;
     }

@@ -195,7 +195,7 @@ namespace UnityEngine
             Send(b, "OnCollision" + phase, new Collision { m_Collider = a, m_RelativeVelocity = va - vb });
         }
 
-        static Vector3 Velocity(Collider c) => c.attachedRigidbody is { } body && body ? body.m_Velocity : Vector3.zero;
+        static Vector3 Velocity(Collider c) => c.attachedRigidbody is { } body && body ? body.velocity : Vector3.zero;
 
         // To the collider's GameObject and, when it sits below its body, to the body's GameObject.
         static void Send(Collider c, string message, object arg)

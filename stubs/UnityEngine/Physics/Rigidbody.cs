@@ -20,39 +20,37 @@ namespace UnityEngine
     {
         // Velocities are runtime state (not copied by Instantiate); pending: velocity change per second
         // from Force/Acceleration, applied at the next fixed step. Mass is Unity's default, 1.
-        [NonSerialized] internal Vector3 m_Velocity, m_AngularVelocity, m_Push;
-        bool m_IsKinematic, m_UseGravity = true;
-        RigidbodyInterpolation m_Interpolate;
+        [NonSerialized] Vector3 m_Push;
 
         public Rigidbody() { Physics.Init(); }
 
-        public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
+        [field: NonSerialized] public Vector3 velocity { get; set; }
         // Radians per second.
-        public Vector3 angularVelocity { get => m_AngularVelocity; set => m_AngularVelocity = value; }
-        public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
-        // Held only: the stand-in applies no gravity.
-        public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
-        public RigidbodyInterpolation interpolation { get => m_Interpolate; set => m_Interpolate = value; }
+        [field: NonSerialized] public Vector3 angularVelocity { get; set; }
+        public bool isKinematic { get; set; }
+        // Held only: the stand-in applies no gravity and no interpolation.
+        public bool useGravity { get; set; } = true;
+        public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
-            if (m_IsKinematic) return;
+            if (isKinematic) return;
             if (mode == ForceMode.Force || mode == ForceMode.Acceleration) m_Push += force;
-            else m_Velocity += force;
+            else velocity += force;
         }
 
         internal void Integrate(float dt)
         {
             Vector3 pending = m_Push;
             m_Push = Vector3.zero;
-            if (m_IsKinematic) return;
-            m_Velocity += pending * dt;
+            if (isKinematic) return;
+            velocity += pending * dt;
             Transform t = transform;
-            if (m_Velocity != Vector3.zero) t.position += m_Velocity * dt;
-            float speed = m_AngularVelocity.magnitude;
-            if (speed > 0f) t.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, m_AngularVelocity / speed) * t.rotation;
+            if (velocity != Vector3.zero) t.position += velocity * dt;
+            float speed = angularVelocity.magnitude;
+            if (speed > 0f) t.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, angularVelocity / speed) * t.rotation;
         }
     }
 

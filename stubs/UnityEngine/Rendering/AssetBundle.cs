@@ -31,7 +31,6 @@ namespace UnityEngine
 {
     public sealed class AssetBundle : Object
     {
-        static readonly HashSet<string> s_Loaded = new(StringComparer.Ordinal);
         static readonly Dictionary<string, Type> s_Types = new();
         [NonSerialized] readonly List<Object> m_Assets = new();
 
@@ -43,11 +42,6 @@ namespace UnityEngine
             if (full == null || !File.Exists(full))
             {
                 Debug.LogError("Unable to open archive file: " + path);
-                return null;
-            }
-            if (s_Loaded.Contains(full))
-            {
-                Debug.LogError($"The AssetBundle '{path}' can't be loaded because another AssetBundle with the same files is already loaded.");
                 return null;
             }
             JObject root;
@@ -76,7 +70,6 @@ namespace UnityEngine
                 Lifecycle.DestroyNow(bundle);
                 return null;
             }
-            s_Loaded.Add(full);
             return bundle;
         }
 

@@ -25,7 +25,7 @@ namespace UnityEngine
             },
         };
 
-        [NonSerialized] internal string[] m_Properties = Array.Empty<string>();
+        [NonSerialized] string[] m_Properties = Array.Empty<string>();
 
         Shader() { }
 
@@ -66,30 +66,29 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        Shader m_Shader;
         Dictionary<string, Color> m_Colors = new();
         Dictionary<string, Texture> m_Textures = new();
 
         public Material(Shader shader)
         {
             if (shader is null) throw new ArgumentNullException(nameof(shader));
-            m_Shader = shader;
+            this.shader = shader;
         }
 
         public Material(Material source)
         {
             if (source is null) throw new ArgumentNullException(nameof(source));
-            m_Shader = source.m_Shader;
+            shader = source.shader;
             m_Colors = new(source.m_Colors);
             m_Textures = new(source.m_Textures);
             name = source.name;
         }
 
-        public Shader shader { get => m_Shader; set => m_Shader = value; }
+        public Shader shader { get; set; }
 
         // A property exists when the shader declares it or it was set on this material.
         public bool HasProperty(string name) =>
-            (m_Shader && m_Shader.Declares(name)) || m_Colors.ContainsKey(name) || m_Textures.ContainsKey(name);
+            (shader && shader.Declares(name)) || m_Colors.ContainsKey(name) || m_Textures.ContainsKey(name);
 
         public void SetColor(string name, Color value) => m_Colors[name] = value;
         public Color GetColor(string name) => m_Colors.TryGetValue(name, out var c) ? c : HasProperty(name) ? Color.white : default;

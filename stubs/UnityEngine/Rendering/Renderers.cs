@@ -7,9 +7,8 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] m_Materials = Array.Empty<Material>();
-        bool m_Enabled = true;
 
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        public bool enabled { get; set; } = true;
         public uint renderingLayerMask { get; set; } = 1;
 
         internal virtual Mesh RenderedMesh => null;
@@ -54,9 +53,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        Mesh m_Mesh;
-
-        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        public Mesh sharedMesh { get; set; }
     }
 
     public sealed class Camera : Behaviour

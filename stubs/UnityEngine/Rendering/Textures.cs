@@ -11,8 +11,7 @@ namespace UnityEngine
     public enum TextureFormat
     {
         RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum TextureWrapMode
@@ -58,7 +57,6 @@ namespace UnityEngine
             Allocate(width, height);
         }
 
-        public TextureFormat format => m_Format;
         public bool isReadable => m_Readable;
 
         Color32[] Readable()
@@ -97,8 +95,7 @@ namespace UnityEngine
             if (data == null || data.Length < p.Length * bpp)
                 throw new InvalidOperationException("LoadRawTextureData: not enough data provided (will result in overread).");
             for (int i = 0, o = 0; i < p.Length; i++, o += bpp)
-                p[i] = m_Format == TextureFormat.ARGB32 ? new Color32(data[o + 1], data[o + 2], data[o + 3], data[o])
-                    : new Color32(data[o], data[o + 1], data[o + 2], bpp == 4 ? data[o + 3] : (byte)255);
+                p[i] = new Color32(data[o], data[o + 1], data[o + 2], bpp == 4 ? data[o + 3] : (byte)255);
         }
 
         // The stand-in has no GPU copy to upload; makeNoLongerReadable drops CPU access as in Unity.
@@ -129,13 +126,12 @@ namespace UnityEngine
                 }
         }
 
-        internal void Replace(int w, int h, TextureFormat format, Color32[] pixels)
+        internal void Replace(int w, int h, Color32[] pixels)
         {
             m_Width = w;
             m_Height = h;
-            m_Format = format;
+            m_Format = TextureFormat.RGBA32;
             m_Pixels = pixels;
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(pixels[i]);
         }
     }
 
@@ -153,7 +149,7 @@ namespace UnityEngine
     {
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
-        // PNG, JPG, BMP, TGA…; the texture takes the image's size and format (JPG RGB24, others ARGB32).
+        // PNG, JPG, BMP, TGA…; the texture takes the image's size (and RGBA32: its format is not read back).
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex is null) throw new NullReferenceException();
@@ -176,29 +172,26 @@ namespace UnityEngine
                     int o = ((h - 1 - y) * w + x) * 4;
                     pixels[y * w + x] = new Color32(image.Data[o], image.Data[o + 1], image.Data[o + 2], image.Data[o + 3]);
                 }
-            bool jpeg = data.Length > 2 && data[0] == 0xFF && data[1] == 0xD8;
-            tex.Replace(w, h, jpeg ? TextureFormat.RGB24 : TextureFormat.ARGB32, pixels);
+            tex.Replace(w, h, pixels);
             tex.Apply(false, markNonReadable);
             return true;
         }
 
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
+            // RGBA rows top first (an RGB24 texture's alpha is 255 throughout).
             var p = tex.GetPixels32();
-            int w = tex.width, h = tex.height, n = tex.format == TextureFormat.RGB24 ? 3 : 4;
-            var data = new byte[w * h * n];
+            int w = tex.width, h = tex.height;
+            var data = new byte[w * h * 4];
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
                     var c = p[(h - 1 - y) * w + x];
-                    int o = (y * w + x) * n;
-                    data[o] = c.r;
-                    data[o + 1] = c.g;
-                    data[o + 2] = c.b;
-                    if (n == 4) data[o + 3] = c.a;
+                    int o = (y * w + x) * 4;
+                    (data[o], data[o + 1], data[o + 2], data[o + 3]) = (c.r, c.g, c.b, c.a);
                 }
             using var ms = new MemoryStream();
-            new ImageWriter().WritePng(data, w, h, n == 4 ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, ms);
+            new ImageWriter().WritePng(data, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
             return ms.ToArray();
         }
     }
