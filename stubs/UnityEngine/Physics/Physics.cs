@@ -85,21 +85,7 @@ namespace UnityEngine
             }
             Bounds box = c.WorldBounds();
             if (c is MeshCollider { convex: false } mesh) return box.IntersectRay(new Ray(o, d)) && IntersectMesh(mesh, o, d, out t);
-            Vector3 lo = box.min, hi = box.max;
-            float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
-            for (int i = 0; i < 3; i++)
-            {
-                if (Math.Abs(d[i]) < 1e-12f)
-                {
-                    if (o[i] < lo[i] || o[i] > hi[i]) return false;
-                    continue;
-                }
-                float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
-                tMin = Math.Max(tMin, Math.Min(t1, t2));
-                tMax = Math.Min(tMax, Math.Max(t1, t2));
-            }
-            t = tMin;
-            return tMin >= 0f && tMin <= tMax;
+            return !box.Contains(o) && box.IntersectRay(new Ray(o, d), out t);
         }
 
         // Nearest front face of the mesh's triangles (Unity's queries skip back faces), tested in the

@@ -91,41 +91,29 @@ namespace UnityEngine
         static Type FindType(string name)
         {
             if (s_Types.TryGetValue(name, out var t) && t != null) return t;
-            var assemblies = AppDomain.CurrentDomain.GetAssemblies().OrderBy(a => a == typeof(Object).Assembly ? 0 : 1).ToArray();
-            foreach (var a in assemblies)
+            // The engine's own assembly first, so that "MeshFilter" is UnityEngine's.
+            foreach (var a in AppDomain.CurrentDomain.GetAssemblies().OrderBy(a => a == typeof(Object).Assembly ? 0 : 1))
             {
-                if (t != null) break;
-                t = a.GetType(name);
-            }
-            foreach (var a in assemblies)
-            {
-                if (t != null) break;
+                Type[] types;
                 try
                 {
-                    t = a.GetTypes().FirstOrDefault(x => x.Name == name && typeof(Component).IsAssignableFrom(x));
+                    types = a.GetTypes();
                 }
                 catch (ReflectionTypeLoadException e)
                 {
-                    t = e.Types.FirstOrDefault(x => x != null && x.Name == name && typeof(Component).IsAssignableFrom(x));
+                    types = e.Types;
                 }
+                if ((t = types.FirstOrDefault(x => x != null && (x.FullName == name || x.Name == name) && typeof(Component).IsAssignableFrom(x))) != null) break;
             }
             return s_Types[name] = t;
         }
 
         // Builds one bundle: meshes and materials first, then each prefab as an asset. Members are
         // set after every object of a prefab exists, so references may point anywhere in it.
-        sealed class Reader
+        sealed class Reader(AssetBundle bundle, JObject root)
         {
-            readonly AssetBundle m_Bundle;
-            readonly JObject m_Root;
             readonly Dictionary<string, JObject> m_Prefabs = new();
             readonly List<(object target, MemberInfo member, JToken value, GameObject scope)> m_Sets = new();
-
-            public Reader(AssetBundle bundle, JObject root)
-            {
-                m_Bundle = bundle;
-                m_Root = root;
-            }
 
             public void Read()
             {
@@ -133,7 +121,7 @@ namespace UnityEngine
                 {
                     var m = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = (string)spec["name"] };
                     foreach (var kv in (spec["colors"] as JObject) ?? new JObject()) m.SetColor(kv.Key, (Color)Convert(kv.Value, typeof(Color), null));
-                    m_Bundle.m_Assets.Add(m);
+                    bundle.m_Assets.Add(m);
                 }
                 foreach (var spec in Items("meshes"))
                 {
@@ -141,7 +129,7 @@ namespace UnityEngine
                     var mesh = new Mesh { name = (string)spec["name"], m_Readable = false };
                     mesh.SetVertices(Enumerable.Range(0, v.Count / 3).Select(i => new Vector3(v[3 * i], v[3 * i + 1], v[3 * i + 2])).ToList());
                     mesh.SetTriangles(spec["triangles"].Values<int>().ToList(), 0);
-                    m_Bundle.m_Assets.Add(mesh);
+                    bundle.m_Assets.Add(mesh);
                 }
                 foreach (var p in Items("prefabs")) m_Prefabs[(string)p["name"] ?? ""] = p;
                 foreach (var p in Items("prefabs"))
@@ -149,11 +137,11 @@ namespace UnityEngine
                     var go = SceneBuilders.Asset(() => Build(p, null, null));
                     foreach (var (target, member, value, scope) in m_Sets) Set(target, member, value, scope);
                     m_Sets.Clear();
-                    m_Bundle.m_Assets.Add(go);
+                    bundle.m_Assets.Add(go);
                 }
             }
 
-            IEnumerable<JObject> Items(string key) => (m_Root[key] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>();
+            IEnumerable<JObject> Items(string key) => (root[key] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>();
 
             // Makes the object (and its subtree) under parent; scope is the root that paths in this
             // node's members start from (null: the object made here). A prefab instance's own content
@@ -175,7 +163,7 @@ namespace UnityEngine
                     Type type = typeName == null ? null : FindType(typeName);
                     if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
                     {
-                        Debug.LogWarning($"The referenced script ({typeName}) on '{go.name}' in AssetBundle '{m_Bundle.name}' is missing!");
+                        Debug.LogWarning($"The referenced script ({typeName}) on '{go.name}' in AssetBundle '{bundle.name}' is missing!");
                         continue;
                     }
                     // On a prefab instance a component of a type it already has is overridden, not added.
@@ -233,7 +221,7 @@ namespace UnityEngine
             Object Reference(string name, Type type, GameObject scope)
             {
                 if (type == typeof(Mesh) || type == typeof(Material))
-                    return m_Bundle.m_Assets.FirstOrDefault(a => a.GetType() == type && a.name == name)
+                    return bundle.m_Assets.FirstOrDefault(a => a.GetType() == type && a.name == name)
                         ?? throw new InvalidDataException($"no {type.Name} '{name}' in the bundle");
                 if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
                 {

@@ -109,18 +109,8 @@ namespace UnityEngine
 
         public void RecalculateBounds()
         {
-            if (m_Vertices.Length == 0)
-            {
-                m_Bounds = default;
-                return;
-            }
-            Vector3 min = m_Vertices[0], max = m_Vertices[0];
-            foreach (var v in m_Vertices)
-            {
-                min = Vector3.Min(min, v);
-                max = Vector3.Max(max, v);
-            }
-            m_Bounds = new Bounds((min + max) * 0.5f, max - min);
+            m_Bounds = m_Vertices.Length == 0 ? default : new Bounds(m_Vertices[0], Vector3.zero);
+            foreach (var v in m_Vertices) m_Bounds.Encapsulate(v);
         }
 
         // Area-weighted face normals summed at each vertex (Unity's clockwise front faces).
