@@ -1,4 +1,4 @@
-// Stand-in for uGUI's auto layout (layout groups, LayoutElement, fitters, LayoutRebuilder/LayoutUtility), CanvasScaler and RectOffset, with Unity's layout algorithms.
+// Stand-in for uGUI's auto layout (horizontal, vertical and grid layout groups, LayoutElement, LayoutRebuilder), AspectRatioFitter, CanvasScaler and RectOffset, with Unity's layout algorithms.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -8,116 +8,35 @@ namespace UnityEngine
     [Serializable]
     public class RectOffset
     {
-        [SerializeField] int m_Left, m_Right, m_Top, m_Bottom;
-
-        public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { m_Left = left; m_Right = right; m_Top = top; m_Bottom = bottom; }
-
-        public int left { get => m_Left; set => m_Left = value; }
-        public int right { get => m_Right; set => m_Right = value; }
-        public int top { get => m_Top; set => m_Top = value; }
-        public int bottom { get => m_Bottom; set => m_Bottom = value; }
-        public int horizontal => m_Left + m_Right;
-        public int vertical => m_Top + m_Bottom;
-        public override string ToString() => $"RectOffset (l:{m_Left} r:{m_Right} t:{m_Top} b:{m_Bottom})";
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
     }
 }
 
 namespace UnityEngine.UI
 {
-    public interface ILayoutElement
-    {
-        void CalculateLayoutInputHorizontal();
-        void CalculateLayoutInputVertical();
-        float minWidth { get; }
-        float preferredWidth { get; }
-        float flexibleWidth { get; }
-        float minHeight { get; }
-        float preferredHeight { get; }
-        float flexibleHeight { get; }
-        int layoutPriority { get; }
-    }
-
-    public interface ILayoutController
-    {
-        void SetLayoutHorizontal();
-        void SetLayoutVertical();
-    }
-
-    public interface ILayoutGroup : ILayoutController { }
-    public interface ILayoutSelfController : ILayoutController { }
-    public interface ILayoutIgnorer { bool ignoreLayout { get; } }
-
-    public static class LayoutUtility
-    {
-        public static float GetMinSize(RectTransform rect, int axis) => axis == 0 ? GetMinWidth(rect) : GetMinHeight(rect);
-        public static float GetPreferredSize(RectTransform rect, int axis) => axis == 0 ? GetPreferredWidth(rect) : GetPreferredHeight(rect);
-        public static float GetFlexibleSize(RectTransform rect, int axis) => axis == 0 ? GetFlexibleWidth(rect) : GetFlexibleHeight(rect);
-        public static float GetMinWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.minWidth, 0f);
-        public static float GetMinHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.minHeight, 0f);
-        public static float GetPreferredWidth(RectTransform rect) => Mathf.Max(GetMinWidth(rect), GetLayoutProperty(rect, e => e.preferredWidth, 0f));
-        public static float GetPreferredHeight(RectTransform rect) => Mathf.Max(GetMinHeight(rect), GetLayoutProperty(rect, e => e.preferredHeight, 0f));
-        public static float GetFlexibleWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleWidth, 0f);
-        public static float GetFlexibleHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleHeight, 0f);
-
-        // The highest-priority enabled layout element's value wins; negative values are unset; ties take the largest.
-        public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue)
-        {
-            if (rect == null) return 0f;
-            float value = defaultValue;
-            int maxPriority = int.MinValue;
-            foreach (var e in rect.GetComponents<ILayoutElement>())
-            {
-                if (e is Behaviour b && !b.isActiveAndEnabled) continue;
-                int priority = e.layoutPriority;
-                if (priority < maxPriority) continue;
-                float prop = property(e);
-                if (prop < 0f) continue;
-                if (priority > maxPriority)
-                {
-                    value = prop;
-                    maxPriority = priority;
-                }
-                else if (prop > value) value = prop;
-            }
-            return value;
-        }
-
-        internal static void SetSizeWithCurrentAnchors(RectTransform rect, int axis, float size)
-        {
-            Vector2 sizeDelta = rect.sizeDelta;
-            sizeDelta[axis] = size - ParentSize(rect)[axis] * (rect.anchorMax[axis] - rect.anchorMin[axis]);
-            if (sizeDelta != rect.sizeDelta) rect.sizeDelta = sizeDelta;
-        }
-
-        internal static Vector2 ParentSize(RectTransform rect) =>
-            rect.parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
-    }
-
     public class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) => Rebuild(layoutRoot);
 
-        // Queues the outermost layout group above rect (or rect itself when it controls its own layout).
-        public static void MarkLayoutForRebuild(RectTransform rect)
+        // Queues the outermost layout group above rect (or rect itself when it is one).
+        internal static void MarkLayoutForRebuild(RectTransform rect)
         {
             if (rect == null) return;
             RectTransform root = rect;
-            while (root.parent is RectTransform p && HasEnabled<ILayoutGroup>(p)) root = p;
-            if (root == rect && !HasEnabled<ILayoutController>(rect)) return;
+            while (root.parent is RectTransform p && Groups(p).Count > 0) root = p;
+            if (root == rect && Groups(rect).Count == 0) return;
             UIUpdate.Layout(root);
         }
 
-        static bool HasEnabled<T>(RectTransform rect)
+        static List<LayoutGroup> Groups(RectTransform rect)
         {
-            foreach (var c in rect.GetComponents<T>()) if (c is not Behaviour b || b.isActiveAndEnabled) return true;
-            return false;
-        }
-
-        static List<T> Enabled<T>(RectTransform rect)
-        {
-            var list = new List<T>();
-            foreach (var c in rect.GetComponents<T>()) if (c is not Behaviour b || b.isActiveAndEnabled) list.Add(c);
+            var list = new List<LayoutGroup>();
+            foreach (var g in rect.GetComponents<LayoutGroup>()) if (g.isActiveAndEnabled) list.Add(g);
             return list;
         }
 
@@ -129,10 +48,10 @@ namespace UnityEngine.UI
             UIUpdate.s_InLayout = true;
             try
             {
-                Calculate(root, e => e.CalculateLayoutInputHorizontal());
-                Control(root, c => c.SetLayoutHorizontal());
-                Calculate(root, e => e.CalculateLayoutInputVertical());
-                Control(root, c => c.SetLayoutVertical());
+                Pass(root, g => g.CalculateLayoutInputHorizontal(), true);
+                Pass(root, g => g.SetLayoutHorizontal(), false);
+                Pass(root, g => g.CalculateLayoutInputVertical(), true);
+                Pass(root, g => g.SetLayoutVertical(), false);
             }
             finally
             {
@@ -140,108 +59,59 @@ namespace UnityEngine.UI
             }
         }
 
-        static void Calculate(RectTransform rect, Action<ILayoutElement> action)
+        // The groups of rect and of the chain of groups below it, children first or last.
+        static void Pass(RectTransform rect, Action<LayoutGroup> action, bool childrenFirst)
         {
-            var elements = Enabled<ILayoutElement>(rect);
-            if (elements.Count == 0 && rect.GetComponent<ILayoutGroup>() == null) return;
-            foreach (Transform child in rect) if (child is RectTransform crt) Calculate(crt, action);
-            foreach (var e in elements) action(e);
-        }
-
-        static void Control(RectTransform rect, Action<ILayoutController> action)
-        {
-            var controllers = Enabled<ILayoutController>(rect);
-            if (controllers.Count == 0) return;
-            foreach (var c in controllers) if (c is ILayoutSelfController) action(c);
-            foreach (var c in controllers)
-                if (c is not ILayoutSelfController && !(c is ScrollRect sr && sr.content == rect)) action(c);
-            foreach (Transform child in rect) if (child is RectTransform crt) Control(crt, action);
+            var groups = Groups(rect);
+            if (groups.Count == 0) return;
+            if (!childrenFirst) groups.ForEach(action);
+            foreach (Transform child in rect) if (child is RectTransform c) Pass(c, action, childrenFirst);
+            if (childrenFirst) groups.ForEach(action);
         }
     }
 
-    public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutGroup
+    public abstract class LayoutGroup : UIBehaviour
     {
-        [SerializeField] protected RectOffset m_Padding = new RectOffset();
-        [SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
-        [NonSerialized] Vector2 m_TotalMinSize, m_TotalPreferredSize, m_TotalFlexibleSize;
-        [NonSerialized] readonly List<RectTransform> m_RectChildren = new List<RectTransform>();
+        RectOffset m_Padding = new RectOffset();
+        TextAnchor m_ChildAlignment;
+        [NonSerialized] protected readonly List<RectTransform> rectChildren = new List<RectTransform>();
         [NonSerialized] int m_Signature;
-
-        protected LayoutGroup() { UIUpdate.RequireRect(); }
 
         public RectOffset padding { get => m_Padding; set => SetProperty(ref m_Padding, value); }
         public TextAnchor childAlignment { get => m_ChildAlignment; set => SetProperty(ref m_ChildAlignment, value); }
         protected RectTransform rectTransform => transform as RectTransform;
-        protected List<RectTransform> rectChildren => m_RectChildren;
 
+        // The children laid out: the active ones.
         public virtual void CalculateLayoutInputHorizontal()
         {
-            m_RectChildren.Clear();
-            foreach (Transform child in transform)
-            {
-                if (child is not RectTransform rect || !rect.gameObject.activeInHierarchy) continue;
-                var ignorers = rect.GetComponents<ILayoutIgnorer>();
-                bool add = ignorers.Length == 0;
-                foreach (var i in ignorers) add |= !i.ignoreLayout;
-                if (add) m_RectChildren.Add(rect);
-            }
+            rectChildren.Clear();
+            foreach (Transform child in transform) if (child is RectTransform rect && rect.gameObject.activeInHierarchy) rectChildren.Add(rect);
         }
 
-        public abstract void CalculateLayoutInputVertical();
-        public virtual float minWidth => GetTotalMinSize(0);
-        public virtual float preferredWidth => GetTotalPreferredSize(0);
-        public virtual float flexibleWidth => GetTotalFlexibleSize(0);
-        public virtual float minHeight => GetTotalMinSize(1);
-        public virtual float preferredHeight => GetTotalPreferredSize(1);
-        public virtual float flexibleHeight => GetTotalFlexibleSize(1);
-        public virtual int layoutPriority => 0;
+        public virtual void CalculateLayoutInputVertical() { }
         public abstract void SetLayoutHorizontal();
         public abstract void SetLayoutVertical();
 
-        protected float GetTotalMinSize(int axis) => m_TotalMinSize[axis];
-        protected float GetTotalPreferredSize(int axis) => m_TotalPreferredSize[axis];
-        protected float GetTotalFlexibleSize(int axis) => m_TotalFlexibleSize[axis];
-
-        protected void SetLayoutInputForAxis(float totalMin, float totalPreferred, float totalFlexible, int axis)
-        {
-            m_TotalMinSize[axis] = totalMin;
-            m_TotalPreferredSize[axis] = totalPreferred;
-            m_TotalFlexibleSize[axis] = totalFlexible;
-        }
-
         protected float GetStartOffset(int axis, float requiredSpaceWithoutPadding)
         {
-            float requiredSpace = requiredSpaceWithoutPadding + (axis == 0 ? padding.horizontal : padding.vertical);
-            float surplus = rectTransform.rect.size[axis] - requiredSpace;
+            float surplus = rectTransform.rect.size[axis] - requiredSpaceWithoutPadding - (axis == 0 ? padding.horizontal : padding.vertical);
             return (axis == 0 ? padding.left : padding.top) + surplus * GetAlignmentOnAxis(axis);
         }
 
         protected float GetAlignmentOnAxis(int axis) =>
             axis == 0 ? (int)childAlignment % 3 * 0.5f : (int)childAlignment / 3 * 0.5f;
 
-        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos) => SetChildAlongAxisWithScale(rect, axis, pos, 1f);
-        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos, float size) => SetChildAlongAxisWithScale(rect, axis, pos, size, 1f);
-
-        protected void SetChildAlongAxisWithScale(RectTransform rect, int axis, float pos, float scaleFactor) =>
-            Place(rect, axis, pos, rect.sizeDelta[axis], scaleFactor, false);
-
-        protected void SetChildAlongAxisWithScale(RectTransform rect, int axis, float pos, float size, float scaleFactor) =>
-            Place(rect, axis, pos, size, scaleFactor, true);
-
-        // Anchors the child to the parent's top-left; x grows right, y grows down from the top.
-        static void Place(RectTransform rect, int axis, float pos, float size, float scaleFactor, bool setSize)
+        // Anchors the child to the parent's top-left; x grows right, y grows down from the top. The
+        // child keeps its size on the axis when none is given.
+        protected static void SetChildAlongAxis(RectTransform rect, int axis, float pos, float? size = null)
         {
-            if (rect == null) return;
             if (rect.anchorMin != Vector2.up) rect.anchorMin = Vector2.up;
             if (rect.anchorMax != Vector2.up) rect.anchorMax = Vector2.up;
-            if (setSize)
-            {
-                Vector2 sizeDelta = rect.sizeDelta;
-                sizeDelta[axis] = size;
-                if (sizeDelta != rect.sizeDelta) rect.sizeDelta = sizeDelta;
-            }
+            Vector2 sizeDelta = rect.sizeDelta;
+            sizeDelta[axis] = size ?? sizeDelta[axis];
+            if (sizeDelta != rect.sizeDelta) rect.sizeDelta = sizeDelta;
             Vector2 p = rect.anchoredPosition;
-            p[axis] = axis == 0 ? pos + size * rect.pivot[axis] * scaleFactor : -pos - size * (1f - rect.pivot[axis]) * scaleFactor;
+            p[axis] = axis == 0 ? pos + sizeDelta[axis] * rect.pivot[axis] : -pos - sizeDelta[axis] * (1f - rect.pivot[axis]);
             rect.anchoredPosition = p;
         }
 
@@ -257,15 +127,9 @@ namespace UnityEngine.UI
             if (IsActive()) LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
         }
 
-        bool isRootLayoutGroup => transform.parent == null || transform.parent.GetComponent<ILayoutGroup>() == null;
-
         internal override void OnEnableInternal() => SetDirty();
         internal override void OnDisableInternal() => LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
-
-        protected override void OnRectTransformDimensionsChange()
-        {
-            if (isRootLayoutGroup) SetDirty();
-        }
+        protected override void OnRectTransformDimensionsChange() => SetDirty();
 
         // Unity marks a group dirty when its children change (OnTransformChildrenChanged); the
         // stand-in compares the children and their active states once per frame instead.
@@ -284,82 +148,60 @@ namespace UnityEngine.UI
         }
     }
 
+    // Widths are always controlled and forced to expand (Unity's defaults; nothing here changes them).
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
-        [SerializeField] protected float m_Spacing;
-        [SerializeField] protected bool m_ChildForceExpandWidth = true, m_ChildForceExpandHeight = true;
-        [SerializeField] protected bool m_ChildControlWidth = true, m_ChildControlHeight = true;
+        float m_Spacing;
+        bool m_ChildForceExpandHeight = true, m_ChildControlHeight = true;
+        [NonSerialized] float m_TotalMin, m_TotalPreferred, m_TotalFlexible;
 
         public float spacing { get => m_Spacing; set => SetProperty(ref m_Spacing, value); }
-        public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set => SetProperty(ref m_ChildForceExpandWidth, value); }
         public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set => SetProperty(ref m_ChildForceExpandHeight, value); }
-        public bool childControlWidth { get => m_ChildControlWidth; set => SetProperty(ref m_ChildControlWidth, value); }
         public bool childControlHeight { get => m_ChildControlHeight; set => SetProperty(ref m_ChildControlHeight, value); }
 
-        protected void CalcAlongAxis(int axis, bool isVertical)
+        // The totals along the group's own axis: the children's sizes, spacing and padding.
+        protected void CalcAlongAxis(int axis)
         {
-            float padding = axis == 0 ? this.padding.horizontal : this.padding.vertical;
-            bool controlSize = axis == 0 ? m_ChildControlWidth : m_ChildControlHeight;
-            bool forceExpand = axis == 0 ? m_ChildForceExpandWidth : m_ChildForceExpandHeight;
-            float totalMin = padding, totalPreferred = padding, totalFlexible = 0f;
-            bool alongOtherAxis = isVertical ^ (axis == 1);
+            m_TotalMin = m_TotalPreferred = (axis == 0 ? padding.horizontal : padding.vertical) - (rectChildren.Count > 0 ? spacing : 0f);
+            m_TotalFlexible = 0f;
             foreach (var child in rectChildren)
             {
-                GetChildSizes(child, axis, controlSize, forceExpand, out float min, out float preferred, out float flexible);
-                if (alongOtherAxis)
-                {
-                    totalMin = Mathf.Max(min + padding, totalMin);
-                    totalPreferred = Mathf.Max(preferred + padding, totalPreferred);
-                    totalFlexible = Mathf.Max(flexible, totalFlexible);
-                }
-                else
-                {
-                    totalMin += min + spacing;
-                    totalPreferred += preferred + spacing;
-                    totalFlexible += flexible;
-                }
+                GetChildSizes(child, axis, out float min, out float preferred, out float flexible);
+                m_TotalMin += min + spacing;
+                m_TotalPreferred += preferred + spacing;
+                m_TotalFlexible += flexible;
             }
-            if (!alongOtherAxis && rectChildren.Count > 0)
-            {
-                totalMin -= spacing;
-                totalPreferred -= spacing;
-            }
-            totalPreferred = Mathf.Max(totalMin, totalPreferred);
-            SetLayoutInputForAxis(totalMin, totalPreferred, totalFlexible, axis);
+            m_TotalPreferred = Mathf.Max(m_TotalMin, m_TotalPreferred);
         }
 
         protected void SetChildrenAlongAxis(int axis, bool isVertical)
         {
-            float size = rectTransform.rect.size[axis];
-            bool controlSize = axis == 0 ? m_ChildControlWidth : m_ChildControlHeight;
-            bool forceExpand = axis == 0 ? m_ChildForceExpandWidth : m_ChildForceExpandHeight;
+            float size = rectTransform.rect.size[axis], padding = axis == 0 ? this.padding.horizontal : this.padding.vertical;
+            bool controlSize = axis == 0 || m_ChildControlHeight;
             float alignment = GetAlignmentOnAxis(axis);
             if (isVertical ^ (axis == 1))
             {
-                float innerSize = size - (axis == 0 ? padding.horizontal : padding.vertical);
                 foreach (var child in rectChildren)
                 {
-                    GetChildSizes(child, axis, controlSize, forceExpand, out float min, out float preferred, out float flexible);
-                    float required = Mathf.Clamp(innerSize, min, flexible > 0f ? size : preferred);
+                    GetChildSizes(child, axis, out float min, out float preferred, out float flexible);
+                    float required = Mathf.Clamp(size - padding, min, flexible > 0f ? size : preferred);
                     float start = GetStartOffset(axis, required);
                     if (controlSize) SetChildAlongAxis(child, axis, start, required);
                     else SetChildAlongAxis(child, axis, start + (required - child.sizeDelta[axis]) * alignment);
                 }
                 return;
             }
-            float pos = axis == 0 ? padding.left : padding.top, itemFlexibleMultiplier = 0f;
-            float surplus = size - GetTotalPreferredSize(axis);
+            float pos = axis == 0 ? this.padding.left : this.padding.top, itemFlexibleMultiplier = 0f;
+            float surplus = size - m_TotalPreferred;
             if (surplus > 0f)
             {
-                if (GetTotalFlexibleSize(axis) == 0f) pos = GetStartOffset(axis, GetTotalPreferredSize(axis) - (axis == 0 ? padding.horizontal : padding.vertical));
-                else if (GetTotalFlexibleSize(axis) > 0f) itemFlexibleMultiplier = surplus / GetTotalFlexibleSize(axis);
+                if (m_TotalFlexible == 0f) pos = GetStartOffset(axis, m_TotalPreferred - padding);
+                else if (m_TotalFlexible > 0f) itemFlexibleMultiplier = surplus / m_TotalFlexible;
             }
-            float minMaxLerp = 0f;
-            if (GetTotalMinSize(axis) != GetTotalPreferredSize(axis))
-                minMaxLerp = Mathf.Clamp01((size - GetTotalMinSize(axis)) / (GetTotalPreferredSize(axis) - GetTotalMinSize(axis)));
+            float minMaxLerp = m_TotalMin != m_TotalPreferred ? Mathf.Clamp01((size - m_TotalMin) / (m_TotalPreferred - m_TotalMin)) : 0f;
             foreach (var child in rectChildren)
             {
-                GetChildSizes(child, axis, controlSize, forceExpand, out float min, out float preferred, out float flexible);
+                GetChildSizes(child, axis, out float min, out float preferred, out float flexible);
                 float childSize = Mathf.Lerp(min, preferred, minMaxLerp) + flexible * itemFlexibleMultiplier;
                 if (controlSize) SetChildAlongAxis(child, axis, pos, childSize);
                 else SetChildAlongAxis(child, axis, pos + (childSize - child.sizeDelta[axis]) * alignment);
@@ -367,20 +209,22 @@ namespace UnityEngine.UI
             }
         }
 
-        static void GetChildSizes(RectTransform child, int axis, bool controlSize, bool forceExpand, out float min, out float preferred, out float flexible)
+        // A controlled child's sizes come from its enabled LayoutElements (the largest value set;
+        // none set: 0), an uncontrolled one's from its rect. Forced expansion makes flexible >= 1.
+        void GetChildSizes(RectTransform child, int axis, out float min, out float preferred, out float flexible)
         {
-            if (!controlSize)
-            {
-                min = preferred = child.sizeDelta[axis];
-                flexible = 0f;
-            }
-            else
-            {
-                min = LayoutUtility.GetMinSize(child, axis);
-                preferred = LayoutUtility.GetPreferredSize(child, axis);
-                flexible = LayoutUtility.GetFlexibleSize(child, axis);
-            }
-            if (forceExpand) flexible = Mathf.Max(flexible, 1f);
+            min = preferred = flexible = 0f;
+            if (axis == 1 && !m_ChildControlHeight) min = preferred = child.sizeDelta.y;
+            else if (axis == 1)
+                foreach (var e in child.GetComponents<LayoutElement>())
+                {
+                    if (!e.isActiveAndEnabled) continue;
+                    min = Mathf.Max(min, e.minHeight);
+                    preferred = Mathf.Max(preferred, e.preferredHeight);
+                    flexible = Mathf.Max(flexible, e.flexibleHeight);
+                }
+            preferred = Mathf.Max(min, preferred);
+            if (axis == 0 || m_ChildForceExpandHeight) flexible = Mathf.Max(flexible, 1f);
         }
     }
 
@@ -389,200 +233,86 @@ namespace UnityEngine.UI
         public override void CalculateLayoutInputHorizontal()
         {
             base.CalculateLayoutInputHorizontal();
-            CalcAlongAxis(0, false);
+            CalcAlongAxis(0);
         }
 
-        public override void CalculateLayoutInputVertical() => CalcAlongAxis(1, false);
         public override void SetLayoutHorizontal() => SetChildrenAlongAxis(0, false);
         public override void SetLayoutVertical() => SetChildrenAlongAxis(1, false);
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
-        public override void CalculateLayoutInputHorizontal()
-        {
-            base.CalculateLayoutInputHorizontal();
-            CalcAlongAxis(0, true);
-        }
-
-        public override void CalculateLayoutInputVertical() => CalcAlongAxis(1, true);
+        public override void CalculateLayoutInputVertical() => CalcAlongAxis(1);
         public override void SetLayoutHorizontal() => SetChildrenAlongAxis(0, true);
         public override void SetLayoutVertical() => SetChildrenAlongAxis(1, true);
     }
 
+    // Cells fill rows of constraintCount columns left to right from the upper left (Unity's
+    // default start corner and axis; the fixed column count is the one constraint set here).
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
+        public enum Constraint { FixedColumnCount = 1 }
 
-        [SerializeField] protected Vector2 m_CellSize = new Vector2(100f, 100f);
-        [SerializeField] protected Vector2 m_Spacing = Vector2.zero;
-        [SerializeField] protected Constraint m_Constraint = Constraint.Flexible;
-        [SerializeField] protected int m_ConstraintCount = 2;
+        Vector2 m_CellSize = new Vector2(100f, 100f), m_Spacing;
+        int m_ConstraintCount = 2;
 
         public Vector2 cellSize { get => m_CellSize; set => SetProperty(ref m_CellSize, value); }
         public Vector2 spacing { get => m_Spacing; set => SetProperty(ref m_Spacing, value); }
-        public Constraint constraint { get => m_Constraint; set => SetProperty(ref m_Constraint, value); }
+        public Constraint constraint { get; set; }
         public int constraintCount { get => m_ConstraintCount; set => SetProperty(ref m_ConstraintCount, Mathf.Max(1, value)); }
 
-        int Count => rectChildren.Count;
-        int CeilDiv(int count, int by) => Mathf.CeilToInt(count / (float)by - 0.001f);
-
-        public override void CalculateLayoutInputHorizontal()
+        public override void SetLayoutHorizontal()
         {
-            base.CalculateLayoutInputHorizontal();
-            int minColumns, preferredColumns;
-            if (m_Constraint == Constraint.FixedColumnCount) minColumns = preferredColumns = m_ConstraintCount;
-            else if (m_Constraint == Constraint.FixedRowCount) minColumns = preferredColumns = CeilDiv(Count, m_ConstraintCount);
-            else
+            foreach (var rect in rectChildren)
             {
-                minColumns = 1;
-                preferredColumns = Mathf.CeilToInt(Mathf.Sqrt(Count));
+                if (rect.anchorMin != Vector2.up) rect.anchorMin = Vector2.up;
+                if (rect.anchorMax != Vector2.up) rect.anchorMax = Vector2.up;
+                if (rect.sizeDelta != m_CellSize) rect.sizeDelta = m_CellSize;
             }
-            SetLayoutInputForAxis(padding.horizontal + (cellSize.x + spacing.x) * minColumns - spacing.x,
-                padding.horizontal + (cellSize.x + spacing.x) * preferredColumns - spacing.x, -1f, 0);
         }
 
-        public override void CalculateLayoutInputVertical()
+        public override void SetLayoutVertical()
         {
-            int minRows;
-            if (m_Constraint == Constraint.FixedColumnCount) minRows = CeilDiv(Count, m_ConstraintCount);
-            else if (m_Constraint == Constraint.FixedRowCount) minRows = m_ConstraintCount;
-            else
-            {
-                float width = rectTransform.rect.width;
-                int cellCountX = Mathf.Max(1, Mathf.FloorToInt((width - padding.horizontal + spacing.x + 0.001f) / (cellSize.x + spacing.x)));
-                minRows = Mathf.CeilToInt(Count / (float)cellCountX);
-            }
-            float minSpace = padding.vertical + (cellSize.y + spacing.y) * minRows - spacing.y;
-            SetLayoutInputForAxis(minSpace, minSpace, -1f, 1);
-        }
-
-        public override void SetLayoutHorizontal() => SetCellsAlongAxis(0);
-        public override void SetLayoutVertical() => SetCellsAlongAxis(1);
-
-        // Cells fill rows left to right from the upper left, as Unity's default start corner and axis.
-        void SetCellsAlongAxis(int axis)
-        {
-            if (axis == 0)
-            {
-                foreach (var rect in rectChildren)
-                {
-                    if (rect.anchorMin != Vector2.up) rect.anchorMin = Vector2.up;
-                    if (rect.anchorMax != Vector2.up) rect.anchorMax = Vector2.up;
-                    if (rect.sizeDelta != cellSize) rect.sizeDelta = cellSize;
-                }
-                return;
-            }
-            Vector2 size = rectTransform.rect.size;
-            int cellCountX = 1, cellCountY = 1;
-            if (m_Constraint == Constraint.FixedColumnCount)
-            {
-                cellCountX = m_ConstraintCount;
-                if (Count > cellCountX) cellCountY = Count / cellCountX + (Count % cellCountX > 0 ? 1 : 0);
-            }
-            else if (m_Constraint == Constraint.FixedRowCount)
-            {
-                cellCountY = m_ConstraintCount;
-                if (Count > cellCountY) cellCountX = Count / cellCountY + (Count % cellCountY > 0 ? 1 : 0);
-            }
-            else
-            {
-                cellCountX = cellSize.x + spacing.x <= 0f ? int.MaxValue
-                    : Mathf.Max(1, Mathf.FloorToInt((size.x - padding.horizontal + spacing.x + 0.001f) / (cellSize.x + spacing.x)));
-                cellCountY = cellSize.y + spacing.y <= 0f ? int.MaxValue
-                    : Mathf.Max(1, Mathf.FloorToInt((size.y - padding.vertical + spacing.y + 0.001f) / (cellSize.y + spacing.y)));
-            }
-            int perRow = cellCountX;
-            int actualX = Mathf.Clamp(cellCountX, 1, Count), actualY = Mathf.Clamp(cellCountY, 1, Mathf.CeilToInt(Count / (float)perRow));
-            var required = new Vector2(actualX * cellSize.x + (actualX - 1) * spacing.x, actualY * cellSize.y + (actualY - 1) * spacing.y);
+            int count = rectChildren.Count, columns = m_ConstraintCount;
+            if (count == 0) return;
+            int x = Mathf.Min(columns, count), y = (count + columns - 1) / columns;
+            var required = new Vector2(x * m_CellSize.x + (x - 1) * m_Spacing.x, y * m_CellSize.y + (y - 1) * m_Spacing.y);
             var start = new Vector2(GetStartOffset(0, required.x), GetStartOffset(1, required.y));
-            for (int i = 0; i < Count; i++)
+            for (int i = 0; i < count; i++)
             {
-                int x = i % perRow, y = i / perRow;
-                SetChildAlongAxis(rectChildren[i], 0, start.x + (cellSize[0] + spacing[0]) * x, cellSize[0]);
-                SetChildAlongAxis(rectChildren[i], 1, start.y + (cellSize[1] + spacing[1]) * y, cellSize[1]);
+                SetChildAlongAxis(rectChildren[i], 0, start.x + (m_CellSize.x + m_Spacing.x) * (i % columns), m_CellSize.x);
+                SetChildAlongAxis(rectChildren[i], 1, start.y + (m_CellSize.y + m_Spacing.y) * (i / columns), m_CellSize.y);
             }
         }
     }
 
-    public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
+    public class LayoutElement : UIBehaviour
     {
-        [SerializeField] bool m_IgnoreLayout;
-        [SerializeField] float m_MinWidth = -1f, m_MinHeight = -1f, m_PreferredWidth = -1f, m_PreferredHeight = -1f, m_FlexibleWidth = -1f, m_FlexibleHeight = -1f;
-        [SerializeField] int m_LayoutPriority = 1;
+        float m_MinHeight = -1f, m_PreferredHeight = -1f, m_FlexibleHeight = -1f;
 
-        public LayoutElement() { UIUpdate.RequireRect(); }
+        public float minHeight { get => m_MinHeight; set => Set(ref m_MinHeight, value); }
+        public float preferredHeight { get => m_PreferredHeight; set => Set(ref m_PreferredHeight, value); }
+        public float flexibleHeight { get => m_FlexibleHeight; set => Set(ref m_FlexibleHeight, value); }
 
-        public virtual bool ignoreLayout { get => m_IgnoreLayout; set => Set(ref m_IgnoreLayout, value); }
-        public virtual float minWidth { get => m_MinWidth; set => Set(ref m_MinWidth, value); }
-        public virtual float minHeight { get => m_MinHeight; set => Set(ref m_MinHeight, value); }
-        public virtual float preferredWidth { get => m_PreferredWidth; set => Set(ref m_PreferredWidth, value); }
-        public virtual float preferredHeight { get => m_PreferredHeight; set => Set(ref m_PreferredHeight, value); }
-        public virtual float flexibleWidth { get => m_FlexibleWidth; set => Set(ref m_FlexibleWidth, value); }
-        public virtual float flexibleHeight { get => m_FlexibleHeight; set => Set(ref m_FlexibleHeight, value); }
-        public virtual int layoutPriority { get => m_LayoutPriority; set => Set(ref m_LayoutPriority, value); }
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
-
-        void Set<T>(ref T field, T value)
+        void Set(ref float field, float value)
         {
-            if (EqualityComparer<T>.Default.Equals(field, value)) return;
+            if (field == value) return;
             field = value;
-            SetDirty();
-        }
-
-        protected void SetDirty()
-        {
             if (IsActive()) LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
         }
 
-        internal override void OnEnableInternal() => SetDirty();
+        internal override void OnEnableInternal() => LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
         internal override void OnDisableInternal() => LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
     }
 
-    public class ContentSizeFitter : UIBehaviour, ILayoutSelfController
+    public class AspectRatioFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
+        public enum AspectMode { EnvelopeParent = 4 }
 
-        [SerializeField] protected FitMode m_HorizontalFit = FitMode.Unconstrained, m_VerticalFit = FitMode.Unconstrained;
-
-        public ContentSizeFitter() { UIUpdate.RequireRect(); }
-
-        public FitMode horizontalFit { get => m_HorizontalFit; set { if (m_HorizontalFit == value) return; m_HorizontalFit = value; SetDirty(); } }
-        public FitMode verticalFit { get => m_VerticalFit; set { if (m_VerticalFit == value) return; m_VerticalFit = value; SetDirty(); } }
-
-        public virtual void SetLayoutHorizontal() => Fit(0);
-        public virtual void SetLayoutVertical() => Fit(1);
-
-        void Fit(int axis)
-        {
-            var rect = (RectTransform)transform;
-            FitMode fit = axis == 0 ? m_HorizontalFit : m_VerticalFit;
-            if (fit == FitMode.Unconstrained) return;
-            LayoutUtility.SetSizeWithCurrentAnchors(rect, axis,
-                fit == FitMode.MinSize ? LayoutUtility.GetMinSize(rect, axis) : LayoutUtility.GetPreferredSize(rect, axis));
-        }
-
-        protected void SetDirty()
-        {
-            if (IsActive()) LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
-        }
-
-        internal override void OnEnableInternal() => SetDirty();
-        internal override void OnDisableInternal() => LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
-        protected override void OnRectTransformDimensionsChange() => SetDirty();
-    }
-
-    public class AspectRatioFitter : UIBehaviour, ILayoutSelfController
-    {
-        public enum AspectMode { None = 0, WidthControlsHeight = 1, HeightControlsWidth = 2, FitInParent = 3, EnvelopeParent = 4 }
-
-        [SerializeField] AspectMode m_AspectMode = AspectMode.None;
-        [SerializeField] float m_AspectRatio = 1f;
+        AspectMode m_AspectMode;
+        float m_AspectRatio = 1f;
         [NonSerialized] bool m_Updating;
         [NonSerialized] Vector2 m_LastParentSize;
-
-        public AspectRatioFitter() { UIUpdate.RequireRect(); }
 
         public AspectMode aspectMode { get => m_AspectMode; set { m_AspectMode = value; UpdateRect(); } }
         public float aspectRatio { get => m_AspectRatio; set { m_AspectRatio = value; UpdateRect(); } }
@@ -591,92 +321,39 @@ namespace UnityEngine.UI
         protected override void OnRectTransformDimensionsChange() => UpdateRect();
 
         // The parent's size may change without this rect hearing of it (Unity checks it each frame too).
-        protected virtual void Update()
+        void Update()
         {
-            if (LayoutUtility.ParentSize((RectTransform)transform) != m_LastParentSize) UpdateRect();
+            if (ParentSize != m_LastParentSize) UpdateRect();
         }
 
+        Vector2 ParentSize => transform.parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
+
+        // Envelope: the rect spans its parent and grows on one axis to keep the ratio, covering it.
         void UpdateRect()
         {
-            if (!IsActive() || m_Updating) return;
+            if (!IsActive() || m_Updating || m_AspectMode != AspectMode.EnvelopeParent) return;
             m_Updating = true;
-            try
-            {
-                var rect = (RectTransform)transform;
-                Vector2 parentSize = m_LastParentSize = LayoutUtility.ParentSize(rect);
-                switch (m_AspectMode)
-                {
-                    case AspectMode.HeightControlsWidth:
-                        LayoutUtility.SetSizeWithCurrentAnchors(rect, 0, rect.rect.height * m_AspectRatio);
-                        break;
-                    case AspectMode.WidthControlsHeight:
-                        LayoutUtility.SetSizeWithCurrentAnchors(rect, 1, rect.rect.width / m_AspectRatio);
-                        break;
-                    case AspectMode.FitInParent:
-                    case AspectMode.EnvelopeParent:
-                        rect.anchorMin = Vector2.zero;
-                        rect.anchorMax = Vector2.one;
-                        rect.anchoredPosition = Vector2.zero;
-                        Vector2 sizeDelta = Vector2.zero;
-                        if ((parentSize.y * m_AspectRatio < parentSize.x) ^ (m_AspectMode == AspectMode.FitInParent))
-                            sizeDelta.y = parentSize.x / m_AspectRatio - parentSize.y;
-                        else
-                            sizeDelta.x = parentSize.y * m_AspectRatio - parentSize.x;
-                        rect.sizeDelta = sizeDelta;
-                        break;
-                }
-            }
-            finally
-            {
-                m_Updating = false;
-            }
+            var rect = (RectTransform)transform;
+            Vector2 parent = m_LastParentSize = ParentSize, sizeDelta = Vector2.zero;
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.one;
+            rect.anchoredPosition = Vector2.zero;
+            if (parent.y * m_AspectRatio < parent.x) sizeDelta.y = parent.x / m_AspectRatio - parent.y;
+            else sizeDelta.x = parent.y * m_AspectRatio - parent.x;
+            rect.sizeDelta = sizeDelta;
+            m_Updating = false;
         }
-
-        public virtual void SetLayoutHorizontal() { }
-        public virtual void SetLayoutVertical() { }
     }
 
+    // Holds its settings: the stand-in's root canvas keeps the screen's size (no scale is applied).
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0 }
 
-        [SerializeField] ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
-        [SerializeField] float m_ReferencePixelsPerUnit = 100f, m_ScaleFactor = 1f, m_MatchWidthOrHeight;
-        [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
-        [SerializeField] ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
-
-        public CanvasScaler() { UIUpdate.Require(typeof(Canvas)); }
-
-        public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
-        public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
-        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
-
-        internal override void OnEnableInternal() => Handle();
-        protected virtual void Update() => Handle();
-
-        // Sets the root canvas's scaleFactor from the screen size, as Unity's CanvasScaler does.
-        protected virtual void Handle()
-        {
-            var canvas = GetComponent<Canvas>();
-            if (!canvas || !canvas.isRootCanvas) return;
-            float scale = m_ScaleFactor;
-            if (m_UiScaleMode == ScaleMode.ScaleWithScreenSize)
-            {
-                var screen = new Vector2(Screen.width, Screen.height);
-                float w = screen.x / m_ReferenceResolution.x, h = screen.y / m_ReferenceResolution.y;
-                scale = m_ScreenMatchMode switch
-                {
-                    ScreenMatchMode.Expand => Mathf.Min(w, h),
-                    ScreenMatchMode.Shrink => Mathf.Max(w, h),
-                    _ => Mathf.Pow(2f, Mathf.Lerp((float)Math.Log(w, 2), (float)Math.Log(h, 2), m_MatchWidthOrHeight))
-                };
-            }
-            canvas.scaleFactor = scale;
-            canvas.referencePixelsPerUnit = m_ReferencePixelsPerUnit;
-        }
+        public ScaleMode uiScaleMode { get; set; }
+        public Vector2 referenceResolution { get; set; }
+        public ScreenMatchMode screenMatchMode { get; set; }
+        public float matchWidthOrHeight { get; set; }
     }
 }

@@ -1,37 +1,19 @@
 // Stand-in for TextMeshPro: TMP_Text/TextMeshProUGUI holding their text settings, with preferred sizes and auto-sizing from a plain text measure (no glyphs).
-using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace TMPro
 {
-    [Flags]
-    public enum FontStyles
-    {
-        Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32,
-        Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512
-    }
+    public enum FontStyles { }
 
     // TMP's values: horizontal flags in the low bits, vertical ones from 256 up.
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
-        Left = 513, Center = 514, Right = 516, Justified = 520,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032,
-        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196
-    }
+    public enum TextAlignmentOptions { TopLeft = 257, TopRight = 260, Center = 514 }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
 
-    public abstract class TMP_Asset : ScriptableObject
-    {
-        public Material material;
-    }
-
-    public class TMP_FontAsset : TMP_Asset
+    public class TMP_FontAsset : ScriptableObject
     {
     }
 
@@ -47,91 +29,64 @@ namespace TMPro
                 if (s_DefaultFont) return s_DefaultFont;
                 s_DefaultFont = ScriptableObject.CreateInstance<TMP_FontAsset>();
                 s_DefaultFont.name = "LiberationSans SDF";
-                var shader = Shader.Find("TextMeshPro/Distance Field") ?? Shader.Register("TextMeshPro/Distance Field", "_MainTex", "_FaceColor", "_OutlineColor", "_OutlineWidth");
-                s_DefaultFont.material = new Material(shader) { name = "LiberationSans SDF Material" };
                 return s_DefaultFont;
             }
         }
     }
 
-    public abstract class TMP_Text : MaskableGraphic, ILayoutElement
+    public abstract class TMP_Text : Graphic
     {
         const float Large = 32767f;
         static readonly Regex s_Tags = new Regex("<[^<>]*>");
 
-        [SerializeField] protected string m_text = string.Empty;
-        [SerializeField] protected TMP_FontAsset m_fontAsset;
-        [SerializeField] protected Material m_sharedMaterial;
-        [SerializeField] protected float m_fontSize = 36f, m_fontSizeMin = 18f, m_fontSizeMax = 72f;
-        [SerializeField] protected bool m_enableAutoSizing, m_isRichText = true, m_enableWordWrapping = true;
-        [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
-        [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
-        [SerializeField] protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
-        [SerializeField] protected float m_characterSpacing, m_wordSpacing, m_lineSpacing;
-        [SerializeField] protected Vector4 m_margin;
+        string m_text = string.Empty;
+        float m_fontSize = 36f, m_fontSizeMin = 18f, m_fontSizeMax = 72f;
+        bool m_enableAutoSizing, m_isRichText = true, m_enableWordWrapping = true;
+        float m_characterSpacing, m_wordSpacing, m_lineSpacing;
 
-        public virtual string text { get => m_text; set { if (m_text == value) return; m_text = value ?? string.Empty; Changed(); } }
-        public void SetText(string sourceText) => text = sourceText;
-        public TMP_FontAsset font
+        public string text
         {
-            get => m_fontAsset;
+            get => m_text;
             set
             {
-                if (m_fontAsset == value) return;
-                m_fontAsset = value;
-                if (value) m_sharedMaterial = value.material;
-                Changed();
+                if (m_text == value) return;
+                m_text = value ?? string.Empty;
+                SetVerticesDirty();
             }
         }
 
-        public virtual Material fontSharedMaterial { get => m_sharedMaterial; set { m_sharedMaterial = value; SetMaterialDirty(); } }
-        public float fontSize { get => m_fontSize; set { if (m_fontSize == value) return; m_fontSize = value; Changed(); } }
-        public float fontSizeMin { get => m_fontSizeMin; set { if (m_fontSizeMin == value) return; m_fontSizeMin = value; Changed(); } }
-        public float fontSizeMax { get => m_fontSizeMax; set { if (m_fontSizeMax == value) return; m_fontSizeMax = value; Changed(); } }
-        public bool enableAutoSizing { get => m_enableAutoSizing; set { if (m_enableAutoSizing == value) return; m_enableAutoSizing = value; Changed(); } }
-        public FontStyles fontStyle { get => m_fontStyle; set { if (m_fontStyle == value) return; m_fontStyle = value; Changed(); } }
-        public bool richText { get => m_isRichText; set { if (m_isRichText == value) return; m_isRichText = value; Changed(); } }
-        public TextAlignmentOptions alignment { get => m_textAlignment; set { m_textAlignment = value; SetVerticesDirty(); } }
-        public bool enableWordWrapping { get => m_enableWordWrapping; set { if (m_enableWordWrapping == value) return; m_enableWordWrapping = value; Changed(); } }
-        public TextOverflowModes overflowMode { get => m_overflowMode; set { m_overflowMode = value; SetVerticesDirty(); } }
-        public float characterSpacing { get => m_characterSpacing; set { if (m_characterSpacing == value) return; m_characterSpacing = value; Changed(); } }
-        public float wordSpacing { get => m_wordSpacing; set { if (m_wordSpacing == value) return; m_wordSpacing = value; Changed(); } }
-        public float lineSpacing { get => m_lineSpacing; set { if (m_lineSpacing == value) return; m_lineSpacing = value; Changed(); } }
-        public virtual Vector4 margin { get => m_margin; set { if (m_margin == value) return; m_margin = value; Changed(); } }
+        public TMP_FontAsset font { get; set; }
+        public Material fontSharedMaterial { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public TextAlignmentOptions alignment { get; set; }
+        public TextOverflowModes overflowMode { get; set; }
+        public float fontSize { get => m_fontSize; set => Set(ref m_fontSize, value); }
+        public float fontSizeMin { get => m_fontSizeMin; set => Set(ref m_fontSizeMin, value); }
+        public float fontSizeMax { get => m_fontSizeMax; set => Set(ref m_fontSizeMax, value); }
+        public bool enableAutoSizing { get => m_enableAutoSizing; set => Set(ref m_enableAutoSizing, value); }
+        public bool richText { get => m_isRichText; set => Set(ref m_isRichText, value); }
+        public bool enableWordWrapping { get => m_enableWordWrapping; set => Set(ref m_enableWordWrapping, value); }
+        public float characterSpacing { get => m_characterSpacing; set => Set(ref m_characterSpacing, value); }
+        public float wordSpacing { get => m_wordSpacing; set => Set(ref m_wordSpacing, value); }
+        public float lineSpacing { get => m_lineSpacing; set => Set(ref m_lineSpacing, value); }
 
-        void Changed()
+        // A setting the measure reads: the mesh pass (which auto-sizes) runs again.
+        void Set<T>(ref T field, T value)
         {
-            SetLayoutDirty();
+            if (EqualityComparer<T>.Default.Equals(field, value)) return;
+            field = value;
             SetVerticesDirty();
         }
 
         float PreferredFontSize => m_enableAutoSizing ? m_fontSizeMax : m_fontSize;
-        float MarginWidth => m_margin.x + m_margin.z;
-        float MarginHeight => m_margin.y + m_margin.w;
 
-        public float preferredWidth => Measure(m_text, PreferredFontSize, Large).x + MarginWidth;
-        public float preferredHeight => Measure(m_text, PreferredFontSize, WrapWidth(rectTransform.rect.width)).y + MarginHeight;
-        public virtual float minWidth => 0f;
-        public virtual float flexibleWidth => -1f;
-        public virtual float minHeight => 0f;
-        public virtual float flexibleHeight => -1f;
-        public virtual int layoutPriority => 0;
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
+        public float preferredHeight => Measure(m_text, PreferredFontSize, WrapWidth(rectTransform.rect.width)).y;
 
-        public Vector2 GetPreferredValues() => GetPreferredValues(m_text, rectTransform.rect.width, rectTransform.rect.height);
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, Large, Large);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_text, width, height);
+        // Width unwrapped; height wrapped at the given width (0 means unlimited).
+        public Vector2 GetPreferredValues(string text, float width, float height) =>
+            new Vector2(Measure(text, PreferredFontSize, Large).x, Measure(text, PreferredFontSize, WrapWidth(width != 0f ? width : Large)).y);
 
-        // Width unwrapped; height wrapped at the given width (0 means unlimited), margins included.
-        public Vector2 GetPreferredValues(string text, float width, float height)
-        {
-            float w = Measure(text, PreferredFontSize, Large).x;
-            float h = Measure(text, PreferredFontSize, WrapWidth(width != 0f ? width : Large)).y;
-            return new Vector2(w + MarginWidth, h + MarginHeight);
-        }
-
-        float WrapWidth(float width) => m_enableWordWrapping ? Mathf.Max(0f, width - MarginWidth) : Large;
+        float WrapWidth(float width) => m_enableWordWrapping ? Mathf.Max(0f, width) : Large;
 
         // The measure: each character fontSize * 0.5 wide (plus character spacing, in em/100),
         // lines fontSize * 1.2 high (plus line spacing); greedy word wrapping at wrapWidth, a word
@@ -175,11 +130,11 @@ namespace TMPro
         {
             if (!m_enableAutoSizing) return;
             Rect r = rectTransform.rect;
-            float wrap = WrapWidth(r.width), width = r.width - MarginWidth, height = r.height - MarginHeight;
+            float wrap = WrapWidth(r.width);
             bool Fits(float s)
             {
                 Vector2 m = Measure(m_text, s, wrap);
-                return m.y <= height + 0.01f && m.x <= width + 0.01f;
+                return m.y <= r.height + 0.01f && m.x <= r.width + 0.01f;
             }
             float lo = Mathf.Min(m_fontSizeMin, m_fontSizeMax), hi = m_fontSizeMax;
             if (Fits(hi)) lo = hi;
@@ -193,18 +148,8 @@ namespace TMPro
             m_fontSize = Mathf.Round(lo * 100f) / 100f;
         }
 
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
-        {
-            SetVerticesDirty();
-            Rebuild();
-        }
-
         // No glyphs are generated; the mesh pass only settles the auto-sized font size.
-        protected override void OnPopulateMesh(VertexHelper vh)
-        {
-            AutoSize();
-            vh.Clear();
-        }
+        protected override void OnPopulateMesh(VertexHelper vh) => AutoSize();
     }
 
     public class TextMeshProUGUI : TMP_Text
