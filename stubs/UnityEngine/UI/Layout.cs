@@ -101,17 +101,16 @@ namespace UnityEngine.UI
         protected float GetAlignmentOnAxis(int axis) =>
             axis == 0 ? (int)childAlignment % 3 * 0.5f : (int)childAlignment / 3 * 0.5f;
 
-        // Anchors the child to the parent's top-left; x grows right, y grows down from the top. The
-        // child keeps its size on the axis when none is given.
-        protected static void SetChildAlongAxis(RectTransform rect, int axis, float pos, float? size = null)
+        // Anchors the child to the parent's top-left; x grows right, y grows down from the top.
+        protected static void SetChildAlongAxis(RectTransform rect, int axis, float pos, float size)
         {
             if (rect.anchorMin != Vector2.up) rect.anchorMin = Vector2.up;
             if (rect.anchorMax != Vector2.up) rect.anchorMax = Vector2.up;
             Vector2 sizeDelta = rect.sizeDelta;
-            sizeDelta[axis] = size ?? sizeDelta[axis];
+            sizeDelta[axis] = size;
             if (sizeDelta != rect.sizeDelta) rect.sizeDelta = sizeDelta;
             Vector2 p = rect.anchoredPosition;
-            p[axis] = axis == 0 ? pos + sizeDelta[axis] * rect.pivot[axis] : -pos - sizeDelta[axis] * (1f - rect.pivot[axis]);
+            p[axis] = axis == 0 ? pos + size * rect.pivot[axis] : -pos - size * (1f - rect.pivot[axis]);
             rect.anchoredPosition = p;
         }
 
@@ -148,16 +147,17 @@ namespace UnityEngine.UI
         }
     }
 
-    // Widths are always controlled and forced to expand (Unity's defaults; nothing here changes them).
+    // Children's sizes are always controlled and their widths forced to expand (Unity's defaults;
+    // nothing here changes them).
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         float m_Spacing;
-        bool m_ChildForceExpandHeight = true, m_ChildControlHeight = true;
+        bool m_ChildForceExpandHeight = true;
         [NonSerialized] float m_TotalMin, m_TotalPreferred, m_TotalFlexible;
 
         public float spacing { get => m_Spacing; set => SetProperty(ref m_Spacing, value); }
         public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set => SetProperty(ref m_ChildForceExpandHeight, value); }
-        public bool childControlHeight { get => m_ChildControlHeight; set => SetProperty(ref m_ChildControlHeight, value); }
+        public bool childControlHeight { get; set; } = true;
 
         // The totals along the group's own axis: the children's sizes, spacing and padding.
         protected void CalcAlongAxis(int axis)
@@ -177,17 +177,13 @@ namespace UnityEngine.UI
         protected void SetChildrenAlongAxis(int axis, bool isVertical)
         {
             float size = rectTransform.rect.size[axis], padding = axis == 0 ? this.padding.horizontal : this.padding.vertical;
-            bool controlSize = axis == 0 || m_ChildControlHeight;
-            float alignment = GetAlignmentOnAxis(axis);
             if (isVertical ^ (axis == 1))
             {
                 foreach (var child in rectChildren)
                 {
                     GetChildSizes(child, axis, out float min, out float preferred, out float flexible);
                     float required = Mathf.Clamp(size - padding, min, flexible > 0f ? size : preferred);
-                    float start = GetStartOffset(axis, required);
-                    if (controlSize) SetChildAlongAxis(child, axis, start, required);
-                    else SetChildAlongAxis(child, axis, start + (required - child.sizeDelta[axis]) * alignment);
+                    SetChildAlongAxis(child, axis, GetStartOffset(axis, required), required);
                 }
                 return;
             }
@@ -203,19 +199,17 @@ namespace UnityEngine.UI
             {
                 GetChildSizes(child, axis, out float min, out float preferred, out float flexible);
                 float childSize = Mathf.Lerp(min, preferred, minMaxLerp) + flexible * itemFlexibleMultiplier;
-                if (controlSize) SetChildAlongAxis(child, axis, pos, childSize);
-                else SetChildAlongAxis(child, axis, pos + (childSize - child.sizeDelta[axis]) * alignment);
+                SetChildAlongAxis(child, axis, pos, childSize);
                 pos += childSize + spacing;
             }
         }
 
-        // A controlled child's sizes come from its enabled LayoutElements (the largest value set;
-        // none set: 0), an uncontrolled one's from its rect. Forced expansion makes flexible >= 1.
+        // A child's sizes come from its enabled LayoutElements (the largest value set; none set: 0;
+        // widths are never set). Forced expansion makes flexible at least 1.
         void GetChildSizes(RectTransform child, int axis, out float min, out float preferred, out float flexible)
         {
             min = preferred = flexible = 0f;
-            if (axis == 1 && !m_ChildControlHeight) min = preferred = child.sizeDelta.y;
-            else if (axis == 1)
+            if (axis == 1)
                 foreach (var e in child.GetComponents<LayoutElement>())
                 {
                     if (!e.isActiveAndEnabled) continue;
@@ -312,7 +306,6 @@ namespace UnityEngine.UI
         AspectMode m_AspectMode;
         float m_AspectRatio = 1f;
         [NonSerialized] bool m_Updating;
-        [NonSerialized] Vector2 m_LastParentSize;
 
         public AspectMode aspectMode { get => m_AspectMode; set { m_AspectMode = value; UpdateRect(); } }
         public float aspectRatio { get => m_AspectRatio; set { m_AspectRatio = value; UpdateRect(); } }
@@ -320,21 +313,13 @@ namespace UnityEngine.UI
         internal override void OnEnableInternal() => UpdateRect();
         protected override void OnRectTransformDimensionsChange() => UpdateRect();
 
-        // The parent's size may change without this rect hearing of it (Unity checks it each frame too).
-        void Update()
-        {
-            if (ParentSize != m_LastParentSize) UpdateRect();
-        }
-
-        Vector2 ParentSize => transform.parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
-
         // Envelope: the rect spans its parent and grows on one axis to keep the ratio, covering it.
         void UpdateRect()
         {
             if (!IsActive() || m_Updating || m_AspectMode != AspectMode.EnvelopeParent) return;
             m_Updating = true;
             var rect = (RectTransform)transform;
-            Vector2 parent = m_LastParentSize = ParentSize, sizeDelta = Vector2.zero;
+            Vector2 parent = transform.parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height), sizeDelta = Vector2.zero;
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
             rect.anchoredPosition = Vector2.zero;
