@@ -25,7 +25,7 @@ namespace LanleVo.Example
         public Host(string gameRoot = null)
         {
             GameRoot = Path.GetFullPath(gameRoot ?? Path.Combine(AppContext.BaseDirectory, "game"));
-            Commands = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase)
+            commands = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase)
             {
                 ["frames"] = a => FrameDriver.RunUntil(() => Quit, a.Length > 0 ? int.Parse(a[0]) : 1),
                 ["scene"] = a => { SceneManager.LoadScene(string.Join(" ", a)); FrameDriver.Run(1); },
@@ -48,13 +48,12 @@ namespace LanleVo.Example
         }
 
         public string GameRoot { get; }
-        public Dictionary<string, Action<string[]>> Commands { get; }
+        readonly Dictionary<string, Action<string[]>> commands;
         bool quit;
 
-        public bool Quit => quit || Application.quitRequested;
-        public int StartFrames { get; set; } = 10;
+        bool Quit => quit || Application.quitRequested;
 
-        public static string RepoRoot
+        static string RepoRoot
         {
             get
             {
@@ -72,12 +71,12 @@ namespace LanleVo.Example
             UnityChainloader.Instance.Execute();
             Game.GameFlow.Boot();
             SceneManager.LoadScene("MainMenu");
-            FrameDriver.Run(StartFrames);
+            FrameDriver.Run(10);
         }
 
         // BepInEx/{plugins,patchers,config,CustomMaps} and Managed; each built part's DLL with the data
         // folders and pictures of its bin under plugins/NNN_Name/, or under patchers/ for a preloader patcher.
-        public void LayOut()
+        void LayOut()
         {
             Paths.SetGameRootPath(GameRoot);
             foreach (var dir in new[] { Paths.PluginPath, Paths.PatcherPluginPath, Paths.ConfigPath, Path.Combine(Paths.BepInExRootPath, "CustomMaps"), Paths.ManagedPath })
@@ -104,13 +103,13 @@ namespace LanleVo.Example
             while (!Quit && (line = input.ReadLine()) != null) Execute(line);
         }
 
-        public void Execute(string line)
+        void Execute(string line)
         {
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) return;
-            if (!Commands.TryGetValue(words[0], out var command))
+            if (!commands.TryGetValue(words[0], out var command))
             {
-                Console.WriteLine($"Unknown command '{words[0]}'. Commands: {string.Join(", ", Commands.Keys)}");
+                Console.WriteLine($"Unknown command '{words[0]}'. Commands: {string.Join(", ", commands.Keys)}");
                 return;
             }
             try { command(words[1..]); }

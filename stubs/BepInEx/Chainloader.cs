@@ -12,18 +12,16 @@ namespace BepInEx.Bootstrap
     public abstract class BaseChainloader<TPlugin>
     {
         static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
-        static bool resolving;
 
         public Dictionary<string, PluginInfo> Plugins { get; } = new Dictionary<string, PluginInfo>();
 
-        public virtual void Execute()
+        public void Execute()
         {
-            if (!resolving) AppDomain.CurrentDomain.AssemblyResolve += ResolveFromPlugins;
-            resolving = true;
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveFromPlugins;
             var found = new Dictionary<string, PluginInfo>();
             foreach (var dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
                 foreach (var info in Discover(dll))
-                    if (!found.TryAdd(info.Metadata.GUID, info)) Log.LogWarning($"Skipping [{info}] because a plugin with GUID {info.Metadata.GUID} is already listed");
+                    found.TryAdd(info.Metadata.GUID, info);
             Log.LogInfo($"{found.Count} plugins to load");
             var order = new List<PluginInfo>();
             var seen = new HashSet<PluginInfo>();
@@ -32,7 +30,7 @@ namespace BepInEx.Bootstrap
             Log.LogInfo("Chainloader startup complete");
         }
 
-        protected abstract TPlugin LoadPlugin(PluginInfo pluginInfo, Assembly pluginAssembly);
+        protected abstract TPlugin LoadPlugin(PluginInfo pluginInfo);
 
         void Load(PluginInfo info, Dictionary<string, PluginInfo> found)
         {
@@ -50,7 +48,7 @@ namespace BepInEx.Bootstrap
             }
             Log.LogInfo($"Loading [{info}]");
             Plugins[info.Metadata.GUID] = info;
-            try { info.Instance = LoadPlugin(info, info.Type.Assembly); }
+            try { info.Instance = LoadPlugin(info); }
             catch (Exception e)
             {
                 Plugins.Remove(info.Metadata.GUID);
@@ -83,7 +81,6 @@ namespace BepInEx.Bootstrap
                     Dependencies = t.GetCustomAttributes<BepInDependency>().ToList(),
                     Incompatibilities = t.GetCustomAttributes<BepInIncompatibility>().ToList(),
                     Location = dll,
-                    TypeName = t.FullName,
                     Type = t,
                 }).ToList();
         }
@@ -105,11 +102,11 @@ namespace BepInEx.Unity.Mono.Bootstrap
     {
         public static UnityChainloader Instance { get; set; }
 
-        protected override BaseUnityPlugin LoadPlugin(PluginInfo pluginInfo, System.Reflection.Assembly pluginAssembly)
+        protected override BaseUnityPlugin LoadPlugin(PluginInfo pluginInfo)
         {
             var holder = new GameObject(pluginInfo.Metadata.GUID);
             UnityEngine.Object.DontDestroyOnLoad(holder);
-            return (BaseUnityPlugin)holder.AddComponent(pluginAssembly.GetType(pluginInfo.TypeName));
+            return (BaseUnityPlugin)holder.AddComponent(pluginInfo.Type);
         }
     }
 }

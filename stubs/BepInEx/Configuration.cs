@@ -33,7 +33,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue has to be bigger than minValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -100,7 +99,7 @@ namespace BepInEx.Configuration
                 value = Clamp(value);
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                ConfigFile.OnSettingChanged();
+                ConfigFile.Save();
             }
         }
 
@@ -114,18 +113,24 @@ namespace BepInEx.Configuration
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         readonly BepInPlugin owner;
-        bool reading;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             owner = ownerMetadata;
-            if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
+            // The file's values, kept until their setting is bound.
+            string section = "";
+            foreach (var raw in File.Exists(ConfigFilePath) ? File.ReadAllLines(ConfigFilePath) : Array.Empty<string>())
+            {
+                string line = raw.Trim();
+                if (line.StartsWith("#")) continue;
+                if (line.StartsWith("[") && line.EndsWith("]")) { section = line[1..^1]; continue; }
+                int equals = line.IndexOf('=');
+                if (equals >= 0) orphans[new ConfigDefinition(section, line[..equals].Trim())] = line[(equals + 1)..].Trim();
+            }
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
 
@@ -137,30 +142,9 @@ namespace BepInEx.Configuration
                 if (entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
                 var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
                 entries[definition] = entry;
-                if (orphans.Remove(definition, out var text)) Read(entry, text);
-                if (SaveOnConfigSet) Save();
+                if (orphans.Remove(definition, out var text)) entry.SetSerializedValue(text);
+                Save();
                 return entry;
-            }
-        }
-
-        public void Reload()
-        {
-            lock (entries)
-            {
-                orphans.Clear();
-                string section = "";
-                foreach (var raw in File.ReadAllLines(ConfigFilePath))
-                {
-                    string line = raw.Trim();
-                    if (line.StartsWith("#")) continue;
-                    if (line.StartsWith("[") && line.EndsWith("]")) { section = line[1..^1]; continue; }
-                    int equals = line.IndexOf('=');
-                    if (equals < 0) continue;
-                    var definition = new ConfigDefinition(section, line[..equals].Trim());
-                    string text = line[(equals + 1)..].Trim();
-                    if (entries.TryGetValue(definition, out var entry)) Read(entry, text);
-                    else orphans[definition] = text;
-                }
             }
         }
 
@@ -169,7 +153,7 @@ namespace BepInEx.Configuration
             lock (entries)
             {
                 var text = new StringBuilder();
-                if (owner != null) text.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n\n");
+                text.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n\n");
                 var all = entries.Select(e => (e.Key, e.Value, (string)null)).Concat(orphans.Select(o => (o.Key, (ConfigEntryBase)null, o.Value)));
                 foreach (var section in all.GroupBy(x => x.Key.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
                 {
@@ -185,18 +169,6 @@ namespace BepInEx.Configuration
                 Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
                 File.WriteAllText(ConfigFilePath, text.ToString());
             }
-        }
-
-        internal void OnSettingChanged()
-        {
-            if (SaveOnConfigSet && !reading) Save();
-        }
-
-        void Read(ConfigEntryBase entry, string text)
-        {
-            reading = true;
-            try { entry.SetSerializedValue(text); }
-            finally { reading = false; }
         }
     }
 

@@ -4,20 +4,16 @@ using System.IO;
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
-
     public class ManualLogSource
     {
         static readonly object Gate = new object();
+        readonly string source;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { source = sourceName; }
 
-        public string SourceName { get; }
-
-        public void Log(LogLevel level, object data)
+        void Log(string level, object data)
         {
-            string line = $"[{level,-7}:{SourceName}] {data}";
+            string line = $"[{level,-7}:{source}] {data}";
             lock (Gate)
             {
                 Console.WriteLine(line);
@@ -26,8 +22,8 @@ namespace BepInEx.Logging
             }
         }
 
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogError(object data) => Log("Error", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogInfo(object data) => Log("Info", data);
     }
 }

@@ -52,7 +52,6 @@ namespace BepInEx
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         public IEnumerable<BepInIncompatibility> Incompatibilities { get; internal set; }
         public string Location { get; internal set; }
-        public string TypeName { get; internal set; }
         public object Instance { get; internal set; }
         internal Type Type { get; set; }
 
@@ -91,10 +90,10 @@ namespace BepInEx.Unity.Mono
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             PluginInfo info = null;
             if (Bootstrap.UnityChainloader.Instance?.Plugins.TryGetValue(metadata.GUID, out info) != true)
-                info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location, TypeName = GetType().FullName };
+                info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
             Info = info;
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
         }
 
         public PluginInfo Info { get; }

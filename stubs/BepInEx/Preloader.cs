@@ -18,12 +18,10 @@ namespace BepInEx.Preloader.Core.Patching
     {
         public PatcherPluginInfoAttribute(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
             this.Version = Version;
         }
 
-        public string GUID { get; }
         public string Name { get; }
         public string Version { get; }
     }
@@ -43,7 +41,7 @@ namespace BepInEx.Preloader.Core.Patching
 
     // Stand-in only (BepInEx's preloader runs this from its own start-up): loads every BasePatcher in
     // the DLLs under patcherPath, runs its [TargetType] methods and writes back each DLL of
-    // managedPath that a method changed (a bool method returning true, or any void method).
+    // managedPath that a method changed (returned true for).
     public static class AssemblyPatcher
     {
         static readonly ManualLogSource Log = new ManualLogSource("Preloader");
@@ -78,7 +76,7 @@ namespace BepInEx.Preloader.Core.Patching
                         }
                         try
                         {
-                            bool modified = method.Invoke(patcher, new object[] { type }) is not false;
+                            bool modified = (bool)method.Invoke(patcher, new object[] { type });
                             Log.LogInfo($"{name} on {target.TargetType}: {(modified ? "modified" : "unchanged")}");
                             if (modified) changed.Add(file);
                         }
