@@ -10,6 +10,7 @@ using Obstacles.ObstacleAffixes;
 using Player;
 using UnityEngine;
 using Xunit;
+using static LanleVo.Tests.Shared;
 
 namespace LanleVo.Tests
 {
@@ -32,8 +33,6 @@ namespace LanleVo.Tests
             GameFlow.LoadLevel("Snake");
             return player;
         }
-
-        static ObstacleDescription Catalog(string name) => ObstacleManager.instance.allowedObstacleDescriptions.First(d => d && d.name == name);
 
         [Fact]
         public void StartsPatchedAndLogsReady()

@@ -16,6 +16,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using World;
 using Xunit;
+using static LanleVo.Tests.Shared;
 using Object = UnityEngine.Object;
 
 namespace LanleVo.Tests
@@ -30,20 +31,7 @@ namespace LanleVo.Tests
 
         public CustomContentTests(HostFixture host) => this.host = host;
 
-        IDisposable With<T>(string section, string key, T value)
-        {
-            var entry = ((BaseUnityPlugin)host.Plugin(Plugin.Guid)).Config.Bind(section, key, value);
-            var old = entry.Value;
-            entry.Value = value;
-            return new Undo(() => entry.Value = old);
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) => this.undo = undo;
-            public void Dispose() => undo();
-        }
+        static IDisposable With<T>(string section, string key, T value) => Shared.With(Plugin.Guid, section, key, value);
 
         // A fresh Snake level in free roam, hosted, without remote clients left by other tests.
         static PlayerData Level()
@@ -65,8 +53,7 @@ namespace LanleVo.Tests
             FrameDriver.Run(1);
         }
 
-        static ObstacleDescription Card(string id) => ObstacleManager.instance.allowedObstacleDescriptions.First(d => d && d.name == "CustomContent_" + id);
-        static ObstacleDescription Vanilla(string name) => ObstacleManager.instance.allowedObstacleDescriptions.First(d => d && d.name == name);
+        static ObstacleDescription Card(string id) => Catalog("CustomContent_" + id);
 
         // A placed card, one frame old.
         static Obstacle Put(ObstacleDescription card, PlayerData p, Vector3 at, int affix = 0)
@@ -76,25 +63,11 @@ namespace LanleVo.Tests
             return o;
         }
 
-        static void Enter(PlayerData p, Vector3 at, Vector3 velocity, float seconds)
-        {
-            p.controller.Teleport(at, Quaternion.identity, Vector3.forward, velocity, Vector3.zero);
-            FrameDriver.RunSeconds(seconds);
-        }
-
-        static Transform Part(Component o, string name) => o.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
         static bool Has(Component o, string type) => o.GetComponentsInChildren<Component>(true).Any(c => c.GetType().Name == type);
         static string CardKey(ObstacleDescription d) => d.id + "/" + d.name;
         static string[] Roll(int n) => ObstacleManager.instance.GetRandomObstaclesDescriptions(false, n).Item1.Select(c => c.Item2 ? c.Item2.name : "-").ToArray();
-        string LogSince(int mark) => host.Log[mark..];
 
-        static byte[] Trigger(ulong id, int channel) => Message(w =>
-        {
-            float zero = 0f;
-            w.WriteValueSafe(in id);
-            w.WriteValueSafe(in channel);
-            for (int i = 0; i < 3; i++) w.WriteValueSafe(in zero);
-        });
+        static byte[] Trigger(ulong id, int channel) => Message(id, channel, 0f, 0f, 0f);
 
         static string[] Strings(FastBufferReader r, int count)
         {
@@ -103,15 +76,8 @@ namespace LanleVo.Tests
             return list;
         }
 
-        static bool Shut(Obstacle trap) => Quaternion.Angle(Part(trap, "Hinge_Motion").localRotation, Quaternion.Euler(-175f, 0f, 0f)) < 1f;
+        static bool Shut(Obstacle trap) => Quaternion.Angle(Child(trap, "Hinge_Motion").localRotation, Quaternion.Euler(-175f, 0f, 0f)) < 1f;
         static ulong[] SentTo(string name) => NetworkDriver.Outbox.Where(m => m.name == name).Select(m => m.to).ToArray();
-
-        static byte[] Message(Action<FastBufferWriter> write)
-        {
-            using var writer = new FastBufferWriter(256, Allocator.Temp, 65536);
-            write(writer);
-            return writer.ToArray();
-        }
 
         [Fact]
         public void StartsWithItsConfigDataCardsAndPatches()
@@ -133,18 +99,18 @@ namespace LanleVo.Tests
             int mark = host.Log.Length;
             Level();
             var bumper = Card("BumperPillar");
-            Assert.Matches(@"CustomCards: BumperPillar at index \d+ \(carrier Pea, rarity Uncommon\)", LogSince(mark));
+            Assert.Matches(@"CustomCards: BumperPillar at index \d+ \(carrier Pea, rarity Uncommon\)", host.Log[mark..]);
             Assert.Equal("6f1c2a5e-3b7d-4c1e-9a8f-2d5b7e0c4a11", bumper.id.ToString());
-            Assert.Same(Vanilla("Pea").prefab, bumper.prefab);
+            Assert.Same(Catalog("Pea").prefab, bumper.prefab);
             Assert.Equal(ObstacleDescription.ObstacleRarity.Uncommon, bumper.rarity);
             Assert.Equal("The Bumper", bumper.displayName.GetLocalizedString());
-            Assert.Equal("Pea", Vanilla("Pea").displayName.GetLocalizedString());
+            Assert.Equal("Pea", Catalog("Pea").displayName.GetLocalizedString());
             Assert.Equal("The Vacuum", Card("Vacuum").displayName.GetLocalizedString());
             Assert.Equal(("BumperPillar", 64), (bumper.thumbnail.name, bumper.thumbnail.width));
             Assert.Equal("Vacuum", Card("Vacuum").thumbnail.name);
             var field = Card("ShockMinefield");
             Assert.Equal(("Scatter", true, "ShockMinefield_FullArt"), (field.prefab.name, field.isFullArt, field.overrideBackGroundMaterialTexture.name));
-            Assert.Same(Vanilla("GameModifier_DashCountIncrease").overrideBackGroundMaterial, field.overrideBackGroundMaterial);
+            Assert.Same(Catalog("GameModifier_DashCountIncrease").overrideBackGroundMaterial, field.overrideBackGroundMaterial);
             Assert.All(new[] { "TestArena", "SewerExit", "DominoLine" }, id => Assert.Equal(0, Card(id).maxQuantity));
             Assert.Equal(-1, Card("Toilet").maxQuantity);
         }
@@ -164,7 +130,7 @@ namespace LanleVo.Tests
             int mark = host.Log.Length;
             using (With("Debug", "ForceCard", "NoSuchCard"))
                 Roll(2);
-            Assert.Contains("Debug.ForceCard: 'NoSuchCard' isn't a registered custom card", LogSince(mark));
+            Assert.Contains("Debug.ForceCard: 'NoSuchCard' isn't a registered custom card", host.Log[mark..]);
             using (With("Debug", "ForceCard", "BumperPillar"))
             using (With("Debug", "ForceAffixIndex", 2))
                 Assert.Equal("CustomContent_BumperPillar", GameFlow.Draft()[0].name);
@@ -181,11 +147,11 @@ namespace LanleVo.Tests
             using (With("Debug", "ForceAffixIndex", 1))
                 GameFlow.Draft();
             var trap = p.currentObstacle;
-            Assert.Contains("VisualSwap: Mousetrap built on Pea", LogSince(mark));
-            Assert.Contains("Affix: applied Big to Pea", LogSince(mark));
+            Assert.Contains("VisualSwap: Mousetrap built on Pea", host.Log[mark..]);
+            Assert.Contains("Affix: applied Big to Pea", host.Log[mark..]);
             Assert.Equal(1.5f, trap.transform.localScale.x, 3);
-            Assert.False(Part(trap, "Body").GetComponent<Collider>());
-            Assert.True(Has(trap, "TriggerPlate") && Has(Part(trap, "Hinge_Motion"), "TriggeredMotion") && Part(trap, "Bar").GetComponent<KillZone>());
+            Assert.False(Child(trap, "Body").GetComponent<Collider>());
+            Assert.True(Has(trap, "TriggerPlate") && Has(Child(trap, "Hinge_Motion"), "TriggeredMotion") && Child(trap, "Bar").GetComponent<KillZone>());
             GameFlow.Place();
             Assert.Equal(Obstacle.ObstacleState.Placed, trap.state);
         }
@@ -205,7 +171,7 @@ namespace LanleVo.Tests
                 var o = Card(id).Spawn(p, new Vector3(40f + i % 8 * 25f, 0f, i++ / 8 * 25f), Quaternion.identity, Vector3.one);
                 foreach (JObject node in JObject.Parse(File.ReadAllText(file))["nodes"])
                 {
-                    var part = Part(Part(o, "CustomContent_" + id), (string)node["name"]);
+                    var part = Child(Child(o, "CustomContent_" + id), (string)node["name"]);
                     Assert.True(node["mesh"] == null || part.GetComponentInChildren<MeshFilter>().sharedMesh, id);
                     Assert.True(node["collider"] == null || part.GetComponentInChildren<Collider>(), id);
                     foreach (var (key, type) in new[] { ("anim", "NetworkAnimatedTransformation"), ("motion", "TriggeredMotion"), ("timed", "TimedActive"), ("effect", "BurstEffect"), ("crumble", "Crumble") })
@@ -213,14 +179,14 @@ namespace LanleVo.Tests
                     if (node["zone"] != null) Assert.True(Has(part, (string)types[(string)node["zone"]["type"]]), id);
                 }
             }
-            Assert.Equal(46, Regex.Matches(LogSince(mark), @"VisualSwap: (\w+) built on").Select(m => m.Groups[1].Value).Distinct().Count());
-            Assert.DoesNotMatch(@"Good Cards\] .*(unknown zone type|no vanilla material|failed)", LogSince(mark));
+            Assert.Equal(46, Regex.Matches(host.Log[mark..], @"VisualSwap: (\w+) built on").Select(m => m.Groups[1].Value).Distinct().Count());
+            Assert.DoesNotMatch(@"Good Cards\] .*(unknown zone type|no vanilla material|failed)", host.Log[mark..]);
 
             var table = Put(Card("Turntable"), p, Spot);
-            var turn = Part(table, "Platter_Pivot").localRotation;
+            var turn = Child(table, "Platter_Pivot").localRotation;
             FrameDriver.Run(10);
-            Assert.NotEqual(turn, Part(table, "Platter_Pivot").localRotation);
-            var mole = Part(Put(Card("WhackAMole"), p, Spot + Vector3.right * 10f), "Mole_Pivot").GetComponent<Collider>();
+            Assert.NotEqual(turn, Child(table, "Platter_Pivot").localRotation);
+            var mole = Child(Put(Card("WhackAMole"), p, Spot + Vector3.right * 10f), "Mole_Pivot").GetComponent<Collider>();
             Assert.True(FrameDriver.RunUntil(() => !mole.enabled, 200) && FrameDriver.RunUntil(() => mole.enabled, 200));
         }
 
@@ -260,9 +226,9 @@ namespace LanleVo.Tests
             car.steerInput = 1f;
             foreach (var c in cases)
             {
-                p.controller.Teleport(Spot + Vector3.back * 30f, Quaternion.identity, Vector3.forward, Vector3.zero, Vector3.zero);
+                Drive(p, Spot + Vector3.back * 30f, frames: 0);
                 o = Put(Card(c.card), p, Spot);
-                p.controller.Teleport(Spot + c.at, Quaternion.identity, Vector3.forward, c.v, Vector3.zero);
+                Drive(p, Spot + c.at, c.v, 0);
                 if (c.s > 0f) FrameDriver.RunSeconds(c.s);
                 Assert.True(c.s > 0f ? c.ok() : FrameDriver.RunUntil(c.ok, 240), c.card);
                 if (c.card != "MagnifyingGlass") ObstacleManager.Delete(o);
@@ -282,14 +248,14 @@ namespace LanleVo.Tests
             var p = Level();
             var body = p.controller.sphereRigidbody;
             var held = Card("WhoopeeCushion").Spawn(p, Spot, Quaternion.identity, Vector3.one, false, 0);
-            Enter(p, Spot + new Vector3(0f, 0.5f, 0f), Vector3.zero, 0.1f);
+            Drive(p, Spot + new Vector3(0f, 0.5f, 0f), Vector3.zero, 6);
             Assert.Equal(Vector3.zero, body.velocity);
             ObstacleManager.Delete(held);
             foreach (var (card, v) in new[] { ("SpeedBump", 10f), ("WindTunnel", 35f), ("ShockMine", 0f) })
             {
-                Enter(p, Spot + Vector3.back * 30f, Vector3.zero, 0f);
+                Drive(p, Spot + Vector3.back * 30f, frames: 0);
                 var o = Put(Card(card), p, Spot);
-                Enter(p, Spot + new Vector3(0f, 0.5f, -0.5f), new Vector3(0f, 0f, v), 0.1f);
+                Drive(p, Spot + new Vector3(0f, 0.5f, -0.5f), new Vector3(0f, 0f, v), 6);
                 Assert.Equal(new Vector3(0f, 0f, v), body.velocity);
                 ObstacleManager.Delete(o);
             }
@@ -302,12 +268,12 @@ namespace LanleVo.Tests
             int mark = host.Log.Length;
             // Each warning is said once a process: as at start-up, none said yet (another card on a Crate may have said this one).
             Traverse.Create(typeof(Plugin).Assembly.GetType("LanleVo.CustomContent.CardRegistry")).Field("Warned").GetValue<HashSet<string>>().Clear();
-            var crate = Put(Vanilla("Crate"), p, Spot, -1000);
-            var pea = Put(Vanilla("Pea"), p, Spot + Vector3.right * 10f, -100900);
+            var crate = Put(Catalog("Crate"), p, Spot, -1000);
+            var pea = Put(Catalog("Pea"), p, Spot + Vector3.right * 10f, -100900);
             Assert.False(Has(crate, "CustomObstacleTag") || Has(pea, "CustomObstacleTag"));
-            Assert.True(Part(crate, "Body").GetComponent<Collider>());
-            Assert.Contains("Crate has a negative affixIndex (-1000) but isn't BumperPillar's carrier (Pea)", LogSince(mark));
-            Assert.Contains("carries marker -100900 for unknown slot 999", LogSince(mark));
+            Assert.True(Child(crate, "Body").GetComponent<Collider>());
+            Assert.Contains("Crate has a negative affixIndex (-1000) but isn't BumperPillar's carrier (Pea)", host.Log[mark..]);
+            Assert.Contains("carries marker -100900 for unknown slot 999", host.Log[mark..]);
         }
 
         [Fact]
@@ -323,13 +289,13 @@ namespace LanleVo.Tests
             FrameDriver.Run(2);
             var exit = p.currentObstacle;
             Assert.Equal((Obstacle.ObstacleState.Placed, "CustomContent_SewerExit"), (toilet.state, exit.description.name));
-            Assert.Contains("Toilet: handed Player 1 a Sewer Exit to place", LogSince(mark));
-            Assert.Contains("Toilet: camera moved to Player 1's Sewer Exit", LogSince(mark));
+            Assert.Contains("Toilet: handed Player 1 a Sewer Exit to place", host.Log[mark..]);
+            Assert.Contains("Toilet: camera moved to Player 1's Sewer Exit", host.Log[mark..]);
             exit.transform.position = Spot;
             InputDriver.Tap(Key.Enter);
             Assert.True(GameFlow.RunUntil(() => GameManager.IsRacing, 600));
-            Enter(p, toilet.transform.position + Vector3.up * 0.5f, Vector3.zero, 0.4f);
-            Assert.Contains("Toilet: flushed Player 1 to Pea", LogSince(mark));
+            Drive(p, toilet.transform.position + Vector3.up * 0.5f, Vector3.zero, 24);
+            Assert.Contains("Toilet: flushed Player 1 to Pea", host.Log[mark..]);
             Assert.True((p.controller.sphereRigidbody.position - new Vector3(0f, 2.5f, 53.5f)).magnitude < 3f);
         }
 
@@ -340,13 +306,13 @@ namespace LanleVo.Tests
             int mark = host.Log.Length;
             var toilet = Put(Card("Toilet"), p, Spot + Vector3.back * 30f);
             var exit = ObstacleManager.AllObstacles.Single(o => o.description == Card("SewerExit"));
-            Assert.Contains("Toilet: dropped a placed Sewer Exit for Player 1", LogSince(mark));
+            Assert.Contains("Toilet: dropped a placed Sewer Exit for Player 1", host.Log[mark..]);
             Assert.Equal((Obstacle.ObstacleState.Placed, 38f), (exit.state, exit.transform.position.z));
             ObstacleManager.Delete(exit);
-            var gate = (ObstacleCheckpoint)Put(Vanilla("CheckpointGate"), p, Spot);
+            var gate = (ObstacleCheckpoint)Put(Catalog("CheckpointGate"), p, Spot);
             FrameDriver.Run(1);
             p.passedCheckPoints[0] = 1;
-            Enter(p, toilet.transform.position + Vector3.up * 0.5f, Vector3.zero, 0.4f);
+            Drive(p, toilet.transform.position + Vector3.up * 0.5f, Vector3.zero, 24);
             Assert.True((p.controller.sphereRigidbody.position - gate.checkPoint.transform.position - Vector3.up * 2f).magnitude < 1f);
         }
 
@@ -362,7 +328,7 @@ namespace LanleVo.Tests
             Assert.False(p.placedObstacle.Value);
             FrameDriver.RunSeconds(5.5f);
             Assert.True(p.placedObstacle.Value);
-            Assert.Contains("Toilet: no Sewer Exit arrived for Player 1; ending their turn", LogSince(mark));
+            Assert.Contains("Toilet: no Sewer Exit arrived for Player 1; ending their turn", host.Log[mark..]);
         }
 
         [Fact]
@@ -385,24 +351,19 @@ namespace LanleVo.Tests
                 Assert.Equal(SurfaceManager.instance.surfaces.Select(s => s.name), Strings(r, surfaces));
 
                 var missing = keys.Where(k => k.Contains("/CustomContent_") && !k.EndsWith("_LongRoad")).ToList();
-                NetworkDriver.Deliver("LanleVo.GoodCards.CatalogReply", 5, Message(w =>
-                {
-                    w.WriteValueSafe("0.2.0");
-                    w.WriteValueSafe(missing.Count);
-                    foreach (var k in missing) w.WriteValueSafe(k);
-                }));
+                NetworkDriver.Deliver("LanleVo.GoodCards.CatalogReply", 5, Message(new object[] { "0.2.0", missing.Count }.Concat(missing).ToArray()));
                 using (With("Draft", "CustomCardChance", 1f))
                     Assert.All(Roll(4), n => Assert.Equal("CustomContent_LongRoad", n));
-                NetworkDriver.Deliver("LanleVo.GoodCards.CatalogReply", 5, Message(w => { w.WriteValueSafe("0.1.0"); w.WriteValueSafe(0); }));
-                Assert.Contains("CatalogSync: player 5 has Good Cards 0.1.0, you have 0.2.0", LogSince(mark));
+                NetworkDriver.Deliver("LanleVo.GoodCards.CatalogReply", 5, Message("0.1.0", 0));
+                Assert.Contains("CatalogSync: player 5 has Good Cards 0.1.0, you have 0.2.0", host.Log[mark..]);
                 using (With("Draft", "CustomCardChance", 1f))
                     Assert.Contains(Roll(4), n => n != "CustomContent_LongRoad");
 
                 NetworkDriver.ConnectClient(6);
                 FrameDriver.RunSeconds(14f, 0.5f);
-                Assert.DoesNotContain("player 6 never answered", LogSince(mark));
+                Assert.DoesNotContain("player 6 never answered", host.Log[mark..]);
                 FrameDriver.RunSeconds(2f, 0.5f); // 15.5 s since the catalog went out (at 15 s exactly float rounding decides)
-                Assert.Contains("CatalogSync: player 6 never answered", LogSince(mark));
+                Assert.Contains("CatalogSync: player 6 never answered", host.Log[mark..]);
                 using (With("Draft", "CustomCardChance", 1f))
                     Assert.DoesNotContain(Roll(4), n => n.StartsWith("CustomContent_"));
             }
@@ -427,14 +388,8 @@ namespace LanleVo.Tests
                 FrameDriver.Run(1);
                 var hostCards = cards.Reverse().Select(CardKey).Prepend("00000000-0000-0000-0000-0000000000aa/HostOnlyCard").ToList();
                 NetworkDriver.Outbox.Clear();
-                NetworkDriver.Deliver("LanleVo.GoodCards.Catalog", 0, Message(w =>
-                {
-                    w.WriteValueSafe("0.2.0");
-                    w.WriteValueSafe(hostCards.Count);
-                    foreach (var k in hostCards) w.WriteValueSafe(k);
-                    w.WriteValueSafe(roads.Length);
-                    foreach (var s in roads.Reverse()) w.WriteValueSafe(s.name);
-                }));
+                NetworkDriver.Deliver("LanleVo.GoodCards.Catalog", 0, Message(new object[] { "0.2.0", hostCards.Count }.Concat(hostCards)
+                    .Append(roads.Length).Concat(roads.Reverse().Select(s => s.name)).ToArray()));
                 var now = manager.allowedObstacleDescriptions;
                 Assert.Equal(("GoodCards_Missing_HostOnlyCard", 0, "Missing card"), (now[0].name, now[0].maxQuantity, now[0].displayName.GetLocalizedString()));
                 Assert.Equal(cards.Reverse(), now.Skip(1));
@@ -466,7 +421,7 @@ namespace LanleVo.Tests
                 var trap = Put(Card("Mousetrap"), p, Spot);
                 var other = Put(Card("Mousetrap"), p, Spot + Vector3.right * 20f);
                 NetworkDriver.Outbox.Clear();
-                Enter(p, Spot + new Vector3(0f, 0.5f, 2.3f), Vector3.zero, 0.3f);
+                Drive(p, Spot + new Vector3(0f, 0.5f, 2.3f), Vector3.zero, 18);
                 Assert.True(Shut(trap) && !Shut(other));
                 Assert.Equal(new ulong[] { 1, 2 }, SentTo("LanleVo.CustomContent.Trigger"));
                 Assert.Equal(Trigger(trap.NetworkObjectId, 0), NetworkDriver.Outbox.First(m => m.name == "LanleVo.CustomContent.Trigger").bytes);
@@ -496,7 +451,7 @@ namespace LanleVo.Tests
                 NetworkDriver.ConnectClient(1);
                 var tower = Put(Card("JengaTower"), p, Spot);
                 NetworkDriver.Outbox.Clear();
-                Enter(p, Spot + new Vector3(0f, 0.5f, -1.8f), new Vector3(0f, 0f, 12f), 3.6f);
+                Drive(p, Spot + new Vector3(0f, 0.5f, -1.8f), new Vector3(0f, 0f, 12f), 216);
                 var (_, to, bytes) = NetworkDriver.Outbox.Single(m => m.name == "LanleVo.CustomContent.Poses");
                 var r = new FastBufferReader(bytes, Allocator.Temp);
                 r.ReadValueSafe(out ulong id);
@@ -507,29 +462,19 @@ namespace LanleVo.Tests
                 {
                     r.ReadValueSafe(out Vector3 position);
                     r.ReadValueSafe(out Quaternion rotation);
-                    Assert.Equal(Part(tower, "Layer" + i).localPosition, position);
+                    Assert.Equal(Child(tower, "Layer" + i).localPosition, position);
                 }
-                Assert.True(Part(tower, "Layer5").localPosition.z > 10f);
+                Assert.True(Child(tower, "Layer5").localPosition.z > 10f);
 
                 var second = Put(Card("JengaTower"), p, Spot + Vector3.right * 20f);
                 NetworkDriver.Deliver("LanleVo.CustomContent.Trigger", 1, Trigger(second.NetworkObjectId, 9));
                 FrameDriver.RunSeconds(0.5f);
                 NetworkDriver.Outbox.Clear();
-                NetworkDriver.Deliver("LanleVo.CustomContent.Poses", 0, Message(w =>
-                {
-                    ulong target = second.NetworkObjectId;
-                    w.WriteValueSafe(in target);
-                    w.WriteValueSafe(0);
-                    w.WriteValueSafe(5);
-                    for (int i = 1; i <= 5; i++)
-                    {
-                        w.WriteValueSafe(new Vector3(0f, i, 0f));
-                        w.WriteValueSafe(Quaternion.identity);
-                    }
-                }));
-                Assert.Equal(new Vector3(0f, 5f, 0f), Part(second, "Layer5").localPosition);
+                NetworkDriver.Deliver("LanleVo.CustomContent.Poses", 0, Message(new object[] { second.NetworkObjectId, 0, 5 }
+                    .Concat(Enumerable.Range(1, 5).SelectMany(i => new object[] { new Vector3(0f, i, 0f), Quaternion.identity })).ToArray()));
+                Assert.Equal(new Vector3(0f, 5f, 0f), Child(second, "Layer5").localPosition);
                 FrameDriver.RunSeconds(3.5f);
-                Assert.Equal(new Vector3(0f, 5f, 0f), Part(second, "Layer5").localPosition);
+                Assert.Equal(new Vector3(0f, 5f, 0f), Child(second, "Layer5").localPosition);
                 Assert.Empty(SentTo("LanleVo.CustomContent.Poses"));
             }
             finally
@@ -545,21 +490,21 @@ namespace LanleVo.Tests
             int mark = host.Log.Length;
             InputDriver.Tap(Key.F6);
             FrameDriver.Run(2);
-            Assert.DoesNotContain("DebugSpawner", LogSince(mark));
+            Assert.DoesNotContain("DebugSpawner", host.Log[mark..]);
             using (With("Debug", "EnableDebugKeys", true))
             {
                 InputDriver.Tap(Key.F6);
                 FrameDriver.Run(2);
-                Assert.Contains("DebugSpawner: spawned the Test Arena at", LogSince(mark));
+                Assert.Contains("DebugSpawner: spawned the Test Arena at", host.Log[mark..]);
                 Assert.True(p.controller.sphereRigidbody.position.y > 250f);
                 InputDriver.Tap(Key.F7);
                 FrameDriver.Run(2);
-                Assert.Contains("DebugSpawner: spawned 40 custom obstacles", LogSince(mark));
+                Assert.Contains("DebugSpawner: spawned 40 custom obstacles", host.Log[mark..]);
             }
             using (With("Debug", "VerboseLog", true))
                 GameFlow.LoadLevel("Snake");
-            Assert.Matches(@"Catalog: \d+ cards, 0 hidden", LogSince(mark));
-            Assert.Matches(@"Catalog\[0\] Pea type=\w+ body=", LogSince(mark));
+            Assert.Matches(@"Catalog: \d+ cards, 0 hidden", host.Log[mark..]);
+            Assert.Matches(@"Catalog\[0\] Pea type=\w+ body=", host.Log[mark..]);
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using BepInEx.Unity.Mono;
 using BepInEx.Unity.Mono.Bootstrap;
@@ -14,6 +13,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static LanleVo.Tests.Shared;
 using Object = UnityEngine.Object;
 using PcmWave = LanleVo.CustomMenu.PcmWave;
 using Plugin = LanleVo.CustomMenu.CustomMenu;
@@ -23,7 +23,6 @@ namespace LanleVo.Tests
     [Collection("Host")]
     public class CustomMenuTests : IDisposable
     {
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
         readonly HostFixture host;
         readonly string assets;
 
@@ -55,7 +54,7 @@ namespace LanleVo.Tests
         {
             int from = host.Log.Length;
             GameFlow.MainMenu();
-            Assert.True(GameFlow.RunUntil(() => { Thread.Sleep(1); return new[] { "decoded and ready", "Music failed", "No MenuMusic" }.Any(host.Log[from..].Contains); }, 3000));
+            Until(() => new[] { "decoded and ready", "Music failed", "No MenuMusic" }.Any(host.Log[from..].Contains), 3000);
             FrameDriver.RunSeconds(0.3f);
             return host.Log[from..];
         }
@@ -66,22 +65,9 @@ namespace LanleVo.Tests
 
         static AudioSource Music(string name) => Object.FindObjectOfType<SplitScreenAudioMusicPlayer>().GetComponentsInChildren<AudioSource>().Single(s => s.name == name);
 
-        static Color32[] Pixels(Texture texture) => (Color32[])typeof(Texture).GetField("m_Pixels", Private).GetValue(texture);
+        static Color32[] Pixels(Texture texture) => (Color32[])typeof(Texture).GetField("m_Pixels", All).GetValue(texture);
 
         static short[] Samples(int n) => Enumerable.Range(0, n).Select(i => (short)(i * 997 % 60000 - 30000)).ToArray();
-
-        static byte[] Wav(short[] samples, short channels = 1, short bits = 16)
-        {
-            var s = new MemoryStream();
-            var w = new BinaryWriter(s);
-            w.Write("RIFF"u8); w.Write(36 + samples.Length * 2); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write(channels);
-            w.Write(8000); w.Write(8000 * channels * 2); w.Write((short)(channels * 2)); w.Write(bits); w.Write("data"u8); w.Write(samples.Length * 2);
-            foreach (var v in samples) w.Write(v);
-            return s.ToArray();
-        }
-
-        // Silent MPEG-1 Layer III frames: mono, 44.1 kHz, 32 kbit/s, 104 bytes each (header, zero side info and data).
-        static byte[] Mp3(int frames) => Enumerable.Range(0, frames).SelectMany(_ => new byte[] { 0xFF, 0xFB, 0x10, 0xC0 }.Concat(new byte[100])).ToArray();
 
         // An uncompressed BMP; rows as stored (bottom-up for a positive height).
         static byte[] Bmp(int width, int height, short bits, params Color32[] stored)
@@ -112,7 +98,7 @@ namespace LanleVo.Tests
             File.WriteAllBytes(Asset("MenuMusic.wav"), Wav(samples));
             int from = host.Log.Length;
             var go = new GameObject("AnotherCustomMenu");
-            var decoding = (Task<PcmWave>)typeof(Plugin).GetField("preloadDecodeTask", Private).GetValue(go.AddComponent<Plugin>());
+            var decoding = (Task<PcmWave>)typeof(Plugin).GetField("preloadDecodeTask", All).GetValue(go.AddComponent<Plugin>());
             Object.DestroyImmediate(go);
 
             Assert.Contains("Started early menu audio decoding: MenuMusic.wav", host.Log[from..]);
@@ -164,7 +150,7 @@ namespace LanleVo.Tests
         {
             var pixels = typeof(Plugin).Assembly.GetType("LanleVo.CustomMenu.BackgroundFiles").GetMethod("Decode", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object[] { data, extension }, null);
-            object Field(string name) => pixels.GetType().GetField(name, Private).GetValue(pixels);
+            object Field(string name) => pixels.GetType().GetField(name, All).GetValue(pixels);
             Assert.Equal((2, 2), ((int)Field("Width"), (int)Field("Height")));
             return (byte[])Field("Rgba");
         }
@@ -195,7 +181,7 @@ namespace LanleVo.Tests
             Assert.Contains("Custom menu MP3 decoded and ready: MenuMusic.mp3", Menu());
             var sources = new[] { Music("Main"), Music("Secondary") };
             var clip = sources[0].clip;
-            Assert.Equal(("MenuMusic.mp3", 1, 44100), (clip.name, clip.channels, clip.frequency));
+            Assert.Equal(("MenuMusic.mp3", 1, 32000), (clip.name, clip.channels, clip.frequency));
             Assert.Equal((clip, clip, clip), (sources[1].clip, Catalogue.MenuTrack.intro, Catalogue.MenuTrack.main));
             // One source plays it (the one the game was playing), looping past its end.
             FrameDriver.RunSeconds(clip.length + 0.5f);

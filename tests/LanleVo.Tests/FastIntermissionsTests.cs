@@ -18,6 +18,7 @@ using UI.ScoreBoard;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static LanleVo.Tests.Shared;
 using Spans = System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<float>>;
 
 namespace LanleVo.Tests
@@ -26,7 +27,6 @@ namespace LanleVo.Tests
     public class FastIntermissionsTests
     {
         const string Guid = FastIntermissionsPlugin.PluginGuid;
-        const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         readonly HostFixture host;
 
         public FastIntermissionsTests(HostFixture host) => this.host = host;
@@ -48,21 +48,16 @@ namespace LanleVo.Tests
             Assert.Equal(15, Patches());
         }
 
+        // Disabled, with settings out of range or not finite: those are clamped and written back all the same.
         [Fact]
-        public void DisabledPatchesNothingAndSaysSo()
+        public void DisabledPatchesNothingAndSaysSoAndBadSettingsAreClampedAndWrittenBackWithTheMigrationFlag()
         {
             int live = Patches();
-            var (log, _, patches) = Second("[General]\nEnabled = false\n");
+            var (log, cfg, patches) = Second("[General]\nEnabled = false\n[Speed]\nScoreBoardMultiplier = 3\nIntermissionMultiplier = NaN\nTransitionMultiplier = 0.5\n"
+                + "[FinalResults]\nMaximumDurationSeconds = Infinity\n");
             Assert.Contains("Accélération des intermanches désactivée par la configuration.", log);
             Assert.DoesNotContain("temporisation", log);
             Assert.Equal(live, patches);
-        }
-
-        [Fact]
-        public void OutOfRangeOrNonFiniteSettingsAreClampedAndWrittenBackWithTheMigrationFlag()
-        {
-            var (_, cfg, _) = Second("[General]\nEnabled = false\n[Speed]\nScoreBoardMultiplier = 3\nIntermissionMultiplier = NaN\nTransitionMultiplier = 0.5\n"
-                + "[FinalResults]\nMaximumDurationSeconds = Infinity\n");
             foreach (var line in new[] { "ScoreBoardMultiplier = 2", "IntermissionMultiplier = 1", "TransitionMultiplier = 1", "MaximumDurationSeconds = 30", "ScoreBoardDefaultV011Applied = true" })
                 Assert.Contains(line, cfg.Split('\n'));
         }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
-using BepInEx.Configuration;
 using Game;
 using Game.Levels;
 using HarmonyLib;
@@ -12,11 +10,11 @@ using LanleVo.FishyCards;
 using Menus.UI;
 using Obstacles;
 using Player;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static LanleVo.Tests.Shared;
 
 namespace LanleVo.Tests
 {
@@ -28,12 +26,9 @@ namespace LanleVo.Tests
         public FishyCardsTests(HostFixture host) => this.host = host;
 
         static ObstacleDescription Asset(string guid) => CardKitApi.All.First(c => c.Guid == guid).Asset;
-        static ObstacleDescription Catalog(string name) => ObstacleManager.instance.allowedObstacleDescriptions.First(d => d && d.name == name);
         int Count(string line) => Regex.Matches(host.Log, Regex.Escape(line)).Count;
         static bool Drawn(string text) => GUI.drawn.Any(d => d.text == text);
         static List<(string name, ulong to, byte[] bytes)> Sent => NetworkDriver.Outbox.Where(m => m.name.StartsWith("lanlevo.coconut.")).ToList();
-
-        static ConfigEntry<bool> ForceInDraft => (ConfigEntry<bool>)typeof(FishyCardsPlugin).GetField("ForceInDraft", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         static Obstacle Place(PlayerData player, ObstacleDescription card, Vector3 at)
         {
@@ -58,15 +53,7 @@ namespace LanleVo.Tests
             return players;
         }
 
-        static byte[] Message(params object[] values)
-        {
-            using var w = new FastBufferWriter(64, Allocator.Temp);
-            foreach (var v in values)
-                if (v is int i) w.WriteValueSafe(i);
-                else if (v is Vector3 x) w.WriteValueSafe(x);
-                else w.WriteValueSafe((float)v);
-            return w.ToArray();
-        }
+        static IDisposable ForceInDraft() => With(FishyCardsPlugin.Guid, "FakeCheckpoint", "ForceInDraft", true);
 
         [Fact]
         public void StartRegistersTheCardsPatchesAndAHudThatOutlivesScenes()
@@ -85,8 +72,7 @@ namespace LanleVo.Tests
         [Fact]
         public void FakeCheckpointLooksRealToOthersIsNoCheckpointAndSendsTheCarBack()
         {
-            ForceInDraft.Value = true;
-            try
+            using (ForceInDraft())
             {
                 var player = GameFlow.Lobby(1)[0];
                 GameFlow.LoadLevel("Snake");
@@ -112,14 +98,12 @@ namespace LanleVo.Tests
                 Assert.Equal(sentBack + 1, Count("Fake Checkpoint: Player 1 sent back to spawn."));
                 Assert.True(player.finishedRace.Value);
             }
-            finally { ForceInDraft.Value = false; }
         }
 
         [Fact]
         public void FinishingCountsTheRealCheckpointsOnly()
         {
-            ForceInDraft.Value = true;
-            try
+            using (ForceInDraft())
             {
                 var player = GameFlow.Lobby(1)[0];
                 GameFlow.LoadLevel("Snake");
@@ -132,7 +116,6 @@ namespace LanleVo.Tests
                 player.passedCheckPoints[0] = 1;
                 Assert.True(player.PassedAllCheckPoints());
             }
-            finally { ForceInDraft.Value = false; }
         }
 
         [Fact]
@@ -170,8 +153,8 @@ namespace LanleVo.Tests
             Assert.True(Drawn("Press Q to throw the coconut!"));
 
             var from = thrower.controller.sphereRigidbody.position;
-            victim.controller.Teleport(from + Vector3.forward * 15f, Quaternion.identity, Vector3.forward, Vector3.zero, Vector3.zero);
-            far.controller.Teleport(from + Vector3.forward * 30f, Quaternion.identity, Vector3.forward, Vector3.zero, Vector3.zero);
+            Drive(victim, from + Vector3.forward * 15f, frames: 0);
+            Drive(far, from + Vector3.forward * 30f, frames: 0);
             NetworkDriver.Outbox.Clear();
             InputDriver.Tap(Key.Q);
             FrameDriver.Step();

@@ -15,6 +15,7 @@ using UnityEngine;
 using Utils.Networking;
 using World;
 using Xunit;
+using static LanleVo.Tests.Shared;
 using Object = UnityEngine.Object;
 
 namespace LanleVo.Tests
@@ -29,7 +30,6 @@ namespace LanleVo.Tests
 
         static Type Loader(string name) => typeof(LoaderPlugin).Assembly.GetType("LanleVo.MapKit.Loader." + name);
         static IList Maps => Traverse.Create(Loader("MapCatalog")).Field("Maps").GetValue<IList>();
-        static Level Level(string name) => LevelManager.instance.levels.Single(l => l && l.name == name);
         static LevelDefinition Def => LevelManager.instance.levelDefinition;
         // The built map's object at a path of child names ("Wind/Flags"), or null.
         static Transform At(string path) => path.Split('/').Aggregate(Object.FindObjectOfType<KitMap>().transform,
@@ -118,14 +118,6 @@ namespace LanleVo.Tests
             return player;
         }
 
-        // The car put at `at` facing +z with `velocity`, then `frames` frames.
-        static Rigidbody Drive(PlayerData p, Vector3 at, Vector3 velocity = default, int frames = 3)
-        {
-            p.controller.Teleport(at, Quaternion.identity, Vector3.forward, velocity, Vector3.zero);
-            FrameDriver.Run(frames);
-            return p.controller.sphereRigidbody;
-        }
-
         static void Near(Vector3 expected, Vector3 actual, float within = 0.05f) => Assert.True((expected - actual).magnitude <= within, $"{actual} is not {expected}");
 
         // 001's example map (example/maps/HarbourRun), laid out by the host: found, registered, raced to the finish.
@@ -193,7 +185,7 @@ namespace LanleVo.Tests
             Assert.DoesNotContain(LevelManager.instance.levels, l => l.name == "mk-badobj");
             GameFlow.MainMenu();
             GameFlow.LevelSelect();
-            var preview = Level("mk-preview").previewMeshes.Single();
+            var preview = LevelNamed("mk-preview").previewMeshes.Single();
             Assert.Equal(4, preview.mesh.subMeshCount);
             Assert.Equal(new[] { "Sand", "Concrete", "Ice", "Magma" }, preview.surfaces.Select(s => s.name));
             var materials = preview.renderer.sharedMaterials;
@@ -218,9 +210,9 @@ namespace LanleVo.Tests
             Assert.Contains("Loaded Kit Level [mk-level]: 12 tiles (2 stock pieces).", log);
             Assert.Contains("Registered Kit Level [mk-level] on host level 'Nice Ice' (scene 'NiceIce').", log);
             Assert.Contains("Host level 'Atlantis' not found; using 'Snake'.", log);
-            var level = Level("Kit Level");
+            var level = LevelNamed("Kit Level");
             Assert.Equal(("NiceIce", 5, true, 3, 2), (level.sceneName, level.difficulty, level.inGameStats.isReversible, level.thumbnailImage.width, level.previewImage.height));
-            Assert.Equal(("Snake", 1), (Level("mk-nohost").sceneName, Level("mk-nohost").difficulty));
+            Assert.Equal(("Snake", 1), (LevelNamed("mk-nohost").sceneName, LevelNamed("mk-nohost").difficulty));
 
             GameFlow.MainMenu();
             var select = GameFlow.LevelSelect();
@@ -301,9 +293,9 @@ namespace LanleVo.Tests
             Assert.Contains(Def.tiles, t => t.name == "R000B101" && t.gameObject.activeInHierarchy);
         }
 
-        // Each SDK component of the example map at play, with the car put where it acts.
+        // Each SDK component of the example map at play, with the car put where it acts, and its seasons.
         [Fact]
-        public void SdkComponentsActOnTheCar()
+        public void SdkComponentsActOnTheCarAndSeasonsFollowTheSurfaceUnderIt()
         {
             var player = Play("Harbour Run");
             Assert.Equal(15f, Drive(player, new Vector3(0, 10.5f, 25), new Vector3(0, 0, 5)).velocity.z, 2);
@@ -332,6 +324,11 @@ namespace LanleVo.Tests
             Assert.Equal((4f, 45f), (RenderSettings.fogStartDistance, RenderSettings.fogEndDistance));
             Drive(player, new Vector3(0, 10.5f, 5), Vector3.zero, 90);
             Assert.True(RenderSettings.fogEndDistance > 100f);
+            // The map is seasonal: the look follows the surface under the car.
+            Drive(player, new Vector3(0, 10.5f, 45), Vector3.zero, 60);
+            Assert.Equal("grass", Def.CurrentBiome.name);
+            Drive(player, new Vector3(0, 10.5f, 15), Vector3.zero, 60);
+            Assert.Equal("desert", Def.CurrentBiome.name);
 
             Assert.Empty(At("FakeFinish/FakeFinish").GetComponentsInChildren<Component>(true).Where(c => c is FinishLine || c is Collider));
             var decor = Object.FindObjectsOfType<MeshFilter>(true).Where(f => f.name == "MapKitDecor_Mountain").ToList();
@@ -393,17 +390,6 @@ namespace LanleVo.Tests
             GameFlow.Place();
             Assert.Equal((true, false, "Magma", 3f), (At("Shown").gameObject.activeSelf, At("Hidden").gameObject.activeSelf, Lava(), Def.fogPlane.transform.position.y - sea));
             Assert.Equal(10f, At("Once").position.y, 2);
-        }
-
-        // 001's example map is seasonal: the look follows the surface under the car.
-        [Fact]
-        public void SeasonsFollowTheSurfaceUnderTheCar()
-        {
-            var player = Play("Harbour Run");
-            Drive(player, new Vector3(0, 10.5f, 45), Vector3.zero, 60);
-            Assert.Equal("grass", Def.CurrentBiome.name);
-            Drive(player, new Vector3(0, 10.5f, 15), Vector3.zero, 60);
-            Assert.Equal("desert", Def.CurrentBiome.name);
         }
 
         [Fact]

@@ -10,6 +10,7 @@ using Player;
 using UnityEngine;
 using World;
 using Xunit;
+using static LanleVo.Tests.Shared;
 using MoreMapsPlugin = LanleVo.MoreMaps.Plugin;
 
 namespace LanleVo.Tests
@@ -24,10 +25,7 @@ namespace LanleVo.Tests
         static string RoutesDir => Path.Combine(Dir, "routes");
         static Traverse Part(string type) => Traverse.Create(typeof(MoreMapsPlugin).Assembly.GetType("LanleVo.MoreMaps." + type));
         static ConfigEntry<T> Option<T>(string name) => Traverse.Create(typeof(MoreMapsPlugin)).Field(name).GetValue<ConfigEntry<T>>();
-        static Level LevelNamed(string name) => LevelManager.instance.levels.Single(l => l && l.name == name);
         static GameObject Root(string name) => LevelManager.instance.levelDefinition.gameObject.scene.GetRootGameObjects().First(g => g.name == name);
-        static Transform Child(GameObject root, string name) => root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
-        string LogSince(int mark) => host.Log[mark..];
 
         static string Route(string name, string pieces, string more = "\"baseLevel\": \"Snake\"") => $"{{ \"name\": \"{name}\", {more}, \"pieces\": [ {pieces} ] }}";
 
@@ -80,11 +78,11 @@ namespace LanleVo.Tests
             Directory.Move(RoutesDir, RoutesDir + ".aside");
             try { Part("CustomLevels").Method("LoadRoutes").GetValue(); }
             finally { Directory.Move(RoutesDir + ".aside", RoutesDir); }
-            Assert.Contains($"[Warning:More Maps] Levels: no routes folder at {RoutesDir}", LogSince(mark));
+            Assert.Contains($"[Warning:More Maps] Levels: no routes folder at {RoutesDir}", host.Log[mark..]);
 
             using (new Routes(("a-broken.json", "{ \"name\": "), ("b-null.json", "null")))
             {
-                var log = LogSince(mark);
+                var log = host.Log[mark..];
                 Assert.Contains($"[Error  :More Maps] Levels: can't read {Path.Combine(RoutesDir, "a-broken.json")}", log);
                 Assert.Contains($"[Error  :More Maps] Levels: can't read {Path.Combine(RoutesDir, "b-null.json")}", log);
                 Assert.Contains("Levels: route 'Cannon Run' (cannon-run.json) on Snake, 8 pieces", log[log.LastIndexOf("b-null.json")..]);
@@ -114,7 +112,7 @@ namespace LanleVo.Tests
                 Assert.Single(levels, l => l.name == "Cannon Run");
                 Assert.Single(levels, l => l.name == "Snake");
                 Assert.DoesNotContain(levels, l => l.name == "Lost");
-                Assert.Contains("[Error  :More Maps] Levels: 'Lost': no base level 'Nowhere'. Levels: Snake=Snake, Danibugne=Danibugne, Nice Ice=NiceIce", LogSince(mark));
+                Assert.Contains("[Error  :More Maps] Levels: 'Lost': no base level 'Nowhere'. Levels: Snake=Snake, Danibugne=Danibugne, Nice Ice=NiceIce", host.Log[mark..]);
                 Assert.Equal(("NiceIce", LevelNamed("Nice Ice").difficulty), (LevelNamed("Plain Ice").sceneName, LevelNamed("Plain Ice").difficulty));
             }
         }
@@ -125,7 +123,7 @@ namespace LanleVo.Tests
             GameFlow.MainMenu();
             int mark = host.Log.Length;
             GameFlow.LoadLevel("Cannon Run");
-            var log = LogSince(mark);
+            var log = host.Log[mark..];
             Assert.Contains("TrackBuilder: 'Cannon Run' on Snake: 10 pieces, 1 gaps, 36 tiles registered, hid 20 vanilla roots", log);
             Assert.Contains("Scenery: 'Cannon Run': 2 props", log);
             Assert.Contains("SceneFit: hid 2 scenery meshes on the road; trails camera at (-50, 88, 72)", log);
@@ -133,7 +131,7 @@ namespace LanleVo.Tests
             Assert.True(Root("R000B101").activeSelf);
             Assert.False(Root("R001B101").activeSelf);
             var ice = Root("R012B101_MoreMaps003");
-            Assert.Equal(("Ice", "Concrete"), (ice.GetComponent<SurfaceInfo>().surface.name, Child(ice, "Border_L").GetComponent<SurfaceInfo>().surface.name));
+            Assert.Equal(("Ice", "Concrete"), (ice.GetComponent<SurfaceInfo>().surface.name, Child(ice.transform, "Border_L").GetComponent<SurfaceInfo>().surface.name));
             Assert.Equal(new Vector3(-15f, 0f, 40f), ice.transform.position);
             Assert.Contains(ice.GetComponent<LevelTileObject>(), def.tiles);
             Assert.Equal("Asphalt", Root("R001B101_MoreMaps010").GetComponent<SurfaceInfo>().surface.name);
@@ -150,7 +148,7 @@ namespace LanleVo.Tests
                 ("y-unknown.json", Route("Unknown Piece", "{ \"type\": \"R999B101\" }")), ("y-missing.json", Route("Missing Tile", "{ \"type\": \"R019B101\" }"))))
             {
                 GameFlow.LoadLevel("Canyon");
-                var log = LogSince(mark);
+                var log = host.Log[mark..];
                 Assert.Contains("KitLibrary: loading Danibugne for R114B101, R007B101, R063B101, R064B101, R068B101, R069B101", log);
                 Assert.Contains("Levels: loading Snake after borrowing pieces from other tracks", log);
                 Assert.Contains("TrackBuilder: 'Canyon' on Snake: 3 pieces, 0 gaps", log);
@@ -158,43 +156,39 @@ namespace LanleVo.Tests
                 Assert.Equal(2f, LevelManager.instance.levelDefinition.startLine.transform.position.y, 3);
 
                 GameFlow.LoadLevel("Unknown Piece");
-                Assert.Contains("[Error  :More Maps] TrackBuilder: 'Unknown Piece': unknown piece type 'R999B101'; keeping the vanilla track", LogSince(mark));
-                Assert.Contains("Levels: loading Snake afresh", LogSince(mark));
+                Assert.Contains("[Error  :More Maps] TrackBuilder: 'Unknown Piece': unknown piece type 'R999B101'; keeping the vanilla track", host.Log[mark..]);
+                Assert.Contains("Levels: loading Snake afresh", host.Log[mark..]);
                 Assert.True(Root("R001B101").activeSelf);
                 GameFlow.LoadLevel("Missing Tile");
-                Assert.Contains("[Error  :More Maps] TrackBuilder: 'Missing Tile': no 'R019B101' tile in Snake; keeping the vanilla track. Types here: R000B101 R001B101", LogSince(mark));
+                Assert.Contains("[Error  :More Maps] TrackBuilder: 'Missing Tile': no 'R019B101' tile in Snake; keeping the vanilla track. Types here: R000B101 R001B101", host.Log[mark..]);
                 Assert.True(Root("R001B101").activeSelf);
             }
         }
 
         [Fact]
-        public void CannonFiresACarThatEntersItsTrigger()
-        {
-            GameFlow.MainMenu();
-            var car = GameFlow.Lobby(1)[0].controller;
-            GameFlow.LoadLevel("Cannon Run");
-            int mark = host.Log.Length;
-            car.sphereRigidbody.position = Child(Root("Cannon_MoreMaps006"), "LaunchTrigger").position;
-            Assert.True(FrameDriver.RunUntil(() => host.Log[mark..].Contains("Cannon: fired Player0 at 40 m/s"), 5));
-            var v = car.sphereRigidbody.velocity;
-            Assert.Equal(0f, v.x, 0.01f);
-            Assert.Equal(40f * Mathf.Cos(20f * Mathf.Deg2Rad), v.z, 0.01f);
-            Assert.True(v.y > 10f);
-        }
-
-        [Fact]
-        public void CannonDefaultsToSixtyAtTwentyFiveAndMovesOnlyItsOwnersCarOnceASecond()
+        public void CannonFiresItsOwnersCarThatEntersItsTriggerAtItsSpeedAndPitchOnceASecond()
         {
             GameFlow.MainMenu();
             var players = GameFlow.Lobby(1, 1);
+            GameFlow.LoadLevel("Cannon Run");
+            int mark = host.Log.Length;
+            var car = players[0].controller;
+            car.sphereRigidbody.position = Child(Root("Cannon_MoreMaps006").transform, "LaunchTrigger").position;
+            Assert.True(FrameDriver.RunUntil(() => host.Log[mark..].Contains("Cannon: fired Player0 at 40 m/s"), 5));
+            var fired = car.sphereRigidbody.velocity;
+            Assert.Equal(0f, fired.x, 0.01f);
+            Assert.Equal(40f * Mathf.Cos(20f * Mathf.Deg2Rad), fired.z, 0.01f);
+            Assert.True(fired.y > 10f);
+
+            // A cannon without speed and pitch: 60 m/s at 25 degrees.
             using (new Routes(("z-cannon.json", Route("Plain Cannon", "{ \"type\": \"Cannon\" }, { \"type\": \"R001B101\" }"))))
             {
                 GameFlow.LoadLevel("Plain Cannon");
-                var launch = Child(Root("Cannon_MoreMaps000"), "LaunchTrigger");
+                var launch = Child(Root("Cannon_MoreMaps000").transform, "LaunchTrigger");
                 var v = Traverse.Create(launch.GetComponents<MonoBehaviour>().Single(b => b.GetType().Name == "CannonLaunch")).Field("velocity").GetValue<Vector3>();
                 Assert.Equal(60f, v.magnitude, 0.01f);
                 Assert.Equal(25f, Mathf.Asin(v.y / v.magnitude) * Mathf.Rad2Deg, 0.01f);
-                int mark = host.Log.Length;
+                mark = host.Log.Length;
                 foreach (var p in players) p.controller.sphereRigidbody.position = launch.position;
                 FrameDriver.Run(3);
                 Assert.True((v - players[0].controller.sphereRigidbody.velocity).magnitude < 1f);
@@ -202,7 +196,7 @@ namespace LanleVo.Tests
                 Assert.Equal(Vector3.zero, players[1].controller.sphereRigidbody.velocity);
                 players[0].controller.sphereRigidbody.position = launch.position;
                 FrameDriver.Run(3);
-                Assert.Single(LogSince(mark).Split('\n'), l => l.Contains("Cannon: fired"));
+                Assert.Single(host.Log[mark..].Split('\n'), l => l.Contains("Cannon: fired"));
             }
         }
 
@@ -262,7 +256,7 @@ namespace LanleVo.Tests
                     var magma = framed.previewMeshes[0].renderer.sharedMaterials[0];
                     Assert.Equal(("LevelMeshPreview_Magma", new Color(0.55f, 0.25f, 0.9f)), (magma.name, magma.GetColor("_Color")));
                     Assert.Equal("Magma", framed.biomeSurface.name);
-                    Assert.Contains("[Error  :More Maps] LevelSelect: 'Unplannable': unknown piece type 'R999'", LogSince(mark));
+                    Assert.Contains("[Error  :More Maps] LevelSelect: 'Unplannable': unknown piece type 'R999'", host.Log[mark..]);
                     Assert.Empty(LevelNamed("Unplannable").previewMeshes);
                 }
             }
@@ -297,7 +291,7 @@ namespace LanleVo.Tests
                 Assert.True(GameFlow.RunUntil(() => !Option<bool>("DumpBiomes").Value && UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu", 3000));
             }
             finally { Option<bool>("DumpKit").Value = false; }
-            var log = LogSince(mark);
+            var log = host.Log[mark..];
             foreach (var scene in new[] { "Snake", "Danibugne", "NiceIce", "Umbrellas" })
             {
                 Assert.Contains($"KitDump: {scene} ({LevelManager.instance.levels.First(l => l.sceneName == scene).name}): ", log);
@@ -321,14 +315,14 @@ namespace LanleVo.Tests
             int mark = host.Log.Length;
             StartAtMenu();
             GameFlow.RunUntil(() => false, 200);
-            Assert.DoesNotContain("AutoDump", LogSince(mark));
+            Assert.DoesNotContain("AutoDump", host.Log[mark..]);
             try
             {
                 StartAtMenu("PreviewRoutes", "QuitAfterDump");
                 Assert.True(GameFlow.RunUntil(() => Application.quitRequested, 600));
             }
             finally { Option<bool>("QuitAfterDump").Value = false; Application.quitRequested = false; }
-            var log = LogSince(mark);
+            var log = host.Log[mark..];
             Assert.Contains("Preview: 'Cannon Run': 90 centre-line samples, 0 problems, length 159 m", log);
             Assert.Contains("Preview: cannon #6: lands on R001B101_MoreMaps008", log);
             Assert.Equal((1280, 1280), PngSize("preview-Cannon Run-top.png"));

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using BepInEx;
 using Game;
 using HarmonyLib;
@@ -19,6 +17,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static LanleVo.Tests.Shared;
 using Object = UnityEngine.Object;
 
 namespace LanleVo.Tests
@@ -26,7 +25,6 @@ namespace LanleVo.Tests
     [Collection("Host")]
     public class RadioTests : IDisposable
     {
-        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         const string Channel = "lanlevo.radio.v2";
         readonly HostFixture host;
 
@@ -54,34 +52,7 @@ namespace LanleVo.Tests
             Call(Radio, "Refresh");
         }
 
-        // 16-bit PCM WAV of the given samples (interleaved), 8 kHz.
-        static byte[] Wav(short[] samples, short channels = 1)
-        {
-            using var m = new MemoryStream();
-            using var w = new BinaryWriter(m);
-            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + samples.Length * 2); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            w.Write(16); w.Write((short)1); w.Write(channels); w.Write(8000); w.Write(8000 * channels * 2); w.Write((short)(channels * 2)); w.Write((short)16);
-            w.Write(Encoding.ASCII.GetBytes("data")); w.Write(samples.Length * 2);
-            foreach (var s in samples) w.Write(s);
-            return m.ToArray();
-        }
-
         static byte[] Tone(float seconds, int seed) => Wav(Enumerable.Range(0, (int)(8000 * seconds)).Select(i => (short)(seed * 1000 * Math.Sin(i * 0.1))).ToArray());
-
-        // MPEG-1 Layer III frames, 32 kbit/s at 32 kHz (144 bytes, 1152 samples each) whose side info and main data are zero: silence.
-        static byte[] Mp3(int frames)
-        {
-            var bytes = new byte[144 * frames];
-            for (int i = 0; i < frames; i++) { bytes[i * 144] = 0xFF; bytes[i * 144 + 1] = 0xFB; bytes[i * 144 + 2] = 0x18; bytes[i * 144 + 3] = 0xC0; }
-            return bytes;
-        }
-
-        // Frames until `done`, letting the plug-in's background decodes finish.
-        static void Until(Func<bool> done, int frames = 600)
-        {
-            for (int i = 0; i < frames && !done(); i++) { FrameDriver.Step(); if (!done()) Thread.Sleep(1); }
-            Assert.True(done());
-        }
 
         // A press for one frame; `frames` 2 lets an arrow go for a frame, so the window's held-key repeat does not wait.
         static void Tap(Key key, int frames = 1) { InputDriver.Tap(key); FrameDriver.Run(frames); }
