@@ -109,13 +109,11 @@ namespace LanleVo.Tests
             Assert.Equal("GameModifier_DashCountIncrease", card.Asset.prefab.name);
             int dashes = player.controller.dashCount;
 
-            var o = card.Asset.Spawn(player, Vector3.up * 10f, Quaternion.identity, Vector3.one, false, 0);
-            player.PlaceObstacle(o, false);
+            var o = Place(player, card.Asset, Vector3.up * 10f);
             Assert.Equal((o, player), (applied.Obstacle, applied.Owner));
             Assert.Equal(dashes, player.controller.dashCount);
 
-            var plain = Catalog("GameModifier_DashCountIncrease").Spawn(player, Vector3.up * 10f, Quaternion.identity, Vector3.one, false, 0);
-            player.PlaceObstacle(plain, false);
+            Place(player, Catalog("GameModifier_DashCountIncrease"), Vector3.up * 10f);
             Assert.Equal(dashes + 1, player.controller.dashCount);
         }
     }

@@ -118,7 +118,7 @@ namespace LanleVo.Tests
         [Fact]
         public void DraftsCustomCardsByChanceAndForcedOnes()
         {
-            var p = Level();
+            Level();
             using (With("Draft", "CustomCardChance", 1f))
                 Assert.All(Roll(6), n => Assert.True(n.StartsWith("CustomContent_") && Card(n[14..]).maxQuantity != 0, n));
             using (With("Draft", "CustomCardChance", 0f))
@@ -131,13 +131,9 @@ namespace LanleVo.Tests
             using (With("Debug", "ForceCard", "NoSuchCard"))
                 Roll(2);
             Assert.Contains("Debug.ForceCard: 'NoSuchCard' isn't a registered custom card", host.Log[mark..]);
-            using (With("Debug", "ForceCard", "BumperPillar"))
-            using (With("Debug", "ForceAffixIndex", 2))
-                Assert.Equal("CustomContent_BumperPillar", GameFlow.Draft()[0].name);
-            Assert.Equal(2, GameManager.instance.draftAffixes[0].Item1);
-            Assert.Equal(0.6f, p.currentObstacle.transform.localScale.x, 3);
         }
 
+        // A forced card with a forced affix.
         [Fact]
         public void SpawnsADrawnCardOnItsStrippedCarrierWithItsAffix()
         {
@@ -145,7 +141,8 @@ namespace LanleVo.Tests
             int mark = host.Log.Length;
             using (With("Debug", "ForceCard", "Mousetrap"))
             using (With("Debug", "ForceAffixIndex", 1))
-                GameFlow.Draft();
+                Assert.Equal("CustomContent_Mousetrap", GameFlow.Draft()[0].name);
+            Assert.Equal(1, GameManager.instance.draftAffixes[0].Item1);
             var trap = p.currentObstacle;
             Assert.Contains("VisualSwap: Mousetrap built on Pea", host.Log[mark..]);
             Assert.Contains("Affix: applied Big to Pea", host.Log[mark..]);

@@ -30,13 +30,6 @@ namespace LanleVo.Tests
         static bool Drawn(string text) => GUI.drawn.Any(d => d.text == text);
         static List<(string name, ulong to, byte[] bytes)> Sent => NetworkDriver.Outbox.Where(m => m.name.StartsWith("lanlevo.coconut.")).ToList();
 
-        static Obstacle Place(PlayerData player, ObstacleDescription card, Vector3 at)
-        {
-            var o = card.Spawn(player, at, Quaternion.identity, Vector3.one, false, 0);
-            player.PlaceObstacle(o, false);
-            return o;
-        }
-
         // A race on Snake where the players hold only the given cards (by Guid, index = player), placed to start the race.
         static IReadOnlyList<PlayerData> RaceWith(int local, int remote, params string[] hands)
         {

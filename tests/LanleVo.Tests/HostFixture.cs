@@ -54,6 +54,14 @@ namespace LanleVo.Tests
         // A card of the game's catalogue by name.
         public static ObstacleDescription Catalog(string name) => ObstacleManager.instance.allowedObstacleDescriptions.First(d => d && d.name == name);
 
+        // A card spawned in the player's hand at `at`, then placed by them.
+        public static Obstacle Place(PlayerData player, ObstacleDescription card, Vector3 at)
+        {
+            var o = card.Spawn(player, at, Quaternion.identity, Vector3.one, false, 0);
+            player.PlaceObstacle(o, false);
+            return o;
+        }
+
         public static Level LevelNamed(string name) => LevelManager.instance.levels.Single(l => l && l.name == name);
 
         // The first object of that name under o (o included, inactive ones too).
