@@ -33,13 +33,12 @@ namespace LanleVo.Tests
 
         static IDisposable With<T>(string section, string key, T value) => Shared.With(Plugin.Guid, section, key, value);
 
-        // A fresh Snake level in free roam, hosted, without remote clients left by other tests.
+        // A fresh Snake level in free roam, hosted (the lobby lets remote clients left by other tests go).
         static PlayerData Level()
         {
             GameFlow.MainMenu();
             var nm = NetworkManager.Singleton;
             if (nm && nm.IsListening && !nm.IsServer) Shutdown();
-            if (nm && nm.IsListening) foreach (var id in nm.ConnectedClientsIds.Where(i => i != nm.LocalClientId).ToList()) NetworkDriver.DisconnectClient(id);
             var p = GameFlow.Lobby(1)[0];
             GameFlow.LoadLevel("Snake");
             return p;
