@@ -5,12 +5,10 @@ using UnityEngine;
 public class Ray : MonoBehaviour
 {
     public float length = 20f;
-    public Collider hit;
 
     private void FixedUpdate()
     {
-        hit = Physics.Raycast(transform.position, transform.forward, out var h, length) ? h.collider : null;
-        if (hit) OnHit(hit);
+        if (Physics.Raycast(transform.position, transform.forward, out var h, length)) OnHit(h.collider);
     }
 
     protected virtual void OnHit(Collider collider) { }

@@ -9,7 +9,6 @@ namespace CameraUtils
     {
         public static CameraManager instance;
         public List<Camera> playerCameras = new List<Camera>(), placementCameras = new List<Camera>();
-        public bool obstaclePlacementView;
 
         private void Awake() => instance = this;
 
@@ -21,7 +20,6 @@ namespace CameraUtils
         public static void EnableObstaclePlacementView(bool enable)
         {
             if (!instance) return;
-            instance.obstaclePlacementView = enable;
             foreach (var c in instance.placementCameras) if (c) c.enabled = enable;
             foreach (var c in instance.playerCameras) if (c) c.enabled = !enable;
         }

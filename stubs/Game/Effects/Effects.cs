@@ -18,6 +18,5 @@ namespace Effects
 
     public class SkidMarkGenerator : MonoBehaviour
     {
-        public int maxMarks = 512;
     }
 }

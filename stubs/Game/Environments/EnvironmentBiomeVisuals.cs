@@ -1,12 +1,7 @@
-// Stand-in for the game's biome visuals root component.
-using UnityEngine;
-using World;
-
+// Stand-in for the game's Environments namespace (002 names it in a using): the biome visuals root component, which no part reads.
 namespace Environments
 {
-    // The root of one biome's scenery in a level.
-    public class EnvironmentBiomeVisuals : MonoBehaviour
+    public class EnvironmentBiomeVisuals : UnityEngine.MonoBehaviour
     {
-        public LevelEnvironmentBiome biome;
     }
 }

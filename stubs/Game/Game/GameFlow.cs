@@ -17,10 +17,8 @@ namespace Game
 {
     public static class GameFlow
     {
-        public static float DriveSpeed = 25f;
-        // The waypoints Race drives through (RoadPath by default); a test may set its own, e.g. a custom route's centre line.
-        public static Func<LevelDefinition, List<Vector3>> PathOf = RoadPath;
-        public static int MaxFrames = 6000;
+        const float DriveSpeed = 25f;
+        const int MaxFrames = 6000;
 
         static GameManager Gm => GameManager.instance;
         static GameManager.GameState State => Gm ? Gm.State : GameManager.GameState.NULL;
@@ -117,7 +115,7 @@ namespace Game
         // step further on); then the countdown runs to the race.
         public static List<Obstacle> Place()
         {
-            var path = PathOf(LevelManager.instance.levelDefinition);
+            var path = RoadPath(LevelManager.instance.levelDefinition);
             var placed = new List<Obstacle>();
             for (int pass = 0; pass < 3; pass++)
             {
@@ -137,7 +135,7 @@ namespace Game
         }
 
         // The road's centre line: the centres of the level's tiles in order (borders left out) up to the one nearest the finish, then the finish line.
-        public static List<Vector3> RoadPath(LevelDefinition level)
+        static List<Vector3> RoadPath(LevelDefinition level)
         {
             var finish = level.finishLine.transform.position;
             var path = level.tiles.Where(t => t && t.gameObject.activeInHierarchy && !(t.transform.parent && t.transform.parent.GetComponentInParent<World.LevelTileObject>()))
@@ -149,13 +147,13 @@ namespace Game
         }
 
         // Drives every car along the road to the finish (through any checkpoint still missing) by setting its sphere's velocity, until the race is over.
-        public static void Race(int maxFrames = 3600)
+        public static void Race()
         {
             RunUntil(() => State == GameManager.GameState.Racing, 900);
-            path = PathOf(LevelManager.instance.levelDefinition);
+            path = RoadPath(LevelManager.instance.levelDefinition);
             progress.Clear();
             FrameDriver.FrameStarted += Drive;
-            try { RunUntil(() => State != GameManager.GameState.Racing, maxFrames); }
+            try { RunUntil(() => State != GameManager.GameState.Racing, 3600); }
             finally { FrameDriver.FrameStarted -= Drive; }
         }
 
@@ -207,9 +205,9 @@ namespace Game
         }
 
         // Rounds until the final results, then the podium animation.
-        public static void Results(int maxRounds = 10)
+        public static void Results()
         {
-            for (int i = 0; i < maxRounds && State != GameManager.GameState.EndGame; i++) Round();
+            for (int i = 0; i < 10 && State != GameManager.GameState.EndGame; i++) Round();
             var platform = LevelManager.instance.levelDefinition.endGamePlatform;
             RunUntil(() => State == GameManager.GameState.EndGame && !(platform && platform.animating), 600);
         }

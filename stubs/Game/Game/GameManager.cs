@@ -55,8 +55,6 @@ namespace Game
         public static int splitScreenCount = 1;
         public GameManagerNetworkVariables networkVariables;
         public readonly Dictionary<PlayerData, PlayerScore> scores = new Dictionary<PlayerData, PlayerScore>();
-        public readonly List<PlayerData> finishOrder = new List<PlayerData>();
-        readonly Dictionary<PlayerData, List<Vector3>> paths = new Dictionary<PlayerData, List<Vector3>>();
         public double raceStartTime = double.NaN;
         public (int, ObstacleDescription)[] draft = new (int, ObstacleDescription)[0];
         public (int, Obstacles.ObstacleAffixes.ObstacleAffixDescription)[] draftAffixes = new (int, Obstacles.ObstacleAffixes.ObstacleAffixDescription)[0];
@@ -146,8 +144,6 @@ namespace Game
         // Every car back on its spawn, alive, with no checkpoint passed.
         public void ResetPlayers()
         {
-            finishOrder.Clear();
-            paths.Clear();
             LevelManager.instance.levelDefinition.ResetCheckPoints();
             foreach (var p in Players)
             {
@@ -231,12 +227,7 @@ namespace Game
         {
             if (State != GameState.Racing || player.finishedRace.Value || player.isDead.Value) return;
             player.finishedRace.Value = true;
-            finishOrder.Add(player);
-            ScoreOf(player).Add(Round, ScoreReason.Finish, Mathf.Max(1, Players.Count - finishOrder.Count + 1));
-            // The winner's path becomes the level's ghost.
-            var level = LevelManager.instance.currentLevel;
-            if (finishOrder.Count == 1 && level && paths.TryGetValue(player, out var path))
-                PlayerGhostUtils.Saved[level.name] = new PlayerGhostUtils.PlayerGhost { levelName = level.name, positions = path };
+            ScoreOf(player).Add(Round, ScoreReason.Finish, Mathf.Max(1, Players.Count(p => !p.finishedRace.Value) + 1));
         }
 
         // A kill by an obstacle scores for the obstacle's owner.
@@ -266,12 +257,6 @@ namespace Game
                 }
             }
             if (State != GameState.Racing || !level) return;
-            foreach (var p in Players)
-                if (p.controller && !p.finishedRace.Value && !p.isDead.Value)
-                {
-                    if (!paths.TryGetValue(p, out var path)) paths[p] = path = new List<Vector3>();
-                    path.Add(p.controller.sphereRigidbody.position);
-                }
             if (Players.Count > 0 && Players.All(p => p.isDead.Value || p.finishedRace.Value))
             {
                 SetState(GameState.POST_GAME);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CameraUtils;
 using Effects;
-using Environments;
 using Game.Levels;
 using Menus;
 using Menus.UI;
@@ -76,8 +75,7 @@ namespace Game
             surfaces.defaultSurface = Catalogue.Surfaces["Asphalt"];
             root.AddComponent<ObstacleAffixManager>().affixes = Catalogue.Affixes.ToList();
             root.AddComponent<CameraManager>();
-            var music = root.AddComponent<MusicManager>();
-            music.ambianceSource = Go("Ambiance", root.transform).AddComponent<AudioSource>();
+            root.AddComponent<MusicManager>();
             root.AddComponent<SplitScreenAudioManager>().temporaryAudioPlayerPrefab = SceneBuilders.Asset(() =>
             {
                 var player = Go("TemporaryAudioPlayer").AddComponent<SplitScreenAudioPlayer>();
@@ -275,7 +273,6 @@ namespace Game
             fog.AddComponent<DeathPlane>();
             Go("Gravity").AddComponent<GravityShapeInfinitePlane>();
             def.levelLighting = Go("LevelLighting").AddComponent<LevelLighting>();
-            def.levelLighting.sun = def.levelLighting.gameObject.AddComponent<Light>();
             var trails = Go("TrailsCamera", def.transform, new Vector3(0f, 50f, end / 2f));
             trails.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             var trailCamera = trails.AddComponent<Camera>();
@@ -289,14 +286,12 @@ namespace Game
             {
                 var biome = Catalogue.Biomes[key];
                 var visuals = Go(biome.name + "EnvironmentBiomeVisuals", null, Vector3.zero);
-                visuals.AddComponent<EnvironmentBiomeVisuals>().biome = biome;
                 Catalogue.Part("tree", Go(biome.name + "props", visuals.transform, new Vector3(-12f, 0f, 20f)).transform, Vector3.up * 2f, new Vector3(1f, 4f, 1f), Catalogue.Materials["ToonWood"]);
                 Catalogue.Part("Mountain", visuals.transform, new Vector3(-80f, 10f, end / 2f), new Vector3(60f, 40f, 60f), Catalogue.Materials["ToonWhite"]);
                 def.environmentBiomes.Add(biome);
                 def.environmentBiomeVisuals.Add(visuals);
             }
             var rush = Go("RushModeEnvironmentBiomeVisuals");
-            rush.AddComponent<EnvironmentBiomeVisuals>();
             rush.SetActive(false);
             def.SetRushModeVisuals(rush.transform);
 

@@ -31,8 +31,6 @@ namespace Menus
 
         private void Awake() => instance = this;
 
-        public bool AllReady => players.Count > 0 && players.All(p => p.ready);
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ToggleReady(PlayerInLobby player) => player.ready = !player.ready;
 
@@ -124,10 +122,7 @@ namespace Menus
         public LevelSelectElement elementPrefab;
         public Transform elementsHolder;
         public List<LevelSelectElement> elements = new List<LevelSelectElement>();
-        public int unlockedCount = int.MaxValue;
         private Level _level;
-
-        public Level SelectedLevel => _level;
 
         // One card per level of the LevelManager, the first one selected.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -139,7 +134,7 @@ namespace Menus
             for (int i = 0; i < levels.Length; i++)
             {
                 var element = Instantiate(elementPrefab, elementsHolder, false);
-                element.Init(levels[i], this, i >= unlockedCount);
+                element.Init(levels[i], this, false);
                 elements.Add(element);
             }
             if (levels.Length > 0) UpdateSelectedLevel(levels[0]);

@@ -72,8 +72,6 @@ namespace Obstacles
                     if (m.HasProperty("_ColorSecondary")) m.SetColor("_ColorSecondary", secondary);
                 }
         }
-
-        protected static bool IsLive(Obstacle o) => o && o.state == ObstacleState.Placed;
     }
 
     public class ObstacleDelete : Obstacle
@@ -89,7 +87,7 @@ namespace Obstacles
             Vector3 centre = triggerSphere.transform.TransformPoint(triggerSphere.center);
             float radius = triggerSphere.radius * triggerSphere.transform.lossyScale.x;
             foreach (var o in ObstacleManager.AllObstacles)
-                if (o != this && IsLive(o) && !(o is ObstacleDelete) && !(o is ObstacleGameModifier) && !(o is ObstacleCheckpoint)
+                if (o != this && o.state == ObstacleState.Placed && !(o is ObstacleDelete) && !(o is ObstacleGameModifier) && !(o is ObstacleCheckpoint)
                     && (o.transform.position - centre).magnitude <= radius)
                     neighboursObstacles.Add(o);
         }
@@ -166,8 +164,6 @@ namespace Obstacles
     public class ObstacleLevelDefinition : MonoBehaviour
     {
         public BoxCollider[] forbiddenObstacleZones = new BoxCollider[0];
-
-        public bool IsForbidden(Vector3 point) => forbiddenObstacleZones.Any(z => z && z.enabled && z.bounds.Contains(point));
 
         public void DisableObstaclePlacementMode()
         {

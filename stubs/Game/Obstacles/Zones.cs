@@ -125,12 +125,10 @@ namespace Obstacles
     // Networked parts that score for the owner or flash speeding cars.
     public class ScorePointZone : NetworkBehaviour
     {
-        public int points = 1;
     }
 
     public class SpeedCamera : NetworkBehaviour
     {
-        public float speedLimit = 30f;
     }
 
     [System.Serializable]

@@ -122,7 +122,6 @@ namespace Player
         public class PlayerGhost
         {
             public string levelName;
-            public List<Vector3> positions = new List<Vector3>();
         }
 
         // The stored ghost of a level, if a time trial left one.

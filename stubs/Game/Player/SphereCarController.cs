@@ -106,9 +106,9 @@ namespace Player
     public class CarEffects : MonoBehaviour
     {
         public AudioClipCollection deathAudioClipCollection;
-        public int checkPointsPassed;
 
-        public void PassCheckPoint() => checkPointsPassed++;
+        // The game's checkpoint flash and sound: not modelled.
+        public void PassCheckPoint() { }
     }
 
     public class CarModifier : ScriptableObject

@@ -12,7 +12,6 @@ namespace Utils
 
         public SerializableGuid(Guid guid) => value = guid.ToString();
 
-        public Guid Guid => Guid.TryParse(value, out var g) ? g : Guid.Empty;
         public override string ToString() => value;
     }
 

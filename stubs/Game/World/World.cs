@@ -73,7 +73,6 @@ namespace World
 
     public class LevelLighting : MonoBehaviour
     {
-        public Light sun;
     }
 
     // Gravity the car feels when off the ground: the sum of every enabled shape, or plain downward gravity when there is none.

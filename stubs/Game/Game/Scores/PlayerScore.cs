@@ -5,7 +5,7 @@ using Player;
 
 namespace Game.Scores
 {
-    public enum ScoreDisplay { DISABLED, NORMAL, HIGHLIGHTED }
+    public enum ScoreDisplay { DISABLED, NORMAL }
 
     public enum ScoreReason { Finish, Kill, Death }
 

@@ -3,10 +3,10 @@ using UnityEngine;
 
 namespace Game.UnlockableContent
 {
-    // A paint, horn or other item a player can unlock in the garage.
+    // An item a player can unlock in the garage (the stand-in's are car paints).
     public class UnlockableContent : ScriptableObject
     {
-        public enum UnlockableContentType { CarPaint, Horn, Hat }
+        public enum UnlockableContentType { CarPaint }
 
         public UnlockableContentType type;
         public Color color = Color.white;

@@ -19,7 +19,6 @@ namespace Menus.UI
         public TMP_Text nameLabel, descriptionLabel;
         public RawImage thumbnail;
         public int slot;
-        public ObstacleAffixDescription affix;
         public PlayerData selectedBy;
 
         public ObstacleDescription Description { get; private set; }
@@ -29,7 +28,6 @@ namespace Menus.UI
         {
             slot = slotIndex;
             Description = obstacleDescription;
-            affix = affixDescription;
             selectedBy = null;
             nameLabel.text = TextProcessor.Process(obstacleDescription.displayName);
             descriptionLabel.text = TextProcessor.Process(obstacleDescription.description);
@@ -87,13 +85,11 @@ namespace Menus.UI
         public Image surfaceSprite;
         public TMP_Text nameLabel;
         public Level level;
-        public bool locked;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Init(Level level, LevelSelect levelSelect, bool isLocked)
         {
             this.level = level;
-            locked = isLocked;
             nameLabel.text = level.name;
             if (!isLocked && level.biomeSurface && levelSelect.levelSelectUiElementValues.TryGetValue(level.biomeSurface, out var theme))
             {

@@ -40,7 +40,7 @@ namespace UI.UnlockableContentGrid
     {
         public UnlockableContentGridElementUi selectionGridElementPrefab;
         public List<Game.UnlockableContent.UnlockableContent> items = new List<Game.UnlockableContent.UnlockableContent>();
-        public int columns = 4, focused, selected;
+        public int columns = 4, focused;
 
         public void Init(List<Game.UnlockableContent.UnlockableContent> content)
         {
@@ -59,6 +59,6 @@ namespace UI.UnlockableContentGrid
         public override object MoveLeft() => Move(-1, 0);
         public override object MoveUp() => Move(0, -1);
         public override object MoveDown() => Move(0, 1);
-        public override object Select() { selected = focused; return items.Count > 0 ? items[focused] : null; }
+        public override object Select() => items.Count > 0 ? items[focused] : null;
     }
 }

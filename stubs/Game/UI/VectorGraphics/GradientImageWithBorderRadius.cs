@@ -5,6 +5,5 @@ namespace UI.VectorGraphics
 {
     public class GradientImageWithBorderRadius : Image
     {
-        public float borderRadius;
     }
 }
