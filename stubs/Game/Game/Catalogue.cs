@@ -29,7 +29,7 @@ namespace Game
         public static AudioClip MenuIntro, MenuLoop, Horn, Crash;
         public static Sounds.MusicTrack RaceTrack;
         public static Sounds.MusicTrack MenuTrack;
-        public static Mesh Box, PreviewMesh;
+        public static Mesh Box;
 
         // Stock levels: name, scene, difficulty, road surface, the code of the straight tiles after the start cap R000B101,
         // and the level's other tile codes (laid in a spare row beside the road, so other levels' routes can borrow them).
@@ -91,12 +91,15 @@ namespace Game
             foreach (var (name, color) in new[] { ("ToonWhite", Color.white), ("ToonWood", new Color(0.55f, 0.35f, 0.2f)), ("CheckPointOutline", Color.yellow),
                 ("PlayerPrimaryColor", Color.red), ("PlayerSecondaryColor", Color.blue), ("PlayerColorsPattern", Color.white), ("Fog", new Color(0.6f, 0.7f, 0.8f)) })
                 Materials[name] = Mat(name, toon, color);
-            Box = BoxMesh("Box", Vector3.one);
-            PreviewMesh = new Mesh { name = "LevelPreview" };
-            PreviewMesh.SetVertices(new List<Vector3> { new(-1, 0, 0), new(1, 0, 0), new(-1, 0, 9), new(1, 0, 9), new(-1.2f, 0, 0), new(-1, 0, 0), new(-1.2f, 0, 9), new(-1, 0, 9) });
-            PreviewMesh.subMeshCount = 2;
-            PreviewMesh.SetTriangles(new List<int> { 0, 2, 1, 1, 2, 3 }, 0);
-            PreviewMesh.SetTriangles(new List<int> { 4, 6, 5, 5, 6, 7 }, 1);
+            // The unit cube every box part shares: the engine's own primitive mesh.
+            var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            Box = cube.GetComponent<MeshFilter>().sharedMesh;
+            UnityEngine.Object.DestroyImmediate(cube);
+            var previewMesh = new Mesh { name = "LevelPreview" };
+            previewMesh.SetVertices(new List<Vector3> { new(-1, 0, 0), new(1, 0, 0), new(-1, 0, 9), new(1, 0, 9), new(-1.2f, 0, 0), new(-1, 0, 0), new(-1.2f, 0, 9), new(-1, 0, 9) });
+            previewMesh.subMeshCount = 2;
+            previewMesh.SetTriangles(new List<int> { 0, 2, 1, 1, 2, 3 }, 0);
+            previewMesh.SetTriangles(new List<int> { 4, 6, 5, 5, 6, 7 }, 1);
             foreach (var (name, friction, color, biome) in new[] { ("Asphalt", 1f, Color.gray, "city"), ("Concrete", 0.9f, Color.white, "park"), ("Ice", 0.2f, Color.cyan, "snow"),
                 ("Sand", 0.7f, Color.yellow, "desert"), ("Mud", 0.5f, new Color(0.4f, 0.25f, 0.1f), "swamp"), ("Dirt", 0.8f, new Color(0.5f, 0.4f, 0.3f), "grass"), ("Magma", 0.9f, Color.red, "lava") })
             {
@@ -123,12 +126,12 @@ namespace Game
                 var preview = SceneBuilders.Asset(() =>
                 {
                     var go = new GameObject(l.name + "Preview");
-                    go.AddComponent<MeshFilter>().sharedMesh = PreviewMesh;
+                    go.AddComponent<MeshFilter>().sharedMesh = previewMesh;
                     var r = go.AddComponent<MeshRenderer>();
                     r.sharedMaterials = new[] { Materials["LevelMeshPreview_" + l.road], Materials["LevelMeshPreview_Concrete"] };
                     return r;
                 });
-                level.previewMeshes = new[] { new Level.LevelPreviewMesh(PreviewMesh, preview, new[] { Surfaces[l.road], Surfaces["Concrete"] }) };
+                level.previewMeshes = new[] { new Level.LevelPreviewMesh(previewMesh, preview, new[] { Surfaces[l.road], Surfaces["Concrete"] }) };
                 level.surfaceTileCount = new List<Level.SurfaceCount> { new Level.SurfaceCount(Surfaces[l.road], 8 + l.spares.Length), new Level.SurfaceCount(Surfaces["Concrete"], 2 * (8 + l.spares.Length)) };
                 Levels.Add(level);
             }
@@ -288,7 +291,7 @@ namespace Game
             return m;
         }
 
-        public static Texture2D Texture(int size, Color color)
+        static Texture2D Texture(int size, Color color)
         {
             var t = new Texture2D(size, size, TextureFormat.RGBA32, false);
             t.SetPixels(Enumerable.Repeat(color, size * size).ToArray());
@@ -298,21 +301,6 @@ namespace Game
 
         // A quiet clip of `seconds` (22 050 Hz mono).
         static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(22050 * seconds), 1, 22050, false);
-
-        // A box of `size` centred on the origin.
-        public static Mesh BoxMesh(string name, Vector3 size)
-        {
-            var h = size * 0.5f;
-            var v = new List<Vector3>();
-            for (int i = 0; i < 8; i++) v.Add(new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z));
-            var t = new List<int> { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
-            var mesh = new Mesh { name = name };
-            mesh.SetVertices(v);
-            mesh.SetTriangles(t, 0);
-            mesh.RecalculateNormals();
-            mesh.RecalculateBounds();
-            return mesh;
-        }
 
         // A child box part: mesh and material when given one, scaled to `size`.
         public static GameObject Part(string name, Transform parent, Vector3 localPosition, Vector3 size, Material material)

@@ -152,15 +152,13 @@ namespace Game
         static void BuildMainMenu()
         {
             if (!GameManager.instance) BuildManagers();
-            GameManager.instance?.SetState(GameManager.GameState.NULL);
+            var gm = GameManager.instance;
+            gm.SetState(GameManager.GameState.NULL);
             // Back at the menu the game is over: no pending step (score board, next round) of the last game carries on,
             // and its race count and finish mode are gone (a new session's start at their defaults).
-            GameManager.instance?.StopAllCoroutines();
-            if (GameManager.instance)
-            {
-                GameManager.instance.networkVariables.roundIndex.Value = 0;
-                GameManager.instance.networkVariables.isInFinishMode.Value = false;
-            }
+            gm.StopAllCoroutines();
+            gm.networkVariables.roundIndex.Value = 0;
+            gm.networkVariables.isInFinishMode.Value = false;
             foreach (var p in GameManager.Players) if (p && p.controller) p.controller.gameObject.SetActive(false);
             var root = Go("MainMenu");
             var canvas = Ui<Canvas>("MainMenuCanvas", root.transform);

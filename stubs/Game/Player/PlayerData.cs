@@ -124,7 +124,7 @@ namespace Player
             public string levelName;
         }
 
-        // The stored ghost of a level, if a time trial left one.
+        // The stored ghosts by level name (what the game's ghost store would answer; a test fills it).
         public static readonly Dictionary<string, PlayerGhost> Saved = new Dictionary<string, PlayerGhost>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -37,6 +37,7 @@ namespace UI.ScoreBoard
             isCounting = true;
             var gm = GameManager.instance;
             int round = gm.networkVariables.roundIndex.Value, max = gm.networkVariables.currentGameRules.Value.pointsToWin;
+            int Sum(PlayerScoreElement row, ScoreReason reason) => row.score.GetChunks(round).Where(c => c.reason == reason).Sum(c => c.points);
             var rows = new List<PlayerScoreElement>();
             for (int i = 0; i < playersScoreElements.Length; i++)
             {
@@ -48,21 +49,21 @@ namespace UI.ScoreBoard
             yield return new WaitForSeconds(0.25f);
             foreach (var row in rows)
             {
-                int points = row.score.GetChunks(round).Where(c => c.reason == ScoreReason.Finish).Sum(c => c.points);
+                int points = Sum(row, ScoreReason.Finish);
                 if (points > 0) FloatingTextLabelGenerator.Generate("+" + points, row.labelsHolder, FinishColor, 3f);
             }
             yield return new WaitForSeconds(0.6f);
             foreach (var row in rows)
-                row.Animate(row.shownScore, row.shownScore + row.score.GetChunks(round).Where(c => c.reason == ScoreReason.Finish).Sum(c => c.points), max, FinishColor, true, true, 0.8f);
+                row.Animate(row.shownScore, row.shownScore + Sum(row, ScoreReason.Finish), max, FinishColor, true, true, 0.8f);
             yield return new WaitForSeconds(0.8f);
             foreach (var row in rows)
             {
-                int kills = row.score.GetChunks(round).Where(c => c.reason == ScoreReason.Kill).Sum(c => c.points);
+                int kills = Sum(row, ScoreReason.Kill);
                 if (kills > 0) FloatingTextLabelGenerator.Generate("+" + kills, row.labelsHolder, KillColor, 3f);
             }
             yield return new WaitForSeconds(0.6f);
             foreach (var row in rows)
-                row.Animate(row.shownScore, row.shownScore + row.score.GetChunks(round).Where(c => c.reason == ScoreReason.Kill).Sum(c => c.points), max, KillColor, true, true, 0.8f);
+                row.Animate(row.shownScore, row.shownScore + Sum(row, ScoreReason.Kill), max, KillColor, true, true, 0.8f);
             yield return new WaitForSeconds(0.8f);
             foreach (var row in rows)
             {
