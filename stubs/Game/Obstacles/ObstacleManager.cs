@@ -91,11 +91,6 @@ namespace Obstacles
             instance = this;
         }
 
-        private void OnDestroy()
-        {
-            if (instance == this) instance = null;
-        }
-
         public static int GetIndexFromDescription(ObstacleDescription description, bool hidden)
         {
             if (!instance) return -1;
