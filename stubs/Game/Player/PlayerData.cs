@@ -122,10 +122,9 @@ namespace Player
         public class PlayerGhost
         {
             public string levelName;
-            public List<Vector3> positions = new List<Vector3>();
         }
 
-        // The stored ghost of a level, if a time trial left one.
+        // The stored ghosts by level name (what the game's ghost store would answer; a test fills it).
         public static readonly Dictionary<string, PlayerGhost> Saved = new Dictionary<string, PlayerGhost>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
