@@ -6,59 +6,38 @@ namespace UnityEngine.InputSystem
 {
     public abstract class InputControl
     {
-        internal readonly List<InputControl> m_Children = new List<InputControl>();
-        internal InputControl m_Parent;
-        internal InputDevice m_Device;
+        readonly List<InputControl> m_Children = new List<InputControl>();
+        InputControl m_Parent;
 
         public string name { get; internal set; }
         public string displayName { get; internal set; }
-        public InputDevice device => m_Device;
-        public InputControl parent => m_Parent;
-        public IReadOnlyList<InputControl> children => m_Children;
         public string path => m_Parent == null ? "/" + name : m_Parent.path + "/" + name;
-        public virtual float EvaluateMagnitude() => 0f;
-        internal virtual object ReadValueAsObject() => null;
-        public override string ToString() => $"{GetType().Name}:{path}";
 
-        internal T Add<T>(T control, string name, string displayName = null) where T : InputControl
+        internal T Add<T>(T control, string name, string displayName) where T : InputControl
         {
             control.name = name;
-            control.displayName = displayName ?? name;
+            control.displayName = displayName;
             control.m_Parent = this;
             m_Children.Add(control);
-            control.SetDevice(m_Device);
             return control;
         }
 
-        void SetDevice(InputDevice d)
-        {
-            m_Device = d;
-            foreach (var c in m_Children) c.SetDevice(d);
-        }
-
         internal InputControl Child(string name) => m_Children.Find(c => string.Equals(c.name, name, StringComparison.OrdinalIgnoreCase));
-    }
-
-    public abstract class InputControl<TValue> : InputControl where TValue : struct
-    {
-        public abstract TValue ReadValue();
-        internal override object ReadValueAsObject() => ReadValue();
     }
 }
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public class ButtonControl : InputControl<float>
+    public class ButtonControl : InputControl
     {
         internal const float PressPoint = 0.5f;
         internal float m_Value;
-        internal int m_PressFrame = -1, m_ReleaseFrame = -1;
+        int m_PressFrame = -1, m_ReleaseFrame = -1;
 
         public bool isPressed => m_Value >= PressPoint;
         public bool wasPressedThisFrame => m_PressFrame == Time.frameCount;
         public bool wasReleasedThisFrame => m_ReleaseFrame == Time.frameCount;
-        public override float ReadValue() => m_Value;
-        public override float EvaluateMagnitude() => m_Value;
+        public float ReadValue() => m_Value;
 
         internal void Set(float value)
         {
@@ -69,17 +48,7 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; internal set; }
-    }
-
-    public abstract class Vector2Control : InputControl<Vector2>
-    {
-        public override float EvaluateMagnitude() => ReadValue().magnitude;
-    }
-
-    public class DpadControl : Vector2Control
+    public class DpadControl : InputControl
     {
         public ButtonControl up { get; }
         public ButtonControl down { get; }
@@ -95,13 +64,13 @@ namespace UnityEngine.InputSystem.Controls
         }
 
         // Unity normalises the diagonals.
-        public override Vector2 ReadValue() =>
+        public Vector2 ReadValue() =>
             new Vector2(right.m_Value - left.m_Value, up.m_Value - down.m_Value) is var v && v.sqrMagnitude > 1f ? v.normalized : v;
     }
 
-    public class StickControl : Vector2Control
+    // Nothing here moves a stick, so it stays centred.
+    public class StickControl : InputControl
     {
-        internal Vector2 m_Value;
-        public override Vector2 ReadValue() => m_Value;
+        public Vector2 ReadValue() => Vector2.zero;
     }
 }

@@ -1,6 +1,4 @@
 // Stand-in for the Input System's PlayerInput: holds an actions asset and enables its current action map.
-using System.Collections.Generic;
-
 namespace UnityEngine.InputSystem
 {
     public class PlayerInput : MonoBehaviour
@@ -16,7 +14,7 @@ namespace UnityEngine.InputSystem
             set
             {
                 if (m_Actions == value) return;
-                currentActionMap = null;
+                Use(null);
                 m_Actions = value;
                 if (m_InputActive) ActivateDefault();
             }
@@ -24,29 +22,19 @@ namespace UnityEngine.InputSystem
 
         public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
 
-        // Setting it disables the previous map and enables the new one.
-        public InputActionMap currentActionMap
-        {
-            get => m_CurrentActionMap;
-            set
-            {
-                var old = m_CurrentActionMap;
-                m_CurrentActionMap = null;
-                old?.Disable();
-                m_CurrentActionMap = value;
-                value?.Enable();
-            }
-        }
-
-        public IReadOnlyList<InputDevice> devices => m_Actions?.devices ?? InputSystem.devices;
-
         public void SwitchCurrentActionMap(string mapNameOrId)
         {
-            if (!m_InputActive) { Debug.LogError($"Cannot switch to actions '{mapNameOrId}'; input is not enabled"); return; }
-            if (m_Actions == null) { Debug.LogError($"Cannot switch to actions '{mapNameOrId}'; no actions set on PlayerInput"); return; }
-            var map = m_Actions.FindActionMap(mapNameOrId);
-            if (map == null) { Debug.LogError($"Cannot find action map '{mapNameOrId}' in actions '{m_Actions}'"); return; }
-            currentActionMap = map;
+            var map = m_InputActive ? m_Actions?.FindActionMap(mapNameOrId) : null;
+            if (map == null) Debug.LogError($"Cannot switch to actions '{mapNameOrId}': input is not enabled or has no such map");
+            else Use(map);
+        }
+
+        // The previous map is disabled, the new one enabled.
+        void Use(InputActionMap map)
+        {
+            m_CurrentActionMap?.Disable();
+            m_CurrentActionMap = map;
+            map?.Enable();
         }
 
         void ActivateDefault()
