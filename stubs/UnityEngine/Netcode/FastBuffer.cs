@@ -1,6 +1,7 @@
 // Stand-in for Netcode's FastBufferWriter / FastBufferReader: real bytes, little-endian values,
-// bool as one byte, vectors as their floats, strings as a uint byte count then UTF-8.
+// vectors as their floats, strings as a uint byte count then UTF-8.
 using System;
+using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -9,7 +10,8 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    // Netcode's values for the kinds kept here.
+    public enum NetworkDelivery { Reliable = 2, ReliableSequenced, ReliableFragmentedSequenced }
 
     // Writer and reader are structs over one shared buffer, as in Netcode: copies write to the same bytes.
     internal sealed class ByteBuffer
@@ -30,27 +32,18 @@ namespace Unity.Netcode
         }
 
         ByteBuffer B => (m_Buffer ?? new ByteBuffer()).Live;
-        public int Position => B.position;
-        public int Length => B.position;
         public byte[] ToArray() => B.bytes.AsSpan(0, B.position).ToArray();
         public void Dispose() { if (m_Buffer != null) m_Buffer.bytes = null; }
 
-        // Grows the buffer (doubling, up to maxSize) so that `bytes` more fit; false if they cannot.
-        public bool TryBeginWrite(int bytes)
-        {
-            var b = B;
-            int need = b.position + bytes;
-            if (bytes < 0 || need > b.limit) return false;
-            if (need > b.bytes.Length) Array.Resize(ref b.bytes, Math.Min(b.limit, Math.Max(need, b.bytes.Length * 2)));
-            return true;
-        }
-
+        // Grows the buffer (doubling, up to maxSize) so that n more bytes fit.
         Span<byte> Take(int n)
         {
-            if (!TryBeginWrite(n)) throw new OverflowException("Writing past the end of the buffer");
             var b = B;
+            int need = b.position + n;
+            if (need > b.limit) throw new OverflowException("Writing past the end of the buffer");
+            if (need > b.bytes.Length) Array.Resize(ref b.bytes, Math.Min(b.limit, Math.Max(need, b.bytes.Length * 2)));
             var span = b.bytes.AsSpan(b.position, n);
-            b.position += n;
+            b.position = need;
             return span;
         }
 
@@ -61,58 +54,39 @@ namespace Unity.Netcode
             if (!BitConverter.IsLittleEndian) span.Reverse();
         }
 
-        public void WriteValueSafe(in byte value) => Put(value);
-        public void WriteValueSafe(in bool value) => Put((byte)(value ? 1 : 0));
         public void WriteValueSafe(in int value) => Put(value);
-        public void WriteValueSafe(in uint value) => Put(value);
-        public void WriteValueSafe(in long value) => Put(value);
         public void WriteValueSafe(in ulong value) => Put(value);
         public void WriteValueSafe(in float value) => Put(value);
-        public void WriteValueSafe(in double value) => Put(value);
-        public void WriteValueSafe(in Vector2 value) { Put(value.x); Put(value.y); }
         public void WriteValueSafe(in Vector3 value) { Put(value.x); Put(value.y); Put(value.z); }
-        public void WriteValueSafe(in Vector4 value) { Put(value.x); Put(value.y); Put(value.z); Put(value.w); }
         public void WriteValueSafe(in Quaternion value) { Put(value.x); Put(value.y); Put(value.z); Put(value.w); }
-        public void WriteValueSafe(in Color value) { Put(value.r); Put(value.g); Put(value.b); Put(value.a); }
 
-        public void WriteValueSafe(string s, bool oneByteChars = false)
+        public void WriteValueSafe(string s)
         {
             byte[] utf8 = Encoding.UTF8.GetBytes(s);
-            if (!TryBeginWrite(4 + utf8.Length)) throw new OverflowException("Writing past the end of the buffer");
-            Put((uint)utf8.Length);
-            utf8.CopyTo(Take(utf8.Length));
+            var span = Take(4 + utf8.Length);
+            BinaryPrimitives.WriteUInt32LittleEndian(span, (uint)utf8.Length);
+            utf8.CopyTo(span.Slice(4));
         }
 
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
-        {
-            if (size < 0) size = value.Length - offset;
-            value.AsSpan(offset, size).CopyTo(Take(size));
-        }
+        public void WriteBytesSafe(byte[] value) => value.CopyTo(Take(value.Length));
     }
 
     public struct FastBufferReader : IDisposable
     {
         readonly ByteBuffer m_Buffer;
 
-        public FastBufferReader(byte[] buffer, Allocator allocator, int length = -1, int offset = 0)
-        {
-            if (length < 0) length = buffer.Length - offset;
-            m_Buffer = new ByteBuffer { bytes = buffer.AsSpan(offset, length).ToArray(), limit = length };
-        }
-
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), allocator, length, offset) { }
+        public FastBufferReader(byte[] buffer, Allocator allocator) => m_Buffer = new ByteBuffer { bytes = (byte[])buffer.Clone(), limit = buffer.Length };
 
         ByteBuffer B => (m_Buffer ?? new ByteBuffer()).Live;
         public int Position => B.position;
         public int Length => B.limit;
-        public bool TryBeginRead(int bytes) => bytes >= 0 && B.position + bytes <= B.limit;
         public void Dispose() { if (m_Buffer != null) m_Buffer.bytes = null; }
 
+        // A negative n (a count past int.MaxValue) fails as reading past the end.
         ReadOnlySpan<byte> Take(int n)
         {
-            if (!TryBeginRead(n)) throw new OverflowException("Reading past the end of the buffer");
             var b = B;
+            if (n < 0 || n > b.limit - b.position) throw new OverflowException("Reading past the end of the buffer");
             var span = b.bytes.AsSpan(b.position, n);
             b.position += n;
             return span;
@@ -125,27 +99,14 @@ namespace Unity.Netcode
             return MemoryMarshal.Read<T>(span);
         }
 
-        public void ReadValueSafe(out byte value) => value = Get<byte>();
-        public void ReadValueSafe(out bool value) => value = Get<byte>() != 0;
         public void ReadValueSafe(out int value) => value = Get<int>();
-        public void ReadValueSafe(out uint value) => value = Get<uint>();
-        public void ReadValueSafe(out long value) => value = Get<long>();
         public void ReadValueSafe(out ulong value) => value = Get<ulong>();
         public void ReadValueSafe(out float value) => value = Get<float>();
-        public void ReadValueSafe(out double value) => value = Get<double>();
-        public void ReadValueSafe(out Vector2 value) => value = new Vector2(Get<float>(), Get<float>());
         public void ReadValueSafe(out Vector3 value) => value = new Vector3(Get<float>(), Get<float>(), Get<float>());
-        public void ReadValueSafe(out Vector4 value) => value = new Vector4(Get<float>(), Get<float>(), Get<float>(), Get<float>());
         public void ReadValueSafe(out Quaternion value) => value = new Quaternion(Get<float>(), Get<float>(), Get<float>(), Get<float>());
-        public void ReadValueSafe(out Color value) => value = new Color(Get<float>(), Get<float>(), Get<float>(), Get<float>());
 
-        public void ReadValueSafe(out string s, bool oneByteChars = false)
-        {
-            uint n = Get<uint>();
-            if (n > (uint)(B.limit - B.position)) throw new OverflowException("Reading past the end of the buffer");
-            s = Encoding.UTF8.GetString(Take((int)n));
-        }
+        public void ReadValueSafe(out string s) => s = Encoding.UTF8.GetString(Take((int)Get<uint>()));
 
-        public void ReadBytesSafe(ref byte[] value, int bytesToRead, int offset = 0) => Take(bytesToRead).CopyTo(value.AsSpan(offset));
+        public void ReadBytesSafe(ref byte[] value, int bytesToRead) => Take(bytesToRead).CopyTo(value);
     }
 }

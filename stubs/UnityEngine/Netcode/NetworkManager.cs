@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Unity.Collections;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Unity.Netcode
 {
@@ -16,28 +15,21 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         [NonSerialized] internal readonly List<ulong> m_Clients = new();
-        [NonSerialized] bool m_Server, m_Client, m_Listening;
+        [NonSerialized] bool m_Server, m_Listening;
         [NonSerialized] ulong m_LocalId;
         [NonSerialized] NetworkSpawnManager m_Spawns;
         [NonSerialized] internal CustomMessagingManager m_Messaging;
 
         public bool IsServer => m_Server;
-        public bool IsClient => m_Client;
-        public bool IsHost => m_Server && m_Client;
         public bool IsListening => m_Listening;
-        public bool IsConnectedClient => m_Listening && m_Client;
+        public bool IsConnectedClient => m_Listening;
         public ulong LocalClientId => m_LocalId;
         public IReadOnlyList<ulong> ConnectedClientsIds => m_Clients;
         public NetworkSpawnManager SpawnManager => m_Spawns;
         public CustomMessagingManager CustomMessagingManager => m_Messaging;
 
-        public event Action<ulong> OnClientConnectedCallback, OnClientDisconnectCallback;
-
-        public bool StartHost() => StartPeer(true, ServerClientId);
-        public bool StartClient() => StartPeer(false, NetworkDriver.s_ClientId);
-
         // Each session gets a new SpawnManager and CustomMessagingManager (handlers must be registered again).
-        bool StartPeer(bool server, ulong localId)
+        internal bool StartPeer(bool server, ulong localId)
         {
             if (m_Listening)
             {
@@ -45,7 +37,7 @@ namespace Unity.Netcode
                 return false;
             }
             m_Server = server;
-            m_Client = m_Listening = true;
+            m_Listening = true;
             m_LocalId = localId;
             m_Spawns = new NetworkSpawnManager();
             m_Messaging = new CustomMessagingManager(this);
@@ -53,28 +45,25 @@ namespace Unity.Netcode
             m_Clients.Clear();
             if (!server) m_Clients.Add(ServerClientId);
             m_Clients.Add(localId);
-            OnClientConnectedCallback?.Invoke(localId);
             return true;
         }
 
-        // Despawns every spawned object (OnNetworkDespawn; they are not destroyed) and ends the session.
-        public void Shutdown(bool discardMessageQueue = false)
+        // Despawns every spawned object (they are not destroyed) and ends the session.
+        public void Shutdown()
         {
             if (!m_Listening) return;
             foreach (var o in m_Spawns.SpawnedObjects.Values.ToList()) o.DespawnInternal();
             m_Messaging.m_Manager = null;
             m_Messaging = null;
             m_Spawns = null;
-            m_Server = m_Client = m_Listening = false;
+            m_Server = m_Listening = false;
             m_LocalId = 0;
             m_Clients.Clear();
         }
 
         internal void Connect(ulong clientId)
         {
-            if (m_Clients.Contains(clientId)) return;
-            m_Clients.Add(clientId);
-            if (m_Server) OnClientConnectedCallback?.Invoke(clientId);
+            if (!m_Clients.Contains(clientId)) m_Clients.Add(clientId);
         }
 
         // A leaving client's objects are despawned and destroyed; a client whose host leaves shuts down.
@@ -82,7 +71,6 @@ namespace Unity.Netcode
         {
             if (!m_Server && (clientId == ServerClientId || clientId == m_LocalId))
             {
-                OnClientDisconnectCallback?.Invoke(m_LocalId);
                 Shutdown();
                 return;
             }
@@ -92,7 +80,6 @@ namespace Unity.Netcode
                 o.DespawnInternal();
                 Destroy(o.gameObject);
             }
-            if (m_Server) OnClientDisconnectCallback?.Invoke(clientId);
         }
 
         internal override void OnEnableInternal()
@@ -133,7 +120,6 @@ namespace Unity.Netcode
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream,
             NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            if (clientIds == null) throw new ArgumentNullException(nameof(clientIds));
             byte[] bytes = messageStream.ToArray();
             foreach (ulong id in clientIds) Send(messageName, id, bytes);
         }
@@ -161,18 +147,18 @@ namespace Unity.Netcode
     // Stand-in only (not a Netcode type): the remote side of the session, for the example and the tests.
     public static class NetworkDriver
     {
-        internal static ulong s_ClientId = 1;
-
         // Messages the local peer sent to remote ids, oldest first; cleared when a session starts.
         public static readonly List<(string name, ulong to, byte[] bytes)> Outbox = new();
 
         // Start a session on NetworkManager.Singleton (a "NetworkManager" GameObject is made if there is none).
-        public static NetworkManager StartHost() { var nm = Manager(); nm.StartHost(); return nm; }
-        public static NetworkManager StartClient(ulong localClientId = 1)
+        public static NetworkManager StartHost() => Start(true, NetworkManager.ServerClientId);
+        public static NetworkManager StartClient(ulong localClientId) => Start(false, localClientId);
+
+        static NetworkManager Start(bool server, ulong localId)
         {
-            s_ClientId = localClientId;
-            var nm = Manager();
-            nm.StartClient();
+            var nm = NetworkManager.Singleton;
+            if (!nm) nm = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            nm.StartPeer(server, localId);
             return nm;
         }
 
@@ -181,19 +167,6 @@ namespace Unity.Netcode
 
         // Hands bytes to the handlers of `name` as if `senderClientId` had sent them; false if none is registered.
         public static bool Deliver(string name, ulong senderClientId, byte[] bytes) => Live().m_Messaging.Receive(name, senderClientId, bytes);
-
-        // The host's spawn of an object as a client sees it (NetworkObject.Spawn is server-only).
-        public static void Spawn(NetworkObject networkObject, ulong ownerClientId, bool playerObject = false)
-        {
-            Live();
-            networkObject.SpawnInternal(ownerClientId, playerObject);
-        }
-
-        static NetworkManager Manager()
-        {
-            var nm = NetworkManager.Singleton;
-            return nm ? nm : new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        }
 
         static NetworkManager Live()
         {

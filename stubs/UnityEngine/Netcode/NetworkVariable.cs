@@ -5,9 +5,6 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkVariableReadPermission { Everyone, Owner }
-    public enum NetworkVariableWritePermission { Server, Owner }
-
     // [Serializable]: Instantiate gives each clone its own variable holding the prefab's value; the
     // OnValueChanged delegate is not copied, so clones start with no subscribers.
     [Serializable]
@@ -16,19 +13,11 @@ namespace Unity.Netcode
         public delegate void OnValueChangedDelegate(T previousValue, T newValue);
 
         public OnValueChangedDelegate OnValueChanged;
-        public NetworkVariableReadPermission ReadPerm;
-        public NetworkVariableWritePermission WritePerm;
         [SerializeField] T m_InternalValue;
 
-        public NetworkVariable(T value = default, NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
-            NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
-        {
-            m_InternalValue = value;
-            ReadPerm = readPerm;
-            WritePerm = writePerm;
-        }
+        public NetworkVariable(T value = default) => m_InternalValue = value;
 
-        public virtual T Value
+        public T Value
         {
             get => m_InternalValue;
             set
