@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         [SerializeField] float[] m_Data = Array.Empty<float>();
         [SerializeField] int m_Samples, m_Channels, m_Frequency;
-        [SerializeField] bool m_Stream;
 
         AudioClip() { }
 
@@ -18,10 +17,6 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            if (name == null) throw new NullReferenceException();
-            if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
-            if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
-            if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
             AudioClip clip = Construct_Internal();
             clip.CreateUserSound(name, lengthSamples, channels, frequency, stream);
             return clip;
@@ -29,21 +24,11 @@ namespace UnityEngine
 
         public bool GetData(float[] data, int offsetSamples)
         {
-            if (m_Channels <= 0) { Debug.LogError("AudioClip.GetData failed; AudioClip " + name + " contains no data"); return false; }
-            if (data == null || data.Length == 0) throw new ArgumentException("AudioClip.GetData failed; invalid data");
-            if (offsetSamples < 0 || offsetSamples >= m_Samples) throw new ArgumentException("AudioClip.GetData failed; invalid offsetSamples");
+            if (m_Data.Length == 0) return false;
             // Reads past the end wrap around to the start of the clip, as in Unity.
             int count = data.Length / m_Channels * m_Channels, start = offsetSamples * m_Channels;
             for (int i = 0; i < count; i++) data[i] = m_Data[(start + i) % m_Data.Length];
             return true;
-        }
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (m_Channels <= 0) { Debug.LogError("AudioClip.SetData failed; AudioClip " + name + " contains no data"); return false; }
-            if (offsetSamples < 0 || offsetSamples >= m_Samples) throw new ArgumentException("AudioClip.SetData failed; invalid offsetSamples");
-            if (data == null || data.Length == 0) throw new ArgumentException("AudioClip.SetData failed; invalid data");
-            return SetData(this, data, data.Length / m_Channels, offsetSamples);
         }
 
         // The native bindings (the stand-in is the native side); 006 restores them when absent.
@@ -55,7 +40,6 @@ namespace UnityEngine
             m_Samples = Math.Max(0, lengthSamples);
             m_Channels = Math.Max(0, channels);
             m_Frequency = Math.Max(0, frequency);
-            m_Stream = stream;
             m_Data = new float[m_Samples * m_Channels];
         }
 

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioSourceCurveType { CustomRolloff }
 
     public sealed class AudioSource : Behaviour
     {
@@ -18,8 +17,8 @@ namespace UnityEngine
         [SerializeField] AudioClip m_Clip;
         [SerializeField] bool m_Loop, m_PlayOnAwake = true, m_Mute;
         [SerializeField] float m_Volume = 1f, m_Pitch = 1f, m_SpatialBlend;
-        [SerializeField] AudioRolloffMode m_RolloffMode;
-        [SerializeField] AnimationCurve m_RolloffCurve = AnimationCurve.Linear(0f, 1f, 1f, 0f);
+        // Held only: the stand-in does no 3D attenuation.
+        [SerializeField] AnimationCurve m_RolloffCurve;
         [NonSerialized] State m_State;
         [NonSerialized] double m_Time;
 
@@ -41,7 +40,6 @@ namespace UnityEngine
         public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
         public float pitch { get => m_Pitch; set => m_Pitch = Mathf.Clamp(value, -3f, 3f); }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
-        public AudioRolloffMode rolloffMode { get => m_RolloffMode; set => m_RolloffMode = value; }
 
         public float time
         {
@@ -53,13 +51,7 @@ namespace UnityEngine
         public bool isPlaying => m_State == State.Playing && Audible;
         bool Audible => m_Alive && m_Enabled && m_GameObject is not null && m_GameObject.activeInHierarchy;
 
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve)
-        {
-            if (type == AudioSourceCurveType.CustomRolloff) m_RolloffCurve = curve;
-        }
-
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) =>
-            type == AudioSourceCurveType.CustomRolloff ? m_RolloffCurve : null;
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => m_RolloffCurve = curve;
 
         // Play resumes a paused source, restarts a playing one, and starts a stopped one from time.
         public void Play()
@@ -102,7 +94,6 @@ namespace UnityEngine
 
         void Advance(float step)
         {
-            if (!m_Alive) { Stop(); return; }
             if (!isPlaying) return;
             double length = m_Clip ? m_Clip.length : 0f;
             if (length <= 0) { Stop(); return; }
