@@ -10,6 +10,7 @@ using Obstacles.ObstacleAffixes;
 using Player;
 using UnityEngine;
 using Xunit;
+using static LanleVo.Tests.Shared;
 
 namespace LanleVo.Tests
 {
@@ -32,8 +33,6 @@ namespace LanleVo.Tests
             GameFlow.LoadLevel("Snake");
             return player;
         }
-
-        static ObstacleDescription Catalog(string name) => ObstacleManager.instance.allowedObstacleDescriptions.First(d => d && d.name == name);
 
         [Fact]
         public void StartsPatchedAndLogsReady()
@@ -110,13 +109,11 @@ namespace LanleVo.Tests
             Assert.Equal("GameModifier_DashCountIncrease", card.Asset.prefab.name);
             int dashes = player.controller.dashCount;
 
-            var o = card.Asset.Spawn(player, Vector3.up * 10f, Quaternion.identity, Vector3.one, false, 0);
-            player.PlaceObstacle(o, false);
+            var o = Place(player, card.Asset, Vector3.up * 10f);
             Assert.Equal((o, player), (applied.Obstacle, applied.Owner));
             Assert.Equal(dashes, player.controller.dashCount);
 
-            var plain = Catalog("GameModifier_DashCountIncrease").Spawn(player, Vector3.up * 10f, Quaternion.identity, Vector3.one, false, 0);
-            player.PlaceObstacle(plain, false);
+            Place(player, Catalog("GameModifier_DashCountIncrease"), Vector3.up * 10f);
             Assert.Equal(dashes + 1, player.controller.dashCount);
         }
     }
