@@ -151,14 +151,18 @@ namespace Game
 
         static void BuildMainMenu()
         {
-            if (!GameManager.instance) BuildManagers();
+            // The managers are made on the first visit (their Awake runs once the scene is built). Back at the menu the
+            // game is over: no pending step (score board, next round) of the last game carries on, and its race count
+            // and finish mode are gone (a new session's start at their defaults).
             var gm = GameManager.instance;
-            gm.SetState(GameManager.GameState.NULL);
-            // Back at the menu the game is over: no pending step (score board, next round) of the last game carries on,
-            // and its race count and finish mode are gone (a new session's start at their defaults).
-            gm.StopAllCoroutines();
-            gm.networkVariables.roundIndex.Value = 0;
-            gm.networkVariables.isInFinishMode.Value = false;
+            if (!gm) BuildManagers();
+            else
+            {
+                gm.SetState(GameManager.GameState.NULL);
+                gm.StopAllCoroutines();
+                gm.networkVariables.roundIndex.Value = 0;
+                gm.networkVariables.isInFinishMode.Value = false;
+            }
             foreach (var p in GameManager.Players) if (p && p.controller) p.controller.gameObject.SetActive(false);
             var root = Go("MainMenu");
             var canvas = Ui<Canvas>("MainMenuCanvas", root.transform);
