@@ -74,7 +74,7 @@ namespace LanleVo.Example
             FrameDriver.Run(10);
         }
 
-        // BepInEx/{plugins,patchers,config,CustomMaps} and Managed; each built part's DLL with the data
+        // BepInEx/{plugins,patchers,config,CustomMaps} and Managed; each built part's DLLs with the data
         // folders and pictures of its bin under plugins/NNN_Name/, or under patchers/ for a preloader patcher.
         void LayOut()
         {
@@ -89,7 +89,9 @@ namespace LanleVo.Example
                 if (!File.Exists(dll)) continue;
                 string target = IsPatcher(dll) ? Paths.PatcherPluginPath : Path.Combine(Paths.PluginPath, folder);
                 Directory.CreateDirectory(target);
-                File.Copy(dll, Path.Combine(target, Path.GetFileName(dll)), true);
+                // The part's DLL and the ones it ships (NLayer for 005 and 010), not what the host already has.
+                foreach (var lib in Directory.GetFiles(bin, "*.dll").Where(f => f == dll || !File.Exists(Path.Combine(AppContext.BaseDirectory, Path.GetFileName(f)))))
+                    File.Copy(lib, Path.Combine(target, Path.GetFileName(lib)), true);
                 foreach (var art in Directory.GetFiles(bin, "*.png")) File.Copy(art, Path.Combine(target, Path.GetFileName(art)), true);
                 foreach (var data in Directory.GetDirectories(bin)) CopyTree(data, Path.Combine(target, Path.GetFileName(data)));
             }

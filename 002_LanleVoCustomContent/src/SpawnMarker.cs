@@ -10,7 +10,7 @@ namespace LanleVo.CustomContent
         private const int Base = 1000;
         private const int AffixSlots = 100;
         private const int PairStride = 100000;
-        internal const int MaxPair = 20000;
+        internal const int MaxPair = 999;
 
         internal static int Encode(int slot, int affixIndex, int pair = 0)
         {
@@ -21,7 +21,7 @@ namespace LanleVo.CustomContent
                 Plugin.Log.LogWarning($"SpawnMarker: affix {affix} doesn't fit, dropping it");
                 affix = 0;
             }
-            // A pair out of range is dropped to 0; 20000 * 100000 still fits in an int.
+            // A pair out of range is dropped to 0; below 1000 a marker stays above CardKit's, which start at -100001000.
             if (pair < 0 || pair > MaxPair)
                 pair = 0;
             // For example, slot 3, affix 7, pair 2 encode to -(1000 + 200000 + 300 + 7) = -201307.

@@ -28,10 +28,10 @@ internal static class ToiletPairing
 
     private const float ExitWaitSeconds = 6f;
     /// <summary>
-    /// Pair keys cycle through 1..20000 and never produce 0, which means unpaired. The random start
+    /// Pair keys cycle through 1..SpawnMarker.MaxPair and never produce 0, which means unpaired. The random start
     /// makes it unlikely that separate sessions reuse keys.
     /// </summary>
-    private static int _nextPair = new System.Random().Next(1, 20000);
+    private static int _nextPair = new System.Random().Next(1, SpawnMarker.MaxPair);
     /// <summary>
     /// Set only while OnPlaced spawns an exit, so that spawn picks up the Toilet's key.
     /// </summary>
@@ -58,8 +58,8 @@ internal static class ToiletPairing
         if (!string.IsNullOrEmpty(entry.PartnerId))
         {
             int pair = _nextPair;
-            // Wraps to 1 after 20000: for example 20000 % 20000 + 1 = 1.
-            _nextPair = _nextPair % 20000 + 1;
+            // Wraps to 1 after MaxPair: for example 999 % 999 + 1 = 1.
+            _nextPair = _nextPair % SpawnMarker.MaxPair + 1;
             return pair;
         }
 

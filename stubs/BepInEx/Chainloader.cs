@@ -18,6 +18,7 @@ namespace BepInEx.Bootstrap
         public void Execute()
         {
             AppDomain.CurrentDomain.AssemblyResolve += ResolveFromPlugins;
+            HarmonyLib.HarmonyXExtensions.SkipUnmarkedClasses();
             var found = new Dictionary<string, PluginInfo>();
             foreach (var dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
                 foreach (var info in Discover(dll))

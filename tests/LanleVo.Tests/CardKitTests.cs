@@ -38,6 +38,7 @@ namespace LanleVo.Tests
         public void StartsPatchedAndLogsReady()
         {
             Assert.Contains("[Info   :Slip & Skid - CardKit] CardKit ready.", host.Log);
+            Assert.DoesNotMatch(@"\[Error *:Slip & Skid - CardKit\]", host.Log);
             Assert.True(Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(CardKitPlugin.Guid)) >= 6);
         }
 

@@ -277,9 +277,13 @@ namespace LanleVo.Tests
         {
             var p = Level();
             int mark = host.Log.Length;
+            // The highest pair key the part gives: its marker stays out of CardKit's range.
+            var types = typeof(Plugin).Assembly;
+            Traverse.Create(types.GetType("LanleVo.CustomContent.ToiletPairing")).Field("_nextPair").SetValue(Traverse.Create(types.GetType("LanleVo.CustomContent.SpawnMarker")).Field("MaxPair").GetValue<int>());
             using (With("Debug", "ForceCard", "Toilet"))
                 GameFlow.Draft();
             var toilet = p.currentObstacle;
+            Assert.DoesNotContain("Unknown CardKit card", host.Log[mark..]);
             toilet.transform.position = Spot + Vector3.back * 30f;
             InputDriver.Tap(Key.Enter);
             FrameDriver.Run(2);

@@ -103,19 +103,14 @@ namespace LanleVo.Tests
             GameFlow.LoadLevel("Snake");
             var board = ScoreBoardMenu.instance;
             var rows = board.playersScoreElements;
-            List<(Transform row, float lifetime, bool compact)> four;
-            board.playersScoreElements = rows.Take(4).ToArray();
-            try
-            {
-                GameFlow.Draft();
-                GameFlow.Place();
-                GameFlow.Race();
-                // Seven chunks shown this round make player 1's sequence long: each of its labels lasts 1.8 s / 2.
-                var gm = GameManager.instance;
-                for (int i = 0; i < 7; i++) gm.ScoreOf(GameManager.Players[0]).Add(gm.networkVariables.roundIndex.Value, ScoreReason.Kill, 0);
-                four = Labels(GameFlow.ScoreBoard);
-            }
-            finally { board.playersScoreElements = rows; }
+            Assert.Equal(4, rows.Length);
+            GameFlow.Draft();
+            GameFlow.Place();
+            GameFlow.Race();
+            // Seven chunks shown this round make player 1's sequence long: each of its labels lasts 1.8 s / 2.
+            var gm = GameManager.instance;
+            for (int i = 0; i < 7; i++) gm.ScoreOf(GameManager.Players[0]).Add(gm.networkVariables.roundIndex.Value, ScoreReason.Kill, 0);
+            var four = Labels(GameFlow.ScoreBoard);
             Assert.NotEmpty(four);
             Assert.All(four, l => Assert.True(l.compact));
             Assert.All(four.Where(l => l.row == rows[0].labelsHolder), l => Assert.Equal(0.9f, l.lifetime, 4));
@@ -131,7 +126,15 @@ namespace LanleVo.Tests
             float top = Y(rows[0].checkPointIndicatorsHolder, Enumerable.Max) + 12f;
             Assert.InRange(Y(rows[0].labelsHolder, Enumerable.Min), top - 0.1f, top + 0.1f);
 
-            var eight = Labels(GameFlow.Round);
+            // Eight rows, as a mod for more players brings them.
+            board.playersScoreElements = rows.Concat(rows.Select(r => UnityEngine.Object.Instantiate(r, r.transform.parent))).ToArray();
+            List<(Transform row, float lifetime, bool compact)> eight;
+            try { eight = Labels(GameFlow.Round); }
+            finally
+            {
+                foreach (var r in board.playersScoreElements.Skip(4)) UnityEngine.Object.Destroy(r.gameObject);
+                board.playersScoreElements = rows;
+            }
             Assert.NotEmpty(eight);
             Assert.All(eight, l => Assert.False(l.compact));
             var layout = typeof(FastIntermissionsPlugin).Assembly.GetType("LanleVo.FastIntermissions.FastNativeScoreLayout");

@@ -120,6 +120,8 @@ namespace LanleVo.Tests
             Assert.Equal((1, 32000, 4 * 1152), (Clip("A.mp3").channels, Clip("A.mp3").frequency, Clip("A.mp3").samples));
             Assert.Equal((1, 8000, 800, "b.wav"), (Clip("b.wav").channels, Clip("b.wav").frequency, Clip("b.wav").samples, Clip("b.wav").name));
             Assert.Null(Clip("bad.mp3"));
+            // MP3s decode through the NLayer the parts ship, from a plug-in folder.
+            Assert.StartsWith(Paths.PluginPath, AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "NLayer").Location);
         }
 
         [Theory]
@@ -159,8 +161,8 @@ namespace LanleVo.Tests
         [Fact]
         public void RaceMusicPlaysTheSongOnTheCarInItsModeAndMutesTheGameMusicMeanwhile()
         {
-            Files(("Song v1.2.wav", Tone(2f, 3)));
-            var p = Race("Song v1.2.wav");
+            Files(("Song v1.2.mp3", Mp3(60)));
+            var p = Race("Song v1.2.mp3");
             Call(Radio, "SetVolume", p, 60);
             Set("Local Radio", "Player0PlaybackMode", 0);
             var music = Sources(Object.FindObjectOfType<SplitScreenAudioMusicPlayer>());
@@ -169,7 +171,7 @@ namespace LanleVo.Tests
             InputDriver.Press(Key.UpArrow);
             Until(() => Audio("Accelerator radio 0") is { } a && a && Sources(a).All(s => s.isPlaying));
             var radio = Audio("Accelerator radio 0");
-            Assert.All(Sources(radio), s => Assert.Equal(("Song v1.2.wav", 0.6f, 0f), (s.clip.name, s.volume, s.spatialBlend)));
+            Assert.All(Sources(radio), s => Assert.Equal(("Song v1.2.mp3", 0.6f, 0f), (s.clip.name, s.volume, s.spatialBlend)));
             Assert.True(Vector3.Distance(p.controller.car.position, radio.transform.position) < 0.1f);
             Assert.All(music, s => Assert.True(s.mute));
             var popup = Named("Slip & Skid Radio Now Playing").GetComponentInChildren<TMP_Text>();

@@ -93,8 +93,9 @@ namespace Game
             var board = ui.gameObject.AddComponent<ScoreBoardMenu>();
             board.root = Ui<RectTransform>("ScoreBoard", ui.transform).gameObject;
             board.layout = board.root.AddComponent<FloatingLayout>();
+            // Four rows, as many as the base game has players (a mod for more players brings more).
             var rows = new List<PlayerScoreElement>();
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < 4; i++)
             {
                 var row = Ui<PlayerScoreElement>("PlayerScore" + i, board.root.transform);
                 row.labelsHolder = Ui<VerticalLayoutGroup>("Labels", row.transform).GetComponent<RectTransform>();
