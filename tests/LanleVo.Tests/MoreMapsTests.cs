@@ -126,7 +126,7 @@ namespace LanleVo.Tests
             var log = host.Log[mark..];
             Assert.Contains("TrackBuilder: 'Cannon Run' on Snake: 10 pieces, 1 gaps, 36 tiles registered, hid 20 vanilla roots", log);
             Assert.Contains("Scenery: 'Cannon Run': 2 props", log);
-            Assert.Contains("SceneFit: hid 2 scenery meshes on the road; trails camera at (-50, 88, 72)", log);
+            Assert.Contains("SceneFit: hid 4 scenery meshes on the road; trails camera at (-25, 88, 60), size 86", log);
             var def = LevelManager.instance.levelDefinition;
             Assert.True(Root("R000B101").activeSelf);
             Assert.False(Root("R001B101").activeSelf);

@@ -195,11 +195,11 @@ namespace Game
             Ui<LobbyMenu>("Lobby", canvas.transform);
         }
 
-        // A road tile: surface, mesh, renderer, collider (layer RoadCombined) and LevelTileObject.
+        // A drawn road tile (default layer): surface, mesh, renderer, collider and LevelTileObject. The road's collision copy on
+        // RoadCombined is the level's "CollisionMesh".
         static LevelTileObject TileObject(string name, Transform parent, Mesh mesh, Surface surface)
         {
             var go = Go(name, parent);
-            go.layer = Catalogue.RoadCombinedLayer;
             go.AddComponent<SurfaceInfo>().surface = surface;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = surface.effects.material;
