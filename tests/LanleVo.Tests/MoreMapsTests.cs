@@ -124,7 +124,7 @@ namespace LanleVo.Tests
             int mark = host.Log.Length;
             GameFlow.LoadLevel("Cannon Run");
             var log = host.Log[mark..];
-            Assert.Contains("TrackBuilder: 'Cannon Run' on Snake: 10 pieces, 1 gaps, 36 tiles registered, hid 20 vanilla roots", log);
+            Assert.Contains("TrackBuilder: 'Cannon Run' on Snake: 10 pieces, 1 gaps, 36 tiles registered, hid 26 vanilla roots", log);
             Assert.Contains("Scenery: 'Cannon Run': 2 props", log);
             Assert.Contains("SceneFit: hid 4 scenery meshes on the road; trails camera at (-25, 88, 60), size 86", log);
             var def = LevelManager.instance.levelDefinition;
@@ -145,7 +145,8 @@ namespace LanleVo.Tests
             GameFlow.MainMenu();
             int mark = host.Log.Length;
             using (new Routes(("y-canyon.json", Route("Canyon", "{ \"type\": \"R001B101\" }, { \"type\": \"SandCanyon\" }, { \"type\": \"R001B101\" }", "\"baseLevel\": \"Snake\", \"startRise\": 2")),
-                ("y-unknown.json", Route("Unknown Piece", "{ \"type\": \"R999B101\" }")), ("y-missing.json", Route("Missing Tile", "{ \"type\": \"R019B101\" }"))))
+                ("y-unknown.json", Route("Unknown Piece", "{ \"type\": \"R999B101\" }")), ("y-missing.json", Route("Missing Tile", "{ \"type\": \"R068B101\" }")),
+                ("y-split.json", Route("Split", "{ \"type\": \"R078B101\", \"split\": [ [ { \"type\": \"R001B101\" } ], [ { \"type\": \"R001B101\" } ] ], \"merge\": { \"type\": \"R078B101\" } }, { \"type\": \"R019B101\" }"))))
             {
                 GameFlow.LoadLevel("Canyon");
                 var log = host.Log[mark..];
@@ -154,13 +155,15 @@ namespace LanleVo.Tests
                 Assert.Contains("TrackBuilder: 'Canyon' on Snake: 3 pieces, 0 gaps", log);
                 Assert.True(Root("R114B101_MoreMaps001_00").activeSelf);
                 Assert.Equal(2f, LevelManager.instance.levelDefinition.startLine.transform.position.y, 3);
+                GameFlow.LoadLevel("Split");
+                Assert.Contains("TrackBuilder: 'Split' on Snake: 5 pieces, 0 gaps", host.Log[mark..]);
 
                 GameFlow.LoadLevel("Unknown Piece");
                 Assert.Contains("[Error  :More Maps] TrackBuilder: 'Unknown Piece': unknown piece type 'R999B101'; keeping the vanilla track", host.Log[mark..]);
                 Assert.Contains("Levels: loading Snake afresh", host.Log[mark..]);
                 Assert.True(Root("R001B101").activeSelf);
                 GameFlow.LoadLevel("Missing Tile");
-                Assert.Contains("[Error  :More Maps] TrackBuilder: 'Missing Tile': no 'R019B101' tile in Snake; keeping the vanilla track. Types here: R000B101 R001B101", host.Log[mark..]);
+                Assert.Contains("[Error  :More Maps] TrackBuilder: 'Missing Tile': no 'R068B101' tile in Snake; keeping the vanilla track. Types here: R000B101 R001B101", host.Log[mark..]);
                 Assert.True(Root("R001B101").activeSelf);
             }
         }
@@ -301,7 +304,7 @@ namespace LanleVo.Tests
             Assert.Contains("\"scene\": \"Umbrellas\"", File.ReadAllText(Path.Combine(Dir, "kit-Umbrellas.json")));
             Assert.Contains("Probe: surface #0 Asphalt friction 1", log);
             Assert.Contains("Probe: level 'Cannon Run' preview", log);
-            Assert.Equal((1920, 960), PngSize("gallery-Snake.png")); // 14 pieces, 6 a row
+            Assert.Equal((1920, 1280), PngSize("gallery-Snake.png")); // 20 pieces, 6 a row
             Assert.Equal((800, 600), PngSize("snapshot-Snake-0-top.png"));
             Assert.Contains("Snapshot: wrote " + Path.Combine(Dir, "snapshot-Snake-0-270.png"), log);
             Assert.Single(log.Split('\n'), l => l.Contains("AutoDump: done"));

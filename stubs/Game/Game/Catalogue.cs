@@ -35,29 +35,35 @@ namespace Game
         // and the level's other tile codes (laid in a spare row beside the road, so other levels' routes can borrow them).
         public static readonly (string name, string scene, int difficulty, string road, string line, string[] spares)[] StockLevels =
         {
-            ("Snake", "Snake", 1, "Asphalt", "R001B101", new[] { "R003B101", "R004B101", "R009B101", "R012B101", "R013B101", "R017B101", "R018B101", "R021B101", "R024B101", "R052B101", "R053B101", "R163B101" }),
+            ("Snake", "Snake", 1, "Asphalt", "R001B101", new[] { "R003B101", "R004B101", "R009B101", "R012B101", "R013B101", "R017B101", "R018B101", "R021B101", "R024B101", "R052B101", "R053B101", "R163B101",
+                "R019B101", "R020B101", "R022B101", "R026B101", "R067B101", "R078B101" }),
             ("Danibugne", "Danibugne", 2, "Sand", "R001B101", new[] { "R114B101", "R007B101", "R063B101", "R064B101", "R068B101", "R069B101" }),
             ("Nice Ice", "NiceIce", 3, "Ice", "R001B101", new[] { "R063B101", "R152B101", "R016B020", "R153B101", "R064B101" }),
             ("Umbrellas", "Umbrellas", 4, "Mud", "R163B101", new[] { "R162B101", "R165B101", "R164B101", "R166B101" }),
         };
 
         // Tile shapes by the first four characters of a code (tile-local metres, before the tile's (270, yaw, 0) turn):
-        // a straight runs from x = -length (entry, `rise` higher) to x = 0, 10 wide along y; a turn covers 10 x cells square.
+        // a straight runs from x = -length (entry, `rise` higher) to x = 0, 10 wide along y; a turn covers 10 x cells square,
+        // entered at x = 0 and left at y = 10 x cells, `rise` higher; the fork of a split (R078) is 40 long from its stem
+        // (y 0..10 at x = 0) to its branches (y 20..30 and -20..-10 at x = -40).
         static readonly Dictionary<string, (float length, float rise)> Straights = new Dictionary<string, (float, float)>
             { ["R003"] = (10, 2), ["R004"] = (10, 5), ["R009"] = (20, 4), ["R012"] = (20, 5), ["R013"] = (20, 5), ["R063"] = (20, 9), ["R064"] = (20, 9) };
-        static readonly Dictionary<string, int> Turns = new Dictionary<string, int>
-            { ["R017"] = 1, ["R018"] = 2, ["R019"] = 2, ["R020"] = 2, ["R052"] = 2, ["R053"] = 2, ["R021"] = 3, ["R022"] = 3, ["R067"] = 3, ["R068"] = 3, ["R024"] = 4, ["R026"] = 4, ["R069"] = 4 };
+        static readonly Dictionary<string, (int cells, float rise)> Turns = new Dictionary<string, (int, float)>
+            { ["R017"] = (1, 0), ["R018"] = (2, 0), ["R019"] = (2, 4), ["R020"] = (2, 2), ["R052"] = (2, -4), ["R053"] = (2, -2), ["R021"] = (3, 0),
+              ["R022"] = (3, 4), ["R067"] = (3, 0), ["R068"] = (3, 0), ["R024"] = (4, 0), ["R026"] = (4, 2), ["R069"] = (4, 0) };
         static readonly Dictionary<string, Mesh[]> TileMeshes = new Dictionary<string, Mesh[]>();
 
         // A code's footprint (metres) and meshes (tile-local, the tile is scaled 100): road, left border, right border.
         public static (float length, float width, Mesh[] meshes) Tile(string code)
         {
             var key = code.Substring(0, 4);
-            var (length, rise) = Straights.TryGetValue(key, out var s) ? s : Turns.TryGetValue(key, out var c) ? (10f * c, 0f) : (10f, 0f);
-            float width = Turns.TryGetValue(key, out var cells) ? 10f * cells : 10f;
+            bool turn = Turns.TryGetValue(key, out var c);
+            var (length, rise) = Straights.TryGetValue(key, out var s) ? s : turn ? (10f * c.cells, c.rise) : key == "R078" ? (40f, 0f) : (10f, 0f);
+            float width = turn ? length : key == "R078" ? 50f : 10f, y0 = key == "R078" ? -20f : 0f;
             if (!TileMeshes.TryGetValue(key, out var meshes))
-                TileMeshes[key] = meshes = new[] { Slab(key, -length, 0f, width, rise, 0f, 0.5f), Slab(key + "BorderL", -length, -1f, 0f, rise + 1f, 1f, 1.5f),
-                    Slab(key + "BorderR", -length, width, width + 1f, rise + 1f, 1f, 1.5f) };
+                TileMeshes[key] = meshes = new[] { turn ? Fan(key, length, rise, 0.5f) : Slab(key, -length, y0, y0 + width, rise, 0f, 0.5f),
+                    Slab(key + "BorderL", -length, y0 - 1f, y0, rise + 1f, 1f, 1.5f),
+                    Slab(key + "BorderR", -length, y0 + width, y0 + width + 1f, rise + 1f, 1f, 1.5f) };
             return (length, width, meshes);
         }
 
@@ -70,9 +76,31 @@ namespace Game
                 float top = (i & 1) == 0 ? topA : topB;
                 v.Add(new Vector3((i & 1) == 0 ? x0 : 0f, (i & 2) == 0 ? y0 : y1, (i & 4) == 0 ? top - thickness : top) / 100f);
             }
+            return NewMesh(name, v, new List<int> { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 });
+        }
+
+        // A turn's road over the square [-size, 0] x [0, size]: a fan of level rays from the corner it turns about (0, size), 10 degrees
+        // apart, rising evenly by `rise` from the entry edge (x = 0) to the exit edge (y = size), so both edges are level; `thickness` deep.
+        static Mesh Fan(string name, float size, float rise, float thickness)
+        {
+            var v = new List<Vector3>();
+            var t = new List<int>();
+            for (int i = 0, k = 0; i <= 9; i++, k += 4)
+            {
+                float a = i * 10f * Mathf.Deg2Rad;
+                var corner = new Vector3(0f, size, rise * i / 9f);
+                var edge = corner + new Vector3(-Mathf.Sin(a), -Mathf.Cos(a), 0f) * (size / Mathf.Max(Mathf.Cos(a), Mathf.Sin(a)));
+                v.AddRange(new[] { corner, edge, corner + Vector3.back * thickness, edge + Vector3.back * thickness }.Select(p => p / 100f));
+                if (i > 0) t.AddRange(new[] { k - 4, k + 1, k - 3, k - 4, k, k + 1, k - 2, k - 1, k + 3, k - 2, k + 3, k + 2 });
+            }
+            return NewMesh(name, v, t);
+        }
+
+        static Mesh NewMesh(string name, List<Vector3> vertices, List<int> triangles)
+        {
             var mesh = new Mesh { name = name };
-            mesh.SetVertices(v);
-            mesh.SetTriangles(new List<int> { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }, 0);
+            mesh.SetVertices(vertices);
+            mesh.SetTriangles(triangles, 0);
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             return mesh;

@@ -215,7 +215,8 @@ namespace Game
             var road = Catalogue.Surfaces[level.road];
             var concrete = Catalogue.Surfaces["Concrete"];
             var def = Go("LevelDefinition").AddComponent<LevelDefinition>();
-            // A tile root named by its code, its pivot at `pivot`, turned (270, 270, 0): its road runs along +z from z - length to z, x from pivot.x to pivot.x + width.
+            // A tile root named by its code, its pivot at `pivot`, turned (270, 270, 0): its road runs along +z from z - length to z, x from pivot.x to pivot.x + width
+            // (a fork from pivot.x - 20).
             void Tile(string code, Vector3 pivot)
             {
                 var (_, _, meshes) = Catalogue.Tile(code);
