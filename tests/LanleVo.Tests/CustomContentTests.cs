@@ -203,7 +203,7 @@ namespace LanleVo.Tests
             {
                 ("HotSaucePuddle", new(0f, 0.5f, 0f), new(0f, 0f, 10f), 0f, () => body.velocity.z >= 40f),
                 ("Sponge", new(0f, 0.5f, 0f), new(0f, 0f, 10f), 0f, () => body.velocity.z < 9.99f),
-                ("Mattress", new(0f, 1.1f, 0f), new(0f, -10f, 5f), 0f, () => Near(body.velocity.y, 15f)),
+                ("Mattress", new(0f, 1.4f, 0f), new(0f, -10f, 5f), 0f, () => Near(body.velocity.y, 15f)),
                 ("RubberDuck", new(0f, 1f, -1.5f), new(0f, 0f, 20f), 0f, () => Near(body.velocity.z, -18f) && Near(body.velocity.y, 5f)),
                 ("BumperPillar", new(0f, 1f, -1.2f), new(0f, 0f, 20f), 0f, () => Near(body.velocity.z, -18f) && Near(body.velocity.y, 4f)),
                 ("WhoopeeCushion", new(0f, 0.5f, 0f), Vector3.zero, 0f, () => Near(body.velocity.y, 16f)),

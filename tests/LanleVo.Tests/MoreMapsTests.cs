@@ -121,6 +121,7 @@ namespace LanleVo.Tests
         public void PlayingACustomLevelBuildsItsRouteFromTheStockPieces()
         {
             GameFlow.MainMenu();
+            GameFlow.Lobby(1);
             int mark = host.Log.Length;
             GameFlow.LoadLevel("Cannon Run");
             var log = host.Log[mark..];
@@ -137,6 +138,10 @@ namespace LanleVo.Tests
             Assert.Equal("Asphalt", Root("R001B101_MoreMaps010").GetComponent<SurfaceInfo>().surface.name);
             Assert.NotNull(Root("Cannon_MoreMaps006").GetComponentInChildren<BoxCollider>());
             Assert.Equal(new Vector3(-50f, 6.5f, 115f), def.finishLine.transform.position);
+            // Raced to its finish: up the Ice slope, then the cannon's flight over the gap.
+            GameFlow.Round();
+            Assert.True(GameManager.Players[0].finishedRace.Value, GameFlow.Standings());
+            Assert.Contains("Cannon: fired Player0", host.Log[mark..]);
         }
 
         [Fact]

@@ -146,7 +146,8 @@ namespace Game
             return path;
         }
 
-        // Drives every car along the road to the finish (through any checkpoint still missing) by setting its sphere's velocity, until the race is over.
+        // Drives every car along the road to the finish (through any checkpoint still missing) by setting its sphere's velocity, until the race is over;
+        // a car in the air, or rising off the road (a cannon's shot), is left to its flight.
         public static void Race()
         {
             RunUntil(() => State == GameManager.GameState.Racing, 900);
@@ -175,7 +176,7 @@ namespace Game
                 int missing = p.passedCheckPoints.FindIndex(t => t == 0);
                 if (i == path.Count - 1 && missing >= 0 && missing < level.checkpoints.Count) target = level.checkpoints[missing].transform.position;
                 var flat = Vector3.ProjectOnPlane(target - body.position, Vector3.up);
-                body.velocity = flat.normalized * DriveSpeed + Vector3.up * body.velocity.y;
+                if (p.controller.OnGround && body.velocity.y <= 0f) body.velocity = flat.normalized * DriveSpeed + Vector3.up * body.velocity.y;
                 p.controller.accelerationInput = 1f;
             }
         }

@@ -56,6 +56,12 @@ namespace Player
             if (!sphereRigidbody) return;
             var down = Physics.Raycast(sphereRigidbody.position, Vector3.down, out var hit, SphereRadius + floorRaycastDistance, floorLayerMask, QueryTriggerInteraction.Ignore);
             OnGround = down;
+            // Floor contact: a floor at or above the sphere's bottom (a road rising under it) holds it on top, no longer falling.
+            if (down && hit.distance <= SphereRadius)
+            {
+                sphereRigidbody.position += Vector3.up * (SphereRadius - hit.distance);
+                if (sphereRigidbody.velocity.y < 0f) sphereRigidbody.velocity = Vector3.ProjectOnPlane(sphereRigidbody.velocity, Vector3.up);
+            }
             if (down && hit.collider.GetComponentInParent<SurfaceInfo>() is { } info && info) CurrentSurface = info.surface;
             ApplyModifiers();
             if (!OnGround) sphereRigidbody.AddForce(GravityShape.GravityAt(sphereRigidbody.position), ForceMode.Acceleration);
