@@ -196,11 +196,11 @@ namespace Game
             Ui<LobbyMenu>("Lobby", canvas.transform);
         }
 
-        // A road tile: surface, mesh, renderer, collider (layer RoadCombined) and LevelTileObject.
+        // A drawn road tile (default layer): surface, mesh, renderer, collider and LevelTileObject. The road's collision copy on
+        // RoadCombined is the level's "CollisionMesh".
         static LevelTileObject TileObject(string name, Transform parent, Mesh mesh, Surface surface)
         {
             var go = Go(name, parent);
-            go.layer = Catalogue.RoadCombinedLayer;
             go.AddComponent<SurfaceInfo>().surface = surface;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = surface.effects.material;
@@ -216,7 +216,8 @@ namespace Game
             var road = Catalogue.Surfaces[level.road];
             var concrete = Catalogue.Surfaces["Concrete"];
             var def = Go("LevelDefinition").AddComponent<LevelDefinition>();
-            // A tile root named by its code, its pivot at `pivot`, turned (270, 270, 0): its road runs along +z from z - length to z, x from pivot.x to pivot.x + width.
+            // A tile root named by its code, its pivot at `pivot`, turned (270, 270, 0): its road runs along +z from z - length to z, x from pivot.x to pivot.x + width
+            // (a fork from pivot.x - 20).
             void Tile(string code, Vector3 pivot)
             {
                 var (_, _, meshes) = Catalogue.Tile(code);
