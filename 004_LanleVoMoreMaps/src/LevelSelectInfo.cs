@@ -115,14 +115,14 @@ namespace LanleVo.MoreMaps
         /// Priority: the piece's own surface, then its donor segment's road, then the route
         /// default, then Asphalt.
         /// </summary>
-        private static string RoadSurface(RoutePlanner.Placed p, RouteData route) =>
+        internal static string RoadSurface(RoutePlanner.Placed p, RouteData route) =>
             p.Data.surface ?? (RoadKit.SegmentFor(p.Data.type) is Segment segment
                 ? segment.Road : route.surface ?? "Asphalt");
 
         /// <summary>
         /// Same order as the road, falling back to Concrete.
         /// </summary>
-        private static string BorderSurface(RoutePlanner.Placed p, RouteData route) =>
+        internal static string BorderSurface(RoutePlanner.Placed p, RouteData route) =>
             p.Data.borders ?? (RoadKit.SegmentFor(p.Data.type) is Segment segment
                 ? segment.Walls : route.borders ?? "Concrete");
 
