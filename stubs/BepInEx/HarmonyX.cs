@@ -2,7 +2,6 @@
 // Harmony attribute is no patch class (CreateClassProcessor(type).Patch() skips it, where Lib.Harmony takes its Prefix for a patch with no target).
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 
 namespace HarmonyLib
@@ -12,16 +11,12 @@ namespace HarmonyLib
         public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
 
         // In force from the chainloader's start, before any plug-in patches.
-        internal static void SkipUnmarkedClasses()
-        {
-            var harmony = new Harmony("BepInEx.HarmonyX");
-            if (!Harmony.HasAnyPatches(harmony.Id))
-                harmony.Patch(AccessTools.Method(typeof(PatchClassProcessor), nameof(PatchClassProcessor.Patch)), prefix: new HarmonyMethod(typeof(HarmonyXExtensions), nameof(SkipUnmarked)));
-        }
+        internal static void SkipUnmarkedClasses() => new Harmony("BepInEx.HarmonyX")
+            .Patch(AccessTools.Method(typeof(PatchClassProcessor), nameof(PatchClassProcessor.Patch)), prefix: new HarmonyMethod(typeof(HarmonyXExtensions), nameof(SkipUnmarked)));
 
         static bool SkipUnmarked(Type ___containerType, ref List<MethodInfo> __result)
         {
-            if (___containerType.IsDefined(typeof(HarmonyAttribute), true) || ___containerType.GetMethods(AccessTools.all).Any(m => m.IsDefined(typeof(HarmonyAttribute), true))) return true;
+            if (___containerType.IsDefined(typeof(HarmonyAttribute), true)) return true;
             __result = new List<MethodInfo>();
             return false;
         }

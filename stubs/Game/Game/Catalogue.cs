@@ -57,9 +57,9 @@ namespace Game
         public static (float length, float width, Mesh[] meshes) Tile(string code)
         {
             var key = code.Substring(0, 4);
-            bool turn = Turns.TryGetValue(key, out var c);
-            var (length, rise) = Straights.TryGetValue(key, out var s) ? s : turn ? (10f * c.cells, c.rise) : key == "R078" ? (40f, 0f) : (10f, 0f);
-            float width = turn ? length : key == "R078" ? 50f : 10f, y0 = key == "R078" ? -20f : 0f;
+            bool turn = Turns.TryGetValue(key, out var c), fork = key == "R078";
+            var (length, rise) = Straights.TryGetValue(key, out var s) ? s : turn ? (10f * c.cells, c.rise) : fork ? (40f, 0f) : (10f, 0f);
+            float width = turn ? length : fork ? 50f : 10f, y0 = fork ? -20f : 0f;
             if (!TileMeshes.TryGetValue(key, out var meshes))
                 TileMeshes[key] = meshes = new[] { turn ? Fan(key, length, rise, 0.5f) : Slab(key, -length, y0, y0 + width, rise, 0f, 0.5f),
                     Slab(key + "BorderL", -length, y0 - 1f, y0, rise + 1f, 1f, 1.5f),
