@@ -20,7 +20,6 @@ namespace UnityEngine
         internal bool m_Done;
         internal List<Coroutine> m_Waiters;
 
-        Coroutine() { }
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
@@ -63,68 +62,22 @@ namespace UnityEngine
         {
             get
             {
-                if (m_WaitUntil < 0) m_WaitUntil = Time.s_Realtime + waitTime;
-                if (Time.s_Realtime < m_WaitUntil) return true;
+                if (m_WaitUntil < 0) m_WaitUntil = Time.s_UnscaledTime + waitTime;
+                if (Time.s_UnscaledTime < m_WaitUntil) return true;
                 m_WaitUntil = -1;
                 return false;
             }
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         bool m_IsDone, m_AllowSceneActivation = true;
-        float m_Progress;
-        Action<AsyncOperation> m_Completed;
 
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : m_Progress;
-        public int priority { get; set; }
         public bool allowSceneActivation { get => m_AllowSceneActivation; set => m_AllowSceneActivation = value; }
 
-        // Unity calls a handler added after completion on the next frame; here it is called at once.
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (m_IsDone) value?.Invoke(this);
-                else m_Completed += value;
-            }
-            remove => m_Completed -= value;
-        }
-
-        internal void SetProgress(float value) { m_Progress = value; }
-
-        // Marks the operation done and calls the completed handlers.
-        internal void Finish()
-        {
-            if (m_IsDone) return;
-            m_IsDone = true;
-            var handlers = m_Completed;
-            m_Completed = null;
-            try
-            {
-                handlers?.Invoke(this);
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
-        }
+        internal void Finish() { m_IsDone = true; }
 
         static readonly List<(AsyncOperation op, Action work)> s_Scheduled = new();
 

@@ -6,7 +6,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error = 0,
-        Assert = 1,
         Warning = 2,
         Log = 3,
         Exception = 4
@@ -15,11 +14,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context) =>
             Application.Log(LogType.Exception, $"{exception.GetType().FullName}: {exception.Message}", exception.StackTrace ?? "");
@@ -36,7 +32,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event Action quitting;
 
-        public static bool isPlaying => true;
         // Stand-in only: set by Quit, for the host to read (the process is not ended); a test host clears it to go on.
         public static bool quitRequested { get; set; }
 
@@ -81,9 +76,7 @@ namespace UnityEngine
 
     public enum CursorLockMode
     {
-        None = 0,
-        Locked = 1,
-        Confined = 2
+        None = 0
     }
 
     public static class Cursor

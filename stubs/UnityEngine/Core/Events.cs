@@ -15,8 +15,6 @@ namespace UnityEngine.Events
         [NonSerialized] readonly List<Delegate> m_Listeners = new();
 
         private protected void Add(Delegate d) { if (d != null) m_Listeners.Add(d); }
-        private protected void Remove(Delegate d) => m_Listeners.Remove(d);
-        public void RemoveAllListeners() => m_Listeners.Clear();
         // Listeners added or removed while invoking take effect on the next Invoke.
         private protected Delegate[] Snapshot() => m_Listeners.ToArray();
     }
@@ -25,43 +23,9 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
         public void Invoke()
         {
             foreach (UnityAction d in Snapshot()) d();
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
-        public void Invoke(T0 arg0)
-        {
-            foreach (UnityAction<T0> d in Snapshot()) d(arg0);
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (UnityAction<T0, T1> d in Snapshot()) d(arg0, arg1);
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
-        {
-            foreach (UnityAction<T0, T1, T2> d in Snapshot()) d(arg0, arg1, arg2);
         }
     }
 }

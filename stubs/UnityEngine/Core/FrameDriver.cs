@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static double s_Time, s_UnscaledTime, s_FixedTime, s_Realtime, s_LevelLoadTime;
+        internal static double s_Time, s_UnscaledTime, s_FixedTime;
         internal static float s_DeltaTime, s_UnscaledDeltaTime;
         internal static int s_FrameCount;
         internal static bool s_InFixedStep;
@@ -18,13 +18,9 @@ namespace UnityEngine
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => (float)s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float fixedTime => (float)s_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => s_FrameCount;
-        public static float realtimeSinceStartup => (float)s_Realtime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-        public static bool inFixedTimeStep => s_InFixedStep;
     }
 
     public static class FrameDriver
@@ -49,7 +45,6 @@ namespace UnityEngine
                 Time.s_FrameCount++;
                 Time.s_UnscaledDeltaTime = deltaTime;
                 Time.s_UnscaledTime += deltaTime;
-                Time.s_Realtime += deltaTime;
                 Time.s_DeltaTime = deltaTime * Time.timeScale;
                 Time.s_Time += Time.s_DeltaTime;
                 Raise(FrameStarted);

@@ -10,9 +10,7 @@ namespace UnityEngine
         Sphere = 0,
         Capsule = 1,
         Cylinder = 2,
-        Cube = 3,
-        Plane = 4,
-        Quad = 5
+        Cube = 3
     }
 
     public sealed partial class GameObject : Object
@@ -24,7 +22,6 @@ namespace UnityEngine
         [NonSerialized] internal SceneData m_Scene;
         string m_Tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) { Init(name, typeof(Transform)); }
         public GameObject(string name, params Type[] components)
         {
@@ -49,7 +46,6 @@ namespace UnityEngine
         internal SceneData SceneData => m_Transform.root.m_GameObject.m_Scene;
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public string tag { get => m_Tag; set => m_Tag = value; }
@@ -109,7 +105,6 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             var result = new List<Component>();
@@ -126,7 +121,6 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (Transform t = m_Transform; t is not null; t = t.m_Parent)
@@ -138,7 +132,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var result = new List<T>();

@@ -11,12 +11,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61
@@ -127,8 +121,6 @@ namespace UnityEngine
             (T)Serialization.Instantiate(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Serialization.Instantiate(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Serialization.Instantiate(original, parent, true, position, rotation);
 
         // --- Destroy ---
 
@@ -160,7 +152,6 @@ namespace UnityEngine
             return includeInactive || go.activeInHierarchy;
         }
 
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false).ToArray();
         public static Object FindObjectOfType(Type type) => FindAll(type, false, true) is { Count: > 0 } l ? l[0] : null;
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>

@@ -9,8 +9,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
-        Single = 0,
-        Additive = 1
+        Single = 0
     }
 
     // A scene's state; Scene is a handle to one. Roots are kept in sibling order.
@@ -18,7 +17,6 @@ namespace UnityEngine.SceneManagement
     {
         internal int handle;
         internal string name;
-        internal int buildIndex = -1;
         internal bool loaded = true;
         internal readonly List<GameObject> roots = new();
     }
@@ -29,10 +27,7 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { m_Handle = handle; }
 
         internal SceneData Data => SceneManager.Get(m_Handle);
-        public int handle => m_Handle;
         public string name => Data?.name;
-        public int buildIndex => Data?.buildIndex ?? -1;
-        public bool isLoaded => Data?.loaded ?? false;
         public bool IsValid() => Data is { loaded: true };
 
         public GameObject[] GetRootGameObjects()
@@ -63,14 +58,14 @@ namespace UnityEngine.SceneManagement
 
         static SceneManager()
         {
-            s_Active = NewScene("", -1);
-            s_DontDestroy = NewScene("DontDestroyOnLoad", -1);
+            s_Active = NewScene("");
+            s_DontDestroy = NewScene("DontDestroyOnLoad");
             s_Loaded.Remove(s_DontDestroy);
         }
 
-        static SceneData NewScene(string name, int buildIndex)
+        static SceneData NewScene(string name)
         {
-            var d = new SceneData { handle = ++s_NextHandle, name = name, buildIndex = buildIndex };
+            var d = new SceneData { handle = ++s_NextHandle, name = name };
             s_Scenes[d.handle] = d;
             s_Loaded.Add(d);
             return d;
@@ -99,7 +94,6 @@ namespace UnityEngine.SceneManagement
         {
             if (Resolve(sceneName) is not { } name) return null;
             var op = new AsyncOperation();
-            op.SetProgress(0.9f);
             s_Pending.Add((name, mode, op));
             return op;
         }
@@ -146,36 +140,27 @@ namespace UnityEngine.SceneManagement
 
         static void Load(string name, LoadSceneMode mode)
         {
+            // Single, the only mode: every loaded scene is unloaded and the new one becomes active.
             SceneData old = s_Active;
-            var unloaded = new List<SceneData>();
-            if (mode == LoadSceneMode.Single)
+            var unloaded = s_Loaded.ToArray();
+            foreach (var scene in unloaded)
             {
-                foreach (var scene in s_Loaded.ToArray())
+                foreach (var root in scene.roots.ToArray())
                 {
-                    foreach (var root in scene.roots.ToArray())
-                    {
-                        // Objects flagged DontSave survive scene loads in Unity.
-                        if ((root.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) MoveRoot(root, s_DontDestroy);
-                        else Lifecycle.DestroyNow(root);
-                    }
-                    scene.loaded = false;
-                    s_Loaded.Remove(scene);
-                    unloaded.Add(scene);
+                    // Objects flagged DontSave survive scene loads in Unity.
+                    if ((root.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) MoveRoot(root, s_DontDestroy);
+                    else Lifecycle.DestroyNow(root);
                 }
+                scene.loaded = false;
+                s_Loaded.Remove(scene);
             }
-            var (build, index) = SceneBuilders.Get(name);
-            SceneData data = NewScene(name, index);
-            if (mode == LoadSceneMode.Single)
-            {
-                s_Active = data;
-                Time.s_LevelLoadTime = Time.s_Time;
-            }
+            SceneData data = s_Active = NewScene(name);
             foreach (var scene in unloaded) Raise(() => sceneUnloaded?.Invoke(new Scene(scene.handle)));
             PushTarget(data);
             Lifecycle.BeginBatch();
             try
             {
-                build?.Invoke();
+                SceneBuilders.Get(name)?.Invoke();
             }
             catch (Exception e)
             {
@@ -186,7 +171,7 @@ namespace UnityEngine.SceneManagement
                 PopTarget();
                 Lifecycle.EndBatch();
             }
-            if (s_Active != old) Raise(() => activeSceneChanged?.Invoke(new Scene(old.handle), new Scene(data.handle)));
+            Raise(() => activeSceneChanged?.Invoke(new Scene(old.handle), new Scene(data.handle)));
             Raise(() => sceneLoaded?.Invoke(new Scene(data.handle), mode));
         }
 
@@ -208,16 +193,14 @@ namespace UnityEngine
 {
     public static class SceneBuilders
     {
-        static readonly Dictionary<string, (Action build, int index)> s_Builders = new(StringComparer.OrdinalIgnoreCase);
-        static readonly List<string> s_Names = new();
+        // By name, any case; each entry keeps the name as first registered.
+        static readonly Dictionary<string, (Action build, string name)> s_Builders = new(StringComparer.OrdinalIgnoreCase);
 
         // The build runs when the scene loads; objects it creates belong to the new scene and get
-        // Awake/OnEnable after it returns, then sceneLoaded fires. Registration order gives buildIndex.
+        // Awake/OnEnable after it returns, then sceneLoaded fires.
         public static void Register(string sceneName, Action build)
         {
-            int index = s_Builders.TryGetValue(sceneName, out var old) ? old.index : s_Names.Count;
-            if (index == s_Names.Count) s_Names.Add(sceneName);
-            s_Builders[sceneName] = (build, index);
+            s_Builders[sceneName] = (build, s_Builders.TryGetValue(sceneName, out var old) ? old.name : sceneName);
         }
 
         // Runs build with new GameObjects made as prefab assets: outside any scene, never awoken or
@@ -236,7 +219,7 @@ namespace UnityEngine
             }
         }
 
-        internal static string Find(string name) => s_Builders.ContainsKey(name) ? s_Names[s_Builders[name].index] : null;
-        internal static (Action build, int index) Get(string name) => s_Builders[name];
+        internal static string Find(string name) => s_Builders.TryGetValue(name, out var entry) ? entry.name : null;
+        internal static Action Get(string name) => s_Builders[name].build;
     }
 }

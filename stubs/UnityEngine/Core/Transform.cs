@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum Space
     {
-        World = 0,
         Self = 1
     }
 
@@ -84,19 +83,12 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Vector3 TransformVector(Vector3 vector)
         {
             for (Transform t = this; t is not null; t = t.m_Parent)
                 vector = t.m_LocalRotation * Vector3.Scale(t.m_LocalScale, vector);
             return vector;
-        }
-
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            if (m_Parent is not null) vector = m_Parent.InverseTransformVector(vector);
-            return Unscale(Quaternion.Inverse(m_LocalRotation) * vector, m_LocalScale);
         }
 
         static Vector3 Unscale(Vector3 v, Vector3 s) =>
@@ -108,18 +100,9 @@ namespace UnityEngine
             this.position = position;
         }
 
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
+        // Self, the only Space: about the local axes.
+        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => localRotation = m_LocalRotation * Quaternion.Euler(eulers);
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
 
         // --- Hierarchy ---
 
@@ -142,8 +125,6 @@ namespace UnityEngine
             if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");
             return m_Children[index];
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -211,7 +192,6 @@ namespace UnityEngine
         }
 
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         // Index-based like Unity's: children moved away during the loop shift the rest.
         public IEnumerator GetEnumerator()
