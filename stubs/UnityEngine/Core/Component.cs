@@ -87,23 +87,19 @@ namespace UnityEngine
             if (routine != null) Coroutines.Stop(routine);
         }
 
-        public void StopAllCoroutines()
-        {
-            foreach (var c in m_Coroutines.ToArray()) Coroutines.Stop(c);
-        }
+        public void StopAllCoroutines() => Coroutines.StopAll(this);
     }
 
     public partial class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            if (type == null || type.IsAbstract || !typeof(ScriptableObject).IsAssignableFrom(type))
+            if (typeof(T).IsAbstract)
             {
-                Debug.LogError($"Instance of {type} couldn't be created because it is not a ScriptableObject or is abstract.");
+                Debug.LogError($"Instance of {typeof(T)} couldn't be created because it is not a ScriptableObject or is abstract.");
                 return null;
             }
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            var so = (T)Activator.CreateInstance(typeof(T), true);
             Lifecycle.ScriptableAwake(so);
             return so;
         }

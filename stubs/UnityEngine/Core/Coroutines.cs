@@ -5,14 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Routine;
         internal readonly Stack<IEnumerator> m_Stack = new();
         internal object m_Wait;
         internal int m_WaitFrame;
@@ -23,59 +18,48 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Routine = routine;
             m_Stack.Push(routine);
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
+    public sealed class WaitForFixedUpdate
     {
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
+    public sealed class WaitForEndOfFrame
     {
     }
 
-    // Like Unity's, a CustomYieldInstruction is an IEnumerator that the scheduler runs as a nested
-    // routine: it waits while keepWaiting is true, checked once a frame.
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
+    // Like Unity's (a CustomYieldInstruction there), an IEnumerator that the scheduler runs as a
+    // nested routine: MoveNext, checked once a frame, is true while it still waits.
+    public class WaitForSecondsRealtime : IEnumerator
     {
         double m_WaitUntil = -1;
-        public float waitTime { get; set; }
+        public float waitTime { get; }
         public WaitForSecondsRealtime(float time) { waitTime = time; }
 
-        public override bool keepWaiting
+        public object Current => null;
+        public void Reset() { }
+        public bool MoveNext()
         {
-            get
-            {
-                if (m_WaitUntil < 0) m_WaitUntil = Time.s_UnscaledTime + waitTime;
-                if (Time.s_UnscaledTime < m_WaitUntil) return true;
-                m_WaitUntil = -1;
-                return false;
-            }
+            if (m_WaitUntil < 0) m_WaitUntil = Time.s_Time + waitTime;
+            if (Time.s_Time < m_WaitUntil) return true;
+            m_WaitUntil = -1;
+            return false;
         }
     }
 
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
-        bool m_IsDone, m_AllowSceneActivation = true;
+        bool m_IsDone;
 
         public bool isDone => m_IsDone;
-        public bool allowSceneActivation { get => m_AllowSceneActivation; set => m_AllowSceneActivation = value; }
 
         internal void Finish() { m_IsDone = true; }
 
@@ -90,14 +74,7 @@ namespace UnityEngine
             s_Scheduled.Clear();
             foreach (var (op, work) in list)
             {
-                try
-                {
-                    work?.Invoke();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
+                FrameDriver.Raise(work);
                 op.Finish();
             }
         }

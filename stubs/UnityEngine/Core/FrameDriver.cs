@@ -7,8 +7,8 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static double s_Time, s_UnscaledTime, s_FixedTime;
-        internal static float s_DeltaTime, s_UnscaledDeltaTime;
+        internal static double s_Time, s_FixedTime;
+        internal static float s_DeltaTime;
         internal static int s_FrameCount;
         internal static bool s_InFixedStep;
 
@@ -16,10 +16,10 @@ namespace UnityEngine
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble => s_InFixedStep ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
-        public static float unscaledTime => (float)s_UnscaledTime;
-        public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
+        // The stand-in's time scale is always 1: unscaled time is the frame time.
+        public static float unscaledTime => (float)s_Time;
+        public static float unscaledDeltaTime => s_DeltaTime;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static int frameCount => s_FrameCount;
     }
 
@@ -43,9 +43,7 @@ namespace UnityEngine
             try
             {
                 Time.s_FrameCount++;
-                Time.s_UnscaledDeltaTime = deltaTime;
-                Time.s_UnscaledTime += deltaTime;
-                Time.s_DeltaTime = deltaTime * Time.timeScale;
+                Time.s_DeltaTime = deltaTime;
                 Time.s_Time += Time.s_DeltaTime;
                 Raise(FrameStarted);
 
@@ -61,14 +59,7 @@ namespace UnityEngine
                     try
                     {
                         Lifecycle.Loop("FixedUpdate");
-                        try
-                        {
-                            FixedStepped?.Invoke(step);
-                        }
-                        catch (Exception e)
-                        {
-                            Debug.LogException(e);
-                        }
+                        Raise(() => FixedStepped?.Invoke(step));
                         Coroutines.Resume(Coroutines.Phase.Fixed);
                     }
                     finally
@@ -92,7 +83,8 @@ namespace UnityEngine
             }
         }
 
-        static void Raise(Action handlers)
+        // Calls handlers; an exception is logged, as Unity does, and the caller goes on.
+        internal static void Raise(Action handlers)
         {
             try
             {

@@ -20,7 +20,6 @@ namespace UnityEngine
         [NonSerialized] internal bool m_ActiveSelf = true, m_Destroying;
         // The scene of a root object; children follow their root (see SceneData).
         [NonSerialized] internal SceneData m_Scene;
-        string m_Tag = "Untagged";
 
         public GameObject(string name) { Init(name, typeof(Transform)); }
         public GameObject(string name, params Type[] components)
@@ -48,7 +47,7 @@ namespace UnityEngine
         public Transform transform => m_Transform;
         public int layer { get; set; }
         public bool isStatic { get; set; }
-        public string tag { get => m_Tag; set => m_Tag = value; }
+        public string tag { get; set; } = "Untagged";
         public Scene scene => SceneData is { } s && s != SceneManager.s_Assets ? new Scene(s.handle) : default;
 
         public bool activeSelf => m_ActiveSelf;
@@ -96,20 +95,13 @@ namespace UnityEngine
             Collect(this, typeof(T), result);
             return result.ToArray();
         }
-        public Component[] GetComponents(Type type)
-        {
-            var result = new List<Component>();
-            Collect(this, type, result);
-            return result.ToArray();
-        }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
+        public T GetComponentInChildren<T>(bool includeInactive)
         {
-            var result = new List<Component>();
-            Children(this, type, includeInactive, result, true);
-            return result.Count > 0 ? result[0] : null;
+            var result = new List<T>();
+            Children(this, typeof(T), includeInactive, result, true);
+            return result.Count > 0 ? result[0] : default;
         }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -120,17 +112,16 @@ namespace UnityEngine
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive)
+        public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = m_Transform; t is not null; t = t.m_Parent)
             {
                 var go = t.m_GameObject;
                 if (!includeInactive && !go.activeInHierarchy) continue;
-                var c = go.GetComponent(type);
-                if (c is not null) return c;
+                var c = go.GetComponent(typeof(T));
+                if (c is not null) return (T)(object)c;
             }
-            return null;
+            return default;
         }
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {

@@ -57,20 +57,18 @@ namespace UnityEngine
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore
         };
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
+        public static string ToJson(object obj)
         {
             if (obj == null) return "";
-            return JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, s_Settings);
+            return JsonConvert.SerializeObject(obj, Formatting.None, s_Settings);
         }
 
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
-            if (string.IsNullOrEmpty(json)) return null;
+            if (string.IsNullOrEmpty(json)) return default;
             try
             {
-                return JsonConvert.DeserializeObject(json, type, s_Settings);
+                return JsonConvert.DeserializeObject<T>(json, s_Settings);
             }
             catch (JsonException e)
             {

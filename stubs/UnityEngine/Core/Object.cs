@@ -156,9 +156,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             FindAll(typeof(T), includeInactive).ConvertAll(o => (T)o).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object =>
-            FindAll(typeof(T), includeInactive, true) is { Count: > 0 } l ? (T)l[0] : null;
+        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
 
         static List<Object> FindAll(Type type, bool includeInactive, bool first = false)
         {

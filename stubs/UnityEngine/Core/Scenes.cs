@@ -79,7 +79,6 @@ namespace UnityEngine.SceneManagement
         internal static void PopTarget() => s_Building.Pop();
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         public static Scene GetActiveScene() => new Scene(s_Active.handle);
@@ -131,7 +130,6 @@ namespace UnityEngine.SceneManagement
             for (int n = s_Pending.Count; n > 0; n--)
             {
                 var (name, mode, op) = s_Pending[0];
-                if (op != null && !op.allowSceneActivation) return;
                 s_Pending.RemoveAt(0);
                 Load(name, mode);
                 op?.Finish();
@@ -142,8 +140,7 @@ namespace UnityEngine.SceneManagement
         {
             // Single, the only mode: every loaded scene is unloaded and the new one becomes active.
             SceneData old = s_Active;
-            var unloaded = s_Loaded.ToArray();
-            foreach (var scene in unloaded)
+            foreach (var scene in s_Loaded.ToArray())
             {
                 foreach (var root in scene.roots.ToArray())
                 {
@@ -155,36 +152,19 @@ namespace UnityEngine.SceneManagement
                 s_Loaded.Remove(scene);
             }
             SceneData data = s_Active = NewScene(name);
-            foreach (var scene in unloaded) Raise(() => sceneUnloaded?.Invoke(new Scene(scene.handle)));
             PushTarget(data);
             Lifecycle.BeginBatch();
             try
             {
-                SceneBuilders.Get(name)?.Invoke();
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
+                FrameDriver.Raise(SceneBuilders.Get(name));
             }
             finally
             {
                 PopTarget();
                 Lifecycle.EndBatch();
             }
-            Raise(() => activeSceneChanged?.Invoke(new Scene(old.handle), new Scene(data.handle)));
-            Raise(() => sceneLoaded?.Invoke(new Scene(data.handle), mode));
-        }
-
-        static void Raise(Action a)
-        {
-            try
-            {
-                a();
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
+            FrameDriver.Raise(() => activeSceneChanged?.Invoke(new Scene(old.handle), new Scene(data.handle)));
+            FrameDriver.Raise(() => sceneLoaded?.Invoke(new Scene(data.handle), mode));
         }
     }
 }

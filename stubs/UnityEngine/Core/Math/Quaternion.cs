@@ -26,7 +26,6 @@ namespace UnityEngine
                 else { ay = Math.Atan2(-m20, m00); az = 0.0; }
                 return new Vector3(Wrap(ax), Wrap(ay), Wrap(az));
             }
-            set => this = Euler(value);
         }
 
         static float Wrap(double rad)
@@ -168,8 +167,6 @@ namespace UnityEngine
                 (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
         }
 
-        public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 0.999999f;
-        public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
         public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
