@@ -25,7 +25,6 @@ namespace UnityEngine
         }
 
         // Engine-side lifecycle hooks (other areas override; MonoBehaviour messages are separate).
-        internal virtual void AwakeInternal() { }
         internal virtual void OnEnableInternal() { }
         internal virtual void OnDisableInternal() { }
 

@@ -192,7 +192,6 @@ namespace UnityEngine
         internal static void Awake(Component c)
         {
             c.m_Awoken = true;
-            c.AwakeInternal();
             if (c is MonoBehaviour) Messages.Call(c, "Awake");
         }
 
