@@ -5,14 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Routine;
         internal readonly Stack<IEnumerator> m_Stack = new();
         internal object m_Wait;
         internal int m_WaitFrame;
@@ -20,111 +15,53 @@ namespace UnityEngine
         internal bool m_Done;
         internal List<Coroutine> m_Waiters;
 
-        Coroutine() { }
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Routine = routine;
             m_Stack.Push(routine);
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
+    public sealed class WaitForFixedUpdate
     {
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
+    public sealed class WaitForEndOfFrame
     {
     }
 
-    // Like Unity's, a CustomYieldInstruction is an IEnumerator that the scheduler runs as a nested
-    // routine: it waits while keepWaiting is true, checked once a frame.
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
+    // Like Unity's (a CustomYieldInstruction there), an IEnumerator that the scheduler runs as a
+    // nested routine: MoveNext, checked once a frame, is true while it still waits.
+    public class WaitForSecondsRealtime : IEnumerator
     {
         double m_WaitUntil = -1;
-        public float waitTime { get; set; }
+        public float waitTime { get; }
         public WaitForSecondsRealtime(float time) { waitTime = time; }
 
-        public override bool keepWaiting
+        public object Current => null;
+        public void Reset() { }
+        public bool MoveNext()
         {
-            get
-            {
-                if (m_WaitUntil < 0) m_WaitUntil = Time.s_Realtime + waitTime;
-                if (Time.s_Realtime < m_WaitUntil) return true;
-                m_WaitUntil = -1;
-                return false;
-            }
+            if (m_WaitUntil < 0) m_WaitUntil = Time.s_Time + waitTime;
+            if (Time.s_Time < m_WaitUntil) return true;
+            m_WaitUntil = -1;
+            return false;
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
+    public class AsyncOperation
     {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        bool m_IsDone, m_AllowSceneActivation = true;
-        float m_Progress;
-        Action<AsyncOperation> m_Completed;
+        bool m_IsDone;
 
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : m_Progress;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get => m_AllowSceneActivation; set => m_AllowSceneActivation = value; }
 
-        // Unity calls a handler added after completion on the next frame; here it is called at once.
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (m_IsDone) value?.Invoke(this);
-                else m_Completed += value;
-            }
-            remove => m_Completed -= value;
-        }
-
-        internal void SetProgress(float value) { m_Progress = value; }
-
-        // Marks the operation done and calls the completed handlers.
-        internal void Finish()
-        {
-            if (m_IsDone) return;
-            m_IsDone = true;
-            var handlers = m_Completed;
-            m_Completed = null;
-            try
-            {
-                handlers?.Invoke(this);
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
-        }
+        internal void Finish() { m_IsDone = true; }
 
         static readonly List<(AsyncOperation op, Action work)> s_Scheduled = new();
 
@@ -137,14 +74,7 @@ namespace UnityEngine
             s_Scheduled.Clear();
             foreach (var (op, work) in list)
             {
-                try
-                {
-                    work?.Invoke();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
+                FrameDriver.Raise(work);
                 op.Finish();
             }
         }

@@ -10,9 +10,7 @@ namespace UnityEngine
         Sphere = 0,
         Capsule = 1,
         Cylinder = 2,
-        Cube = 3,
-        Plane = 4,
-        Quad = 5
+        Cube = 3
     }
 
     public sealed partial class GameObject : Object
@@ -22,9 +20,7 @@ namespace UnityEngine
         [NonSerialized] internal bool m_ActiveSelf = true, m_Destroying;
         // The scene of a root object; children follow their root (see SceneData).
         [NonSerialized] internal SceneData m_Scene;
-        string m_Tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) { Init(name, typeof(Transform)); }
         public GameObject(string name, params Type[] components)
         {
@@ -49,10 +45,9 @@ namespace UnityEngine
         internal SceneData SceneData => m_Transform.root.m_GameObject.m_Scene;
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool isStatic { get; set; }
-        public string tag { get => m_Tag; set => m_Tag = value; }
+        public string tag { get; set; } = "Untagged";
         public Scene scene => SceneData is { } s && s != SceneManager.s_Assets ? new Scene(s.handle) : default;
 
         public bool activeSelf => m_ActiveSelf;
@@ -100,21 +95,13 @@ namespace UnityEngine
             Collect(this, typeof(T), result);
             return result.ToArray();
         }
-        public Component[] GetComponents(Type type)
-        {
-            var result = new List<Component>();
-            Collect(this, type, result);
-            return result.ToArray();
-        }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
+        public T GetComponentInChildren<T>(bool includeInactive)
         {
-            var result = new List<Component>();
-            Children(this, type, includeInactive, result, true);
-            return result.Count > 0 ? result[0] : null;
+            var result = new List<T>();
+            Children(this, typeof(T), includeInactive, result, true);
+            return result.Count > 0 ? result[0] : default;
         }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -125,20 +112,17 @@ namespace UnityEngine
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive)
+        public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = m_Transform; t is not null; t = t.m_Parent)
             {
                 var go = t.m_GameObject;
                 if (!includeInactive && !go.activeInHierarchy) continue;
-                var c = go.GetComponent(type);
-                if (c is not null) return c;
+                var c = go.GetComponent(typeof(T));
+                if (c is not null) return (T)(object)c;
             }
-            return null;
+            return default;
         }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var result = new List<T>();

@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum Space
     {
-        World = 0,
         Self = 1
     }
 
@@ -28,7 +27,7 @@ namespace UnityEngine
         public Vector3 localPosition { get => LocalPos; set => LocalPos = value; }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = Quaternion.Normalize(value); }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles => m_LocalRotation.eulerAngles;
 
         public Vector3 position
         {
@@ -42,7 +41,7 @@ namespace UnityEngine
             set => localRotation = m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         // Scale of the world matrix with the world rotation taken out, as Unity computes it.
         public Vector3 lossyScale
@@ -56,9 +55,9 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward => rotation * Vector3.forward;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -84,19 +83,12 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Vector3 TransformVector(Vector3 vector)
         {
             for (Transform t = this; t is not null; t = t.m_Parent)
                 vector = t.m_LocalRotation * Vector3.Scale(t.m_LocalScale, vector);
             return vector;
-        }
-
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            if (m_Parent is not null) vector = m_Parent.InverseTransformVector(vector);
-            return Unscale(Quaternion.Inverse(m_LocalRotation) * vector, m_LocalScale);
         }
 
         static Vector3 Unscale(Vector3 v, Vector3 s) =>
@@ -108,18 +100,9 @@ namespace UnityEngine
             this.position = position;
         }
 
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
+        // Self, the only Space: about the local axes.
+        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => localRotation = m_LocalRotation * Quaternion.Euler(eulers);
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
 
         // --- Hierarchy ---
 
@@ -142,8 +125,6 @@ namespace UnityEngine
             if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");
             return m_Children[index];
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -211,7 +192,6 @@ namespace UnityEngine
         }
 
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         // Index-based like Unity's: children moved away during the loop shift the rest.
         public IEnumerator GetEnumerator()
