@@ -324,6 +324,8 @@ namespace LanleVo.MoreMaps
 
             var camGo = new GameObject("MoreMapsSelectCamera");
             var cam = camGo.AddComponent<Camera>();
+            // Off, so it draws only on the Render call below and not over the game view meanwhile.
+            cam.enabled = false;
 
             // Far enough back, scaled by the mesh's size, that the whole plan is in view.
             var bounds = pm.mesh.bounds;

@@ -52,9 +52,8 @@ namespace LanleVo.MoreMaps{
     // eulerAngles.
     if(!instances.TryGetValue(code,out var cur)||(flipped&&Mathf.Abs(Mathf.DeltaAngle(cur.transform.eulerAngles.x,270))>=1))instances[code]=r;}
    foreach(var r in root)if(r.GetComponentInChildren<World.LevelTileObject>(true)||r.name=="CollisionMesh")r.SetActive(false);//the kit behind the level, and the level's own collision hull
-   // Rows round up, so 7 pieces need 2 rows of 6. With no pieces, rows is 0 and the atlas gets
-   // zero height.
-   const int W=320,Per=6,H=320;int rows=(instances.Count+Per-1)/Per;
+   // Rows round up, so 7 pieces need 2 rows of 6. With no pieces the atlas keeps one blank row.
+   const int W=320,Per=6,H=320;int rows=Mathf.Max(1,(instances.Count+Per-1)/Per);
    var atlas=new Texture2D(W*Per,H*rows,TextureFormat.RGB24,false);
    var rt=new RenderTexture(W,W,24);var go=new GameObject("MoreMapsGalleryCamera");var cam=go.AddComponent<Camera>();cam.targetTexture=rt;cam.fieldOfView=40;
    int n=0;foreach(var kv in instances){
@@ -92,14 +91,14 @@ namespace LanleVo.MoreMaps{
   internal static IEnumerator Snapshot(string spec){
    var parts=spec.Split(':');string scene=parts[0].Trim();
    // Numbers parse with the invariant culture, so the decimal point is always '.'. Points that do
-   // not have exactly three parts are dropped. A spec without ':' throws.
-   var points=parts[1].Split(';').Select(p=>p.Split(',').Select(v=>float.Parse(v.Trim(),System.Globalization.CultureInfo.InvariantCulture)).ToArray()).Where(v=>v.Length==3).Select(v=>new Vector3(v[0],v[1],v[2])).ToList();
+   // not have exactly three parts are dropped, and blank entries are skipped. A spec without ':' throws.
+   var points=parts[1].Split(';').Where(p=>p.Trim().Length>0).Select(p=>p.Split(',').Select(v=>float.Parse(v.Trim(),System.Globalization.CultureInfo.InvariantCulture)).ToArray()).Where(v=>v.Length==3).Select(v=>new Vector3(v[0],v[1],v[2])).ToList();
    yield return AutoDump.Load(scene);
    //Show the level's scenery and leave obstacle placement mode.
    var level=Object.FindObjectOfType<LevelDefinition>();if(level)AutoDump.ShowScenery(level);
    var obstacles=Object.FindObjectOfType<ObstacleLevelDefinition>();if(obstacles)obstacles.DisableObstaclePlacementMode();
    yield return null;
-   var go=new GameObject("MoreMapsSnapshotCamera");var cam=go.AddComponent<Camera>();cam.farClipPlane=2000;cam.fieldOfView=60;
+   var go=new GameObject("MoreMapsSnapshotCamera");var cam=go.AddComponent<Camera>();cam.enabled=false;cam.farClipPlane=2000;cam.fieldOfView=60;
    for(int i=0;i<points.Count;i++){var p=points[i];
     foreach(float yaw in new float[]{0,90,180,270}){//four sides
      var dir=Quaternion.Euler(0,yaw,0)*Vector3.forward;

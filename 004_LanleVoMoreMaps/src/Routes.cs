@@ -42,8 +42,8 @@ namespace LanleVo.MoreMaps
             yield return this;
             // Recursion covers splits nested inside lanes to any depth.
             if (split != null) foreach (var lane in split) foreach (var q in lane) foreach (var p in q.All()) yield return p;
-            // The merge is yielded as a single piece, so any split it holds is not descended into.
-            if (merge != null) yield return merge;
+            // The merge is descended into like any piece, so a split or merge it holds is flattened too.
+            if (merge != null) foreach (var p in merge.All()) yield return p;
         }
     }
 

@@ -208,6 +208,8 @@ internal static class TrackPreview
 
         var go = new GameObject("MoreMapsPreviewCamera");
         var camera = go.AddComponent<Camera>();
+        // Off, so it draws only when Render calls it and not over the game view meanwhile.
+        camera.enabled = false;
         camera.farClipPlane = 3000f;
         camera.orthographic = true;
         camera.orthographicSize = span;
@@ -218,9 +220,8 @@ internal static class TrackPreview
 
         camera.orthographic = false;
         camera.fieldOfView = 60f;
-        // The end view uses build[Count - 3], so this needs at least three cells or it indexes out
-        // of range.
-        foreach (var (cell, label) in new[] { (build[0], "start"), (build[build.Count / 3], "third"), (build[2 * build.Count / 3], "twothirds"), (build[build.Count - 3], "end") })
+        // The end view uses build[Count - 3], or the first cell when there are fewer than three.
+        foreach (var (cell, label) in new[] { (build[0], "start"), (build[build.Count / 3], "third"), (build[2 * build.Count / 3], "twothirds"), (build[Mathf.Max(0, build.Count - 3)], "end") })
         {
             go.transform.position = cell.Entry - cell.EntryHeading * 25f + Vector3.up * 14f;
             go.transform.rotation = Quaternion.LookRotation(cell.Entry + cell.EntryHeading * 30f - go.transform.position);

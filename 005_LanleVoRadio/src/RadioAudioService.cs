@@ -340,8 +340,8 @@ namespace LanleVo.Radio
                         source.enabled = true;
                         // Remote copies always loop, because only the owner advances songs. For
                         // the owner, looping in playlist modes would stop the end-of-song check in
-                        // Tick from working.
-                        source.loop = !driver.IsOwner || PlaylistMode(driver) == 0;
+                        // Tick from working; a single file loops, as the next file is itself.
+                        source.loop = !driver.IsOwner || PlaylistMode(driver) == 0 || tracks.Count == 1;
                         source.playOnAwake = false;
                     }
                 pb.hash = track.hash; pb.held = false; pb.localOwner = driver.IsOwner; pb.playedSeconds = 0f; pb.announced = false;
@@ -350,7 +350,7 @@ namespace LanleVo.Radio
             pb.player.transform.position = driver.controller.car.position;
             if (driver.IsOwner && pb.sources != null)
                 foreach (AudioSource source in pb.sources)
-                    if (source) source.loop = PlaylistMode(driver) == 0;
+                    if (source) source.loop = PlaylistMode(driver) == 0 || tracks.Count == 1;
             // The packet volume is capped by the plugin-wide limit. Remote drivers are also scaled
             // by the local other-drivers mix, for example 0.8 × 50/100 = 0.4.
             float volume = Mathf.Min(packet.volume, p.VolumeCap) * (driver.IsOwner ? 1f : others.Value / 100f);
