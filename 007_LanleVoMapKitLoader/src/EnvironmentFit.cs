@@ -104,7 +104,12 @@ namespace LanleVo.MapKit.Loader
                 stranded += HideStranded(biome, track.Sea);
                 foreach (Piece piece in biome)
                 {
-                    if (!piece.Hidden) continue;
+                    if (!piece.Hidden)
+                    {
+                        // A piece an earlier fit hid that no longer reaches the track is shown again.
+                        if (piece.HiddenBefore) { piece.Go.SetActive(true); HiddenByFit.Remove(piece.Go.GetInstanceID()); }
+                        continue;
+                    }
                     piece.Go.SetActive(false);
                     // The instance id is recorded so later fits and Problems can tell pieces this
                     // code hid from pieces the game hid itself.

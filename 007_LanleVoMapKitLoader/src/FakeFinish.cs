@@ -61,6 +61,8 @@ namespace LanleVo.MapKit.Loader
                     try
                     {
                         Object.DestroyImmediate(c);
+                        // The engine refuses, without throwing, to remove a component another one requires.
+                        if (c != null) blocked = true;
                     }
                     catch (Exception)
                     {

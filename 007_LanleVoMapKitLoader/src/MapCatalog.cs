@@ -115,6 +115,7 @@ namespace LanleVo.MapKit.Loader
                 if (map.Prefab == null)
                 {
                     LoaderPlugin.Log.LogError(map + ": the bundle has no prefab with a KitMap component.");
+                    bundle.Unload(true);
                     Maps.Remove(map);
                     continue;
                 }

@@ -40,8 +40,8 @@ namespace LanleVo.MapKit.Loader
             var parent = transform.parent;
             // A kinematic body is placed in world space, so the local pose is converted through
             // the parent.
-            _body.position = parent != null ? parent.TransformPoint(p) : p;
-            _body.rotation = parent != null ? parent.rotation * q : q;
+            _body.MovePosition(parent != null ? parent.TransformPoint(p) : p);
+            _body.MoveRotation(parent != null ? parent.rotation * q : q);
         }
 
         private void Update()

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Rigidbody (velocity moves the body each fixed step), ForceMode,
+// Stand-in for UnityEngine's Rigidbody (velocity, or MovePosition / MoveRotation, moves the body each fixed step), ForceMode,
 // RigidbodyInterpolation and Collision.
 using System;
 
@@ -21,6 +21,9 @@ namespace UnityEngine
         // Velocities are runtime state (not copied by Instantiate); pending: velocity change per second
         // from Force/Acceleration, applied at the next fixed step. Mass is Unity's default, 1.
         [NonSerialized] Vector3 m_Push;
+        // Where MovePosition / MoveRotation put the body at the next fixed step.
+        [NonSerialized] Vector3? m_MoveTo;
+        [NonSerialized] Quaternion? m_TurnTo;
 
         public Rigidbody() { Physics.Init(); }
 
@@ -41,10 +44,17 @@ namespace UnityEngine
             else velocity += force;
         }
 
+        public void MovePosition(Vector3 position) => m_MoveTo = position;
+        public void MoveRotation(Quaternion rot) => m_TurnTo = rot;
+
         internal void Integrate(float dt)
         {
             Vector3 pending = m_Push;
             m_Push = Vector3.zero;
+            if (m_MoveTo is Vector3 to) transform.position = to;
+            if (m_TurnTo is Quaternion turn) transform.rotation = turn;
+            m_MoveTo = null;
+            m_TurnTo = null;
             if (isKinematic) return;
             velocity += pending * dt;
             Transform t = transform;

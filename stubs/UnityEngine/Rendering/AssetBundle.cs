@@ -80,6 +80,13 @@ namespace UnityEngine
             return op;
         }
 
+        // The bundle goes; with unloadAllLoadedObjects, the assets loaded from it too.
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            if (unloadAllLoadedObjects) foreach (var a in m_Assets) Lifecycle.DestroyNow(a);
+            Lifecycle.DestroyNow(this);
+        }
+
         public AssetBundleRequest LoadAllAssetsAsync<T>() where T : Object
         {
             var op = new AssetBundleRequest(() => m_Assets.Where(a => a is T && a).ToArray());
