@@ -483,11 +483,11 @@ internal sealed class VacuumZone : MonoBehaviour
 			strength *= escapeFactor;
 		}
 
-		// `VelocityChange`, so mass doesn't change how hard it grips. Capped by the speed deficit so it doesn't overshoot
+		// `Acceleration`, so mass doesn't change how hard it grips. Capped by the speed deficit so it doesn't overshoot
 		// and orbit the mouth.
 		float force = Mathf.Min(strength, deficit * 6.0f);
 
-		body.AddForce(dir * force, ForceMode.VelocityChange);
+		body.AddForce(dir * force, ForceMode.Acceleration);
 	}
 
 	private IEnumerator Catch(SphereCarController car)
@@ -581,7 +581,7 @@ internal sealed class WindTunnelZone : MonoBehaviour
 			return;
 		}
 
-		// `VelocityChange` so a light and a heavy car are chipped the same.
-		body.AddForce(-wave * wind, ForceMode.VelocityChange);
+		// `Acceleration` so a light and a heavy car are chipped the same.
+		body.AddForce(-wave * wind, ForceMode.Acceleration);
 	}
 }

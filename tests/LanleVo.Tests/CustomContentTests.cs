@@ -208,7 +208,7 @@ namespace LanleVo.Tests
                 ("BumperPillar", new(0f, 1f, -1.2f), new(0f, 0f, 20f), 0f, () => Near(body.velocity.z, -18f) && Near(body.velocity.y, 4f)),
                 ("WhoopeeCushion", new(0f, 0.5f, 0f), Vector3.zero, 0f, () => Near(body.velocity.y, 16f)),
                 ("SpeedBump", new(0f, 0.5f, 0f), new(0f, 0f, 25f), 0f, () => Near(body.velocity.y, 22f) && Near(body.velocity.z, 22.5f)),
-                ("WindTunnel", new(0f, 0.5f, -5f), new(0f, 0f, 10f), 0f, () => body.velocity.z < -30f),
+                ("WindTunnel", new(0f, 0.5f, 5f), new(0f, 0f, 10f), 0f, () => body.velocity.z < -30f),
                 ("LowGravityZone", new(0f, 5f, 0f), Vector3.zero, 0.5f, () => Near(body.velocity.y, -6f)),
                 ("BabyOil", new(0f, 0.5f, -4f), new(0f, 0f, 15f), 0f, () => car.CurrentSurface.name == "GoodCards_Oil" && Object.FindObjectsOfType<MeshRenderer>().Any(r => r.name == "GoodCards_OilDrop")),
                 ("Vacuum", new(0f, 0.5f, -6f), Vector3.zero, 0f, () => Near(body.velocity.z, -40f)),
@@ -253,6 +253,21 @@ namespace LanleVo.Tests
                 var o = Put(Card(card), p, Spot);
                 Drive(p, Spot + new Vector3(0f, 0.5f, -0.5f), new Vector3(0f, 0f, v), 6);
                 Assert.Equal(new Vector3(0f, 0f, v), body.velocity);
+                ObstacleManager.Delete(o);
+            }
+        }
+
+        [Fact]
+        public void TheVacuumAndTheWindChangeACarsSpeedGradually()
+        {
+            var p = Level();
+            // A tenth of a second in each: the vacuum pulls toward its mouth without passing its target speed (5.5 m/s at 8 m),
+            // the wind slows a car going 10 m/s without throwing it back.
+            foreach (var (card, v, max) in new[] { ("Vacuum", 0f, 5.5f), ("WindTunnel", 10f, 9.9f) })
+            {
+                Drive(p, Spot + Vector3.back * 30f, frames: 0);
+                var o = Put(Card(card), p, Spot);
+                Assert.InRange(Drive(p, Spot + new Vector3(0f, 0.5f, -6f), new Vector3(0f, 0f, v), 6).velocity.z, 0.1f, max);
                 ObstacleManager.Delete(o);
             }
         }
