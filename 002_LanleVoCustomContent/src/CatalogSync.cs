@@ -254,6 +254,7 @@ namespace LanleVo.CustomContent
 
         private static void OnCatalog(ulong sender, FastBufferReader reader)
         {
+            if (NetworkManager.Singleton.IsServer || sender != NetworkManager.ServerClientId) return;
             reader.ReadValueSafe(out string version);
             reader.ReadValueSafe(out int count);
             // Each count is checked before its list is sized; a bad count leaves the previous host

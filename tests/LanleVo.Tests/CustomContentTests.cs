@@ -371,6 +371,10 @@ namespace LanleVo.Tests
                     Assert.All(Roll(4), n => Assert.Equal("CustomContent_LongRoad", n));
                 NetworkDriver.Deliver("LanleVo.GoodCards.CatalogReply", 5, Message("0.1.0", 0));
                 Assert.Contains("CatalogSync: player 5 has Good Cards 0.1.0, you have 0.2.0", host.Log[mark..]);
+                // A catalog from a client leaves the host's lists as they are.
+                var (cards, roads) = (ObstacleManager.instance.allowedObstacleDescriptions, SurfaceManager.instance.surfaces);
+                NetworkDriver.Deliver("LanleVo.GoodCards.Catalog", 5, Message(new object[] { "0.2.0", 1, "00000000-0000-0000-0000-0000000000aa/ClientCard", 1, roads[^1].name }));
+                Assert.Equal((cards, roads), (ObstacleManager.instance.allowedObstacleDescriptions, SurfaceManager.instance.surfaces));
                 using (With("Draft", "CustomCardChance", 1f))
                     Assert.Contains(Roll(4), n => n != "CustomContent_LongRoad");
 
