@@ -330,7 +330,8 @@ namespace LanleVo.CustomContent
             if (!manager || _hostCards == null || manager.allowedObstacleDescriptions == null) return missing;
 
             var local = manager.allowedObstacleDescriptions;
-            var list = Reorder(local, _hostCards, Key, key =>
+            // Placeholders from an earlier pass are left out, so each is put back only in its host spot.
+            var list = Reorder(local.Where(d => !Placeholders.ContainsValue(d)).ToArray(), _hostCards, Key, key =>
             {
                 missing.Add(key);
                 return Placeholder(key, local);

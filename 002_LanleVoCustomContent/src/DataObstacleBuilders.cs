@@ -125,7 +125,7 @@ namespace LanleVo.CustomContent
             animator.easing = ToCurve(anim);
             // Resting values mirror min for the animated channel and use neutral values for the
             // others.
-            animator.restingRotation = anim.type == "rotation" ? animator.min : Vector3.zero;
+            animator.restingRotation = animator is NetworkAnimatedRotation ? animator.min : Vector3.zero;
             animator.restingScale = anim.type == "scale" ? animator.min : Vector3.one;
             animator.previewStepsNumber = 0;
             return pivot.transform;
