@@ -254,6 +254,7 @@ namespace LanleVo.CustomContent
 
         private static void OnCatalog(ulong sender, FastBufferReader reader)
         {
+            if (NetworkManager.Singleton.IsServer || sender != NetworkManager.ServerClientId) return;
             reader.ReadValueSafe(out string version);
             reader.ReadValueSafe(out int count);
             // Each count is checked before its list is sized; a bad count leaves the previous host
@@ -329,7 +330,8 @@ namespace LanleVo.CustomContent
             if (!manager || _hostCards == null || manager.allowedObstacleDescriptions == null) return missing;
 
             var local = manager.allowedObstacleDescriptions;
-            var list = Reorder(local, _hostCards, Key, key =>
+            // Placeholders from an earlier pass are left out, so each is put back only in its host spot.
+            var list = Reorder(local.Where(d => !Placeholders.ContainsValue(d)).ToArray(), _hostCards, Key, key =>
             {
                 missing.Add(key);
                 return Placeholder(key, local);
