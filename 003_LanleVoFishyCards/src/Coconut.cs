@@ -239,8 +239,9 @@ namespace LanleVo.FishyCards
             if (nm == null || !nm.IsListening || nm.CustomMessagingManager == null) { _registered = null; return; }
             if (nm.CustomMessagingManager == _registered) return;
             _registered = nm.CustomMessagingManager;
-            _registered.RegisterNamedMessageHandler(ThrowMessage, (s, r) => ServerThrow(Launch.Read(r)));
-            _registered.RegisterNamedMessageHandler(LaunchMessage, (s, r) => OnLaunch(Launch.Read(r)));
+            // A client throws only its own players' coconuts, and a launch comes only from the server.
+            _registered.RegisterNamedMessageHandler(ThrowMessage, (s, r) => { Launch l = Launch.Read(r); if (GameManager.Players.Any(p => p && p.playerIndex.Value == l.Thrower && p.OwnerClientId == s)) ServerThrow(l); });
+            _registered.RegisterNamedMessageHandler(LaunchMessage, (s, r) => { if (s == NetworkManager.ServerClientId) OnLaunch(Launch.Read(r)); });
             _registered.RegisterNamedMessageHandler(HitMessage, (s, r) => ServerHit(Hit.Read(r)));
             _registered.RegisterNamedMessageHandler(PopMessage, (s, r) => OnPop(Hit.Read(r)));
         }

@@ -226,7 +226,7 @@ namespace LanleVo.FishyCards
                     int a = j * (lon + 1) + i, b = a + lon + 1;
                     // This winding is the reverse of the one used in Hemisphere. It is chosen so
                     // the faces point outward for this vertex layout.
-                    tris.AddRange(new[] { a, a + 1, b, a + 1, b + 1, b });
+                    tris.AddRange(new[] { a, b, a + 1, a + 1, b, b + 1 });
                 }
             var m = new Mesh();
             m.SetVertices(verts);
@@ -263,7 +263,7 @@ namespace LanleVo.FishyCards
                 for (int i = 0; i < lon; i++)
                 {
                     int a = j * (lon + 1) + i, b = a + lon + 1;
-                    tris.AddRange(new[] { a, b, a + 1, a + 1, b, b + 1 });
+                    tris.AddRange(new[] { a, a + 1, b, a + 1, b + 1, b });
                 }
             var m = new Mesh();
             m.SetVertices(verts);

@@ -188,6 +188,49 @@ namespace LanleVo.Tests
         }
 
         [Fact]
+        public void AClientCannotThrowAnotherPlayersCoconut()
+        {
+            var local = RaceWith(1, 1, FishyCardsPlugin.CoconutGuid)[0];
+            NetworkDriver.Outbox.Clear();
+            NetworkDriver.Deliver("lanlevo.coconut.throw", 1, Message(0, local.playerIndex.Value, -1, Vector3.zero, Vector3.forward, 44f));
+            NetworkDriver.Deliver("lanlevo.coconut.launch", 1, Message(9, local.playerIndex.Value, -1, Vector3.zero, Vector3.forward, 44f));
+            Assert.Empty(Sent);
+            InputDriver.Tap(Key.Q);
+            FrameDriver.Step();
+            Assert.Contains(Sent, m => m.name == "lanlevo.coconut.launch");
+        }
+
+        [Fact]
+        public void TheCoconutAndItsBrokenHalvesFaceOutward()
+        {
+            var players = RaceWith(2, 0, FishyCardsPlugin.CoconutGuid);
+            Drive(players[1], players[0].controller.sphereRigidbody.position + Vector3.forward * 15f, frames: 0);
+            InputDriver.Tap(Key.Q);
+            FrameDriver.Step();
+            Assert.All(Meshes(t => t.parent.name == "Body" && t.parent.parent.name.StartsWith("Coconut ")), m => Assert.True(FacesOut(m)));
+            Assert.True(GameFlow.RunUntil(() => players[1].isDead.Value, 120));
+            Assert.All(Meshes(t => t.parent.name == "Coconut half"), m => Assert.True(FacesOut(m)));
+
+            static List<Mesh> Meshes(Func<Transform, bool> under)
+            {
+                var found = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.transform.parent && under(f.transform)).Select(f => f.sharedMesh).Distinct().ToList();
+                Assert.NotEmpty(found);
+                return found;
+            }
+            // No triangle's front (Unity's winding) looks back toward the mesh's centre; the thin ones at the husk's dented pole stand edge-on.
+            static bool FacesOut(Mesh m)
+            {
+                var (v, t) = (m.vertices, m.GetTriangles(0));
+                for (int i = 0; i < t.Length; i += 3)
+                {
+                    var n = Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]);
+                    if (Vector3.Dot(n.normalized, (v[t[i]] + v[t[i + 1]] + v[t[i + 2]]).normalized) < -0.5f) return false;
+                }
+                return true;
+            }
+        }
+
+        [Fact]
         public void TheThrowIsAPlayerActionNamedAndRebindableInTheControlsMenu()
         {
             var players = GameFlow.Lobby(2);
