@@ -6,7 +6,7 @@ using HarmonyLib;
 namespace LanleVo.CardKit
 {
     /// <summary>
-    /// Gives a hand-written <see cref="Obstacles.Modifiers.ObstacleModifier"/> subclass
+    /// Gives a hand-written <see cref="Obstacles.ObstacleGameModifiers.ObstacleGameModifier"/> subclass
     /// CardKit support: patches its <c>ApplyModifier</c> once per modifier type.
     /// </summary>
     /// <remarks>
@@ -19,7 +19,7 @@ namespace LanleVo.CardKit
 
         /// <summary>
         /// Called once per card, at registration: no-op unless its
-        /// <see cref="Card.ModifierType"/> is a modifier we haven't already patched.
+        /// carrier's prefab type is a modifier we haven't already patched.
         /// </summary>
         public static void Ensure(Type modifierType)
         {
