@@ -66,8 +66,7 @@ namespace UnityEngine
             catch (Exception e)
             {
                 Debug.LogError($"Failed to read AssetBundle '{path}': {e.Message}");
-                foreach (var a in bundle.m_Assets) Lifecycle.DestroyNow(a);
-                Lifecycle.DestroyNow(bundle);
+                bundle.Unload(true);
                 return null;
             }
             return bundle;
