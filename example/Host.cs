@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Preloader.Core.Patching;
 using BepInEx.Unity.Mono.Bootstrap;
@@ -75,7 +74,7 @@ namespace LanleVo.Example
         }
 
         // BepInEx/{plugins,patchers,config,CustomMaps} and Managed; each built part's DLLs with the data
-        // folders and pictures of its bin under plugins/NNN_Name/, or under patchers/ for a preloader patcher.
+        // folders and pictures of its bin under plugins/LanleVo.Name/, or under patchers/ for a preloader patcher.
         void LayOut()
         {
             Paths.SetGameRootPath(GameRoot);
@@ -83,9 +82,10 @@ namespace LanleVo.Example
                 Directory.CreateDirectory(dir);
             File.Delete(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
             File.Copy(Path.Combine(AppContext.BaseDirectory, "UnityEngine.AudioModule.dll"), Path.Combine(Paths.ManagedPath, "UnityEngine.AudioModule.dll"), true);
-            foreach (var part in Directory.GetDirectories(RepoRoot).Where(d => Regex.IsMatch(Path.GetFileName(d), @"^\d{3}_")).OrderBy(d => d, StringComparer.Ordinal))
+            foreach (var project in Directory.GetDirectories(RepoRoot, "LanleVo.*").SelectMany(d => Directory.GetFiles(d, "*.csproj")).OrderBy(p => p, StringComparer.Ordinal))
             {
-                string folder = Path.GetFileName(part), bin = Path.Combine(part, "bin", Configuration), dll = Path.Combine(bin, folder[4..] + ".dll");
+                string part = Path.GetDirectoryName(project), folder = Path.GetFileName(part), bin = Path.Combine(part, "bin", Configuration);
+                string dll = Path.Combine(bin, Path.GetFileNameWithoutExtension(project) + ".dll");
                 if (!File.Exists(dll)) continue;
                 string target = IsPatcher(dll) ? Paths.PatcherPluginPath : Path.Combine(Paths.PluginPath, folder);
                 Directory.CreateDirectory(target);
