@@ -15,10 +15,10 @@ namespace LanleVo.Radio
     internal sealed class RadioAudioService
     {
         static readonly MethodInfo unpause = typeof(AudioSource).GetMethod("UnPause", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
-        readonly RadioPlugin p; ConfigEntry<int> others, otherHornVolume; ConfigEntry<bool> enabled, hornsEnabled, showNowPlaying;
+        readonly RadioPlugin plugin; ConfigEntry<int> otherRadioVolume, otherHornVolume; ConfigEntry<bool> enabled, hornsEnabled, showNowPlaying;
         internal readonly List<RadioTrack> tracks = new List<RadioTrack>(), hornTracks = new List<RadioTrack>();
         readonly Dictionary<int, RadioPlayback> playback = new Dictionary<int, RadioPlayback>(), hornPlayback = new Dictionary<int, RadioPlayback>();
-        readonly Dictionary<int, ConfigEntry<string>> selected = new Dictionary<int, ConfigEntry<string>>(); readonly Dictionary<int, ConfigEntry<int>> volumes = new Dictionary<int, ConfigEntry<int>>(), modes = new Dictionary<int, ConfigEntry<int>>(), playbackModes = new Dictionary<int, ConfigEntry<int>>(), playlistModes = new Dictionary<int, ConfigEntry<int>>();
+        readonly Dictionary<int, ConfigEntry<string>> selected = new Dictionary<int, ConfigEntry<string>>(); readonly Dictionary<int, ConfigEntry<int>> volumes = new Dictionary<int, ConfigEntry<int>>(), resumeModes = new Dictionary<int, ConfigEntry<int>>(), playbackModes = new Dictionary<int, ConfigEntry<int>>(), playlistModes = new Dictionary<int, ConfigEntry<int>>();
         readonly Dictionary<int, ConfigEntry<string>> selectedHorn = new Dictionary<int, ConfigEntry<string>>(); readonly Dictionary<int, ConfigEntry<int>> hornVolumes = new Dictionary<int, ConfigEntry<int>>();
         readonly Dictionary<int, int> hornSequence = new Dictionary<int, int>(), observedHornSequence = new Dictionary<int, int>(); readonly Dictionary<int, string> remoteHornHashes = new Dictionary<int, string>();
         readonly Dictionary<AudioSource, HornMuteState> mutedHornSources = new Dictionary<AudioSource, HornMuteState>();
@@ -36,19 +36,19 @@ namespace LanleVo.Radio
         internal bool MenuOpen => RadioMenu.RadioOpen;
         RadioTrack waitingPreview;
         float waitingPreviewVolume;
-        internal RadioAudioService(RadioPlugin plugin) { p = plugin;
-            musicSuppression = new RadioMusicSuppression(p);
-            enabled = p.Config.Bind("Local Radio", "Enabled", true, "Play accelerator radio sounds on this computer.");
-            showNowPlaying = p.Config.Bind("Local Radio", "NowPlayingPopup", true, "Show a short popup when your radio starts a new track.");
-            hornsEnabled = p.Config.Bind("Custom Horns", "Enabled", true, "Enable custom horn sounds when a horn sound is selected.");
-            string plugins = Path.GetDirectoryName(p.Info.Location); directory = Path.Combine(plugins, "music"); hornDirectory = Path.Combine(plugins, "horns"); Directory.CreateDirectory(directory); Directory.CreateDirectory(hornDirectory);
-            others = p.Config.Bind("Local Radio", "OtherDriversVolume", 100, new ConfigDescription("Local mix for other drivers' accelerator radio", new AcceptableValueRange<int>(0, 100)));
-            otherHornVolume = p.Config.Bind("Custom Horns", "OtherPlayersVolume", 70, new ConfigDescription("Local volume for other players' custom horns", new AcceptableValueRange<int>(0, 100)));
+        internal RadioAudioService(RadioPlugin plugin) { this.plugin = plugin;
+            musicSuppression = new RadioMusicSuppression(plugin);
+            enabled = plugin.Config.Bind("Local Radio", "Enabled", true, "Play accelerator radio sounds on this computer.");
+            showNowPlaying = plugin.Config.Bind("Local Radio", "NowPlayingPopup", true, "Show a short popup when your radio starts a new track.");
+            hornsEnabled = plugin.Config.Bind("Custom Horns", "Enabled", true, "Enable custom horn sounds when a horn sound is selected.");
+            string plugins = Path.GetDirectoryName(plugin.Info.Location); directory = Path.Combine(plugins, "music"); hornDirectory = Path.Combine(plugins, "horns"); Directory.CreateDirectory(directory); Directory.CreateDirectory(hornDirectory);
+            otherRadioVolume = plugin.Config.Bind("Local Radio", "OtherDriversVolume", 100, new ConfigDescription("Local mix for other drivers' accelerator radio", new AcceptableValueRange<int>(0, 100)));
+            otherHornVolume = plugin.Config.Bind("Custom Horns", "OtherPlayersVolume", 70, new ConfigDescription("Local volume for other players' custom horns", new AcceptableValueRange<int>(0, 100)));
             Refresh(); }
         internal bool Enabled => enabled.Value;
         internal bool HornsEnabled => hornsEnabled.Value;
-        internal void SetEnabled(bool value) { if (enabled.Value == value) return; enabled.Value = value; p.Config.Save(); if (!value) StopRadio(); }
-        internal void SetHornsEnabled(bool value) { if (hornsEnabled.Value == value) return; hornsEnabled.Value = value; p.Config.Save(); if (!value) StopHorns(); }
+        internal void SetEnabled(bool value) { if (enabled.Value == value) return; enabled.Value = value; plugin.Config.Save(); if (!value) StopRadio(); }
+        internal void SetHornsEnabled(bool value) { if (hornsEnabled.Value == value) return; hornsEnabled.Value = value; plugin.Config.Save(); if (!value) StopHorns(); }
         void Ensure(PlayerData player)
         {
             int id = player.LocalIndex;
@@ -57,13 +57,13 @@ namespace LanleVo.Radio
             if (selected.ContainsKey(id)) return;
             // The default picks the first scanned file, or an empty hash when the folder is empty,
             // which reads as "Off" in SelectedName.
-            selected[id] = p.Config.Bind("Local Radio", "Player" + id + "Track", tracks.Count > 0 ? tracks[0].hash : "", "Selected accelerator radio audio-file hash");
-            volumes[id] = p.Config.Bind("Local Radio", "Player" + id + "Volume", 35, new ConfigDescription("Accelerator radio volume percent", new AcceptableValueRange<int>(0, 100)));
-            playbackModes[id] = p.Config.Bind("Local Radio", "Player" + id + "PlaybackMode", 0, new ConfigDescription("0 = accelerator, 1 = always on, 2 = off", new AcceptableValueRange<int>(0, 2)));
-            playlistModes[id] = p.Config.Bind("Local Radio", "Player" + id + "PlaylistMode", 0, new ConfigDescription("0 = repeat current song; 1 = shuffle; 2 = next file in folder order", new AcceptableValueRange<int>(0, 2)));
-            modes[id] = p.Config.Bind("Local Radio", "Player" + id + "Resume", 1, new ConfigDescription("1 resume; 0 restart each accelerator press", new AcceptableValueRange<int>(0, 1)));
-            selectedHorn[id] = p.Config.Bind("Custom Horns", "Player" + id + "Horn", "", "Selected custom horn audio-file hash. Empty uses the game's normal horn.");
-            hornVolumes[id] = p.Config.Bind("Custom Horns", "Player" + id + "Volume", 65, new ConfigDescription("Your own custom horn volume on this computer", new AcceptableValueRange<int>(0, 100)));
+            selected[id] = plugin.Config.Bind("Local Radio", "Player" + id + "Track", tracks.Count > 0 ? tracks[0].hash : "", "Selected accelerator radio audio-file hash");
+            volumes[id] = plugin.Config.Bind("Local Radio", "Player" + id + "Volume", 35, new ConfigDescription("Accelerator radio volume percent", new AcceptableValueRange<int>(0, 100)));
+            playbackModes[id] = plugin.Config.Bind("Local Radio", "Player" + id + "PlaybackMode", 0, new ConfigDescription("0 = accelerator, 1 = always on, 2 = off", new AcceptableValueRange<int>(0, 2)));
+            playlistModes[id] = plugin.Config.Bind("Local Radio", "Player" + id + "PlaylistMode", 0, new ConfigDescription("0 = repeat current song; 1 = shuffle; 2 = next file in folder order", new AcceptableValueRange<int>(0, 2)));
+            resumeModes[id] = plugin.Config.Bind("Local Radio", "Player" + id + "Resume", 1, new ConfigDescription("1 resume; 0 restart each accelerator press", new AcceptableValueRange<int>(0, 1)));
+            selectedHorn[id] = plugin.Config.Bind("Custom Horns", "Player" + id + "Horn", "", "Selected custom horn audio-file hash. Empty uses the game's normal horn.");
+            hornVolumes[id] = plugin.Config.Bind("Custom Horns", "Player" + id + "Volume", 65, new ConfigDescription("Your own custom horn volume on this computer", new AcceptableValueRange<int>(0, 100)));
         }
         internal void Refresh()
         {
@@ -79,7 +79,7 @@ namespace LanleVo.Radio
             // Duplicate hashes fall back to the first entry, so ToDictionary does not throw.
             var loaded = destination.GroupBy(t => t.hash).ToDictionary(g => g.Key, g => g.First());
             destination.Clear();
-            foreach (var found in RadioAudioFiles.Scan(folder, p.Note))
+            foreach (var found in RadioAudioFiles.Scan(folder, plugin.Note))
             {
                 RadioTrack track;
                 if (loaded.TryGetValue(found.hash, out track)) { track.file = found.file; track.path = found.path; }
@@ -89,53 +89,53 @@ namespace LanleVo.Radio
             // Only tracks whose files have gone from the folder lose their clips. Tracks that are
             // still present keep them.
             foreach (var stale in loaded.Values.Where(t => !destination.Contains(t))) if (stale.clip) UnityEngine.Object.Destroy(stale.clip);
-            p.Note("Radio menu found " + destination.Count + " " + kind + " MP3/WAV files in " + folder);
+            plugin.Note("Radio menu found " + destination.Count + " " + kind + " MP3/WAV files in " + folder);
         }
         internal string Hash(PlayerData player) { Ensure(player); return selected[player.LocalIndex].Value; }
         internal float Volume(PlayerData player) { Ensure(player); return volumes[player.LocalIndex].Value / 100f; }
         internal int PlaybackMode(PlayerData player) { Ensure(player); return playbackModes[player.LocalIndex].Value; }
         internal string PlaybackModeName(PlayerData player) { switch (PlaybackMode(player)) { case 2: return "Off"; case 1: return "Always On"; default: return "Accelerator"; } }
-        internal void CyclePlaybackMode(PlayerData player) { Ensure(player); var value = playbackModes[player.LocalIndex]; value.Value = (value.Value + 1) % 3; p.Config.Save(); }
+        internal void CyclePlaybackMode(PlayerData player) { Ensure(player); var value = playbackModes[player.LocalIndex]; value.Value = (value.Value + 1) % 3; plugin.Config.Save(); }
         internal int PlaylistMode(PlayerData player) { Ensure(player); return playlistModes[player.LocalIndex].Value; }
         internal string PlaylistModeName(PlayerData player) { switch (PlaylistMode(player)) { case 2: return "Next File"; case 1: return "Shuffle"; default: return "Repeat Song"; } }
         /// <summary>
         /// A planned next song chosen under the old playlist mode is dropped, so the next advance
         /// follows the new mode.
         /// </summary>
-        internal void CyclePlaylistMode(PlayerData player) { Ensure(player); var value = playlistModes[player.LocalIndex]; value.Value = (value.Value + 1) % 3; plannedNextTrack.Remove(player.LocalIndex); p.Config.Save(); }
+        internal void CyclePlaylistMode(PlayerData player) { Ensure(player); var value = playlistModes[player.LocalIndex]; value.Value = (value.Value + 1) % 3; plannedNextTrack.Remove(player.LocalIndex); plugin.Config.Save(); }
         internal bool ShowNowPlaying => showNowPlaying.Value;
-        internal void ToggleNowPlaying() { showNowPlaying.Value = !showNowPlaying.Value; p.Config.Save(); }
-        internal bool Restart(PlayerData player) { Ensure(player); return modes[player.LocalIndex].Value == 0; }
+        internal void ToggleNowPlaying() { showNowPlaying.Value = !showNowPlaying.Value; plugin.Config.Save(); }
+        internal bool Restart(PlayerData player) { Ensure(player); return resumeModes[player.LocalIndex].Value == 0; }
         internal string SelectedName(PlayerData player) { string hash = Hash(player); var t = tracks.FirstOrDefault(x => x.hash == hash); return t == null ? "Off" : t.file; }
         /// <summary>
         /// Picking a track by hand cancels any pending advance or planned next song. The new file
         /// is then decoded with priority so it can start quickly.
         /// </summary>
-        internal void Choose(PlayerData player, string hash) { Ensure(player); advanceOnNextRaceStart.Remove(player.LocalIndex); plannedNextTrack.Remove(player.LocalIndex); selected[player.LocalIndex].Value = hash ?? ""; p.Config.Save(); var track = tracks.FirstOrDefault(t => t.hash == hash); if (track != null) RequestDecode(track, true); }
-        internal void ChangeVolume(PlayerData player, int delta) { Ensure(player); var v = volumes[player.LocalIndex]; v.Value = Mathf.Clamp(v.Value + delta, 0, 100); p.Config.Save(); }
+        internal void Choose(PlayerData player, string hash) { Ensure(player); advanceOnNextRaceStart.Remove(player.LocalIndex); plannedNextTrack.Remove(player.LocalIndex); selected[player.LocalIndex].Value = hash ?? ""; plugin.Config.Save(); var track = tracks.FirstOrDefault(t => t.hash == hash); if (track != null) RequestDecode(track, true); }
+        internal void ChangeVolume(PlayerData player, int delta) { Ensure(player); var v = volumes[player.LocalIndex]; v.Value = Mathf.Clamp(v.Value + delta, 0, 100); plugin.Config.Save(); }
         internal void SetVolume(PlayerData player, int value)
         {
             Ensure(player);
             value = Mathf.Clamp(value, 0, 100);
             if (volumes[player.LocalIndex].Value == value) return;
             volumes[player.LocalIndex].Value = value;
-            p.Config.Save();
+            plugin.Config.Save();
         }
-        internal void ToggleResume(PlayerData player) { Ensure(player); var v = modes[player.LocalIndex]; v.Value = 1 - v.Value; p.Config.Save(); }
-        internal void ToggleOthers() { others.Value = others.Value == 0 ? 100 : 0; p.Config.Save(); }
-        internal int OtherRadioVolume => others.Value;
+        internal void ToggleResume(PlayerData player) { Ensure(player); var v = resumeModes[player.LocalIndex]; v.Value = 1 - v.Value; plugin.Config.Save(); }
+        internal void ToggleOthers() { otherRadioVolume.Value = otherRadioVolume.Value == 0 ? 100 : 0; plugin.Config.Save(); }
+        internal int OtherRadioVolume => otherRadioVolume.Value;
         internal void SetOtherRadioVolume(int value)
         {
             value = Mathf.Clamp(value, 0, 100);
-            if (others.Value == value) return;
-            others.Value = value;
-            p.Config.Save();
+            if (otherRadioVolume.Value == value) return;
+            otherRadioVolume.Value = value;
+            plugin.Config.Save();
         }
-        internal string OtherMix { get { return others.Value == 0 ? "Other radios muted" : "Other radios audible"; } }
+        internal string OtherMix { get { return otherRadioVolume.Value == 0 ? "Other radios muted" : "Other radios audible"; } }
         internal string SelectedHornHash(PlayerData player) { Ensure(player); return selectedHorn[player.LocalIndex].Value; }
         internal string HornHash(PlayerData player) { return HornsEnabled ? SelectedHornHash(player) : ""; }
         internal string SelectedHornName(PlayerData player) { string hash = SelectedHornHash(player); var t = hornTracks.FirstOrDefault(x => x.hash == hash); return t == null ? "Normal game horn" : t.file; }
-        internal void ChooseHorn(PlayerData player, string hash) { Ensure(player); selectedHorn[player.LocalIndex].Value = hash ?? ""; p.Config.Save(); var t = hornTracks.FirstOrDefault(x => x.hash == hash); if (t != null) RequestDecode(t, true); MaintainNativeHornMute(); }
+        internal void ChooseHorn(PlayerData player, string hash) { Ensure(player); selectedHorn[player.LocalIndex].Value = hash ?? ""; plugin.Config.Save(); var t = hornTracks.FirstOrDefault(x => x.hash == hash); if (t != null) RequestDecode(t, true); MaintainNativeHornMute(); }
         internal int OwnHornVolume(PlayerData player) { Ensure(player); return hornVolumes[player.LocalIndex].Value; }
         internal void SetOwnHornVolume(PlayerData player, int value)
         {
@@ -143,7 +143,7 @@ namespace LanleVo.Radio
             value = Mathf.Clamp(value, 0, 100);
             if (hornVolumes[player.LocalIndex].Value == value) return;
             hornVolumes[player.LocalIndex].Value = value;
-            p.Config.Save();
+            plugin.Config.Save();
         }
         internal int OtherHornVolume => otherHornVolume.Value;
         internal void SetOtherHornVolume(int value)
@@ -151,7 +151,7 @@ namespace LanleVo.Radio
             value = Mathf.Clamp(value, 0, 100);
             if (otherHornVolume.Value == value) return;
             otherHornVolume.Value = value;
-            p.Config.Save();
+            plugin.Config.Save();
         }
         internal int HornSequence(int playerId) { int value; return hornSequence.TryGetValue(playerId, out value) ? value : 0; }
         static AudioClip CreateClip(RadioTrack track, PcmWave wave)
@@ -223,7 +223,7 @@ namespace LanleVo.Radio
                 // thrown away. A preview that was waiting on it is told that loading failed.
                 if (!tracks.Contains(track) && !hornTracks.Contains(track)) { if (wasPreview) { waitingPreview = null; RadioNowPlaying.ShowLoadFailed(track.file); } break; }
                 try { var wave = item.Value.GetAwaiter().GetResult(); if (!track.clip) track.clip = CreateClip(track, wave); if (wasPreview) { float volume = waitingPreviewVolume; waitingPreview = null; StartPreview(track, track.clip, volume); RadioNowPlaying.ShowPreviewReady(track.file); } }
-                catch (Exception ex) { failed.Add(track.hash); p.Note("Radio file failed: " + track.file + " — " + ex.Message); if (wasPreview) { waitingPreview = null; RadioNowPlaying.ShowLoadFailed(track.file); } }
+                catch (Exception ex) { failed.Add(track.hash); plugin.Note("Radio file failed: " + track.file + " — " + ex.Message); if (wasPreview) { waitingPreview = null; RadioNowPlaying.ShowLoadFailed(track.file); } }
                 // Only one finished decode is handled per call. The loop breaks after it and the
                 // next queued decode is started, which keeps at most one clip upload per frame.
                 break;
@@ -307,10 +307,10 @@ namespace LanleVo.Radio
             // that joins would hear a stale honk.
             int old; if (!observedHornSequence.TryGetValue(packet.player, out old)) observedHornSequence[packet.player] = packet.hornSequence;
             else if (packet.hornSequence != old) { observedHornSequence[packet.player] = packet.hornSequence; if (HornsEnabled && packet.hornSequence != 0 && !string.IsNullOrEmpty(packet.hornClip)) PlayHorn(packet.player, packet.hornClip, driver.IsOwner); }
-            if (!Enabled || !p.Racing) { PauseRadio(packet.player); return; }
+            if (!Enabled || !plugin.Racing) { PauseRadio(packet.player); return; }
             RadioPlayback pb; if (!playback.TryGetValue(packet.player, out pb)) { pb = new RadioPlayback(); playback[packet.player] = pb; }
             var track = tracks.FirstOrDefault(t => t.hash == packet.clip);
-            if (track == null) { PauseRadio(packet.player); if (packet.playbackMode != 2 && !string.IsNullOrEmpty(packet.clip) && !missingNotice) { missingNotice = true; p.Note("A driver's selected radio file is absent locally. Install the same MP3 or WAV file on every client to hear it."); } return; }
+            if (track == null) { PauseRadio(packet.player); if (packet.playbackMode != 2 && !string.IsNullOrEmpty(packet.clip) && !missingNotice) { missingNotice = true; plugin.Note("A driver's selected radio file is absent locally. Install the same MP3 or WAV file on every client to hear it."); } return; }
             if (!SplitScreenAudioManager.instance) return;
             bool active = packet.playbackMode == 1 || packet.playbackMode == 0 && packet.throttle;
             // Remove returns true only once, so the song moves on once per race, on the first
@@ -353,7 +353,7 @@ namespace LanleVo.Radio
                     if (source) source.loop = PlaylistMode(driver) == 0 || tracks.Count == 1;
             // The packet volume is capped by the plugin-wide limit. Remote drivers are also scaled
             // by the local other-drivers mix, for example 0.8 × 50/100 = 0.4.
-            float volume = Mathf.Min(packet.volume, p.VolumeCap) * (driver.IsOwner ? 1f : others.Value / 100f);
+            float volume = Mathf.Min(packet.volume, plugin.VolumeCap) * (driver.IsOwner ? 1f : otherRadioVolume.Value / 100f);
             pb.player.SetVolumeAndPitch(volume, 1f);
             // When restart is off, sources are resumed with UnPause so a resumed song keeps its
             // place. Play is the fallback for a source that has not started yet.
@@ -370,7 +370,7 @@ namespace LanleVo.Radio
                 if (horn == null && failedHornNotices.Add(hash) && !missingHornNotice)
                 {
                     missingHornNotice = true;
-                    p.Note("A custom horn audio file selected by a player is not installed on this client. Put the same MP3 or WAV file in the Radio/horns folder on every client.");
+                    plugin.Note("A custom horn audio file selected by a player is not installed on this client. Put the same MP3 or WAV file in the Radio/horns folder on every client.");
                 }
                 return;
             }
@@ -408,7 +408,7 @@ namespace LanleVo.Radio
         }
         bool ShouldReplaceLocalGameMusic()
         {
-            if (!Enabled || !p.Racing || !p.HasActiveNetwork) return false;
+            if (!Enabled || !plugin.Racing || !plugin.HasActiveNetwork) return false;
             var drivers = RadioGame.Players.Where(x => x && x.IsOwner).ToArray();
             if (drivers.Length == 0) return false;
             foreach (var driver in drivers)
@@ -436,7 +436,7 @@ namespace LanleVo.Radio
             CompleteDecodes();
             PreloadLocalSelections();
             CompleteWaitingHorns();
-            bool racing = p.Racing;
+            bool racing = plugin.Racing;
             // Suppression is refreshed every tick so that game music comes back as soon as any
             // condition stops holding.
             musicSuppression.Update(ShouldReplaceLocalGameMusic());
@@ -471,7 +471,7 @@ namespace LanleVo.Radio
             if (!loggedHornSourceControllers.Add(controller)) return;
             var sources = player.controller.GetComponentsInChildren<AudioSource>(true);
             string details = string.Join(", ", sources.Select(source => (source ? source.name : "<destroyed>") + "[" + (source && source.clip ? source.clip.name : "no clip") + "]"));
-            p.Note("Custom horn audio probe for player " + player.playerIndex.Value + ": " + (sources.Length == 0 ? "no AudioSources found on the car controller hierarchy" : details));
+            plugin.Note("Custom horn audio probe for player " + player.playerIndex.Value + ": " + (sources.Length == 0 ? "no AudioSources found on the car controller hierarchy" : details));
         }
         bool HasCustomHorn(PlayerData player)
         {
@@ -560,7 +560,7 @@ namespace LanleVo.Radio
         {
             // Stopping outside a race still counts this race's playback, so those songs advance
             // next time.
-            if (!p.Racing) FinishRacePlayback();
+            if (!plugin.Racing) FinishRacePlayback();
             musicSuppression.Restore();
             lastFrameRacing = false;
             StopPreview(); StopRadio(); StopHorns();
