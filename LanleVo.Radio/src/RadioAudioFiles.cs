@@ -59,7 +59,7 @@ internal static class RadioAudioFiles
         return files;
     }
 
-    internal static PcmWave Decode(string path, int maxSamples = 32 * 1024 * 1024)
+    internal static PcmWave Decode(string path, int maxSamples = MaxDecodedSamples)
     {
         // Callers may only lower the limit; zero, negative or anything above MaxDecodedSamples is
         // rejected.

@@ -207,7 +207,7 @@ namespace LanleVo.Radio
                 // The path is copied into a local before Task.Run so the worker does not read
                 // track.path while a Refresh on the main thread may be rewriting it. The second
                 // argument is passed to the decoder as a fixed limit.
-                activeDecodes[track] = Task.Run(() => RadioAudioFiles.Decode(path, 33554432));
+                activeDecodes[track] = Task.Run(() => RadioAudioFiles.Decode(path, RadioAudioFiles.MaxDecodedSamples));
                 return;
             }
         }
