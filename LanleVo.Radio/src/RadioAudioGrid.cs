@@ -276,7 +276,7 @@ public sealed class RadioAudioGrid : GridUI
         text.transform.SetParent(parent, false);
         text.fontSize = size; text.color = new Color(.30f, .34f, .48f);
         text.richText = false; text.raycastTarget = false; text.enableWordWrapping = true; text.text = value;
-        if (!text.font) text.font = TMPro.TMP_Settings.defaultFontAsset;
+        if (!text.font) text.font = TMP_Settings.defaultFontAsset;
         return text;
     }
 

@@ -14,7 +14,7 @@ namespace LanleVo.Radio
 {
     internal sealed class RadioAudioService
     {
-        static readonly MethodInfo unpause = typeof(AudioSource).GetMethod("UnPause", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
+        static readonly MethodInfo unpause = typeof(AudioSource).GetMethod("UnPause", BindingFlags.Instance | BindingFlags.Public);
         readonly RadioPlugin plugin; ConfigEntry<int> otherRadioVolume, otherHornVolume; ConfigEntry<bool> enabled, hornsEnabled, showNowPlaying;
         internal readonly List<RadioTrack> tracks = new List<RadioTrack>(), hornTracks = new List<RadioTrack>();
         readonly Dictionary<int, RadioPlayback> playback = new Dictionary<int, RadioPlayback>(), hornPlayback = new Dictionary<int, RadioPlayback>();
@@ -156,7 +156,7 @@ namespace LanleVo.Radio
         internal int HornSequence(int playerId) { int value; return hornSequence.TryGetValue(playerId, out value) ? value : 0; }
         static AudioClip CreateClip(RadioTrack track, PcmWave wave)
         {
-            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            var flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
             var construct = typeof(AudioClip).GetMethod("Construct_Internal", flags);
             var create = typeof(AudioClip).GetMethod("CreateUserSound", flags);
             var setData = typeof(AudioClip).GetMethod("SetData", flags, null, new[] { typeof(AudioClip), typeof(float[]), typeof(int), typeof(int) }, null);

@@ -25,7 +25,7 @@ internal sealed class RadioNowPlaying:MonoBehaviour{
   var image=panel.GetComponent<Image>();image.color=new Color(.78f,.82f,.92f,.91f);image.raycastTarget=false;group=panel.GetComponent<CanvasGroup>();group.alpha=0;
   var textObject=new GameObject("Track Name",typeof(RectTransform),typeof(TextMeshProUGUI));label=textObject.GetComponent<TextMeshProUGUI>();label.transform.SetParent(panel.transform,false);
   var text=label.rectTransform;text.anchorMin=Vector2.zero;text.anchorMax=Vector2.one;text.offsetMin=new Vector2(16,8);text.offsetMax=new Vector2(-16,-7);
-  label.font=TMPro.TMP_Settings.defaultFontAsset;label.color=new Color(.24f,.29f,.44f);label.fontSize=19;label.enableWordWrapping=true;label.overflowMode=TextOverflowModes.Ellipsis;label.raycastTarget=false;
+  label.font=TMP_Settings.defaultFontAsset;label.color=new Color(.24f,.29f,.44f);label.fontSize=19;label.enableWordWrapping=true;label.overflowMode=TextOverflowModes.Ellipsis;label.raycastTarget=false;
  }
  /// <summary>
  /// Alpha is twice the seconds left, so the panel stays opaque until its last half second and then

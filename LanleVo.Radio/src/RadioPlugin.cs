@@ -3,14 +3,14 @@ using BepInEx; using HarmonyLib; using UnityEngine; using Unity.Collections; usi
 namespace LanleVo.Radio;
 [BepInPlugin("lanlevo.radio","Slip & Skid Radio","0.4.3")]
 public sealed class RadioPlugin:BepInEx.Unity.Mono.BaseUnityPlugin{
- internal static RadioPlugin Instance;internal RadioAudioService Radio;NetworkManager network;HarmonyLib.Harmony harmony;float nextFrame;
+ internal static RadioPlugin Instance;internal RadioAudioService Radio;NetworkManager network;Harmony harmony;float nextFrame;
  const string Channel="lanlevo.radio.v2";
  internal float VolumeCap=>1;
  internal bool Racing=>RadioGame.IsState(GameManager.GameState.Racing);
  internal bool HasActiveNetwork=>network&&network.IsListening;
  internal static PlayerData Player(int id)=>RadioGame.Players.FirstOrDefault(p=>p&&p.playerIndex.Value==id);
  internal void Note(string msg){Logger.LogInfo(msg);}
- void Awake(){Instance=this;Radio=new RadioAudioService(this);RadioMenu.StartUi();harmony=new HarmonyLib.Harmony("lanlevo.radio.horn");harmony.PatchAll(typeof(RadioPlugin).Assembly);Note("Radio 0.4.3 local race-music override loaded with MP3/WAV support: Radio / Horn tabs in car customisations; F8 opens the audio window");}
+ void Awake(){Instance=this;Radio=new RadioAudioService(this);RadioMenu.StartUi();harmony=new Harmony("lanlevo.radio.horn");harmony.PatchAll(typeof(RadioPlugin).Assembly);Note("Radio 0.4.3 local race-music override loaded with MP3/WAV support: Radio / Horn tabs in car customisations; F8 opens the audio window");}
  /// <summary>
  /// State is sent for each local driver at most ten times a second, and only during a race.
  /// </summary>

@@ -27,7 +27,7 @@ internal static class RadioUiRules {
     var next=Math.Max(0,Math.Min(rows,row+Math.Sign(dy)));
     return Math.Min(count-1,next*columns+(index%columns));
   }
-  internal static int IndexOf<T>(System.Collections.Generic.IList<T> items,T owned) where T:class {
+  internal static int IndexOf<T>(IList<T> items,T owned) where T:class {
     // Compares references, not Equals, so an equal but distinct item gives -1.
     if(items==null||owned==null)return -1; for(var i=0;i<items.Count;i++)if(items[i]==owned)return i; return -1;
   }
