@@ -15,11 +15,11 @@ internal static class RadioCustomHornInputPatch {
     // Only the performed phase counts, so a press notifies the radio once rather than once per
     // input phase.
     if(!__0.performed)return;
-    var r=RadioPlugin.Instance;
-    if(!r||r.Radio==null)return;
+    var plugin=RadioPlugin.Instance;
+    if(!plugin||plugin.Radio==null)return;
     // Only a locally owned player whose controller is this car counts, so other players' cars
     // never notify.
     var p=RadioGame.Players.FirstOrDefault(x=>x&&x.IsOwner&&x.controller==__instance);
-    if(p)r.Radio.NotifyHonk(p);
+    if(p)plugin.Radio.NotifyHonk(p);
   }
 }
