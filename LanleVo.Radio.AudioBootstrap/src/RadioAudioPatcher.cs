@@ -19,7 +19,7 @@ namespace LanleVo.Radio.AudioBootstrap
 			if(source.Methods.Any(m=>m.Name=="UnPause"&&!m.IsStatic&&m.Parameters.Count==0))return false;
 			// Copies Pause's implementation flags so the bodiless UnPause binds to native code the
 			// same way; throws if no Pause method exists.
-			var m=new MethodDefinition("UnPause",Mono.Cecil.MethodAttributes.Public|Mono.Cecil.MethodAttributes.HideBySig,source.Module.TypeSystem.Void){ImplAttributes=source.Methods.First(mm=>mm.Name=="Pause").ImplAttributes};
+			var m=new MethodDefinition("UnPause",MethodAttributes.Public|MethodAttributes.HideBySig,source.Module.TypeSystem.Void){ImplAttributes=source.Methods.First(mm=>mm.Name=="Pause").ImplAttributes};
 			source.Methods.Add(m);
 			return true;
 		}
@@ -44,7 +44,7 @@ namespace LanleVo.Radio.AudioBootstrap
 	            // existing GetName method, making the runtime bind it to native code like that
 	            // one. Throws if GetName is absent.
 	            var m = new MethodDefinition(name, MethodAttributes.Private | (isStatic ? MethodAttributes.Static : 0) | MethodAttributes.HideBySig, result) { ImplAttributes = type.Methods.First(mm => mm.Name == "GetName").ImplAttributes };
-	            for (int i = 0; i < parameters.Length; i++) m.Parameters.Add(new ParameterDefinition("arg" + i, 0, parameters[i]));
+	            for (int i = 0; i < parameters.Length; i++) m.Parameters.Add(new ParameterDefinition("arg" + i, ParameterAttributes.None, parameters[i]));
             type.Methods.Add(m);
             return true;
         }
