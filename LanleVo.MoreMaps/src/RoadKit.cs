@@ -17,7 +17,7 @@ namespace LanleVo.MoreMaps
         /// Lookup uses only the first four characters, so "R078B101" finds "R078". Null or shorter
         /// codes give null.
         /// </summary>
-        internal static ForkShape? Fork(string code)
+        internal static ForkShape Fork(string code)
             => code != null && code.Length >= 4 && Forks.TryGetValue(code.Substring(0, 4), out var f) ? f : null;
 
         private static PieceShape Straight(float length, float rise = 0)
@@ -62,7 +62,7 @@ namespace LanleVo.MoreMaps
             return path.ToArray();
         }
 
-        internal static PieceShape? Shape(string code)
+        internal static PieceShape Shape(string code)
             => code != null && code.Length >= 4 && Shapes.TryGetValue(code.Substring(0, 4), out var s) ? s : null;
 
         internal static bool IsTurn(string code)
@@ -106,7 +106,7 @@ namespace LanleVo.MoreMaps
             ["R067"] = Turn(3), ["R068"] = Turn(3), ["R069"] = Turn(4),
         };
 
-        internal static Segment? SegmentFor(string type)
+        internal static Segment SegmentFor(string type)
             => type != null && Segments.TryGetValue(type, out var s) ? s : null;
 
         /// <summary>
