@@ -25,7 +25,7 @@ internal static class BiomeDump
             sb.AppendLine($"road from {Min(pts):F0} to {Max(pts):F0}");
         // A missing visual root is written as the origin.
         sb.AppendLine($"environmentVisualRoot at {(def.environmentVisualRoot ? def.environmentVisualRoot.position : Vector3.zero):F0}");
-        var biomes = HarmonyLib.Traverse.Create(def).Field("_environmentBiomes").GetValue() as System.Collections.IDictionary;
+        var biomes = Traverse.Create(def).Field("_environmentBiomes").GetValue() as System.Collections.IDictionary;
         if (biomes != null)
             foreach (System.Collections.DictionaryEntry entry in biomes)
             {

@@ -59,13 +59,13 @@ namespace LanleVo.MoreMaps
                 ["environmentBiomes"] = def.environmentBiomes?.Count ?? 0,
                 ["reflectionProbes"] = def.reflectionProbes?.Count ?? 0,
                 ["inSceneObstacles"] = new JArray(
-                    (def.inSceneObstacles ?? new List<Obstacle>()).Where(o => o).Select(o => (JObject)new JObject
+                    (def.inSceneObstacles ?? new List<Obstacle>()).Where(o => o).Select(o => new JObject
                     {
                         ["name"] = o.name,
                         ["pose"] = Pose(o.transform),
                     })),
                 ["checkpoints"] = new JArray(
-                    (def.checkpoints ?? new List<CheckPoint>()).Where(c => c).Select(c => (JObject)new JObject
+                    (def.checkpoints ?? new List<CheckPoint>()).Where(c => c).Select(c => new JObject
                     {
                         ["name"] = c.name,
                         ["path"] = Path(c.transform),
@@ -99,7 +99,7 @@ namespace LanleVo.MoreMaps
                 if (od)
                 {
                     root["forbiddenZones"] = new JArray(
-                        (od.forbiddenObstacleZones ?? new BoxCollider[0]).Where(b => b).Select(b => (JObject)new JObject
+                        (od.forbiddenObstacleZones ?? new BoxCollider[0]).Where(b => b).Select(b => new JObject
                         {
                             ["path"] = Path(b.transform),
                             ["pose"] = Pose(b.transform),
@@ -109,7 +109,7 @@ namespace LanleVo.MoreMaps
             }
             // Every gravity plane: pose and gravity.
             root["gravityPlanes"] = new JArray(
-                UnityEngine.Object.FindObjectsOfType<GravityShapeInfinitePlane>().Select(g => (JObject)new JObject
+                UnityEngine.Object.FindObjectsOfType<GravityShapeInfinitePlane>().Select(g => new JObject
                 {
                     ["path"] = Path(g.transform),
                     ["pose"] = Pose(g.transform),
@@ -134,7 +134,7 @@ namespace LanleVo.MoreMaps
             // Scene roots are walked two levels down; deeper nodes appear only as counts in their
             // parent's "children", "renderers" and "tiles".
             root["hierarchy"] = new JArray(
-                def.gameObject.scene.GetRootGameObjects().Select(g => (JObject)Node(g.transform, 2)));
+                def.gameObject.scene.GetRootGameObjects().Select(g => Node(g.transform, 2)));
 
             // One file per scene name, so a later run on the same scene overwrites the earlier
             // dump regardless of label.
@@ -155,7 +155,7 @@ namespace LanleVo.MoreMaps
             // The null-conditional on startLine and finishLine skips Unity's destroyed-object
             // check, unlike the ternaries above; Fmt still prints "-" for a missing transform.
             Plugin.Log.LogInfo($"KitDump:   start={Fmt(def.startLine?.transform)} finish={Fmt(def.finishLine?.transform)} " +
-                               $"fogY={(def.fogPlane ? ((Component)def.fogPlane).transform.position.y.ToString("F2") : "-")}");
+                               $"fogY={(def.fogPlane ? def.fogPlane.transform.position.y.ToString("F2") : "-")}");
         }
 
         internal static Mesh MeshOf(LevelTileObject t)
