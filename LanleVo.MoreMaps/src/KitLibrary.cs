@@ -37,7 +37,7 @@ internal static class KitLibrary
             {
                 var seg = RoadKit.SegmentFor(p.type);
                 if (seg == null)
-                    return string.IsNullOrEmpty(p.from) || p.type == "gap"
+                    return string.IsNullOrEmpty(p.from) || p.type == RoutePlanner.Gap
                         ? Enumerable.Empty<(string scene, string code)>()
                         : new[] { (scene: DonorScene(p.from), code: p.type) };
                 return seg.Parts.Select(part => (scene: DonorScene(seg.Donor), code: part.code));

@@ -35,8 +35,8 @@ internal static class SceneFit
         {
             var b = r.bounds;
             // Each pad reaches Above (20) over a renderer's top and Below (1) under its bottom:
-            // the centre rises 9.5 and the height grows by 21. The 12 is Pad on both sides.
-            pad.Add(new Bounds(b.center + Vector3.up * (Above - Below) / 2f, b.size + new Vector3(12f, Above + Below, 12f)));
+            // the centre rises 9.5 and the height grows by 21. Pad is added on both sides.
+            pad.Add(new Bounds(b.center + Vector3.up * (Above - Below) / 2f, b.size + new Vector3(2 * Pad, Above + Below, 2 * Pad)));
         }
         // Without at least one pad, pad[0] below would not exist.
         if (pad.Count == 0) return;
