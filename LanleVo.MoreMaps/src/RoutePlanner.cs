@@ -163,21 +163,21 @@ internal static class RoutePlanner
         // The stem is the model's origin offset by fork.Stem, so moving back by that offset puts
         // the fork's stem entry on the cursor.
         var stem = RoadKit.Round(cursor - RoadKit.ToWorld(forkYaw, fork.Stem));
-        var junction = RoadKit.Round(stem + RoadKit.ToWorld(forkYaw, fork.Left));
-        var middle = RoadKit.Round(stem + RoadKit.ToWorld(forkYaw, fork.Right));
+        var leftExit = RoadKit.Round(stem + RoadKit.ToWorld(forkYaw, fork.Left));
+        var rightExit = RoadKit.Round(stem + RoadKit.ToWorld(forkYaw, fork.Right));
         plan.Add(new Placed { Index = index++, Data = piece, Position = stem, Yaw = forkYaw,
-            Entry = cursor, EntryHeading = heading, Exit = junction, ExitHeading = heading,
-            Path = Junction(cursor, heading, junction),
-            Path2 = Junction(cursor, heading, middle) });
+            Entry = cursor, EntryHeading = heading, Exit = leftExit, ExitHeading = heading,
+            Path = Junction(cursor, heading, leftExit),
+            Path2 = Junction(cursor, heading, rightExit) });
 
-        var end = junction;
+        var end = leftExit;
         var endHeading = heading;
         // Each branch gets its own cursor and heading copies, so the two walks don't disturb each
         // other. The left branch is walked first.
         var error = PlanList(piece.split[0], ref end, ref endHeading, plan, ref index);
         if (error != null) return error;
 
-        var other = middle;
+        var other = rightExit;
         var otherHeading = heading;
         error = PlanList(piece.split[1], ref other, ref otherHeading, plan, ref index);
         if (error != null) return error;
@@ -237,9 +237,9 @@ internal static class RoutePlanner
     {
         // Turns pick their entry by turn direction, and every other shape picks it by slope. A
         // right turn or an upward slope is the same model driven from B to A.
-        bool up = RoadKit.IsTurn(piece.type) ? piece.turn == "right" : piece.slope == "up";
-        var (c0, c1) = up ? (shape.B, shape.A) : (shape.A, shape.B);
-        var (o0, o1) = up ? (shape.BOut, shape.AOut) : (shape.AOut, shape.BOut);
+        bool fromB = RoadKit.IsTurn(piece.type) ? piece.turn == "right" : piece.slope == "up";
+        var (c0, c1) = fromB ? (shape.B, shape.A) : (shape.A, shape.B);
+        var (o0, o1) = fromB ? (shape.BOut, shape.AOut) : (shape.AOut, shape.BOut);
         // o0 points out of the piece at its entry, so -o0 is the direction of travel into it. The
         // yaw lines that direction up with the heading.
         var yaw = RoadKit.Snap(RoadKit.Yaw(heading) - RoadKit.Yaw(RoadKit.ToWorld(0f, -o0)), 90f);
@@ -341,22 +341,22 @@ internal static class RoutePlanner
     internal static Vector3 CentreLine(Placed p, float t)
     {
         if (p.Path != null) return AlongPath(p.Path, t);
-        Vector3 p1;
+        Vector3 point;
         // Headings less than 60 degrees apart count as straight. Anything sharper is drawn as a
         // bend.
         if (Vector3.Dot(p.EntryHeading, p.ExitHeading) > 0.5f)
-            p1 = Vector3.Lerp(p.Entry, p.Exit, t);
+            point = Vector3.Lerp(p.Entry, p.Exit, t);
         else
         {
             // The bend's control point is the exit projected onto the entry line, the corner the
             // bend cuts across.
             var entryEnd = p.Entry + p.EntryHeading * Vector3.Dot(p.Exit - p.Entry, p.EntryHeading);
             var u = 1 - t;
-            p1 = u * u * p.Entry + 2 * u * t * entryEnd + t * t * p.Exit;
+            point = u * u * p.Entry + 2 * u * t * entryEnd + t * t * p.Exit;
         }
         // Height is eased with smoothstep, so the line meets each end level instead of at a slope.
-        p1.y = Mathf.Lerp(p.Entry.y, p.Exit.y, t * t * (3 - 2 * t));
-        return p1;
+        point.y = Mathf.Lerp(p.Entry.y, p.Exit.y, t * t * (3 - 2 * t));
+        return point;
     }
 
     /// Every line this placement's road follows, the centre line first, then its
