@@ -130,11 +130,11 @@ namespace LanleVo.MoreMaps
                 hidden++;
             }
             // the level keeps only the first cap tile; the in-scene obstacles go
-            var clones = firstTile.GetComponentsInChildren<LevelTileObject>(true);
+            var startTiles = firstTile.GetComponentsInChildren<LevelTileObject>(true);
             // The level's tile list is rebuilt: the first cap's tiles, then every clone added by
             // Spawn.
             def.tiles.Clear();
-            def.tiles.AddRange(clones);
+            def.tiles.AddRange(startTiles);
             foreach (var obstacle in def.inSceneObstacles.Where(o => o))
                 UObj.Destroy(obstacle.gameObject);
             // The count is taken before Clear so the log can report how many went.
@@ -149,26 +149,26 @@ namespace LanleVo.MoreMaps
                     for (int i = 0; i < p.Parts.Count; i++)
                     {
                         var part = p.Parts[i];
-                        var trace = Spawn(def, templates[TemplateKey(part.From, part.Code)],
+                        var spawnedPart = Spawn(def, templates[TemplateKey(part.From, part.Code)],
                             part.Position, part.Yaw, $"{part.Code}_MoreMaps{p.Index:D3}_{i:D2}",
                             $"{route.name}/{p.Index}/{i}",
                             part.Paint ? (p.Data.surface ?? route.surface) : p.Data.surface,
                             part.Paint ? (p.Data.borders ?? route.borders) : p.Data.borders,
                             roadCombined);
-                        part.Clone = trace.Clone;
-                        part.Collision = trace.Collision;
+                        part.Clone = spawnedPart.Clone;
+                        part.Collision = spawnedPart.Collision;
                     }
                     if (p.IsCannon)
                         p.Extra.Add(Cannon.Build(p.Data, p.Entry, p.EntryHeading,
                             $"Cannon_MoreMaps{p.Index:D3}"));
                     continue;
                 }
-                var clone = Spawn(def, templates[TemplateKey(p.Data.from, p.Data.type)],
+                var spawned = Spawn(def, templates[TemplateKey(p.Data.from, p.Data.type)],
                     p.Position, p.Yaw, $"{p.Data.type}_MoreMaps{p.Index:D3}",
                     $"{route.name}/{p.Index}",
                     p.Data.surface ?? route.surface, p.Data.borders ?? route.borders, roadCombined);
-                p.Clone = clone.Clone;
-                p.Collision = clone.Collision;
+                p.Clone = spawned.Clone;
+                p.Collision = spawned.Collision;
             }
             // The first cap also gets a collider copy on the combined layer, like every placed
             // piece.
@@ -291,11 +291,11 @@ namespace LanleVo.MoreMaps
                 own.materials = materials;
                 own.renderingLayerMask = 3;
             }
-            var shared = Traverse.Create(tile);
+            var traverse = Traverse.Create(tile);
             // The tile's cached SurfaceInfo and renderers are reset, because the old renderer is
             // gone.
-            shared.Property("SurfaceInfo").SetValue(go.GetComponent<SurfaceInfo>());
-            shared.Property("Renderers").SetValue(go.GetComponents<MeshRenderer>());
+            traverse.Property("SurfaceInfo").SetValue(go.GetComponent<SurfaceInfo>());
+            traverse.Property("Renderers").SetValue(go.GetComponents<MeshRenderer>());
         }
 
         /// <summary>
