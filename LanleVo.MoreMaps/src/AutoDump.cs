@@ -70,10 +70,10 @@ internal static class AutoDump
         if (Plugin.DumpBiomes.Value)
         {
             // just the environment biome trees of the vanilla levels.
-            var vanillaB = levels.Where(l => l && CustomLevels.RouteFor(l) == null).ToArray();
-            for (int i = 0; i < vanillaB.Length; i++)
+            var vanilla = levels.Where(l => l && CustomLevels.RouteFor(l) == null).ToArray();
+            for (int i = 0; i < vanilla.Length; i++)
             {
-                var level = vanillaB[i];
+                var level = vanilla[i];
                 yield return Load(level.sceneName);
                 var def = UnityEngine.Object.FindObjectOfType<LevelDefinition>();
                 if (def)
@@ -147,10 +147,10 @@ internal static class AutoDump
             var biomes = traverse.Field("_environmentBiomes").GetValue<System.Collections.IDictionary>();
             if (surface && biomes != null && biomes.Contains(surface))
             {
-                var go = biomes[surface];
+                var biome = biomes[surface];
                 // The biome value is read as a tuple-like object whose Item2 field holds the
                 // visibility root.
-                var root = (GameObject)go.GetType().GetField("Item2").GetValue(go);
+                var root = (GameObject)biome.GetType().GetField("Item2").GetValue(biome);
                 root.SetActive(true);
                 Plugin.Log.LogInfo($"AutoDump: showing the {surface.name} scenery");
             }

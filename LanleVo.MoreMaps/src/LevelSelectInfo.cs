@@ -184,7 +184,7 @@ namespace LanleVo.MoreMaps
             }
 
             // Joins two lines of points pairwise into quads; both sides when asked.
-            void band(List<Vector3> left, List<Vector3> right, List<int> tris, bool both = false)
+            void band(List<Vector3> left, List<Vector3> right, List<int> triangles, bool both = false)
             {
                 var index = vertices.Count;
                 vertices.AddRange(left);
@@ -194,10 +194,10 @@ namespace LanleVo.MoreMaps
                 for (int n = left.Count, i = 0; i + 1 < n; i++)
                 {
                     int l = index + i, l2 = l + 1, r = index + n + i, r2 = r + 1;
-                    tris.AddRange(new[] { l, l2, r, l2, r2, r });
+                    triangles.AddRange(new[] { l, l2, r, l2, r2, r });
                     // The same quad with the winding reversed, so walls seen from either side are
                     // not culled.
-                    if (both) tris.AddRange(new[] { l, r, l2, l2, r, r2 });
+                    if (both) triangles.AddRange(new[] { l, r, l2, l2, r, r2 });
                 }
             }
 
@@ -329,13 +329,13 @@ namespace LanleVo.MoreMaps
 
             // Far enough back, scaled by the mesh's size, that the whole plan is in view.
             var bounds = pm.mesh.bounds;
-            float top = bounds.size.magnitude;
+            float diagonal = bounds.size.magnitude;
             // The camera sits behind and above by an amount scaled by the bounds diagonal, so
             // large and small routes are framed alike; Lip is also used here as the height factor.
-            camGo.transform.position = meshGo.transform.position + new Vector3(0, Lip, -.8f) * top;
+            camGo.transform.position = meshGo.transform.position + new Vector3(0, Lip, -.8f) * diagonal;
             camGo.transform.rotation = Quaternion.LookRotation(meshGo.transform.position - camGo.transform.position);
             // Four times the diagonal keeps the whole mesh inside the far plane at that distance.
-            cam.farClipPlane = top * 4;
+            cam.farClipPlane = diagonal * 4;
 
             // Wait for the frame to end before rendering.
             yield return new WaitForEndOfFrame();

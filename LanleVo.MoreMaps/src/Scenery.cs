@@ -101,11 +101,11 @@ internal static class Scenery
 
     static Bounds Bounds(GameObject go)
     {
-        var r = go.GetComponentsInChildren<Renderer>(true).Where(r => r is MeshRenderer or SkinnedMeshRenderer).ToList();
+        var renderers = go.GetComponentsInChildren<Renderer>(true).Where(r => r is MeshRenderer or SkinnedMeshRenderer).ToList();
         // With no mesh renderers the box is empty at the pivot, so the radius is zero.
-        if (r.Count == 0) return new(go.transform.position, Vector3.zero);
-        var b = r[0].bounds;
-        foreach (var other in r) b.Encapsulate(other.bounds);
+        if (renderers.Count == 0) return new(go.transform.position, Vector3.zero);
+        var b = renderers[0].bounds;
+        foreach (var other in renderers) b.Encapsulate(other.bounds);
         return b;
     }
 
