@@ -159,10 +159,10 @@ namespace LanleVo.MoreMaps
 
         private sealed class MeshBuilder
         {
-            private readonly List<Vector3> _v = new List<Vector3>();
-            private readonly List<int>[] _t;
+            private readonly List<Vector3> _vertices = new List<Vector3>();
+            private readonly List<int>[] _triangles;
 
-            public MeshBuilder(int submeshes) => _t = Enumerable.Range(0, submeshes).Select(_ => new List<int>()).ToArray();
+            public MeshBuilder(int submeshes) => _triangles = Enumerable.Range(0, submeshes).Select(_ => new List<int>()).ToArray();
 
             /// <summary>A tube along dir: outer wall, inner wall when inner is above zero,
             /// and a cap at each end.</summary>
@@ -180,13 +180,13 @@ namespace LanleVo.MoreMaps
 
                 void Wall(float r, bool outward)
                 {
-                    var i0 = _v.Count;
+                    var i0 = _vertices.Count;
                     // One extra ring closes the loop: vertex pairs at angle 0 and 2π coincide, so
                     // the last quad joins back without index wrap-around.
                     for (var i = 0; i <= segments; i++)
                     {
                         var d = Radial((float)i / segments * (float)(2 * Math.PI));
-                        _v.Add(start + d * r); _v.Add(end + d * r);
+                        _vertices.Add(start + d * r); _vertices.Add(end + d * r);
                     }
                     for (var i = 0; i < segments; i++)
                     {
@@ -199,14 +199,14 @@ namespace LanleVo.MoreMaps
                 }
                 void Cap(Vector3 centre, Vector3 normal)
                 {
-                    var i0 = _v.Count;
+                    var i0 = _vertices.Count;
                     for (var i = 0; i <= segments; i++)
                     {
                         var d = Radial((float)i / segments * (float)(2 * Math.PI));
-                        _v.Add(centre + d * outer);
+                        _vertices.Add(centre + d * outer);
                         // With no inner radius the cap collapses to the centre point, making a fan
                         // of degenerate-edged quads instead of a ring.
-                        _v.Add(inner > 0.01f ? centre + d * inner : centre);
+                        _vertices.Add(inner > 0.01f ? centre + d * inner : centre);
                     }
                     for (var i = 0; i < segments; i++)
                     {
@@ -231,8 +231,8 @@ namespace LanleVo.MoreMaps
                 Vector3 P(float x, float y, float z) => centre + rotation * new Vector3(x * h.x, y * h.y, z * h.z);
                 void Face(Vector3 n, Vector3 a, Vector3 b, Vector3 c, Vector3 d)
                 {
-                    var i = _v.Count;
-                    _v.AddRange(new[] { a, b, c, d });
+                    var i = _vertices.Count;
+                    _vertices.AddRange(new[] { a, b, c, d });
                     Quad(i, i + 1, i + 2, i + 3, rotation * n, sub);
                 }
                 Face(Vector3.forward, P(-1, -1, 1), P(1, -1, 1), P(1, 1, 1), P(-1, 1, 1));
@@ -245,21 +245,21 @@ namespace LanleVo.MoreMaps
 
             private void Quad(int a, int b, int c, int d, Vector3 facing, int sub)
             {
-                var cross = Vector3.Cross(_v[b] - _v[a], _v[c] - _v[a]);
+                var cross = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
                 // Winding is chosen from the actual geometry against the intended facing, so
                 // callers can list corners in any order.
                 if (Vector3.Dot(cross, facing) >= 0)
-                    _t[sub].AddRange(new[] { a, b, c, a, c, d });
+                    _triangles[sub].AddRange(new[] { a, b, c, a, c, d });
                 else
-                    _t[sub].AddRange(new[] { a, c, b, a, d, c });
+                    _triangles[sub].AddRange(new[] { a, c, b, a, d, c });
             }
 
             public Mesh ToMesh(string name)
             {
                 var mesh = new Mesh { name = name };
-                mesh.SetVertices(_v);
-                mesh.subMeshCount = _t.Length;
-                for (var i = 0; i < _t.Length; i++) mesh.SetTriangles(_t[i], i);
+                mesh.SetVertices(_vertices);
+                mesh.subMeshCount = _triangles.Length;
+                for (var i = 0; i < _triangles.Length; i++) mesh.SetTriangles(_triangles[i], i);
                 // Faces share no vertices across walls and caps, so recalculated normals stay hard
                 // at edges; wall seams share vertices and shade smoothly.
                 mesh.RecalculateNormals();
