@@ -45,13 +45,13 @@ namespace LanleVo.MoreMaps{
    foreach(var r in root){var code=KitDump.Code(r.name);
     // Only root objects whose name equals their own kit code exactly and that carry a
     // LevelTileObject count as pieces; the sorted ordinal keys fix the sheet order.
-    if(code==null||!r.GetComponent<World.LevelTileObject>()||r.name!=code)continue;
+    if(code==null||!r.GetComponent<LevelTileObject>()||r.name!=code)continue;
     bool flipped=Mathf.Abs(Mathf.DeltaAngle(r.transform.eulerAngles.x,270))<1;
     // Among copies that share a code, one turned to x≈270° always replaces one that is not;
     // otherwise the first copy in root order stays. The 1° margin absorbs float drift in
     // eulerAngles.
     if(!instances.TryGetValue(code,out var cur)||(flipped&&Mathf.Abs(Mathf.DeltaAngle(cur.transform.eulerAngles.x,270))>=1))instances[code]=r;}
-   foreach(var r in root)if(r.GetComponentInChildren<World.LevelTileObject>(true)||r.name=="CollisionMesh")r.SetActive(false);//the kit behind the level, and the level's own collision hull
+   foreach(var r in root)if(r.GetComponentInChildren<LevelTileObject>(true)||r.name=="CollisionMesh")r.SetActive(false);//the kit behind the level, and the level's own collision hull
    // Rows round up, so 7 pieces need 2 rows of 6. With no pieces the atlas keeps one blank row.
    const int W=320,Per=6,H=320;int rows=Mathf.Max(1,(instances.Count+Per-1)/Per);
    var atlas=new Texture2D(W*Per,H*rows,TextureFormat.RGB24,false);
@@ -60,7 +60,7 @@ namespace LanleVo.MoreMaps{
     // Each copy sits 600 units further along x, far from the level at 5000/500/5000, so it renders
     // on its own. It keeps the source rotation so the flipped pose holds.
     var inst=Object.Instantiate(kv.Value);inst.transform.SetPositionAndRotation(new Vector3(5000+n*600,500,5000),kv.Value.transform.rotation);
-    var tiles=inst.GetComponentsInChildren<World.LevelTileObject>(true);
+    var tiles=inst.GetComponentsInChildren<LevelTileObject>(true);
     for(int k=0;k<tiles.Length;k++)TrackBuilder.SetUpTile(tiles[k],$"gallery/{n}/{k}");//the game drops these straight into the track instead
     inst.SetActive(true);//LevelTileObject's awake draws the chunk material into the pieces
     // Waiting one frame lets Awake and the bounds settle before they are measured.
@@ -81,7 +81,7 @@ namespace LanleVo.MoreMaps{
     var rot=kv.Value.transform.eulerAngles;
     Plugin.Log.LogInfo($"Gallery: {scene} #{n} {kv.Key} size {b.size:F0} rot ({rot.x:F0},{rot.y:F0},{rot.z:F0}) "+
      $"kids [{string.Join(",",kv.Value.GetComponentsInChildren<Transform>(true).Skip(1).Select(t=>t.name).Take(6))}] "+
-     $"surfaces [{string.Join(",",kv.Value.GetComponentsInChildren<World.SurfaceInfo>(true).Select(s=>s.surface?s.surface.name.Replace("Surface",""):"-").Distinct())}]");
+     $"surfaces [{string.Join(",",kv.Value.GetComponentsInChildren<SurfaceInfo>(true).Select(s=>s.surface?s.surface.name.Replace("Surface",""):"-").Distinct())}]");
     Object.Destroy(inst);n++;}
    atlas.Apply();var file=Path.Combine(Plugin.Dir,$"gallery-{scene}.png");File.WriteAllBytes(file,Png.Encode(atlas.GetPixels32(),atlas.width,atlas.height,false));
    Plugin.Log.LogInfo($"Gallery: wrote {file} ({n} pieces)");Object.Destroy(go);Object.Destroy(rt);Object.Destroy(atlas);//the probe camera must not linger into a later scene's lighting/probe baking

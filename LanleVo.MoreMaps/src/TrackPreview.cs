@@ -117,7 +117,7 @@ internal static class TrackPreview
         if (!cannon) return;
         // Without a gravity plane in the scene the trace assumes 40 units per second squared
         // downwards.
-        var gravity = Object.FindObjectOfType<World.GravityShapeInfinitePlane>()?.gravity ?? 40f;
+        var gravity = Object.FindObjectOfType<GravityShapeInfinitePlane>()?.gravity ?? 40f;
         var position = cannon.transform.position;
         var velocity = cannon.velocity;
         // Only this cannon's own cell is skipped here, unlike Report, so the next cells of the
