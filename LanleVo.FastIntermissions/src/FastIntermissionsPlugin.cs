@@ -54,7 +54,7 @@ namespace LanleVo.FastIntermissions
         {
             Instance = this;
             ModeEnabled = Config.Bind("General", "Enabled", true, "Active l'accélération des animations et pauses entre les manches.");
-            ScoreSpeed = Config.Bind("Speed", "ScoreBoardMultiplier", 2.0f, new ConfigDescription("Vitesse du décompte des points, limitée à x2 pour préserver la lisibilité du classement.", new AcceptableValueRange<float>(1f, 2f)));
+            ScoreSpeed = Config.Bind("Speed", "ScoreBoardMultiplier", MaximumScoreSpeed, new ConfigDescription("Vitesse du décompte des points, limitée à x2 pour préserver la lisibilité du classement.", new AcceptableValueRange<float>(1f, MaximumScoreSpeed)));
             ScoreSpeedV011Migrated = Config.Bind("Migration", "ScoreBoardDefaultV011Applied", false, "Indique que l'ancien réglage par défaut x3 a été ramené une fois à x2.");
             // Runs only once. A stored x3 from the old default drops to x2, any other value is
             // kept, and the flag is saved so a later x3 chosen by hand is never reset.
@@ -65,13 +65,13 @@ namespace LanleVo.FastIntermissions
                 Config.Save();
             }
             IntermissionSpeed = Config.Bind("Speed", "IntermissionMultiplier", MaximumIntermissionSpeed, new ConfigDescription("Vitesse des pauses automatiques entre course, classement, placement et manche suivante.", new AcceptableValueRange<float>(1f, MaximumIntermissionSpeed)));
-            TransitionSpeed = Config.Bind("Speed", "TransitionMultiplier", 2.0f, new ConfigDescription("Vitesse des fondus et transitions plein écran.", new AcceptableValueRange<float>(1f, 2f)));
+            TransitionSpeed = Config.Bind("Speed", "TransitionMultiplier", MaximumTransitionSpeed, new ConfigDescription("Vitesse des fondus et transitions plein écran.", new AcceptableValueRange<float>(1f, MaximumTransitionSpeed)));
             FinalResultsDuration = Config.Bind("FinalResults", "MaximumDurationSeconds", 12f, new ConfigDescription("Durée maximale de l'écran final. 30 conserve la durée native.", new AcceptableValueRange<float>(3f, 30f)));
             // Values edited by hand outside the acceptable range, or non-finite ones, are clamped
             // here and written back before the patches read them.
-            ScoreSpeed.Value = NormalizeMultiplier(ScoreSpeed.Value, 2f);
+            ScoreSpeed.Value = NormalizeMultiplier(ScoreSpeed.Value, MaximumScoreSpeed);
             IntermissionSpeed.Value = NormalizeMultiplier(IntermissionSpeed.Value, MaximumIntermissionSpeed);
-            TransitionSpeed.Value = NormalizeMultiplier(TransitionSpeed.Value, 2f);
+            TransitionSpeed.Value = NormalizeMultiplier(TransitionSpeed.Value, MaximumTransitionSpeed);
             if (float.IsNaN(FinalResultsDuration.Value) || float.IsInfinity(FinalResultsDuration.Value)) FinalResultsDuration.Value = 12f;
             Config.Save();
 
