@@ -452,7 +452,7 @@ namespace LanleVo.FastIntermissions
         {
             var list = instructions.ToList();
             var generate = AccessTools.Method(typeof(FloatingTextLabelGenerator), "Generate");
-            var fixedPauses = new List<int>();
+            var labelDurationIndices = new List<int>();
             for (int index = 0; index < list.Count; index++)
             {
                 if (!Calls(list[index], generate)) continue;
@@ -462,17 +462,17 @@ namespace LanleVo.FastIntermissions
                 for (int previous = start; previous < index; previous++)
                 {
                     if (list[previous].opcode != OpCodes.Ldc_R4 || !(list[previous].operand is float value) || (Math.Abs(value - 0.3f) > 0.0001f && Math.Abs(value - 3f) > 0.0001f)) continue;
-                    fixedPauses.Add(previous);
+                    labelDurationIndices.Add(previous);
                 }
             }
             // Inserting from the highest index down keeps the lower recorded indices valid.
             // Distinct stops a constant shared by two nearby Generate calls from being scaled
             // twice.
-            foreach (int index in fixedPauses.Distinct().OrderByDescending(value => value))
+            foreach (int index in labelDurationIndices.Distinct().OrderByDescending(value => value))
                 list.Insert(index + 1, new CodeInstruction(OpCodes.Call, ScoreDelayScaler));
             // Expects four label durations and thirteen waits. Any other count marks validation as
             // failed.
-            LogPatchResult("Durées des libellés de points", fixedPauses.Distinct().Count(), 4);
+            LogPatchResult("Durées des libellés de points", labelDurationIndices.Distinct().Count(), 4);
             // The WaitForSeconds pass runs on the list that already holds the label scaling, so
             // both edits land in one transpiled body.
             return ScaleWaits(list, ScoreDelayScaler, "Pauses du décompte des points", 13);
