@@ -47,9 +47,9 @@ namespace LanleVo.CustomMenu {
             if (File.Exists(preloadMusicPath))
             {
                 string decodePath = preloadMusicPath;
-                // The path is copied into a local so the task keeps the value chosen here. The 32
-                // MiB value is the limit passed to the decoder.
-                preloadDecodeTask = Task.Run(() => { return RadioAudioFiles.Decode(decodePath, 32 * 1024 * 1024); });
+                // The path is copied into a local so the task keeps the value chosen here.
+                // MaxDecodedSamples is the sample limit passed to the decoder.
+                preloadDecodeTask = Task.Run(() => { return RadioAudioFiles.Decode(decodePath, RadioAudioFiles.MaxDecodedSamples); });
                 Logger.LogInfo("Started early menu audio decoding: " + Path.GetFileName(decodePath));
             }
             SceneManager.sceneLoaded += OnSceneLoaded;
@@ -150,7 +150,7 @@ namespace LanleVo.CustomMenu {
                 // Usually already finished; never start a brand-new decode on the main thread.
                 Task<PcmWave> decodeTask = preloadDecodeTask != null && string.Equals(musicPath, preloadMusicPath, StringComparison.OrdinalIgnoreCase)
                     ? preloadDecodeTask
-                    : Task.Run(() => RadioAudioFiles.Decode(musicPath, 32 * 1024 * 1024));
+                    : Task.Run(() => RadioAudioFiles.Decode(musicPath, RadioAudioFiles.MaxDecodedSamples));
                 while (!decodeTask.IsCompleted) yield return null;
                 // The decode can finish after the player has left the menu; in that case the clip
                 // is never built and loading is cleared so a later menu visit can try again.
