@@ -26,7 +26,7 @@ namespace LanleVo.CustomMenu {
         private MenuModList modList;
         private bool loading;
         private string assets; private float nextRefresh;
-        private System.Type mainMenuType; private System.Type musicPlayerType; private AudioClip customClip;
+        private Type mainMenuType; private Type musicPlayerType; private AudioClip customClip;
         private bool loggedPlayerInspection;
         private bool earlySuppressionLogged;
         private float nextEarlyScan;
@@ -166,7 +166,7 @@ namespace LanleVo.CustomMenu {
                     MethodInfo create = typeof(AudioClip).GetMethod("CreateUserSound", access);
                     // The exact parameter list picks the static SetData(AudioClip, float[], int,
                     // int) overload from among the AudioClip members found by reflection.
-                    MethodInfo setData = typeof(AudioClip).GetMethod("SetData", access, null, new System.Type[] { typeof(AudioClip), typeof(float[]), typeof(int), typeof(int) }, null);
+                    MethodInfo setData = typeof(AudioClip).GetMethod("SetData", access, null, new Type[] { typeof(AudioClip), typeof(float[]), typeof(int), typeof(int) }, null);
                     // All three members are looked up by name through reflection; if any one is
                     // absent the clip cannot be built, so the step fails as a whole and is logged
                     // as a warning.
