@@ -113,7 +113,7 @@ namespace LanleVo.CustomMenu
             label = host.AddComponent<TextMeshProUGUI>(); label.font = version.font; label.fontSharedMaterial = version.fontSharedMaterial; label.fontSize = version.fontSize; label.fontStyle = version.fontStyle; label.color = version.color;
             label.characterSpacing = version.characterSpacing; label.wordSpacing = version.wordSpacing; label.lineSpacing = version.lineSpacing;
             label.richText = false; label.raycastTarget = false; label.enableAutoSizing = false; label.enableWordWrapping = false; label.alignment = TextAlignmentOptions.TopRight;
-            label.text = string.Join("\n", ((BepInEx.Bootstrap.BaseChainloader<BepInEx.Unity.Mono.BaseUnityPlugin>)BepInEx.Unity.Mono.Bootstrap.UnityChainloader.Instance).Plugins.Values.OrderBy(p => p.Metadata.Name, StringComparer.OrdinalIgnoreCase).Select(p => p.Metadata.Name + "  v" + p.Metadata.Version));
+            label.text = string.Join("\n", BepInEx.Unity.Mono.Bootstrap.UnityChainloader.Instance.Plugins.Values.OrderBy(p => p.Metadata.Name, StringComparer.OrdinalIgnoreCase).Select(p => p.Metadata.Name + "  v" + p.Metadata.Version));
             var rect = label.rectTransform; rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.one; rect.sizeDelta = new Vector2(750, 800); rect.anchoredPosition = new Vector2(-12, -12);
             // Copies the version label's world scale, even if its parent canvas scales
             // differently. For example, a source scale of 2 under a target of 4 gives a local
