@@ -53,12 +53,12 @@ namespace LanleVo.CustomMenu
             // Anchors to the top-right corner; the x offset set in Position then slides the drawer
             // in from the right edge.
             drawer.anchorMin = drawer.anchorMax = drawer.pivot = new Vector2(1, 1);
-            var button = Rect("ToggleMusicCredits", drawer, new Vector2(Tab, Tab), Vector2.zero); var b = button.gameObject.AddComponent<Button>();
-            b.targetGraphic = Background(button, new Color(.06f, .12f, .17f, .96f));
-            b.navigation = new Navigation { mode = Navigation.Mode.None };
-            var colors = b.colors; colors.highlightedColor = new Color(.6f, .9f, 1); b.colors = colors;
+            var button = Rect("ToggleMusicCredits", drawer, new Vector2(Tab, Tab), Vector2.zero); var tabButton = button.gameObject.AddComponent<Button>();
+            tabButton.targetGraphic = Background(button, new Color(.06f, .12f, .17f, .96f));
+            tabButton.navigation = new Navigation { mode = Navigation.Mode.None };
+            var colors = tabButton.colors; colors.highlightedColor = new Color(.6f, .9f, 1); tabButton.colors = colors;
             arrow = Label(Rect("Arrow", button, button.sizeDelta, Vector2.zero), "<", 24, Color.white); arrow.alignment = TextAlignmentOptions.Center;
-            b.onClick.AddListener(Toggle);
+            tabButton.onClick.AddListener(Toggle);
             var panel = Rect("MusicCredits", drawer, new Vector2(Width - Tab, 174), new Vector2(Tab, 0)); Background(panel, new Color(.035f, .065f, .09f, .95f));
             Label(Rect("Title", panel, new Vector2(440, 26), new Vector2(18, -12)), "MENU MUSIC", 16, new Color(.45f, .85f, .95f));
             var clip = Rect("CreditsViewport", panel, new Vector2(448, 116), new Vector2(18, -46)); clip.gameObject.AddComponent<RectMask2D>();
