@@ -57,7 +57,7 @@ namespace LanleVo.CustomMenu
         }
     }
 
-    internal sealed class RadioAudioFile { internal string @file, path, hash; }
+    internal sealed class RadioAudioFile { internal string file, path, hash; }
 
     internal static class RadioAudioFiles
     {
