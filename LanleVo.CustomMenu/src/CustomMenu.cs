@@ -26,7 +26,7 @@ namespace LanleVo.CustomMenu {
         private MenuModList modList;
         private bool loading;
         private string assets; private float nextRefresh;
-        private System.Type mainMenuType; private System.Type musicPlayerType; private AudioClip customClip;
+        private Type mainMenuType; private Type musicPlayerType; private AudioClip customClip;
         private bool loggedPlayerInspection;
         private bool earlySuppressionLogged;
         private float nextEarlyScan;
@@ -47,9 +47,9 @@ namespace LanleVo.CustomMenu {
             if (File.Exists(preloadMusicPath))
             {
                 string decodePath = preloadMusicPath;
-                // The path is copied into a local so the task keeps the value chosen here. The 32
-                // MiB value is the limit passed to the decoder.
-                preloadDecodeTask = Task.Run(() => { return RadioAudioFiles.Decode(decodePath, 32 * 1024 * 1024); });
+                // The path is copied into a local so the task keeps the value chosen here.
+                // MaxDecodedSamples is the sample limit passed to the decoder.
+                preloadDecodeTask = Task.Run(() => { return RadioAudioFiles.Decode(decodePath, RadioAudioFiles.MaxDecodedSamples); });
                 Logger.LogInfo("Started early menu audio decoding: " + Path.GetFileName(decodePath));
             }
             SceneManager.sceneLoaded += OnSceneLoaded;
@@ -150,7 +150,7 @@ namespace LanleVo.CustomMenu {
                 // Usually already finished; never start a brand-new decode on the main thread.
                 Task<PcmWave> decodeTask = preloadDecodeTask != null && string.Equals(musicPath, preloadMusicPath, StringComparison.OrdinalIgnoreCase)
                     ? preloadDecodeTask
-                    : Task.Run(() => RadioAudioFiles.Decode(musicPath, 32 * 1024 * 1024));
+                    : Task.Run(() => RadioAudioFiles.Decode(musicPath, RadioAudioFiles.MaxDecodedSamples));
                 while (!decodeTask.IsCompleted) yield return null;
                 // The decode can finish after the player has left the menu; in that case the clip
                 // is never built and loading is cleared so a later menu visit can try again.
@@ -166,7 +166,7 @@ namespace LanleVo.CustomMenu {
                     MethodInfo create = typeof(AudioClip).GetMethod("CreateUserSound", access);
                     // The exact parameter list picks the static SetData(AudioClip, float[], int,
                     // int) overload from among the AudioClip members found by reflection.
-                    MethodInfo setData = typeof(AudioClip).GetMethod("SetData", access, null, new System.Type[] { typeof(AudioClip), typeof(float[]), typeof(int), typeof(int) }, null);
+                    MethodInfo setData = typeof(AudioClip).GetMethod("SetData", access, null, new Type[] { typeof(AudioClip), typeof(float[]), typeof(int), typeof(int) }, null);
                     // All three members are looked up by name through reflection; if any one is
                     // absent the clip cannot be built, so the step fails as a whole and is logged
                     // as a warning.
