@@ -32,7 +32,7 @@ namespace LanleVo.CustomContent
         /// </summary>
         internal static bool ConsumesOn(Obstacle obstacle, int channel)
         {
-            return (bool)(UnityEngine.Object)obstacle && channel >= 0
+            return obstacle && channel >= 0
                 && Array.Exists(obstacle.GetComponentsInChildren<BurstEffect>(true),
                                 e => e.consume && e.channel == channel);
         }
@@ -70,7 +70,7 @@ namespace LanleVo.CustomContent
         {
             // Marked used even without an obstacle, so the burst still plays only once.
             _used = true;
-            if (!(UnityEngine.Object)_obstacle)
+            if (!_obstacle)
             {
                 return;
             }
@@ -87,7 +87,7 @@ namespace LanleVo.CustomContent
             }
             // Only the server deletes; with no network manager nothing is despawned and the
             // obstacle just stays hidden.
-            if ((bool)(UnityEngine.Object)NetworkManager.Singleton && NetworkManager.Singleton.IsServer)
+            if (NetworkManager.Singleton && NetworkManager.Singleton.IsServer)
             {
                 _obstacle.StartCoroutine(DespawnSoon(_obstacle));
             }
@@ -203,7 +203,7 @@ namespace LanleVo.CustomContent
             UnityEngine.Object.Destroy(piece.GetComponent<Collider>());
             piece.transform.SetParent(transform, false);
             piece.transform.localPosition = offset;
-            if ((bool)(UnityEngine.Object)material)
+            if (material)
             {
                 piece.GetComponent<MeshRenderer>().sharedMaterial = material;
             }

@@ -18,17 +18,17 @@ namespace LanleVo.CustomContent
         internal static bool TryGetOwnedCar(Collider other, out PlayerNetworking player, out SphereCarController car)
         {
             player = other.GetComponentInParent<PlayerNetworking>();
-            car = (UnityEngine.Object)player ? player.carController : null;
-            return (UnityEngine.Object)player && player.IsOwner
-                && (UnityEngine.Object)car && (UnityEngine.Object)car.sphereRigidbody;
+            car = player ? player.carController : null;
+            return player && player.IsOwner
+                && car && car.sphereRigidbody;
         }
 
         // Any car's collider, owned locally or not.
         internal static bool TryGetAnyCar(Collider other, out SphereCarController car)
         {
             PlayerNetworking player = other.GetComponentInParent<PlayerNetworking>();
-            car = (UnityEngine.Object)player ? player.carController : null;
-            return (UnityEngine.Object)car;
+            car = player ? player.carController : null;
+            return car;
         }
 
         // No obstacle at all, or one in the PLACED state.
@@ -36,7 +36,7 @@ namespace LanleVo.CustomContent
         {
             // An absent obstacle counts as placed, so carriers work outside the obstacle system as
             // well.
-            return !(UnityEngine.Object)obstacle || obstacle.state == Obstacle.ObstacleState.PLACED;
+            return !obstacle || obstacle.state == Obstacle.ObstacleState.PLACED;
         }
 
         // The race is running, or there is no game state to ask.
@@ -45,7 +45,7 @@ namespace LanleVo.CustomContent
             GameManager game = GameManager.instance;
             // Missing game state counts as racing, so effects are never blocked when there is
             // nothing to ask.
-            return !(UnityEngine.Object)game || !(UnityEngine.Object)game.networkVariables
+            return !game || !game.networkVariables
                 || game.networkVariables.state.Value == GameManager.GameState.Racing;
         }
     }

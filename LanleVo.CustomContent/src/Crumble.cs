@@ -54,7 +54,7 @@ namespace LanleVo.CustomContent
                 Transform child = transform.GetChild(i);
                 // Only children holding a mesh become pieces; their rest poses are stored at the
                 // same index so Restore can put them back.
-                if ((UnityEngine.Object)child.GetComponentInChildren<MeshRenderer>(true))
+                if (child.GetComponentInChildren<MeshRenderer>(true))
                 {
                     _pieces.Add(child);
                     _restPositions.Add(child.localPosition);
@@ -92,7 +92,7 @@ namespace LanleVo.CustomContent
             List<Collider> carColliders = new List<Collider>();
             foreach (PlayerData data in GameManager.Players)
             {
-                if ((UnityEngine.Object)data && (UnityEngine.Object)data.playerNetworking)
+                if (data && data.playerNetworking)
                 {
                     carColliders.AddRange(data.playerNetworking.GetComponentsInChildren<Collider>(true));
                 }
@@ -120,7 +120,7 @@ namespace LanleVo.CustomContent
                 _debris.Add(debris);
                 foreach (Collider car in carColliders)
                 {
-                    if ((UnityEngine.Object)car)
+                    if (car)
                     {
                         // Debris ignores every car so flying pieces cannot knock drivers; the
                         // pairs are kept so Lock can undo it.
@@ -171,7 +171,7 @@ namespace LanleVo.CustomContent
             // The lists are matched by index; extra entries on either side are ignored.
             for (int i = 0; i < poses.Count && i < _pieces.Count; i++)
             {
-                if ((UnityEngine.Object)_pieces[i])
+                if (_pieces[i])
                 {
                     _pieces[i].localPosition = poses[i].Item1;
                     _pieces[i].localRotation = poses[i].Item2;
@@ -197,7 +197,7 @@ namespace LanleVo.CustomContent
         {
             foreach (Rigidbody body in _bodies)
             {
-                if ((UnityEngine.Object)body)
+                if (body)
                 {
                     // Made kinematic first so the body stops moving in the frame before the
                     // deferred Destroy takes effect.
@@ -209,7 +209,7 @@ namespace LanleVo.CustomContent
             // Cars collide with the settled debris again.
             foreach ((Collider a, Collider b) in _ignored)
             {
-                if ((UnityEngine.Object)a && (UnityEngine.Object)b)
+                if (a && b)
                 {
                     Physics.IgnoreCollision(a, b, false);
                 }
@@ -229,7 +229,7 @@ namespace LanleVo.CustomContent
             // overridden.
             foreach (Collider collider in _solids)
             {
-                if ((UnityEngine.Object)collider)
+                if (collider)
                 {
                     collider.enabled = false;
                 }
@@ -246,14 +246,14 @@ namespace LanleVo.CustomContent
             StopAllCoroutines();
             foreach (Rigidbody body in _bodies)
             {
-                if ((UnityEngine.Object)body)
+                if (body)
                 {
                     UnityEngine.Object.Destroy(body);
                 }
             }
             foreach (BoxCollider debris in _debris)
             {
-                if ((UnityEngine.Object)debris)
+                if (debris)
                 {
                     UnityEngine.Object.Destroy(debris);
                 }
@@ -263,7 +263,7 @@ namespace LanleVo.CustomContent
             _ignored.Clear();
             for (int i = 0; i < _pieces.Count; i++)
             {
-                if ((UnityEngine.Object)_pieces[i])
+                if (_pieces[i])
                 {
                     _pieces[i].localPosition = _restPositions[i];
                     _pieces[i].localRotation = _restRotations[i];
@@ -271,7 +271,7 @@ namespace LanleVo.CustomContent
             }
             foreach (Collider collider in _solids)
             {
-                if ((UnityEngine.Object)collider)
+                if (collider)
                 {
                     collider.enabled = true;
                 }
@@ -280,11 +280,11 @@ namespace LanleVo.CustomContent
         }
 
         static int CurrentRound() =>
-            (UnityEngine.Object)GameManager.instance && (UnityEngine.Object)GameManager.instance.networkVariables
+            GameManager.instance && GameManager.instance.networkVariables
             ? GameManager.instance.networkVariables.roundIndex.Value : 0;
 
         static bool IsHost() =>
-            !(UnityEngine.Object)NetworkManager.Singleton || NetworkManager.Singleton.IsServer;
+            !NetworkManager.Singleton || NetworkManager.Singleton.IsServer;
 
         // The union of a piece's meshes measured in the piece's own frame, so the physics box
         // sits on the visual even with off-center pivots.
@@ -295,7 +295,7 @@ namespace LanleVo.CustomContent
             Bounds bounds = new Bounds(Vector3.zero, Vector3.one * 0.2f);
             foreach (MeshFilter filter in piece.GetComponentsInChildren<MeshFilter>(true))
             {
-                if (!(UnityEngine.Object)filter.sharedMesh)
+                if (!filter.sharedMesh)
                 {
                     continue;
                 }
@@ -330,7 +330,7 @@ namespace LanleVo.CustomContent
 
         void OnCollisionEnter(Collision collision)
         {
-            if (!(UnityEngine.Object)owner || !(UnityEngine.Object)owner.Obstacle
+            if (!owner || !owner.Obstacle
                 || !CarLookup.IsPlaced(owner.Obstacle))
             {
                 return;

@@ -38,7 +38,7 @@ namespace LanleVo.CustomContent
         void OnTriggerEnter(Collider other)
         {
             SphereCarController car;
-            if (!(UnityEngine.Object)_modifier || !CarLookup.IsPlaced(_obstacle)
+            if (!_modifier || !CarLookup.IsPlaced(_obstacle)
                 || !CarLookup.TryGetAnyCar(other, out car))
             {
                 return;
@@ -50,7 +50,7 @@ namespace LanleVo.CustomContent
 
         void OnDestroy()
         {
-            if ((UnityEngine.Object)_modifier)
+            if (_modifier)
             {
                 // Created at runtime, so the ScriptableObject needs destroying or it outlives the
                 // zone.
