@@ -335,9 +335,7 @@ namespace LanleVo.CustomContent
             {
                 return;
             }
-            SphereCarController car;
-            PlayerNetworking player;
-            if (!CarLookup.TryGetOwnedCar(collision.collider, out player, out car))
+            if (!CarLookup.TryGetOwnedCar(collision.collider, out _, out SphereCarController car))
             {
                 return;
             }

@@ -37,9 +37,8 @@ namespace LanleVo.CustomContent
 
         void OnTriggerEnter(Collider other)
         {
-            SphereCarController car;
             if (!_modifier || !CarLookup.IsPlaced(_obstacle)
-                || !CarLookup.TryGetAnyCar(other, out car))
+                || !CarLookup.TryGetAnyCar(other, out SphereCarController car))
             {
                 return;
             }
