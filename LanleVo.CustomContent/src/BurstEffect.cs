@@ -144,14 +144,14 @@ namespace LanleVo.CustomContent
                 // Each disc starts shrinking 0.12 of the life later than the one before; the
                 // third, with a 0.24 delay, is still full size at t = 0.24.
                 float delay = i * 0.12f;
-                Part race = burst.Add(PrimitiveType.Cylinder, magenta, Vector3.up * (0.4f + i * 0.6f),
+                Part disc = burst.Add(PrimitiveType.Cylinder, magenta, Vector3.up * (0.4f + i * 0.6f),
                                       t =>
                                       {
                                           float u = Mathf.Clamp01((t - delay) / (1f - delay));
                                           return new Vector3(Mathf.Lerp(5f, 0f, u), 0.04f, Mathf.Lerp(5f, 0f, u));
                                       });
                 // Neighbouring discs spin in opposite directions at 540 degrees a second.
-                race.spin = 540f * (i % 2 == 0 ? 1f : -1f);
+                disc.spin = 540f * (i % 2 == 0 ? 1f : -1f);
             }
         }
 

@@ -146,9 +146,9 @@ namespace LanleVo.CustomContent
             };
             // For scale, omitted rest or active vectors default to one rather than zero, so a
             // missing value leaves the node at full size instead of collapsing it.
-            var zero = motion.kind == TriggeredMotion.Kind.Scale ? Vector3.one : Vector3.zero;
-            motion.rest = ToVector(data.rest, zero);
-            motion.active = ToVector(data.active, zero);
+            var fallback = motion.kind == TriggeredMotion.Kind.Scale ? Vector3.one : Vector3.zero;
+            motion.rest = ToVector(data.rest, fallback);
+            motion.active = ToVector(data.active, fallback);
             motion.startDelay = data.startDelay;
             motion.inTime = data.inTime;
             motion.holdTime = data.holdTime;

@@ -180,11 +180,11 @@ internal sealed class SlingshotZone : MonoBehaviour
 
         if (active != null)
         {
-            var hit = transform.InverseTransformPoint(active.collider.bounds.center);
+            var local = transform.InverseTransformPoint(active.collider.bounds.center);
             var stretch = Mathf.Clamp(active.stretch, 0f, maxStretch);
             // The pouch stays within the band's width and sits on the side the car is pulling
             // toward.
-            _pouchLocal = new Vector3(Mathf.Clamp(hit.x, -halfWidth, halfWidth), Rest.y, active.sign * stretch);
+            _pouchLocal = new Vector3(Mathf.Clamp(local.x, -halfWidth, halfWidth), Rest.y, active.sign * stretch);
             _pouchVelocity = Vector3.zero;
         }
         else

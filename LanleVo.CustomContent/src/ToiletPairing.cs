@@ -95,9 +95,9 @@ internal static class ToiletPairing
         if (!toilet.IsServer || !IsToilet(toilet, out var entry)) return;
         if (FindExit(toilet)) return;
 
-        var exitPrefab = CardRegistry.DescriptionOf(entry.PartnerId);
+        var exitDescription = CardRegistry.DescriptionOf(entry.PartnerId);
         var owner = toilet.playerInfos;
-        if (!exitPrefab || !owner) return;
+        if (!exitDescription || !owner) return;
 
         var forward = Vector3.ProjectOnPlane(toilet.transform.forward, Vector3.up).normalized;
         if (forward.sqrMagnitude < 0.01f) forward = Vector3.forward;
@@ -113,7 +113,7 @@ internal static class ToiletPairing
             if (!inScene && CanHandOver())
             {
                 // Spawned unplaced, 10 ahead and 3 up, for the owner to carry and place.
-                exitPrefab.Spawn(owner,
+                exitDescription.Spawn(owner,
                     toilet.transform.position + Vector3.up * 3f + forward * 10f,
                     rotation, Vector3.one, false, -1);
                 Plugin.Log.LogInfo($"Toilet: handed {owner.DisplayNameRaw} a Sewer Exit to place");
@@ -128,7 +128,7 @@ internal static class ToiletPairing
                 position = hit.point;
             }
 
-            exitPrefab.Spawn(owner, position, rotation, Vector3.one, true, -1);
+            exitDescription.Spawn(owner, position, rotation, Vector3.one, true, -1);
             Plugin.Log.LogInfo($"Toilet: dropped a placed Sewer Exit for {owner.DisplayNameRaw}");
         }
         finally

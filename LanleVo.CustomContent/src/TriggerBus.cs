@@ -446,7 +446,7 @@ internal sealed class VacuumZone : MonoBehaviour
 
 		_lastStep[car] = Time.time;
 
-		if (_released.TryGetValue(car, out float loose) && Time.time - loose < cooldown)
+		if (_released.TryGetValue(car, out float releasedAt) && Time.time - releasedAt < cooldown)
 		{
 			return;
 		}
@@ -575,13 +575,13 @@ internal sealed class WindTunnelZone : MonoBehaviour
 		Rigidbody body = car.sphereRigidbody;
 		// Normalised so `wind` and `passSpeed` stay in velocity units whatever the length of
 		// `localDirection`.
-		Vector3 wave = transform.TransformDirection(localDirection).normalized;
-		if (Vector3.Dot(body.velocity, wave) >= passSpeed)
+		Vector3 direction = transform.TransformDirection(localDirection).normalized;
+		if (Vector3.Dot(body.velocity, direction) >= passSpeed)
 		{
 			return;
 		}
 
 		// `Acceleration` so a light and a heavy car are chipped the same.
-		body.AddForce(-wave * wind, ForceMode.Acceleration);
+		body.AddForce(-direction * wind, ForceMode.Acceleration);
 	}
 }
