@@ -461,9 +461,9 @@ namespace LanleVo.CustomContent
     {
         private static void Prefix(ObstacleGameModifierSurfacesSwap __instance) => Guard.Run("Surfaces", () => AddReverse(__instance));
 
-        private static void AddReverse(ObstacleGameModifierSurfacesSwap __instance)
+        private static void AddReverse(ObstacleGameModifierSurfacesSwap swap)
         {
-            List<ObstacleGameModifierSurfacesSwap.SurfaceSwapTuple> swaps = __instance.surfaceSwaps;
+            List<ObstacleGameModifierSurfacesSwap.SurfaceSwapTuple> swaps = swap.surfaceSwaps;
             Surface reverse = ReverseSurface.Instance;
             if (!reverse || swaps == null || swaps.Count == 0) return;
 

@@ -26,12 +26,12 @@ internal static class ForceCardPatch
 	}
 
 	private static void Force(bool modifierOnly,
-		((int, ObstacleDescription)[], (int, ObstacleAffixDescription)[]) __result)
+		((int, ObstacleDescription)[], (int, ObstacleAffixDescription)[]) result)
 	{
 		var forced = CardConfig.ForceCard.Value;
 		// Modifier-only rolls are skipped: replacing their cards would change what the roll was
 		// for.
-		if (string.IsNullOrWhiteSpace(forced) || modifierOnly || __result.Item1.Length == 0)
+		if (string.IsNullOrWhiteSpace(forced) || modifierOnly || result.Item1.Length == 0)
 		{
 			return;
 		}
@@ -39,14 +39,14 @@ internal static class ForceCardPatch
 		if (forced.Trim() == "*")
 		{
 			// Only draftable cards: partner-only and retired ones stay out.
-			FillWithCustomCards(__result,
+			FillWithCustomCards(result,
 				CardRegistry.Entries.Where(e => e.IsDraftable).Select(e => e.Id).ToArray());
 			return;
 		}
 
 		if (forced.Contains(","))
 		{
-			FillWithCustomCards(__result,
+			FillWithCustomCards(result,
 				forced.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray());
 			return;
 		}
@@ -62,8 +62,8 @@ internal static class ForceCardPatch
 		// Negative affix indexes from config are clamped to 0.
 		var affix = Math.Max(0, CardConfig.ForceAffixIndex.Value);
 		// Only slot 0 is replaced; the other candidates stay as drawn.
-		__result.Item1[0] = (index, description);
-		__result.Item2[0] = (affix, ObstacleAffixManager.GetAffixByIndex(affix));
+		result.Item1[0] = (index, description);
+		result.Item2[0] = (affix, ObstacleAffixManager.GetAffixByIndex(affix));
 		Plugin.Log.LogInfo($"Debug.ForceCard: slot 0 is {forced} (index {index}, affix {affix})");
 	}
 
