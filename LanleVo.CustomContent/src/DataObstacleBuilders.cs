@@ -16,7 +16,7 @@ namespace LanleVo.CustomContent
         {
             var holder = new GameObject($"CustomContent_{id}");
             // The holder stays inactive while components are added and fields set, so their
-            // startup callbacks run only once the whole tree is configured on line 86.
+            // startup callbacks run only once the whole tree is configured, at the end of Build.
             holder.SetActive(false);
             holder.layer = carrier.SolidLayer;
             holder.transform.SetParent(obstacle.transform, false);
@@ -197,7 +197,7 @@ namespace LanleVo.CustomContent
             {
                 vertices.Add(new Vector3(data.vertices[i * 3], data.vertices[i * 3 + 1], data.vertices[i * 3 + 2]));
                 // Normals are used only if every vertex has one; a short array is ignored entirely
-                // and normals are recalculated on line 176.
+                // and normals are recalculated below.
                 if (data.normals != null && data.normals.Length >= (i + 1) * 3)
                     normals.Add(new Vector3(data.normals[i * 3], data.normals[i * 3 + 1], data.normals[i * 3 + 2]));
             }

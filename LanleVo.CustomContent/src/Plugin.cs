@@ -424,7 +424,7 @@ namespace LanleVo.CustomContent
         private static readonly Dictionary<LocalizedString, string> Texts =
             new Dictionary<LocalizedString, string>(new ReferenceComparer());
         private static bool _loggedVanilla;
-        private static bool _inLog;  // GetLocalizedString on the prefabs re-enters our postfix
+        private static bool _inLog;  // GetLocalizedString on the prefabs re-enters our prefix
 
         internal static void Register(LocalizedString key, string text)
         {
