@@ -140,7 +140,7 @@ namespace LanleVo.CustomContent
                 if (Time.unscaledTime - state.SentAt < AnswerTimeout) continue;
                 state.WarnedNoMod = true;
                 changed = true;
-                Plugin.Log.LogWarning($"CatalogSync: player {pair.Key} never answered, so they don't have Good Cards 0.2.0. Good Cards cards won't be drafted while they're here.");
+                Plugin.Log.LogWarning($"CatalogSync: player {pair.Key} never answered, so they don't have Good Cards {Plugin.Version}. Good Cards cards won't be drafted while they're here.");
             }
 
             if (changed) RebuildExclusions();
@@ -182,7 +182,7 @@ namespace LanleVo.CustomContent
             using var writer = new FastBufferWriter(4096, Allocator.Temp, 1024 * 1024);
             // Message layout: version, card count, card keys, surface count, surface keys.
             // OnCatalog reads it in this order.
-            writer.WriteValueSafe("0.2.0");
+            writer.WriteValueSafe(Plugin.Version);
             writer.WriteValueSafe(cards.Length);
             foreach (var d in cards)
                 writer.WriteValueSafe(Key(d));
@@ -228,8 +228,8 @@ namespace LanleVo.CustomContent
             state.Missing = missing;
             RebuildExclusions();
 
-            if (version != "0.2.0")
-                Plugin.Log.LogWarning($"CatalogSync: player {sender} has Good Cards {version}, you have 0.2.0. Everyone should run the same version.");
+            if (version != Plugin.Version)
+                Plugin.Log.LogWarning($"CatalogSync: player {sender} has Good Cards {version}, you have {Plugin.Version}. Everyone should run the same version.");
             if (missing.Count > 0)
                 Plugin.Log.LogWarning($"CatalogSync: player {sender} is missing {missing.Count} of your cards (other mods?), so they won't be drafted: {string.Join(", ", missing.Select(NameOf))}");
             else
@@ -280,8 +280,8 @@ namespace LanleVo.CustomContent
             _hostCards = cards;
             _hostSurfaces = surfaces;
 
-            if (version != "0.2.0")
-                Plugin.Log.LogWarning($"CatalogSync: the host has Good Cards {version}, you have 0.2.0. Everyone should run the same version.");
+            if (version != Plugin.Version)
+                Plugin.Log.LogWarning($"CatalogSync: the host has Good Cards {version}, you have {Plugin.Version}. Everyone should run the same version.");
             var missing = ApplyCards(ObstacleManager.instance);
             ApplySurfaces(SurfaceManager.instance);
             SendReply(missing);
@@ -299,7 +299,7 @@ namespace LanleVo.CustomContent
             if (!nm || !nm.IsListening || nm.IsServer) return;
 
             using var writer = new FastBufferWriter(1024, Allocator.Temp, 1024 * 1024);
-            writer.WriteValueSafe("0.2.0");
+            writer.WriteValueSafe(Plugin.Version);
             writer.WriteValueSafe(missing.Count);
             foreach (var key in missing)
                 writer.WriteValueSafe(key);
