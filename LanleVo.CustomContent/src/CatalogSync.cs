@@ -44,7 +44,7 @@ namespace LanleVo.CustomContent
         // 15 seconds: generous enough for the slowest client we care about.
         private const float AnswerTimeout = 15f;
 
-        internal static string Key(Obstacles.ObstacleDescription d)
+        internal static string Key(ObstacleDescription d)
         {
             // A null or destroyed description still gets a key, so a hole in the list keeps its
             // slot in the catalog.
@@ -54,12 +54,12 @@ namespace LanleVo.CustomContent
             return d.id + "/" + d.name;
         }
 
-        private static string Key(World.Surface s)
+        private static string Key(Surface s)
             => s ? s.name : "null";
 
         // The host's draft filter: cards some player is missing and, while a
         // player without Good Cards is here, every Good Cards card.
-        internal static bool IsExcluded(Obstacles.ObstacleDescription d)
+        internal static bool IsExcluded(ObstacleDescription d)
             => d && ((_excludeOurCards && CardRegistry.SlotOf(d) >= 0) || (_excluded.Count > 0 && _excluded.Contains(Key(d))));
 
         // Once a frame: register our messages with the running NetworkManager,
@@ -419,9 +419,9 @@ namespace LanleVo.CustomContent
         // sit in the host's spot, so lookups stay in sync, but are never
         // handed out (maxQuantity 0) and show as "Missing card".
         // Cached per card.
-        private static readonly Dictionary<string, Obstacles.ObstacleDescription> Placeholders = new();
+        private static readonly Dictionary<string, ObstacleDescription> Placeholders = new();
 
-        private static Obstacles.ObstacleDescription Placeholder(string key, Obstacles.ObstacleDescription[] local)
+        private static ObstacleDescription Placeholder(string key, ObstacleDescription[] local)
         {
             // The destroyed check rebuilds a cached placeholder whose object was unloaded.
             if (Placeholders.TryGetValue(key, out var cached) && cached)
@@ -429,14 +429,14 @@ namespace LanleVo.CustomContent
 
             // Any ordinary-type real card of ours, doing nothing; the prefab
             // is never relevant (maxQuantity 0 means it is never spawned).
-            var source = local.FirstOrDefault(d => d && d.type == Obstacles.ObstacleType.Ordinary && d.maxQuantity != 0)
+            var source = local.FirstOrDefault(d => d && d.type == ObstacleType.Ordinary && d.maxQuantity != 0)
                 ?? local.FirstOrDefault(d => d);
             if (!source) return null;
             var missing = UnityEngine.Object.Instantiate(source);
             missing.name = "GoodCards_Missing_" + NameOf(key);
             // Keeps the copy alive when Unity unloads unused assets, since only this cache refers
             // to it.
-            missing.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
+            missing.hideFlags = HideFlags.DontUnloadUnusedAsset;
             missing.maxQuantity = 0;
             CardText.Register(missing.displayName, "Missing card");
             CardText.Register(missing.description, $"The host has a card you don't (<color=#E0204A>{NameOf(key)}</color>). Install the same card mods as the host.");
@@ -451,33 +451,33 @@ namespace LanleVo.CustomContent
         }
     }
 
-        [HarmonyLib.HarmonyPatch(typeof(Obstacles.ObstacleManager), "Awake")]
+        [HarmonyLib.HarmonyPatch(typeof(ObstacleManager), "Awake")]
         internal static class CatalogSyncObstacleManagerPatch
         {
             [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.Last)]
-            private static void Postfix(Obstacles.ObstacleManager __instance)
+            private static void Postfix(ObstacleManager __instance)
             {
                 Guard.Run("CatalogSync", () =>
                 {
                     // Only the live instance counts; an Awake on a second manager is ignored.
-                    if (Obstacles.ObstacleManager.instance != __instance) return;
+                    if (ObstacleManager.instance != __instance) return;
                     CatalogSync.OnHostListsChanged();
                     CatalogSync.OnClientListsChanged();
                 });
             }
         }
 
-    [HarmonyLib.HarmonyPatch(typeof(World.SurfaceManager), "Awake")]
+    [HarmonyLib.HarmonyPatch(typeof(SurfaceManager), "Awake")]
     internal static class CatalogSyncSurfaceManagerPatch
     {
         [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.Last)]
-        private static void Postfix(World.SurfaceManager __instance)
+        private static void Postfix(SurfaceManager __instance)
         {
             Guard.Run("CatalogSync", () =>
             {
                 // Same rule as the obstacle patch: only the current SurfaceManager triggers a
                 // resync.
-                if (World.SurfaceManager.instance != __instance) return;
+                if (SurfaceManager.instance != __instance) return;
                 CatalogSync.OnHostListsChanged();
                 CatalogSync.OnClientListsChanged();
             });

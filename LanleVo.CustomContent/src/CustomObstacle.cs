@@ -80,7 +80,7 @@ internal abstract class CustomObstacle
 		var go = d.prefab.gameObject;
 		// Inactive children are searched too, since a disabled part can still be enabled on the
 		// network later.
-		return !go.GetComponentsInChildren<Unity.Netcode.NetworkBehaviour>(true).Any(
+		return !go.GetComponentsInChildren<NetworkBehaviour>(true).Any(
 					n => UnsafeNetworkParts.Contains(n.GetType())) &&
 			   go.GetComponentsInChildren<NetworkAnimatedTransformation>(true).Length == 0 &&
 			   go.GetComponentsInChildren<Collider>(true).Any(c => !c.isTrigger);
