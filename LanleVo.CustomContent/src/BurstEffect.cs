@@ -32,7 +32,7 @@ namespace LanleVo.CustomContent
         /// </summary>
         internal static bool ConsumesOn(Obstacle obstacle, int channel)
         {
-            return (bool)(UnityEngine.Object)obstacle && channel >= 0
+            return obstacle && channel >= 0
                 && Array.Exists(obstacle.GetComponentsInChildren<BurstEffect>(true),
                                 e => e.consume && e.channel == channel);
         }
@@ -70,7 +70,7 @@ namespace LanleVo.CustomContent
         {
             // Marked used even without an obstacle, so the burst still plays only once.
             _used = true;
-            if (!(UnityEngine.Object)_obstacle)
+            if (!_obstacle)
             {
                 return;
             }
@@ -87,7 +87,7 @@ namespace LanleVo.CustomContent
             }
             // Only the server deletes; with no network manager nothing is despawned and the
             // obstacle just stays hidden.
-            if ((bool)(UnityEngine.Object)NetworkManager.Singleton && NetworkManager.Singleton.IsServer)
+            if (NetworkManager.Singleton && NetworkManager.Singleton.IsServer)
             {
                 _obstacle.StartCoroutine(DespawnSoon(_obstacle));
             }
@@ -144,14 +144,14 @@ namespace LanleVo.CustomContent
                 // Each disc starts shrinking 0.12 of the life later than the one before; the
                 // third, with a 0.24 delay, is still full size at t = 0.24.
                 float delay = i * 0.12f;
-                Part race = burst.Add(PrimitiveType.Cylinder, magenta, Vector3.up * (0.4f + i * 0.6f),
+                Part disc = burst.Add(PrimitiveType.Cylinder, magenta, Vector3.up * (0.4f + i * 0.6f),
                                       t =>
                                       {
                                           float u = Mathf.Clamp01((t - delay) / (1f - delay));
                                           return new Vector3(Mathf.Lerp(5f, 0f, u), 0.04f, Mathf.Lerp(5f, 0f, u));
                                       });
                 // Neighbouring discs spin in opposite directions at 540 degrees a second.
-                race.spin = 540f * (i % 2 == 0 ? 1f : -1f);
+                disc.spin = 540f * (i % 2 == 0 ? 1f : -1f);
             }
         }
 
@@ -203,7 +203,7 @@ namespace LanleVo.CustomContent
             UnityEngine.Object.Destroy(piece.GetComponent<Collider>());
             piece.transform.SetParent(transform, false);
             piece.transform.localPosition = offset;
-            if ((bool)(UnityEngine.Object)material)
+            if (material)
             {
                 piece.GetComponent<MeshRenderer>().sharedMaterial = material;
             }

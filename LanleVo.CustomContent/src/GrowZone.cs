@@ -37,9 +37,8 @@ namespace LanleVo.CustomContent
 
         void OnTriggerEnter(Collider other)
         {
-            SphereCarController car;
-            if (!(UnityEngine.Object)_modifier || !CarLookup.IsPlaced(_obstacle)
-                || !CarLookup.TryGetAnyCar(other, out car))
+            if (!_modifier || !CarLookup.IsPlaced(_obstacle)
+                || !CarLookup.TryGetAnyCar(other, out SphereCarController car))
             {
                 return;
             }
@@ -50,7 +49,7 @@ namespace LanleVo.CustomContent
 
         void OnDestroy()
         {
-            if ((UnityEngine.Object)_modifier)
+            if (_modifier)
             {
                 // Created at runtime, so the ScriptableObject needs destroying or it outlives the
                 // zone.
