@@ -72,6 +72,7 @@ namespace LanleVo.MoreMaps
                 // scene.
                 var level = UnityEngine.Object.Instantiate(source);
                 level.name = route.name;
+                ((UnityEngine.Object)level).name = route.name;
                 // Inherited preview meshes, ghost unlockables and reverse mode belong to the base
                 // level and are cleared.
                 level.previewMeshes = new Level.LevelPreviewMesh[0];
