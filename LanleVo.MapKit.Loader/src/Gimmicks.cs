@@ -240,13 +240,13 @@ internal sealed class HazardZone : MonoBehaviour
 // shown while the timer is on, the other while it is off.
 internal sealed class TimerDriver : MonoBehaviour
 {
-    private LanleVo.MapKit.SDK.KitTimer _t;
+    private KitTimer _t;
     /// <summary>
     /// -1 matches neither state, so the first Apply always runs.
     /// </summary>
     private int _state = -1;
 
-    public void Init(LanleVo.MapKit.SDK.KitTimer t)
+    public void Init(KitTimer t)
     {
         _t = t;
         // Applying right away keeps both sets from showing before the first Update.

@@ -410,7 +410,7 @@ namespace LanleVo.MapKit.Loader
                 // The id comes from the map id plus the tile guid, or the hierarchy path when
                 // there is none, so it stays the same every build. Renaming or moving a piece with
                 // no guid changes its id.
-                tile.id = new Utils.SerializableGuid(StableGuid(
+                tile.id = new SerializableGuid(StableGuid(
                     map.Id + "/" + (string.IsNullOrEmpty(road.tileGuid) ? PathOf(road.transform) : road.tileGuid)));
                 tile.nonBatchedMesh = filter != null ? filter.sharedMesh : null;
                 def.tiles.Add(tile);

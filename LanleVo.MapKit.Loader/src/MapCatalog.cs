@@ -110,7 +110,7 @@ namespace LanleVo.MapKit.Loader
                     var go = asset as GameObject;
                     // The first GameObject carrying KitMap is the map's content; any others are
                     // ignored.
-                    if (go != null && go.GetComponent<LanleVo.MapKit.SDK.KitMap>() != null) { map.Prefab = go; break; }
+                    if (go != null && go.GetComponent<KitMap>() != null) { map.Prefab = go; break; }
                 }
                 if (map.Prefab == null)
                 {
@@ -119,9 +119,9 @@ namespace LanleVo.MapKit.Loader
                     Maps.Remove(map);
                     continue;
                 }
-                var content = map.Prefab.GetComponent<LanleVo.MapKit.SDK.KitMap>();
+                var content = map.Prefab.GetComponent<KitMap>();
                 map.Seasonal = content.seasonalBiomes;
-                foreach (var road in map.Prefab.GetComponentsInChildren<LanleVo.MapKit.SDK.KitRoad>(true))
+                foreach (var road in map.Prefab.GetComponentsInChildren<KitRoad>(true))
                 {
                     if (road.kind == KitRoadKind.Road || road.kind == KitRoadKind.Border) map.TileCount++;
                     // Wall and Roof named borders count as tiles but not as border tiles.
@@ -138,7 +138,7 @@ namespace LanleVo.MapKit.Loader
                     }
                 }
                 int authored = 0;
-                foreach (var sp in map.Prefab.GetComponentsInChildren<LanleVo.MapKit.SDK.KitStockPiece>(true))
+                foreach (var sp in map.Prefab.GetComponentsInChildren<KitStockPiece>(true))
                 {
                     authored++;
                     // A stock border piece is one tile, all border, and adds nothing to RoadTiles.

@@ -6,21 +6,21 @@ using LanleVo.MapKit.SDK;
 namespace LanleVo.MapKit.Loader
 {
     // Registers the custom maps with the level manager once it wakes.
-    [HarmonyPatch(typeof(Game.Levels.LevelManager), "Awake")]
+    [HarmonyPatch(typeof(LevelManager), "Awake")]
     internal static class LevelManagerAwakePatch
     {
-        static void Postfix(Game.Levels.LevelManager __instance)
+        static void Postfix(LevelManager __instance)
         {
             // Only the canonical instance takes the maps.
-            if (Game.Levels.LevelManager.instance == __instance) LevelRegistry.Inject(__instance);
+            if (LevelManager.instance == __instance) LevelRegistry.Inject(__instance);
         }
     }
 
     // Which map is coming, whichever entry point reaches the level load.
-    [HarmonyPatch(typeof(Game.SceneManager), "LoadLevel", new System.Type[] { typeof(Game.Levels.Level) })]
+    [HarmonyPatch(typeof(Game.SceneManager), "LoadLevel", new System.Type[] { typeof(Level) })]
     internal static class LoadLevelPatch
     {
-        static void Prefix(Game.Levels.Level selectedLevel)
+        static void Prefix(Level selectedLevel)
         {
             // Set on every load, so a stock level clears a previously pending custom map to null.
             MapBuilder.Pending = MapCatalog.FromLevel(selectedLevel);

@@ -348,8 +348,8 @@ internal static class StockPieces
     /// Bound once when the class is first used, to a non-public LevelManager method looked up by
     /// name.
     /// </summary>
-    internal static readonly System.Action<LevelTileObject, WorldSurface, bool> SwapSurfaceLocal =
-        AccessTools.MethodDelegate<System.Action<LevelTileObject, WorldSurface, bool>>(
+    internal static readonly Action<LevelTileObject, WorldSurface, bool> SwapSurfaceLocal =
+        AccessTools.MethodDelegate<Action<LevelTileObject, WorldSurface, bool>>(
             AccessTools.Method(typeof(LevelManager), "SwapSurfaceLocal"));
 
     internal static bool IsBorderTile(string piece) =>
