@@ -21,7 +21,7 @@ internal static class Gimmicks
     {
         int layer = LayerMask.NameToLayer("RoadCombined");
         // Falls back to a fixed layer index when the name is not defined in this build.
-        if (layer < 0) layer = 16;
+        if (layer < 0) layer = MapBuilder.RoadCombinedFallbackLayer;
 
         int portals = 0;
         foreach (var p in mapGo.GetComponentsInChildren<KitPortal>(true))

@@ -34,7 +34,7 @@ namespace LanleVo.MapKit.Loader
         /// Layer used for road colliders and boost pads when the project defines no layer named
         /// "RoadCombined".
         /// </summary>
-        private const int RoadCombinedFallbackLayer = 16;
+        internal const int RoadCombinedFallbackLayer = 16;
 
         /// <summary>Builds the pending map when its host scene loads; a single load
         /// forgets the previous build.</summary>

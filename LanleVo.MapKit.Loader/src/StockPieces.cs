@@ -129,7 +129,7 @@ internal static class StockPieces
         if (markers.Length == 0) return bounds;
         var layer = LayerMask.NameToLayer("RoadCombined");
         // If the named layer is absent, the fixed layer number is used.
-        if (layer < 0) layer = 16;
+        if (layer < 0) layer = MapBuilder.RoadCombinedFallbackLayer;
         var hostCache = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
         var missing = 0;
         foreach (var m in markers)
