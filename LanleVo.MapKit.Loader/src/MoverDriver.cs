@@ -8,14 +8,14 @@ namespace LanleVo.MapKit.Loader
     // the rest are moved in Update.
     internal sealed class MoverDriver : MonoBehaviour
     {
-        private KitMover _m;
+        private KitMover _mover;
         private Vector3 _basePos;
         private Quaternion _baseRot;
         private Rigidbody _body;
 
-        public void Init(KitMover m)
+        public void Init(KitMover mover)
         {
-            _m = m;
+            _mover = mover;
             // The authored pose is the origin for all motion; Init must run before the piece is
             // moved.
             _basePos = transform.localPosition;
@@ -34,7 +34,7 @@ namespace LanleVo.MapKit.Loader
 
         private void FixedUpdate()
         {
-            if (_body == null || _m == null) return;
+            if (_body == null || _mover == null) return;
             Vector3 p; Quaternion q;
             Pose(RaceClock.Now, out p, out q);
             var parent = transform.parent;
@@ -48,7 +48,7 @@ namespace LanleVo.MapKit.Loader
         {
             // Pieces with a body are moved only in FixedUpdate; moving the transform here as well
             // would fight the physics.
-            if (_body != null || _m == null) return;
+            if (_body != null || _mover == null) return;
             Vector3 p; Quaternion q;
             Pose(RaceClock.Now, out p, out q);
             transform.localPosition = p;
@@ -59,7 +59,7 @@ namespace LanleVo.MapKit.Loader
         public void WorldPoseIn(float ahead, out Vector3 position, out Quaternion rotation)
         {
             // Without a mover the current pose is returned for any look-ahead.
-            if (_m == null) { position = transform.position; rotation = transform.rotation; return; }
+            if (_mover == null) { position = transform.position; rotation = transform.rotation; return; }
             Vector3 p; Quaternion q;
             Pose(RaceClock.Now + ahead, out p, out q);
             var parent = transform.parent;
@@ -69,19 +69,19 @@ namespace LanleVo.MapKit.Loader
 
         private void Pose(double at, out Vector3 local, out Quaternion rot)
         {
-            if (_m.mode == KitMoverMode.Spin)
+            if (_mover.mode == KitMoverMode.Spin)
             {
                 local = _basePos;
-                rot = _baseRot * Quaternion.Euler(Angle(_m.rotateBy.x, at), Angle(_m.rotateBy.y, at), Angle(_m.rotateBy.z, at));
+                rot = _baseRot * Quaternion.Euler(Angle(_mover.rotateBy.x, at), Angle(_mover.rotateBy.y, at), Angle(_mover.rotateBy.z, at));
                 return;
             }
             // t travels 0→1 over the motion; PingPong and Loop spend `hold` of
             // the period standing still.
-            float t = _m.mode == KitMoverMode.OnceAfter ? Once(at)
-                : _m.mode == KitMoverMode.Loop ? Loop(at)
+            float t = _mover.mode == KitMoverMode.OnceAfter ? Once(at)
+                : _mover.mode == KitMoverMode.Loop ? Loop(at)
                 : PingPong(at);
-            local = _basePos + _m.moveBy * t;
-            rot = _baseRot * Quaternion.Euler(_m.rotateBy * t);
+            local = _basePos + _mover.moveBy * t;
+            rot = _baseRot * Quaternion.Euler(_mover.rotateBy * t);
         }
 
         private float Angle(float degreesPerSecond, double now)
@@ -89,17 +89,17 @@ namespace LanleVo.MapKit.Loader
             if (degreesPerSecond == 0f) return 0f;
             // Absolute angle from the clock, not accumulated per frame, so it never drifts; phase
             // is a fraction of a turn.
-            return (float)((degreesPerSecond * now + _m.phase * 360.0) % 360.0);
+            return (float)((degreesPerSecond * now + _mover.phase * 360.0) % 360.0);
         }
 
         // 0→1→0 over the period, eased, with `hold` of it spent at the ends.
         private float PingPong(double at)
         {
-            float c = RaceClock.Cycle(_m.period, _m.phase, at);
+            float c = RaceClock.Cycle(_mover.period, _mover.phase, at);
             // Triangle wave, e.g. c = 0.25 gives 0.5 and c = 0.75 gives 0.5 on the way back.
             float tri = c < 0.5f ? c * 2f : (1f - c) * 2f;
             // Capped at 0.9 so 1 - hold never reaches zero in the divide below.
-            float hold = Mathf.Clamp(_m.hold, 0f, 0.9f);
+            float hold = Mathf.Clamp(_mover.hold, 0f, 0.9f);
             // hold 0.2: tri below 0.1 clamps to 0 and above 0.9 to 1, each end held for a tenth of
             // a swing.
             return Smooth(Mathf.Clamp01((tri - hold / 2f) / (1f - hold)));
@@ -109,10 +109,10 @@ namespace LanleVo.MapKit.Loader
         // the period restarts.
         private float Loop(double at)
         {
-            float c = RaceClock.Cycle(_m.period, _m.phase, at);
+            float c = RaceClock.Cycle(_mover.period, _mover.phase, at);
             // Capped at 0.95 so the moving share stays at least 0.05; e.g. hold 0.25 moves over c
             // < 0.75 then holds.
-            float hold = 1f - Mathf.Clamp(_m.hold, 0f, 0.95f);
+            float hold = 1f - Mathf.Clamp(_mover.hold, 0f, 0.95f);
             return c < hold ? c / hold : 1f;
         }
 
@@ -123,9 +123,9 @@ namespace LanleVo.MapKit.Loader
             // NaN start means no race, and -1 stays below any non-negative startAfter, keeping the
             // piece parked.
             float t = double.IsNaN(RaceClock.RaceStart) ? -1f : (float)(at - RaceClock.RaceStart);
-            if (t < _m.startAfter) return 0f;
+            if (t < _mover.startAfter) return 0f;
             // Duration floored at 0.1 s to avoid dividing by zero.
-            return Smooth(Mathf.Clamp01((t - _m.startAfter) / Mathf.Max(0.1f, _m.duration)));
+            return Smooth(Mathf.Clamp01((t - _mover.startAfter) / Mathf.Max(0.1f, _mover.duration)));
         }
 
         /// <summary>
@@ -148,9 +148,9 @@ namespace LanleVo.MapKit.Loader
             }
             // With no meshes the result is an empty box at the origin.
             if (!any) return local;
-            if (_m.mode != KitMoverMode.Spin && _m.moveBy != Vector3.zero)
-                local.Encapsulate(new Bounds(local.center + _m.moveBy, local.size));
-            if (_m.mode == KitMoverMode.Spin || _m.rotateBy != Vector3.zero)
+            if (_mover.mode != KitMoverMode.Spin && _mover.moveBy != Vector3.zero)
+                local.Encapsulate(new Bounds(local.center + _mover.moveBy, local.size));
+            if (_mover.mode == KitMoverMode.Spin || _mover.rotateBy != Vector3.zero)
             {
                 // About the pivot: the box grows to hold the sphere through the farthest corner.
                 var pivot = transform.localPosition; float r = 0f;
