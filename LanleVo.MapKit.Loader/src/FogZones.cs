@@ -104,15 +104,15 @@ namespace LanleVo.MapKit.Loader
 
     internal sealed class ForceZoneDriver : MonoBehaviour
     {
-        KitForceZone _z;
+        KitForceZone _zone;
 
-        public void Init(KitForceZone z)
+        public void Init(KitForceZone zone)
         {
-            _z = z;
+            _zone = zone;
             _on = Blowing();
-            if (_z.showWhenOn != null)
+            if (_zone.showWhenOn != null)
             {
-                _z.showWhenOn.SetActive(_on);
+                _zone.showWhenOn.SetActive(_on);
             }
         }
 
@@ -120,12 +120,12 @@ namespace LanleVo.MapKit.Loader
         {
             // A non-positive gust period means the zone blows all the time; otherwise it blows for
             // the first gustOn part of each cycle.
-            return _z.gustPeriod <= 0f || RaceClock.Cycle(_z.gustPeriod, _z.phase) < _z.gustOn;
+            return _zone.gustPeriod <= 0f || RaceClock.Cycle(_zone.gustPeriod, _zone.phase) < _zone.gustOn;
         }
 
         void Update()
         {
-            if (_z == null)
+            if (_zone == null)
             {
                 return;
             }
@@ -137,9 +137,9 @@ namespace LanleVo.MapKit.Loader
             }
 
             _on = blowing;
-            if (_z.showWhenOn != null)
+            if (_zone.showWhenOn != null)
             {
-                _z.showWhenOn.SetActive(blowing);
+                _zone.showWhenOn.SetActive(blowing);
             }
         }
 
@@ -172,7 +172,7 @@ namespace LanleVo.MapKit.Loader
         /// </summary>
         void OnTriggerEnter(Collider other)
         {
-            if (!_on || _z.launchSpeed <= 0f)
+            if (!_on || _zone.launchSpeed <= 0f)
             {
                 return;
             }
@@ -185,15 +185,15 @@ namespace LanleVo.MapKit.Loader
 
             var forward = transform.forward;
             var along = Vector3.Dot(rigidbody.velocity, forward);
-            if (along < _z.launchSpeed)
+            if (along < _zone.launchSpeed)
             {
-                rigidbody.AddForce(forward * (_z.launchSpeed - along), ForceMode.VelocityChange);
+                rigidbody.AddForce(forward * (_zone.launchSpeed - along), ForceMode.VelocityChange);
             }
         }
 
         void OnTriggerStay(Collider other)
         {
-            if (!_on || _z.acceleration == 0f)
+            if (!_on || _zone.acceleration == 0f)
             {
                 return;
             }
@@ -204,7 +204,7 @@ namespace LanleVo.MapKit.Loader
                 return;
             }
 
-            rigidbody.AddForce(transform.forward * _z.acceleration, ForceMode.Acceleration);
+            rigidbody.AddForce(transform.forward * _zone.acceleration, ForceMode.Acceleration);
         }
     }
 }
