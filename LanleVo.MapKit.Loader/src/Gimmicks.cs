@@ -240,15 +240,15 @@ internal sealed class HazardZone : MonoBehaviour
 // shown while the timer is on, the other while it is off.
 internal sealed class TimerDriver : MonoBehaviour
 {
-    private KitTimer _t;
+    private KitTimer _timer;
     /// <summary>
     /// -1 matches neither state, so the first Apply always runs.
     /// </summary>
     private int _state = -1;
 
-    public void Init(KitTimer t)
+    public void Init(KitTimer timer)
     {
-        _t = t;
+        _timer = timer;
         // Applying right away keeps both sets from showing before the first Update.
         Apply(On());
     }
@@ -257,11 +257,11 @@ internal sealed class TimerDriver : MonoBehaviour
     /// Every client reads the shared race clock, so the on and off states line up across clients
     /// without any messages.
     /// </summary>
-    private bool On() => RaceClock.Cycle(_t.period, _t.phase) < _t.onShare;
+    private bool On() => RaceClock.Cycle(_timer.period, _timer.phase) < _timer.onShare;
 
     private void Update()
     {
-        if (_t == null) return;
+        if (_timer == null) return;
         var on = On();
         // SetActive is called only when the state changes, not every frame.
         if ((on ? 1 : 0) != _state) Apply(on);
@@ -270,10 +270,10 @@ internal sealed class TimerDriver : MonoBehaviour
     private void Apply(bool on)
     {
         _state = on ? 1 : 0;
-        if (_t.showWhenOn != null)
-            foreach (var go in _t.showWhenOn) if (go != null) go.SetActive(on);
-        if (_t.showWhenOff != null)
-            foreach (var go in _t.showWhenOff) if (go != null) go.SetActive(!on);
+        if (_timer.showWhenOn != null)
+            foreach (var go in _timer.showWhenOn) if (go != null) go.SetActive(on);
+        if (_timer.showWhenOff != null)
+            foreach (var go in _timer.showWhenOff) if (go != null) go.SetActive(!on);
     }
 }
 
