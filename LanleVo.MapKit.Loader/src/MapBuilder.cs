@@ -510,9 +510,9 @@ namespace LanleVo.MapKit.Loader
             // spawnPositions is written by reflection, so renaming that field makes this line fail
             // at run time.
             Traverse.Create(spawner).Field("spawnPositions").SetValue(list);
-            Transform tt = FindDeep(mapGo.transform, "Spawn_TimeTrial");
+            Transform timeTrial = FindDeep(mapGo.transform, "Spawn_TimeTrial");
             // Without a Spawn_TimeTrial object, the first resolved spawn is used for time trials.
-            spawner.timeTrialSpawn = tt != null ? tt : list[0];
+            spawner.timeTrialSpawn = timeTrial != null ? timeTrial : list[0];
         }
 
         private static void Place<T>(GameObject mapGo, Transform target) where T : Component
