@@ -317,14 +317,14 @@ internal static class StockPieces
         // Matches on part of the name, in line with SurfaceMatches.
         if (current != null && current.surface != null && current.surface.name.IndexOf(surfaceName, StringComparison.OrdinalIgnoreCase) >= 0)
             return;
-        var t = MapBuilder.FindSurface(surfaceName);
-        if (t == null || t.effects == null || t.effects.material == null)
+        var surface = MapBuilder.FindSurface(surfaceName);
+        if (surface == null || surface.effects == null || surface.effects.material == null)
         {
             LoaderPlugin.Log.LogWarning($"Stock pieces: unknown surface '{surfaceName}'.");
             return;
         }
 
-        SwapSurfaceLocal(tile, t, false);
+        SwapSurfaceLocal(tile, surface, false);
     }
 
     // Colliders only: no LevelTileObject survives, so the level registers
