@@ -27,9 +27,9 @@ namespace LanleVo.MapKit.Loader
                 .Field("_environmentBiomes").GetValue<Dictionary<Surface, (LevelEnvironmentBiome, GameObject)>>();
             if (biomes != null)
             {
-                foreach ((LevelEnvironmentBiome _, GameObject Biome) in biomes.Values)
+                foreach ((LevelEnvironmentBiome _, GameObject biome) in biomes.Values)
                 {
-                    if (Biome != null) roots.Add(Biome);
+                    if (biome != null) roots.Add(biome);
                 }
             }
             // The rush-mode biome is read as a Component, and its GameObject is added alongside
