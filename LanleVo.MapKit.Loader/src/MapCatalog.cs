@@ -131,10 +131,10 @@ namespace LanleVo.MapKit.Loader
                     {
                         var surface = road.surface ?? "";
                         // A surface's first sighting appends it to SurfaceOrder; a miss leaves
-                        // carry at 0, so the count starts at 1.
-                        if (!map.RoadTiles.TryGetValue(surface, out var carry))
+                        // count at 0, so the count starts at 1.
+                        if (!map.RoadTiles.TryGetValue(surface, out var count))
                             map.SurfaceOrder.Add(surface);
-                        map.RoadTiles[surface] = carry + 1;
+                        map.RoadTiles[surface] = count + 1;
                     }
                 }
                 int authored = 0;
@@ -154,9 +154,9 @@ namespace LanleVo.MapKit.Loader
                         map.TileCount += 1 + ringTiles;
                         map.BorderTiles += ringTiles;
                         var surface = sp.surface ?? "";
-                        if (!map.RoadTiles.TryGetValue(surface, out var carry))
+                        if (!map.RoadTiles.TryGetValue(surface, out var count))
                             map.SurfaceOrder.Add(surface);
-                        map.RoadTiles[surface] = carry + 1;
+                        map.RoadTiles[surface] = count + 1;
                     }
                 }
                 LoaderPlugin.Log.LogInfo("Loaded " + map + ": " + map.TileCount + " tiles" +
@@ -170,11 +170,11 @@ namespace LanleVo.MapKit.Loader
         {
             var name = piece.piece ?? "";
             // Only the first 'B' counts; digits before it are ignored.
-            int bump = name.IndexOf('B');
+            int bIndex = name.IndexOf('B');
             int sides = 0;
-            if (bump >= 0)
+            if (bIndex >= 0)
             {
-                var borders = name.Substring(bump + 1);
+                var borders = name.Substring(bIndex + 1);
                 for (int c = 0; c < borders.Length; c++)
                     if (borders[c] >= '1' && borders[c] <= '9') sides++;
             }
