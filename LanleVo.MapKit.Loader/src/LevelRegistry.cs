@@ -113,19 +113,19 @@ internal static class LevelRegistry {
 			Surface concrete = FindSurface(all, "Concrete") ?? host;
 
 			Dictionary<Surface, int> shown = new();
-			Dictionary<Surface, int> large = new();
+			Dictionary<Surface, int> forBiome = new();
 
 			foreach (KeyValuePair<string, int> road in map.RoadTiles) {
 				// An empty name, or one matching no surface, counts as the host surface.
 				Surface s = road.Key != "" ? FindSurface(all, road.Key) ?? host : host;
 				AddCount(shown, s, road.Value);
-				AddCount(large, s, road.Value);
+				AddCount(forBiome, s, road.Value);
 			}
 
 			// Border tiles appear as concrete in the shown counts but count as host surface when
 			// picking the biome.
 			AddCount(shown, concrete, map.BorderTiles);
-			AddCount(large, host, map.BorderTiles);
+			AddCount(forBiome, host, map.BorderTiles);
 
 			// Seasons in the map's order. A set with fewer than two surfaces is not seasonal.
 			List<Surface> seasonOrder = [];
@@ -148,11 +148,11 @@ internal static class LevelRegistry {
 
 			// biomeSurface is the dominant themed surface, never asphalt or concrete; otherwise asphalt or the host.
 			Surface biome = null;
-			// A surface needs more than 4 large-tile counts to become the biome; ties keep the
+			// A surface needs more than 4 tiles to become the biome; ties keep the
 			// first one seen.
 			int most = 4;
 
-			foreach (KeyValuePair<Surface, int> e in large) {
+			foreach (KeyValuePair<Surface, int> e in forBiome) {
 				if (e.Value > most && !IsIgnoredForLook(e.Key) && hasTheme(e.Key)) {
 					most = e.Value;
 					biome = e.Key;
