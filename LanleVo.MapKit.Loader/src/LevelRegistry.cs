@@ -310,7 +310,7 @@ internal static class LevelRegistry {
 		material.name = "MapKitPreview_" + surface.name;
 
 		// Surfaces without effects are tinted grey.
-		Color colour = (object)surface.effects != null ? surface.effects.mainColor : Color.gray;
+		Color colour = surface.effects != null ? surface.effects.mainColor : Color.gray;
 
 		// Sets whichever colour property the shader exposes, covering both common property names.
 		if (material.HasProperty("_BaseColor"))
