@@ -34,7 +34,7 @@ namespace LanleVo.MapKit.Loader
         /// Layer used for road colliders and boost pads when the project defines no layer named
         /// "RoadCombined".
         /// </summary>
-        private const int RoadCombinedFallbackLayer = 16;
+        internal const int RoadCombinedFallbackLayer = 16;
 
         /// <summary>Builds the pending map when its host scene loads; a single load
         /// forgets the previous build.</summary>
@@ -410,7 +410,7 @@ namespace LanleVo.MapKit.Loader
                 // The id comes from the map id plus the tile guid, or the hierarchy path when
                 // there is none, so it stays the same every build. Renaming or moving a piece with
                 // no guid changes its id.
-                tile.id = new Utils.SerializableGuid(StableGuid(
+                tile.id = new SerializableGuid(StableGuid(
                     map.Id + "/" + (string.IsNullOrEmpty(road.tileGuid) ? PathOf(road.transform) : road.tileGuid)));
                 tile.nonBatchedMesh = filter != null ? filter.sharedMesh : null;
                 def.tiles.Add(tile);
@@ -510,9 +510,9 @@ namespace LanleVo.MapKit.Loader
             // spawnPositions is written by reflection, so renaming that field makes this line fail
             // at run time.
             Traverse.Create(spawner).Field("spawnPositions").SetValue(list);
-            Transform tt = FindDeep(mapGo.transform, "Spawn_TimeTrial");
+            Transform timeTrial = FindDeep(mapGo.transform, "Spawn_TimeTrial");
             // Without a Spawn_TimeTrial object, the first resolved spawn is used for time trials.
-            spawner.timeTrialSpawn = tt != null ? tt : list[0];
+            spawner.timeTrialSpawn = timeTrial != null ? timeTrial : list[0];
         }
 
         private static void Place<T>(GameObject mapGo, Transform target) where T : Component

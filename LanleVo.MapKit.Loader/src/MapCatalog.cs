@@ -110,7 +110,7 @@ namespace LanleVo.MapKit.Loader
                     var go = asset as GameObject;
                     // The first GameObject carrying KitMap is the map's content; any others are
                     // ignored.
-                    if (go != null && go.GetComponent<LanleVo.MapKit.SDK.KitMap>() != null) { map.Prefab = go; break; }
+                    if (go != null && go.GetComponent<KitMap>() != null) { map.Prefab = go; break; }
                 }
                 if (map.Prefab == null)
                 {
@@ -119,9 +119,9 @@ namespace LanleVo.MapKit.Loader
                     Maps.Remove(map);
                     continue;
                 }
-                var content = map.Prefab.GetComponent<LanleVo.MapKit.SDK.KitMap>();
+                var content = map.Prefab.GetComponent<KitMap>();
                 map.Seasonal = content.seasonalBiomes;
-                foreach (var road in map.Prefab.GetComponentsInChildren<LanleVo.MapKit.SDK.KitRoad>(true))
+                foreach (var road in map.Prefab.GetComponentsInChildren<KitRoad>(true))
                 {
                     if (road.kind == KitRoadKind.Road || road.kind == KitRoadKind.Border) map.TileCount++;
                     // Wall and Roof named borders count as tiles but not as border tiles.
@@ -131,14 +131,14 @@ namespace LanleVo.MapKit.Loader
                     {
                         var surface = road.surface ?? "";
                         // A surface's first sighting appends it to SurfaceOrder; a miss leaves
-                        // carry at 0, so the count starts at 1.
-                        if (!map.RoadTiles.TryGetValue(surface, out var carry))
+                        // count at 0, so the count starts at 1.
+                        if (!map.RoadTiles.TryGetValue(surface, out var count))
                             map.SurfaceOrder.Add(surface);
-                        map.RoadTiles[surface] = carry + 1;
+                        map.RoadTiles[surface] = count + 1;
                     }
                 }
                 int authored = 0;
-                foreach (var sp in map.Prefab.GetComponentsInChildren<LanleVo.MapKit.SDK.KitStockPiece>(true))
+                foreach (var sp in map.Prefab.GetComponentsInChildren<KitStockPiece>(true))
                 {
                     authored++;
                     // A stock border piece is one tile, all border, and adds nothing to RoadTiles.
@@ -154,9 +154,9 @@ namespace LanleVo.MapKit.Loader
                         map.TileCount += 1 + ringTiles;
                         map.BorderTiles += ringTiles;
                         var surface = sp.surface ?? "";
-                        if (!map.RoadTiles.TryGetValue(surface, out var carry))
+                        if (!map.RoadTiles.TryGetValue(surface, out var count))
                             map.SurfaceOrder.Add(surface);
-                        map.RoadTiles[surface] = carry + 1;
+                        map.RoadTiles[surface] = count + 1;
                     }
                 }
                 LoaderPlugin.Log.LogInfo("Loaded " + map + ": " + map.TileCount + " tiles" +
@@ -170,11 +170,11 @@ namespace LanleVo.MapKit.Loader
         {
             var name = piece.piece ?? "";
             // Only the first 'B' counts; digits before it are ignored.
-            int bump = name.IndexOf('B');
+            int bIndex = name.IndexOf('B');
             int sides = 0;
-            if (bump >= 0)
+            if (bIndex >= 0)
             {
-                var borders = name.Substring(bump + 1);
+                var borders = name.Substring(bIndex + 1);
                 for (int c = 0; c < borders.Length; c++)
                     if (borders[c] >= '1' && borders[c] <= '9') sides++;
             }

@@ -129,7 +129,7 @@ internal static class StockPieces
         if (markers.Length == 0) return bounds;
         var layer = LayerMask.NameToLayer("RoadCombined");
         // If the named layer is absent, the fixed layer number is used.
-        if (layer < 0) layer = 16;
+        if (layer < 0) layer = MapBuilder.RoadCombinedFallbackLayer;
         var hostCache = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
         var missing = 0;
         foreach (var m in markers)
@@ -317,14 +317,14 @@ internal static class StockPieces
         // Matches on part of the name, in line with SurfaceMatches.
         if (current != null && current.surface != null && current.surface.name.IndexOf(surfaceName, StringComparison.OrdinalIgnoreCase) >= 0)
             return;
-        var t = MapBuilder.FindSurface(surfaceName);
-        if (t == null || t.effects == null || t.effects.material == null)
+        var surface = MapBuilder.FindSurface(surfaceName);
+        if (surface == null || surface.effects == null || surface.effects.material == null)
         {
             LoaderPlugin.Log.LogWarning($"Stock pieces: unknown surface '{surfaceName}'.");
             return;
         }
 
-        SwapSurfaceLocal(tile, t, false);
+        SwapSurfaceLocal(tile, surface, false);
     }
 
     // Colliders only: no LevelTileObject survives, so the level registers
@@ -348,8 +348,8 @@ internal static class StockPieces
     /// Bound once when the class is first used, to a non-public LevelManager method looked up by
     /// name.
     /// </summary>
-    internal static readonly System.Action<LevelTileObject, WorldSurface, bool> SwapSurfaceLocal =
-        AccessTools.MethodDelegate<System.Action<LevelTileObject, WorldSurface, bool>>(
+    internal static readonly Action<LevelTileObject, WorldSurface, bool> SwapSurfaceLocal =
+        AccessTools.MethodDelegate<Action<LevelTileObject, WorldSurface, bool>>(
             AccessTools.Method(typeof(LevelManager), "SwapSurfaceLocal"));
 
     internal static bool IsBorderTile(string piece) =>
