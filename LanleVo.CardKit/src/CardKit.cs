@@ -307,9 +307,8 @@ public static class CardKitApi
 	{
 		if (_flat != null)
 			return _flat;
-		var t = new UnityEngine.Texture2D(4, 4, UnityEngine.TextureFormat.RGBA32, false);
-		t.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
-		_flat = t;
+		_flat = new UnityEngine.Texture2D(4, 4, UnityEngine.TextureFormat.RGBA32, false);
+		_flat.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
 		var pixels = new UnityEngine.Color32[16];
 		for (var i = 0; i < pixels.Length; i++)
 			pixels[i] = new UnityEngine.Color32(40, 40, 40, 255);
