@@ -274,7 +274,7 @@ public static class CardKitApi
 					sprite.hideFlags = UnityEngine.HideFlags.HideAndDontSave;
 					d.overrideBackGroundMaterialTexture = sprite;
 					d.overrideBackGroundMaterialNormalMap =
-						(card.FullArtNormalPng != null ? LoadPng(card.FullArtNormalPng) : null) ?? FlatMask();
+						(card.FullArtNormalPng != null ? LoadPng(card.FullArtNormalPng) : null) ?? FlatNormalMap();
 				}
 			}
 		}
@@ -303,7 +303,7 @@ public static class CardKitApi
 	/// <summary>
 	/// One shared 4x4 texture of grey 40/40/40 serves every card without its own normal map.
 	/// </summary>
-	private static UnityEngine.Texture2D FlatMask()
+	private static UnityEngine.Texture2D FlatNormalMap()
 	{
 		if (_flat != null)
 			return _flat;
