@@ -18,7 +18,7 @@ namespace LanleVo.CardKit
         private static readonly HashSet<Type> Patched = new HashSet<Type>();
 
         /// <summary>
-        /// Called once per card, at registration: no-op unless its
+        /// Called once per card, when the deck is built: no-op unless its
         /// carrier's prefab type is a modifier we haven't already patched.
         /// </summary>
         public static void Ensure(Type modifierType)
