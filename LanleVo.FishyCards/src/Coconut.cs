@@ -8,7 +8,7 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Obstacler = Obstacles.Obstacle;
+using Obstacle = Obstacles.Obstacle;
 using ObstacleManager = Obstacles.ObstacleManager;
 
 namespace LanleVo.FishyCards
@@ -41,11 +41,11 @@ namespace LanleVo.FishyCards
         // How many coconuts each player is holding this race. Cleared every race.
         internal static readonly Dictionary<int, int> Held = new Dictionary<int, int>();
         internal static readonly Dictionary<int, CoconutProjectile> Flying = new Dictionary<int, CoconutProjectile>();
-        private static readonly Dictionary<int, Obstacler> Credit = new Dictionary<int, Obstacler>();
+        private static readonly Dictionary<int, Obstacle> Credit = new Dictionary<int, Obstacle>();
 
         // Every coconut this game has handed out and that has not gone, so the screen pass can hide it and
         // the round pass can be sure it is gone.
-        internal static readonly HashSet<Obstacler> Kept = new HashSet<Obstacler>();
+        internal static readonly HashSet<Obstacle> Kept = new HashSet<Obstacle>();
 
         // Players whose throw has been sent and not yet heard back.
         private static readonly HashSet<int> Requested = new HashSet<int>();
@@ -53,7 +53,7 @@ namespace LanleVo.FishyCards
         // Set while last round's coconuts are being deleted.
         internal static bool Releasing;
 
-        internal static void Grant(Player.PlayerData owner, Obstacler card)
+        internal static void Grant(Player.PlayerData owner, Obstacle card)
         {
             if (owner == null) return;
             int thrower = owner.playerIndex.Value;
@@ -62,9 +62,9 @@ namespace LanleVo.FishyCards
             FishyCardsPlugin.Log.LogInfo(owner.DisplayNameRaw + " holds a coconut for this race.");
         }
 
-        internal static Obstacler CreditOf(int thrower)
+        internal static Obstacle CreditOf(int thrower)
         {
-            return Credit.TryGetValue(thrower, out Obstacler c) && c != null ? c : null;
+            return Credit.TryGetValue(thrower, out Obstacle c) && c != null ? c : null;
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace LanleVo.FishyCards
             if (nm != null && nm.IsServer)
             {
                 Releasing = true;
-                try { foreach (Obstacler o in Kept) if (o != null) ObstacleManager.Delete(o); }
+                try { foreach (Obstacle o in Kept) if (o != null) ObstacleManager.Delete(o); }
                 finally { Releasing = false; }
             }
             Kept.Clear();
@@ -86,7 +86,7 @@ namespace LanleVo.FishyCards
         /// <summary>
         /// Hides a coconut: its renderers, colliders and lights are turned off.
         /// </summary>
-        internal static void Hide(Obstacler o)
+        internal static void Hide(Obstacle o)
         {
             foreach (Renderer r in o.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
             foreach (Collider c in o.GetComponentsInChildren<Collider>(true)) c.enabled = false;
