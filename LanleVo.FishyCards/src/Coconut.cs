@@ -95,9 +95,9 @@ namespace LanleVo.FishyCards
 
         internal static string LocalKey()
         {
-            if (Game.GameManager.Players != null)
+            if (GameManager.Players != null)
             {
-                foreach (Player.PlayerData p in Game.GameManager.Players)
+                foreach (Player.PlayerData p in GameManager.Players)
                     if (p && p.IsOwner) return KeyOf(p);
             }
             return DefaultKey.Substring(DefaultKey.LastIndexOf('/') + 1).ToUpperInvariant();
@@ -332,7 +332,7 @@ namespace LanleVo.FishyCards
     /// </summary>
     internal sealed class CoconutDriver : MonoBehaviour
     {
-        private Game.GameManager.GameState _last;
+        private GameManager.GameState _last;
         private CoconutHud _hud;
 
         private void Update()
@@ -340,16 +340,16 @@ namespace LanleVo.FishyCards
             // A fault in the coconut logic is caught and logged here, so it goes no further than this frame.
             try
             {
-                Game.GameManager g = Game.GameManager.instance;
-                Game.GameManager.GameState state = g && g.networkVariables != null ? g.networkVariables.state.Value : Game.GameManager.GameState.NULL;
+                GameManager g = GameManager.instance;
+                GameManager.GameState state = g && g.networkVariables != null ? g.networkVariables.state.Value : GameManager.GameState.NULL;
                 if (state != _last)
                 {
-                    if (state == Game.GameManager.GameState.POST_GAME || state == Game.GameManager.GameState.LOADING ||
-                        state == Game.GameManager.GameState.NULL)
+                    if (state == GameManager.GameState.POST_GAME || state == GameManager.GameState.LOADING ||
+                        state == GameManager.GameState.NULL)
                         Coconut.EndOfRace();
                 }
                 // A new maze, or back to the menu: last round's coconuts go.
-                if (state != _last && (state == Game.GameManager.GameState.NEW_MAZE || state == Game.GameManager.GameState.NULL))
+                if (state != _last && (state == GameManager.GameState.NEW_MAZE || state == GameManager.GameState.NULL))
                     Coconut.NewRound();
                 _last = state;
                 Coconut.Tick();

@@ -43,7 +43,7 @@ namespace LanleVo.FishyCards
             || o.GetComponentsInChildren<KillRay>(true).Length > 0;
 
         /// <summary>Hands the trap to the thief and repaints it in the thief's colours.</summary>
-        internal static void Steal(Obstacle trap, Player.PlayerData thief)
+        internal static void Steal(Obstacle trap, PlayerData thief)
         {
             var victim = trap.playerInfos?.DisplayNameRaw ?? "?";
             trap.playerInfos = thief;
@@ -54,7 +54,7 @@ namespace LanleVo.FishyCards
                 $"Trap Thief: {thief.DisplayNameRaw} stole {trap.name} from {victim}.");
         }
 
-        internal static void Recolour(Obstacle trap, Player.PlayerData owner) =>
+        internal static void Recolour(Obstacle trap, PlayerData owner) =>
             trap.SetObstacleColors(owner.primaryColor.Value, owner.secondaryColor.Value);
     }
 
