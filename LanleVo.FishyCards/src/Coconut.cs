@@ -188,13 +188,13 @@ namespace LanleVo.FishyCards
         internal static Player.PlayerData PickTarget(Player.PlayerData thrower, Vector3 from, Vector3 forward)
         {
             Player.PlayerData best = null;
-            float bestD = 250f;
+            float bestDistance = 250f;
             foreach (Player.PlayerData p in GameManager.Players)
             {
                 if (p == null || p == thrower || p.controller == null || p.isDead.Value || p.finishedRace.Value) continue;
                 Vector3 to = p.controller.sphereRigidbody.position - from;
-                if (to.magnitude >= bestD || Vector3.Angle(forward, to) > 75f) continue;
-                best = p; bestD = to.magnitude;
+                if (to.magnitude >= bestDistance || Vector3.Angle(forward, to) > 75f) continue;
+                best = p; bestDistance = to.magnitude;
             }
             return best;
         }
@@ -219,8 +219,8 @@ namespace LanleVo.FishyCards
 
             Player.PlayerData target = PickTarget(p, origin, forward);
             // Never slower than this, nor than the thrower's own speed plus a little.
-            const float fieldSpeed = 44f;
-            float speed = Mathf.Max(fieldSpeed, p.controller.sphereRigidbody.velocity.magnitude + 6f);
+            const float minSpeed = 44f;
+            float speed = Mathf.Max(minSpeed, p.controller.sphereRigidbody.velocity.magnitude + 6f);
             Requested.Add(p.playerIndex.Value);
 
             Launch request = new Launch
