@@ -11,7 +11,7 @@ namespace LanleVo.FishyCards
     // material.
     internal static class CoconutLook
     {
-        private const float Pi = 3.14159265f;
+        private const float Pi = Mathf.PI;
 
         private static Mesh _husk;         // the ball: slightly squashed, with grooves along the grain
         private static Mesh _ball;         // every dark/white spot: a small plain sphere
