@@ -211,8 +211,7 @@ namespace LanleVo.FishyCards
             Vector3 forward = Vector3.ProjectOnPlane(heading.forward, Vector3.up);
             if (forward.sqrMagnitude <= 0.01f)
             {
-                forward = p.controller.sphereRigidbody.velocity;
-                forward = forward.normalized;
+                forward = p.controller.sphereRigidbody.velocity.normalized;
             }
             else forward = heading.forward;
             Vector3 origin = p.controller.sphereRigidbody.position + forward * 3.5f + Vector3.up * 0.6f;
