@@ -43,8 +43,8 @@ namespace LanleVo.FishyCards
         internal static readonly Dictionary<int, CoconutProjectile> Flying = new Dictionary<int, CoconutProjectile>();
         private static readonly Dictionary<int, Obstacle> Credit = new Dictionary<int, Obstacle>();
 
-        // Every coconut this game has handed out and that has not gone, so the screen pass can hide it and
-        // the round pass can be sure it is gone.
+        // Every coconut this game has handed out and that has not gone, so it stays on the board (CoconutKeepPatch)
+        // until NewRound deletes it.
         internal static readonly HashSet<Obstacle> Kept = new HashSet<Obstacle>();
 
         // Players whose throw has been sent and not yet heard back.
