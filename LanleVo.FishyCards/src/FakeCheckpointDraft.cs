@@ -54,8 +54,8 @@ namespace LanleVo.FishyCards
             if (playerData == null || !playerData.IsOwner
                 || !FishyCardsPlugin.IsFakeCheckpoint(__instance.Description)) return;
 
-            if (__instance.nameLabel != null) __instance.nameLabel.text = Loc.CardName;
-            if (__instance.descriptionLabel != null) __instance.descriptionLabel.text = Loc.CardText;
+            if (__instance.nameLabel != null) __instance.nameLabel.text = Loc.FakeCheckpointName;
+            if (__instance.descriptionLabel != null) __instance.descriptionLabel.text = Loc.FakeCheckpointText;
 
             if (!FakeCheckpointHud.LocalPicked)
                 FishyCardsPlugin.Log.LogInfo($"{playerData.DisplayNameRaw} picked the Fake Checkpoint.");

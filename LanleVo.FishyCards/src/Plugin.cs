@@ -173,7 +173,7 @@ namespace LanleVo.FishyCards
             "Only you can see this. To everyone else it's a normal checkpoint: whoever drives through it goes back to spawn.",
             "Toi seul le vois. Pour les autres c'est un checkpoint normal : celui qui passe dedans retourne au spawn.");
         internal static string Tag => T("FAKE", "FAUX");
-        internal static string CardName => T("Fake Checkpoint", "Faux Checkpoint");
+        internal static string FakeCheckpointName => T("Fake Checkpoint", "Faux Checkpoint");
         internal static string TrapThiefName => T(TrapThiefNameEn, "Voleur de piège");
         internal static string TrapThiefText => T(TrapThiefTextEn,
             "Pose-le sur le piège d’un autre : il devient le tien, à tes couleurs, et ses kills marquent pour toi.");
@@ -184,7 +184,7 @@ namespace LanleVo.FishyCards
         internal static string CoconutAction => T("Throw coconut", "Lancer la noix de coco");
         internal static string CoconutHud(string key) => T("Press " + key + " to throw the coconut!", "Appuie sur " + key + " pour lancer la noix de coco !");
         internal static string CoconutIncoming => T("COCONUT INCOMING!", "NOIX DE COCO EN APPROCHE !");
-        internal static string CardText => T("Trap: whoever drives through it goes back to spawn.",
+        internal static string FakeCheckpointText => T("Trap: whoever drives through it goes back to spawn.",
             "Piège : celui qui passe dedans retourne au spawn.");
     }
 }
