@@ -228,15 +228,15 @@ namespace LanleVo.FishyCards
         private void Update()
         {
             var gm = GameManager.instance;
-            var s = gm != null && gm.networkVariables != null ? gm.networkVariables.state.Value : GameManager.GameState.None;
+            var state = gm != null && gm.networkVariables != null ? gm.networkVariables.state.Value : GameManager.GameState.None;
             // Leaving the card phases forgets the pick.
-            if (s != GameManager.GameState.Selection && s != GameManager.GameState.PreCountdown) LocalPicked = false;
+            if (state != GameManager.GameState.Selection && state != GameManager.GameState.PreCountdown) LocalPicked = false;
             // Real checkpoints must never read "fake": tags only for the player's own fakes.
-            _showTags = s == GameManager.GameState.PreCountdown && OwnsAFake();
+            _showTags = state == GameManager.GameState.PreCountdown && OwnsAFake();
             // During selection only the pick shows the banner. In pre-countdown, holding a fake
             // obstacle also shows it.
-            _showBanner = (s == GameManager.GameState.Selection && LocalPicked)
-                       || (s == GameManager.GameState.PreCountdown && (LocalPicked || HoldsAFake()));
+            _showBanner = (state == GameManager.GameState.Selection && LocalPicked)
+                       || (state == GameManager.GameState.PreCountdown && (LocalPicked || HoldsAFake()));
         }
         private static bool HoldsAFake()
         {
