@@ -274,7 +274,7 @@ public static class CardKitApi
 					sprite.hideFlags = UnityEngine.HideFlags.HideAndDontSave;
 					d.overrideBackGroundMaterialTexture = sprite;
 					d.overrideBackGroundMaterialNormalMap =
-						(card.FullArtNormalPng != null ? LoadPng(card.FullArtNormalPng) : null) ?? FlatMask();
+						(card.FullArtNormalPng != null ? LoadPng(card.FullArtNormalPng) : null) ?? FlatNormalMap();
 				}
 			}
 		}
@@ -303,13 +303,12 @@ public static class CardKitApi
 	/// <summary>
 	/// One shared 4x4 texture of grey 40/40/40 serves every card without its own normal map.
 	/// </summary>
-	private static UnityEngine.Texture2D FlatMask()
+	private static UnityEngine.Texture2D FlatNormalMap()
 	{
 		if (_flat != null)
 			return _flat;
-		var t = new UnityEngine.Texture2D(4, 4, UnityEngine.TextureFormat.RGBA32, false);
-		t.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
-		_flat = t;
+		_flat = new UnityEngine.Texture2D(4, 4, UnityEngine.TextureFormat.RGBA32, false);
+		_flat.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
 		var pixels = new UnityEngine.Color32[16];
 		for (var i = 0; i < pixels.Length; i++)
 			pixels[i] = new UnityEngine.Color32(40, 40, 40, 255);

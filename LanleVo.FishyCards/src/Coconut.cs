@@ -8,7 +8,7 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Obstacler = Obstacles.Obstacle;
+using Obstacle = Obstacles.Obstacle;
 using ObstacleManager = Obstacles.ObstacleManager;
 
 namespace LanleVo.FishyCards
@@ -41,11 +41,11 @@ namespace LanleVo.FishyCards
         // How many coconuts each player is holding this race. Cleared every race.
         internal static readonly Dictionary<int, int> Held = new Dictionary<int, int>();
         internal static readonly Dictionary<int, CoconutProjectile> Flying = new Dictionary<int, CoconutProjectile>();
-        private static readonly Dictionary<int, Obstacler> Credit = new Dictionary<int, Obstacler>();
+        private static readonly Dictionary<int, Obstacle> Credit = new Dictionary<int, Obstacle>();
 
-        // Every coconut this game has handed out and that has not gone, so the screen pass can hide it and
-        // the round pass can be sure it is gone.
-        internal static readonly HashSet<Obstacler> Kept = new HashSet<Obstacler>();
+        // Every coconut this game has handed out and that has not gone, so it stays on the board (CoconutKeepPatch)
+        // until NewRound deletes it.
+        internal static readonly HashSet<Obstacle> Kept = new HashSet<Obstacle>();
 
         // Players whose throw has been sent and not yet heard back.
         private static readonly HashSet<int> Requested = new HashSet<int>();
@@ -53,7 +53,7 @@ namespace LanleVo.FishyCards
         // Set while last round's coconuts are being deleted.
         internal static bool Releasing;
 
-        internal static void Grant(Player.PlayerData owner, Obstacler card)
+        internal static void Grant(Player.PlayerData owner, Obstacle card)
         {
             if (owner == null) return;
             int thrower = owner.playerIndex.Value;
@@ -62,9 +62,9 @@ namespace LanleVo.FishyCards
             FishyCardsPlugin.Log.LogInfo(owner.DisplayNameRaw + " holds a coconut for this race.");
         }
 
-        internal static Obstacler CreditOf(int thrower)
+        internal static Obstacle CreditOf(int thrower)
         {
-            return Credit.TryGetValue(thrower, out Obstacler c) && c != null ? c : null;
+            return Credit.TryGetValue(thrower, out Obstacle c) && c != null ? c : null;
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace LanleVo.FishyCards
             if (nm != null && nm.IsServer)
             {
                 Releasing = true;
-                try { foreach (Obstacler o in Kept) if (o != null) ObstacleManager.Delete(o); }
+                try { foreach (Obstacle o in Kept) if (o != null) ObstacleManager.Delete(o); }
                 finally { Releasing = false; }
             }
             Kept.Clear();
@@ -86,7 +86,7 @@ namespace LanleVo.FishyCards
         /// <summary>
         /// Hides a coconut: its renderers, colliders and lights are turned off.
         /// </summary>
-        internal static void Hide(Obstacler o)
+        internal static void Hide(Obstacle o)
         {
             foreach (Renderer r in o.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
             foreach (Collider c in o.GetComponentsInChildren<Collider>(true)) c.enabled = false;
@@ -95,9 +95,9 @@ namespace LanleVo.FishyCards
 
         internal static string LocalKey()
         {
-            if (Game.GameManager.Players != null)
+            if (GameManager.Players != null)
             {
-                foreach (Player.PlayerData p in Game.GameManager.Players)
+                foreach (Player.PlayerData p in GameManager.Players)
                     if (p && p.IsOwner) return KeyOf(p);
             }
             return DefaultKey.Substring(DefaultKey.LastIndexOf('/') + 1).ToUpperInvariant();
@@ -188,13 +188,13 @@ namespace LanleVo.FishyCards
         internal static Player.PlayerData PickTarget(Player.PlayerData thrower, Vector3 from, Vector3 forward)
         {
             Player.PlayerData best = null;
-            float bestD = 250f;
+            float bestDistance = 250f;
             foreach (Player.PlayerData p in GameManager.Players)
             {
                 if (p == null || p == thrower || p.controller == null || p.isDead.Value || p.finishedRace.Value) continue;
                 Vector3 to = p.controller.sphereRigidbody.position - from;
-                if (to.magnitude >= bestD || Vector3.Angle(forward, to) > 75f) continue;
-                best = p; bestD = to.magnitude;
+                if (to.magnitude >= bestDistance || Vector3.Angle(forward, to) > 75f) continue;
+                best = p; bestDistance = to.magnitude;
             }
             return best;
         }
@@ -211,16 +211,15 @@ namespace LanleVo.FishyCards
             Vector3 forward = Vector3.ProjectOnPlane(heading.forward, Vector3.up);
             if (forward.sqrMagnitude <= 0.01f)
             {
-                forward = p.controller.sphereRigidbody.velocity;
-                forward = forward.normalized;
+                forward = p.controller.sphereRigidbody.velocity.normalized;
             }
             else forward = heading.forward;
             Vector3 origin = p.controller.sphereRigidbody.position + forward * 3.5f + Vector3.up * 0.6f;
 
             Player.PlayerData target = PickTarget(p, origin, forward);
             // Never slower than this, nor than the thrower's own speed plus a little.
-            const float fieldSpeed = 44f;
-            float speed = Mathf.Max(fieldSpeed, p.controller.sphereRigidbody.velocity.magnitude + 6f);
+            const float minSpeed = 44f;
+            float speed = Mathf.Max(minSpeed, p.controller.sphereRigidbody.velocity.magnitude + 6f);
             Requested.Add(p.playerIndex.Value);
 
             Launch request = new Launch
@@ -332,7 +331,7 @@ namespace LanleVo.FishyCards
     /// </summary>
     internal sealed class CoconutDriver : MonoBehaviour
     {
-        private Game.GameManager.GameState _last;
+        private GameManager.GameState _last;
         private CoconutHud _hud;
 
         private void Update()
@@ -340,16 +339,16 @@ namespace LanleVo.FishyCards
             // A fault in the coconut logic is caught and logged here, so it goes no further than this frame.
             try
             {
-                Game.GameManager g = Game.GameManager.instance;
-                Game.GameManager.GameState state = g && g.networkVariables != null ? g.networkVariables.state.Value : Game.GameManager.GameState.NULL;
+                GameManager g = GameManager.instance;
+                GameManager.GameState state = g && g.networkVariables != null ? g.networkVariables.state.Value : GameManager.GameState.NULL;
                 if (state != _last)
                 {
-                    if (state == Game.GameManager.GameState.POST_GAME || state == Game.GameManager.GameState.LOADING ||
-                        state == Game.GameManager.GameState.NULL)
+                    if (state == GameManager.GameState.POST_GAME || state == GameManager.GameState.LOADING ||
+                        state == GameManager.GameState.NULL)
                         Coconut.EndOfRace();
                 }
                 // A new maze, or back to the menu: last round's coconuts go.
-                if (state != _last && (state == Game.GameManager.GameState.NEW_MAZE || state == Game.GameManager.GameState.NULL))
+                if (state != _last && (state == GameManager.GameState.NEW_MAZE || state == GameManager.GameState.NULL))
                     Coconut.NewRound();
                 _last = state;
                 Coconut.Tick();
